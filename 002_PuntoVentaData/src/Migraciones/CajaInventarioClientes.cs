@@ -1,0 +1,1949 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using PuntoVenta.Core.Entidades;
+
+#nullable disable
+
+namespace PuntoVenta.Data.Migraciones
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PuntoVentaDbContext))]
+    [Migration("20260913030649_CajaInventarioClientes")]
+    public class CajaInventarioClientes : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Existing rows receive 1 here, so every product already in the table keeps stock
+            // tracking on after the upgrade. A default of false would silently turn off stock
+            // handling for the whole catalogue. The column is NOT NULL, so SQLite needs some
+            // default to add it to a table that already has rows.
+            migrationBuilder.AddColumn<bool>(
+                name: "controla_stock",
+                table: "producto",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: true);
+
+            // Existing rows get 0, so no product that predates this migration becomes a
+            // miscellaneous item. Only rows written later by the application can set this flag.
+            migrationBuilder.AddColumn<bool>(
+                name: "es_varios",
+                table: "producto",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: false);
+
+            // This column is nullable and has no default, so every existing cash movement reads as
+            // NULL. Code that reads ReferenciaId must treat NULL as "no reference" and not as
+            // zero. No foreign key is declared, so the database does not check what the value
+            // points to.
+            migrationBuilder.AddColumn<long>(
+                name: "referencia_id",
+                table: "movimiento_caja",
+                type: "INTEGER",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Undoing the migration loses every value stored in these three columns, and a later
+            // Up restores only the defaults. The SQLite provider may rebuild the whole table to
+            // drop a column, so running Down on a large producto table can take time and needs
+            // free disk space.
+            migrationBuilder.DropColumn(
+                name: "controla_stock",
+                table: "producto");
+
+            migrationBuilder.DropColumn(
+                name: "es_varios",
+                table: "producto");
+
+            // This drops the reference column from movimiento_caja. Any cash movement that pointed
+            // at a reference loses that link for good.
+            migrationBuilder.DropColumn(
+                name: "referencia_id",
+                table: "movimiento_caja");
+        }
+
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            // BuildTargetModel is the model snapshot that EF Core compares against when it
+            // generates the next migration. Changing it by hand without changing the entities
+            // makes the next migration add or drop things that were never intended.
+            modelBuilder.HasAnnotation("ProductVersion", "8.0.11");
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Auditoria", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<string>("Accion")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("accion");
+
+                    // Timestamps map to TEXT columns in SQLite. Range and ordering queries rely on
+                    // the provider writing them in one consistent format.
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    // CreadoPor appears on every entity as a nullable long with no foreign key. It
+                    // can stay empty and is never checked against usuario.
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<DateTime>("Fecha")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha");
+
+                    b.Property<long?>("RegistroId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("registro_id");
+
+                    b.Property<string>("Tabla")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tabla");
+
+                    b.Property<long?>("UsuarioId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("usuario_id");
+
+                    b.Property<string>("ValorAnterior")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("valor_anterior");
+
+                    b.Property<string>("ValorNuevo")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("valor_nuevo");
+
+                    b.HasKey("Id");
+
+                    // Lookups by table name and record id use this index to list the change
+                    // history of one row. The columns hold no foreign key, so they can name rows
+                    // that no longer exist.
+                    b.HasIndex("Tabla", "RegistroId")
+                        .HasDatabaseName("ix_auditoria_tabla_registro_id");
+
+                    // Passing a null schema keeps the table in SQLite's default schema.
+                    b.ToTable("auditoria", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.CajaSesion", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("AbiertaEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("abierta_en");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime?>("CerradaEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("cerrada_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    // Diferencia, MontoCalculado and MontoDeclarado are nullable and stay NULL
+                    // until the session is closed. MontoInicial is required from the moment the
+                    // session opens.
+                    b.Property<long?>("Diferencia")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("diferencia");
+
+                    b.Property<string>("Estado")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("estado");
+
+                    b.Property<long?>("MontoCalculado")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("monto_calculado");
+
+                    b.Property<long?>("MontoDeclarado")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("monto_declarado");
+
+                    // Every money amount in this model is stored as an INTEGER (long), so sums are
+                    // exact with no floating-point drift. Any scale factor is applied outside the
+                    // schema.
+                    b.Property<long>("MontoInicial")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("monto_inicial");
+
+                    b.Property<long>("UsuarioId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("usuario_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("UsuarioId")
+                        .HasDatabaseName("ix_caja_sesion_usuario_id");
+
+                    // With Estado first, this index serves lookups such as finding a given user's
+                    // session in a given state. It does not enforce one open session per user;
+                    // that rule, if any, lives outside the schema.
+                    b.HasIndex("Estado", "UsuarioId")
+                        .HasDatabaseName("ix_caja_sesion_estado_usuario_id");
+
+                    b.ToTable("caja_sesion", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Categoria", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<string>("Color")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("color");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Nombre")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("nombre");
+
+                    b.Property<int>("Orden")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("orden");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("categoria", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Cliente", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<bool>("Activo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("activo");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Direccion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("direccion");
+
+                    b.Property<string>("Email")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("email");
+
+                    // Credit limit and current balance are both whole integers with no database
+                    // check between them. Nothing here stops SaldoActual from exceeding
+                    // LimiteCredito.
+                    b.Property<long>("LimiteCredito")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("limite_credito");
+
+                    b.Property<string>("NombreRazonSocial")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("nombre_razon_social");
+
+                    b.Property<string>("NumDoc")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("num_doc");
+
+                    b.Property<long>("SaldoActual")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("saldo_actual");
+
+                    b.Property<string>("Telefono")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("telefono");
+
+                    b.Property<string>("TipoDoc")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo_doc");
+
+                    b.HasKey("Id");
+
+                    // A customer is identified by document type and number together. The same
+                    // number under a different TipoDoc is allowed.
+                    b.HasIndex("TipoDoc", "NumDoc")
+                        .IsUnique()
+                        .HasDatabaseName("ix_cliente_tipo_doc_num_doc");
+
+                    b.ToTable("cliente", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Compra", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("EstadoPago")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("estado_pago");
+
+                    // Fecha and FechaVencimiento are DateOnly and carry no time part, unlike the
+                    // DateTime fields used elsewhere.
+                    b.Property<DateOnly>("Fecha")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha");
+
+                    b.Property<DateOnly?>("FechaVencimiento")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha_vencimiento");
+
+                    b.Property<long>("Igv")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("igv");
+
+                    b.Property<string>("Numero")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("numero");
+
+                    b.Property<long>("ProveedorId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("proveedor_id");
+
+                    b.Property<string>("Serie")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("serie");
+
+                    b.Property<long>("Subtotal")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("subtotal");
+
+                    b.Property<string>("TipoComprobante")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo_comprobante");
+
+                    b.Property<long>("Total")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("total");
+
+                    b.HasKey("Id");
+
+                    // A supplier cannot register the same series and number twice, which blocks
+                    // entering one purchase document twice. The same series and number under a
+                    // different supplier is allowed.
+                    b.HasIndex("ProveedorId", "Serie", "Numero")
+                        .IsUnique()
+                        .HasDatabaseName("ix_compra_proveedor_id_serie_numero");
+
+                    b.ToTable("compra", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.CompraDetalle", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("Cantidad")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cantidad");
+
+                    b.Property<long>("CompraId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("compra_id");
+
+                    b.Property<long>("CostoUnitario")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("costo_unitario");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    // A purchase line does not have to belong to a lot. When it does, the lot
+                    // cannot be deleted while the line exists.
+                    b.Property<long?>("LoteId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("lote_id");
+
+                    b.Property<long>("ProductoId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("producto_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CompraId")
+                        .HasDatabaseName("ix_compra_detalle_compra_id");
+
+                    b.HasIndex("LoteId")
+                        .HasDatabaseName("ix_compra_detalle_lote_id");
+
+                    b.HasIndex("ProductoId")
+                        .HasDatabaseName("ix_compra_detalle_producto_id");
+
+                    b.ToTable("compra_detalle", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Comprobante", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    // The response is stored as raw bytes in a BLOB, unlike the signed XML, which
+                    // is kept as TEXT.
+                    b.Property<byte[]>("Cdr")
+                        .HasColumnType("BLOB")
+                        .HasColumnName("cdr");
+
+                    // The customer fields are copied onto the receipt, so they reflect the
+                    // customer's data at issue time. ClienteTipoDoc is required even when no
+                    // customer is linked to the sale.
+                    b.Property<string>("ClienteDireccion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("cliente_direccion");
+
+                    b.Property<string>("ClienteNombre")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("cliente_nombre");
+
+                    b.Property<string>("ClienteNumDoc")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("cliente_num_doc");
+
+                    b.Property<string>("ClienteTipoDoc")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("cliente_tipo_doc");
+
+                    b.Property<string>("CodigoRespuesta")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("codigo_respuesta");
+
+                    b.Property<long?>("ComprobanteReferenciaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("comprobante_referencia_id");
+
+                    b.Property<long>("Correlativo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("correlativo");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<DateTime?>("EnviadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("enviado_en");
+
+                    b.Property<string>("EstadoSunat")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("estado_sunat");
+
+                    b.Property<DateTime>("FechaEmision")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha_emision");
+
+                    b.Property<string>("Hash")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("hash");
+
+                    // Intentos starts at zero for new rows. It is a non-nullable int with no
+                    // default value set here.
+                    b.Property<int>("Intentos")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("intentos");
+
+                    b.Property<string>("MensajeRespuesta")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("mensaje_respuesta");
+
+                    b.Property<DateTime?>("ProximoIntentoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("proximo_intento_en");
+
+                    b.Property<string>("Serie")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("serie");
+
+                    b.Property<string>("Ticket")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("ticket");
+
+                    b.Property<string>("Tipo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo");
+
+                    b.Property<long>("VentaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("venta_id");
+
+                    b.Property<string>("XmlFirmado")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("xml_firmado");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ComprobanteReferenciaId")
+                        .HasDatabaseName("ix_comprobante_comprobante_referencia_id");
+
+                    b.HasIndex("VentaId")
+                        .HasDatabaseName("ix_comprobante_venta_id");
+
+                    // The index is ordered by state first and then by next-attempt time. A query
+                    // that filters on EstadoSunat and asks for rows whose ProximoIntentoEn has
+                    // passed can use it directly.
+                    b.HasIndex("EstadoSunat", "ProximoIntentoEn")
+                        .HasDatabaseName("ix_comprobante_estado_sunat_proximo_intento_en");
+
+                    // The document number is unique per type and series. Issuing the same
+                    // Correlativo twice under one Tipo and Serie fails at insert time instead of
+                    // producing a duplicate receipt.
+                    b.HasIndex("Tipo", "Serie", "Correlativo")
+                        .IsUnique()
+                        .HasDatabaseName("ix_comprobante_tipo_serie_correlativo");
+
+                    b.ToTable("comprobante", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Configuracion", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<string>("Clave")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("clave");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Valor")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("valor");
+
+                    b.HasKey("Id");
+
+                    // Each configuration key appears once. Saving a setting means updating the
+                    // existing row, because inserting the same key again fails.
+                    b.HasIndex("Clave")
+                        .IsUnique()
+                        .HasDatabaseName("ix_configuracion_clave");
+
+                    b.ToTable("configuracion", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Correlativo", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Serie")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("serie");
+
+                    b.Property<string>("Tipo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo");
+
+                    // This holds the last number handed out, not the next one to issue. For
+                    // example, with UltimoNumero at 41 the next document takes 42.
+                    b.Property<long>("UltimoNumero")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("ultimo_numero");
+
+                    b.HasKey("Id");
+
+                    // There is exactly one counter row per type and series pair. UltimoNumero is
+                    // meant to feed Comprobante.Correlativo, and the unique index on the
+                    // comprobante table is what stops a reused number.
+                    b.HasIndex("Tipo", "Serie")
+                        .IsUnique()
+                        .HasDatabaseName("ix_correlativo_tipo_serie");
+
+                    b.ToTable("correlativo", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.CreditoMovimiento", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("ClienteId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cliente_id");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<DateTime>("Fecha")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha");
+
+                    b.Property<long>("Monto")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("monto");
+
+                    // Each row records the balance after its own movement. The customer's
+                    // SaldoActual should match the resulting balance of the latest row for that
+                    // customer.
+                    b.Property<long>("SaldoResultante")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("saldo_resultante");
+
+                    b.Property<string>("Tipo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo");
+
+                    b.Property<long>("UsuarioId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("usuario_id");
+
+                    // This is nullable and has no foreign key, so a credit movement can exist
+                    // without a sale, and its VentaId is not checked against venta.
+                    b.Property<long?>("VentaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("venta_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ClienteId")
+                        .HasDatabaseName("ix_credito_movimiento_cliente_id");
+
+                    b.ToTable("credito_movimiento", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Gasto", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("CajaSesionId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("caja_sesion_id");
+
+                    b.Property<string>("Categoria")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("categoria");
+
+                    b.Property<string>("ComprobanteAdjunto")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("comprobante_adjunto");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Descripcion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("descripcion");
+
+                    b.Property<long>("Monto")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("monto");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CajaSesionId")
+                        .HasDatabaseName("ix_gasto_caja_sesion_id");
+
+                    b.ToTable("gasto", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Kardex", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("Cantidad")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cantidad");
+
+                    b.Property<long>("CostoUnitario")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("costo_unitario");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<DateTime>("Fecha")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha");
+
+                    b.Property<long>("ProductoId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("producto_id");
+
+                    // ReferenciaId and ReferenciaTipo together name the source of a movement.
+                    // There is no foreign key, so the pair is resolved in code, and the database
+                    // does not check that the row exists.
+                    b.Property<long?>("ReferenciaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("referencia_id");
+
+                    b.Property<string>("ReferenciaTipo")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("referencia_tipo");
+
+                    // SaldoCantidad and SaldoCosto are stored per row, so each row carries the
+                    // balance after its own movement. Inserting a row out of order, or deleting
+                    // one, leaves every later balance for that product inconsistent.
+                    b.Property<long>("SaldoCantidad")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("saldo_cantidad");
+
+                    b.Property<long>("SaldoCosto")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("saldo_costo");
+
+                    b.Property<string>("Tipo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo");
+
+                    b.HasKey("Id");
+
+                    // The composite (ProductoId, Id) index lets a query find the most recent
+                    // kardex row for a product by ordering on Id without a separate sort. Code
+                    // that reads the running SaldoCantidad or SaldoCosto depends on Id increasing
+                    // with insertion order.
+                    b.HasIndex("ProductoId", "Id")
+                        .HasDatabaseName("ix_kardex_producto_id_id");
+
+                    b.ToTable("kardex", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Lote", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("Cantidad")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cantidad");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Numero")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("numero");
+
+                    b.Property<long>("ProductoId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("producto_id");
+
+                    b.Property<DateOnly>("Vencimiento")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("vencimiento");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProductoId", "Vencimiento")
+                        .HasDatabaseName("ix_lote_producto_id_vencimiento");
+
+                    b.ToTable("lote", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.MovimientoCaja", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("CajaSesionId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("caja_sesion_id");
+
+                    b.Property<string>("Concepto")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("concepto");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<long>("Monto")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("monto");
+
+                    // This new reference has no matching type column, unlike the kardex pair. What
+                    // it points to is defined only by the code that writes it.
+                    b.Property<long?>("ReferenciaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("referencia_id");
+
+                    b.Property<string>("Tipo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo");
+
+                    b.Property<long>("UsuarioId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("usuario_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CajaSesionId")
+                        .HasDatabaseName("ix_movimiento_caja_caja_sesion_id");
+
+                    b.ToTable("movimiento_caja", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Pago", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Medio")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("medio");
+
+                    b.Property<long>("Monto")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("monto");
+
+                    b.Property<string>("Referencia")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("referencia");
+
+                    b.Property<long>("VentaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("venta_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("VentaId")
+                        .HasDatabaseName("ix_pago_venta_id");
+
+                    b.ToTable("pago", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Producto", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<bool>("Activo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("activo");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    // HasMaxLength(2) caps the code in the model, but SQLite does not enforce TEXT
+                    // lengths. Longer values are blocked only by validation in code.
+                    b.Property<string>("AfectacionIgv")
+                        .IsRequired()
+                        .HasMaxLength(2)
+                        .HasColumnType("TEXT")
+                        .HasColumnName("afectacion_igv");
+
+                    b.Property<long?>("CantidadMayoreo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cantidad_mayoreo");
+
+                    b.Property<long?>("CategoriaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("categoria_id");
+
+                    b.Property<string>("CodigoBarras")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("codigo_barras");
+
+                    b.Property<string>("CodigoInterno")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("codigo_interno");
+
+                    // The snapshot must list these two flags so the next generated migration does
+                    // not try to add them again.
+                    b.Property<bool>("ControlaStock")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("controla_stock");
+
+                    b.Property<long>("CostoPromedio")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("costo_promedio");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Descripcion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("descripcion");
+
+                    b.Property<bool>("EsBolsaIcbper")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("es_bolsa_icbper");
+
+                    b.Property<bool>("EsPesable")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("es_pesable");
+
+                    b.Property<bool>("EsVarios")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("es_varios");
+
+                    b.Property<string>("Imagen")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("imagen");
+
+                    // The 200-character limit is a model-level cap. SQLite itself stores longer
+                    // text without error.
+                    b.Property<string>("Nombre")
+                        .IsRequired()
+                        .HasMaxLength(200)
+                        .HasColumnType("TEXT")
+                        .HasColumnName("nombre");
+
+                    // This is required and indexed for name search. It is kept separately from
+                    // Nombre, so every write to Nombre has to update it as well.
+                    b.Property<string>("NombreNormalizado")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("nombre_normalizado");
+
+                    b.Property<long?>("PrecioMayoreo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("precio_mayoreo");
+
+                    b.Property<long>("PrecioVenta")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("precio_venta");
+
+                    b.Property<long>("Stock")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("stock");
+
+                    b.Property<long>("StockMinimo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("stock_minimo");
+
+                    // The 3-character limit is a model-level cap, just like the others on this
+                    // table.
+                    b.Property<string>("UnidadMedida")
+                        .IsRequired()
+                        .HasMaxLength(3)
+                        .HasColumnType("TEXT")
+                        .HasColumnName("unidad_medida");
+
+                    b.Property<bool>("UsaLote")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("usa_lote");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CategoriaId")
+                        .HasDatabaseName("ix_producto_categoria_id");
+
+                    // This unique index is on a nullable column. SQLite treats NULLs as distinct,
+                    // so any number of products may have no barcode, but two products can never
+                    // share the same non-null barcode.
+                    b.HasIndex("CodigoBarras")
+                        .IsUnique()
+                        .HasDatabaseName("ix_producto_codigo_barras");
+
+                    b.HasIndex("CodigoInterno")
+                        .HasDatabaseName("ix_producto_codigo_interno");
+
+                    b.HasIndex("NombreNormalizado")
+                        .HasDatabaseName("ix_producto_nombre_normalizado");
+
+                    b.ToTable("producto", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.ProductoCodigo", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<string>("Codigo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("codigo");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    // Factor is a whole integer, so one alternate code always stands for a whole
+                    // number of base units.
+                    b.Property<long>("Factor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("factor");
+
+                    b.Property<long>("ProductoId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("producto_id");
+
+                    b.HasKey("Id");
+
+                    // Alternate codes must be unique across the whole table, not just within one
+                    // product. This index does not stop a code here from matching some product's
+                    // CodigoBarras, because that value lives in a different table.
+                    b.HasIndex("Codigo")
+                        .IsUnique()
+                        .HasDatabaseName("ix_producto_codigo_codigo");
+
+                    b.HasIndex("ProductoId")
+                        .HasDatabaseName("ix_producto_codigo_producto_id");
+
+                    b.ToTable("producto_codigo", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Proveedor", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<string>("Contacto")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("contacto");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<int>("DiasCredito")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("dias_credito");
+
+                    b.Property<string>("Direccion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("direccion");
+
+                    b.Property<string>("RazonSocial")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("razon_social");
+
+                    b.Property<string>("Ruc")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("ruc");
+
+                    b.Property<string>("Telefono")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("telefono");
+
+                    b.HasKey("Id");
+
+                    // Each RUC belongs to at most one supplier.
+                    b.HasIndex("Ruc")
+                        .IsUnique()
+                        .HasDatabaseName("ix_proveedor_ruc");
+
+                    b.ToTable("proveedor", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.ResumenSunat", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<byte[]>("Cdr")
+                        .HasColumnType("BLOB")
+                        .HasColumnName("cdr");
+
+                    b.Property<string>("CodigoRespuesta")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("codigo_respuesta");
+
+                    // This correlativo is an int, unlike Comprobante.Correlativo, which is a long.
+                    // It restarts per generation date through the unique index above.
+                    b.Property<int>("Correlativo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("correlativo");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<DateTime?>("EnviadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("enviado_en");
+
+                    b.Property<string>("EstadoSunat")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("estado_sunat");
+
+                    b.Property<DateOnly>("FechaGeneracion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha_generacion");
+
+                    b.Property<DateOnly>("FechaReferencia")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha_referencia");
+
+                    b.Property<string>("Hash")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("hash");
+
+                    b.Property<int>("Intentos")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("intentos");
+
+                    b.Property<string>("MensajeRespuesta")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("mensaje_respuesta");
+
+                    b.Property<string>("NombreArchivo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("nombre_archivo");
+
+                    b.Property<DateTime?>("ProximoIntentoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("proximo_intento_en");
+
+                    b.Property<string>("Ticket")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("ticket");
+
+                    b.Property<string>("Tipo")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("tipo");
+
+                    b.Property<string>("XmlFirmado")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("xml_firmado");
+
+                    b.HasKey("Id");
+
+                    // File names must be unique across every summary, regardless of type or date.
+                    b.HasIndex("NombreArchivo")
+                        .IsUnique()
+                        .HasDatabaseName("ix_resumen_sunat_nombre_archivo");
+
+                    // This is the same retry lookup as the one on comprobante, applied to
+                    // summaries.
+                    b.HasIndex("EstadoSunat", "ProximoIntentoEn")
+                        .HasDatabaseName("ix_resumen_sunat_estado_sunat_proximo_intento_en");
+
+                    // Within one type and generation date, each summary correlativo can be used
+                    // only once.
+                    b.HasIndex("Tipo", "FechaGeneracion", "Correlativo")
+                        .IsUnique()
+                        .HasDatabaseName("ix_resumen_sunat_tipo_fecha_generacion_correlativo");
+
+                    b.ToTable("resumen_sunat", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.ResumenSunatDetalle", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("ComprobanteId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("comprobante_id");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Operacion")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("operacion");
+
+                    b.Property<long>("ResumenSunatId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("resumen_sunat_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ComprobanteId")
+                        .HasDatabaseName("ix_resumen_sunat_detalle_comprobante_id");
+
+                    b.HasIndex("ResumenSunatId")
+                        .HasDatabaseName("ix_resumen_sunat_detalle_resumen_sunat_id");
+
+                    b.ToTable("resumen_sunat_detalle", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Usuario", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<bool>("Activo")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("activo");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("HashClave")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("hash_clave");
+
+                    b.Property<string>("Nombre")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("nombre");
+
+                    b.Property<string>("NombreUsuario")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("usuario");
+
+                    b.Property<string>("Rol")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("rol");
+
+                    b.HasKey("Id");
+
+                    // The property is NombreUsuario, but the column is named usuario, and the
+                    // unique index is built on that column.
+                    b.HasIndex("NombreUsuario")
+                        .IsUnique()
+                        .HasDatabaseName("ix_usuario_usuario");
+
+                    b.ToTable("usuario", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.UsuarioPermiso", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Permiso")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("permiso");
+
+                    b.Property<long>("UsuarioId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("usuario_id");
+
+                    b.HasKey("Id");
+
+                    // A user holds each permission at most once. Granting a permission twice fails
+                    // instead of adding a second row.
+                    b.HasIndex("UsuarioId", "Permiso")
+                        .IsUnique()
+                        .HasDatabaseName("ix_usuario_permiso_usuario_id_permiso");
+
+                    b.ToTable("usuario_permiso", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Venta", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    b.Property<long>("CajaSesionId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("caja_sesion_id");
+
+                    // A sale without a customer is allowed. CajaSesionId and UsuarioId, in
+                    // contrast, are required.
+                    b.Property<long?>("ClienteId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cliente_id");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<long>("DescuentoTotal")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("descuento_total");
+
+                    b.Property<string>("Estado")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("estado");
+
+                    b.Property<DateTime>("FechaHora")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("fecha_hora");
+
+                    b.Property<long>("Icbper")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("icbper");
+
+                    b.Property<long>("Igv")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("igv");
+
+                    b.Property<string>("MotivoAnulacion")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("motivo_anulacion");
+
+                    b.Property<long>("NumeroInterno")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("numero_interno");
+
+                    b.Property<long>("SubtotalExonerado")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("subtotal_exonerado");
+
+                    b.Property<long>("SubtotalGravado")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("subtotal_gravado");
+
+                    b.Property<long>("SubtotalInafecto")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("subtotal_inafecto");
+
+                    b.Property<long>("Total")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("total");
+
+                    b.Property<long>("UsuarioId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("usuario_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CajaSesionId")
+                        .HasDatabaseName("ix_venta_caja_sesion_id");
+
+                    b.HasIndex("ClienteId")
+                        .HasDatabaseName("ix_venta_cliente_id");
+
+                    b.HasIndex("FechaHora")
+                        .HasDatabaseName("ix_venta_fecha_hora");
+
+                    // NumeroInterno must be unique across all sales. It is a separate sequence
+                    // from the receipt correlativos.
+                    b.HasIndex("NumeroInterno")
+                        .IsUnique()
+                        .HasDatabaseName("ix_venta_numero_interno");
+
+                    b.HasIndex("UsuarioId")
+                        .HasDatabaseName("ix_venta_usuario_id");
+
+                    b.ToTable("venta", (string)null);
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.VentaDetalle", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("id");
+
+                    b.Property<DateTime>("ActualizadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("actualizado_en");
+
+                    // The sale line keeps its own copies of the tax code, description and unit
+                    // instead of reading them from producto. Later edits to a product therefore do
+                    // not change past sales.
+                    b.Property<string>("AfectacionIgv")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("afectacion_igv");
+
+                    b.Property<long>("Cantidad")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("cantidad");
+
+                    b.Property<DateTime>("CreadoEn")
+                        .HasColumnType("TEXT")
+                        .HasColumnName("creado_en");
+
+                    b.Property<long?>("CreadoPor")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("creado_por");
+
+                    b.Property<string>("Descripcion")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("descripcion");
+
+                    b.Property<long>("Descuento")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("descuento");
+
+                    b.Property<long>("Igv")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("igv");
+
+                    b.Property<long>("Importe")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("importe");
+
+                    b.Property<long>("PrecioUnitario")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("precio_unitario");
+
+                    b.Property<long>("ProductoId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("producto_id");
+
+                    b.Property<string>("UnidadMedida")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnName("unidad_medida");
+
+                    b.Property<long>("ValorUnitario")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("valor_unitario");
+
+                    b.Property<long>("ValorVenta")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("valor_venta");
+
+                    b.Property<long>("VentaId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnName("venta_id");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProductoId")
+                        .HasDatabaseName("ix_venta_detalle_producto_id");
+
+                    b.HasIndex("VentaId")
+                        .HasDatabaseName("ix_venta_detalle_venta_id");
+
+                    b.ToTable("venta_detalle", (string)null);
+                });
+
+            // Every relationship below uses DeleteBehavior.Restrict. Deleting a parent row that
+            // still has dependents fails instead of cascading, so sales, purchases, cash sessions
+            // and users must outlive everything that points at them.
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.CajaSesion", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Usuario", "Usuario")
+                        .WithMany()
+                        .HasForeignKey("UsuarioId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Usuario");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Compra", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Proveedor", "Proveedor")
+                        .WithMany()
+                        .HasForeignKey("ProveedorId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Proveedor");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.CompraDetalle", b =>
+                {
+                    // Purchase lines load as Compra.Detalles, and they keep the purchase from
+                    // being deleted.
+                    b.HasOne("PuntoVenta.Core.Entidades.Compra", "Compra")
+                        .WithMany("Detalles")
+                        .HasForeignKey("CompraId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    // This relationship is optional because LoteId is nullable. Deleting the lot
+                    // is still blocked while it is referenced.
+                    b.HasOne("PuntoVenta.Core.Entidades.Lote", "Lote")
+                        .WithMany()
+                        .HasForeignKey("LoteId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("PuntoVenta.Core.Entidades.Producto", "Producto")
+                        .WithMany()
+                        .HasForeignKey("ProductoId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Compra");
+
+                    b.Navigation("Lote");
+
+                    b.Navigation("Producto");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Comprobante", b =>
+                {
+                    // This foreign key points back at the same table and has no navigation
+                    // property, so it is reached only through ComprobanteReferenciaId. Because
+                    // deletes are restricted, a comprobante that another comprobante references
+                    // cannot be deleted until that reference is removed.
+                    b.HasOne("PuntoVenta.Core.Entidades.Comprobante", null)
+                        .WithMany()
+                        .HasForeignKey("ComprobanteReferenciaId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("PuntoVenta.Core.Entidades.Venta", "Venta")
+                        .WithMany()
+                        .HasForeignKey("VentaId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Venta");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.CreditoMovimiento", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Cliente", "Cliente")
+                        .WithMany()
+                        .HasForeignKey("ClienteId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Cliente");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Gasto", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.CajaSesion", "CajaSesion")
+                        .WithMany()
+                        .HasForeignKey("CajaSesionId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("CajaSesion");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Kardex", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Producto", "Producto")
+                        .WithMany()
+                        .HasForeignKey("ProductoId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Producto");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Lote", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Producto", "Producto")
+                        .WithMany()
+                        .HasForeignKey("ProductoId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Producto");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.MovimientoCaja", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.CajaSesion", "CajaSesion")
+                        .WithMany()
+                        .HasForeignKey("CajaSesionId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("CajaSesion");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Pago", b =>
+                {
+                    // Payments load as Venta.Pagos. Deleting a sale is blocked while any payment
+                    // refers to it.
+                    b.HasOne("PuntoVenta.Core.Entidades.Venta", "Venta")
+                        .WithMany("Pagos")
+                        .HasForeignKey("VentaId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Venta");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Producto", b =>
+                {
+                    // A product may have no category. A category that still has products cannot be
+                    // deleted.
+                    b.HasOne("PuntoVenta.Core.Entidades.Categoria", "Categoria")
+                        .WithMany()
+                        .HasForeignKey("CategoriaId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("Categoria");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.ProductoCodigo", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Producto", "Producto")
+                        .WithMany("Codigos")
+                        .HasForeignKey("ProductoId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Producto");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.ResumenSunatDetalle", b =>
+                {
+                    // A summary line refers to exactly one comprobante. Neither the comprobante
+                    // nor the summary can be deleted while the line exists.
+                    b.HasOne("PuntoVenta.Core.Entidades.Comprobante", "Comprobante")
+                        .WithMany()
+                        .HasForeignKey("ComprobanteId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.HasOne("PuntoVenta.Core.Entidades.ResumenSunat", "ResumenSunat")
+                        .WithMany("Detalles")
+                        .HasForeignKey("ResumenSunatId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Comprobante");
+
+                    b.Navigation("ResumenSunat");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.UsuarioPermiso", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Usuario", "Usuario")
+                        .WithMany()
+                        .HasForeignKey("UsuarioId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Usuario");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Venta", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.CajaSesion", "CajaSesion")
+                        .WithMany()
+                        .HasForeignKey("CajaSesionId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.HasOne("PuntoVenta.Core.Entidades.Cliente", "Cliente")
+                        .WithMany()
+                        .HasForeignKey("ClienteId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("PuntoVenta.Core.Entidades.Usuario", "Usuario")
+                        .WithMany()
+                        .HasForeignKey("UsuarioId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("CajaSesion");
+
+                    b.Navigation("Cliente");
+
+                    b.Navigation("Usuario");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.VentaDetalle", b =>
+                {
+                    b.HasOne("PuntoVenta.Core.Entidades.Producto", "Producto")
+                        .WithMany()
+                        .HasForeignKey("ProductoId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    // Sale lines load as Venta.Detalles, and they block deleting both the sale and
+                    // the product.
+                    b.HasOne("PuntoVenta.Core.Entidades.Venta", "Venta")
+                        .WithMany("Detalles")
+                        .HasForeignKey("VentaId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("Producto");
+
+                    b.Navigation("Venta");
+                });
+
+            // These entries only register the collection navigations defined earlier. Removing
+            // them from the snapshot makes the next diff lose the Detalles, Codigos and Pagos
+            // collections.
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Compra", b =>
+                {
+                    b.Navigation("Detalles");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Producto", b =>
+                {
+                    b.Navigation("Codigos");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.ResumenSunat", b =>
+                {
+                    b.Navigation("Detalles");
+                });
+
+            modelBuilder.Entity("PuntoVenta.Core.Entidades.Venta", b =>
+                {
+                    b.Navigation("Detalles");
+
+                    b.Navigation("Pagos");
+                });
+#pragma warning restore 612, 618
+        }
+    }
+}

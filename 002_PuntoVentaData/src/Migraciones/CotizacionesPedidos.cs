@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using PuntoVenta.Data;
+#nullable disable
+
+namespace PuntoVenta.Data.Migraciones
+{
+    [DbContext(typeof(PuntoVentaDbContext))]
+    [Migration("20260913041530_CotizacionesPedidos")]
+    public partial class CotizacionesPedidos : Migration
+    {
+    }
+}

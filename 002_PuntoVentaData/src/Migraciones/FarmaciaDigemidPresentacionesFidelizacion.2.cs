@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace PuntoVenta.Data.Migraciones;
+
+public partial class FarmaciaDigemidPresentacionesFidelizacion : Migration
+{
+}

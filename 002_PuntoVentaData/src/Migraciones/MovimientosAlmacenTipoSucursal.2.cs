@@ -1,0 +1,20 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using PuntoVenta.Data;
+
+#nullable disable
+
+namespace PuntoVenta.Data.Migraciones
+{
+    [DbContext(typeof(PuntoVentaDbContext))]
+    [Migration("20260913182036_MovimientosAlmacenTipoSucursal")]
+    public partial class MovimientosAlmacenTipoSucursal : Migration
+    {
+        /// <summary>
+        /// Entity Framework Core creates migrations through reflection, so a public parameterless
+        /// constructor must remain.
+        /// </summary>
+        public MovimientosAlmacenTipoSucursal() { }
+    }
+}

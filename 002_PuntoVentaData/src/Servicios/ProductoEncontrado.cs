@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore;
+using PuntoVenta.Core.Ventas;
+using PuntoVenta.Data.Repositorios.Base;
+
+namespace PuntoVenta.Data.Servicios;
+
+/// <summary>
+/// Pairs a matched sale item with its quantity factor, used for pricing and counting the sale.
+/// </summary>
+public sealed record ProductoEncontrado(ProductoVenta Producto, decimal Factor);
