@@ -7,4 +7,4 @@ public sealed record ClienteCpe(
     string TipoDoc,
     string NumDoc,
     string Nombre,
-    string? Direccion);
+    string? Direccion = null);

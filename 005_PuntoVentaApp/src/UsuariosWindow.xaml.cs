@@ -100,7 +100,7 @@ public sealed partial class UsuariosWindow : Window
         });
         // A vertical wrap panel with a fixed height flows the groups into side-by-side columns.
         var wrapPermisos = new WrapPanel { Orientation = Orientation.Vertical, Height = 300 };
-        foreach (var grupo in Permiso.Todos.GroupBy(p => p.grupo))
+        foreach (var grupo in Permiso.Todos.GroupBy(p => p.Grupo))
         {
             var columna = new StackPanel { Width = 330, Margin = new Thickness(0, 0, 12, 10) };
             columna.Children.Add(new TextBlock

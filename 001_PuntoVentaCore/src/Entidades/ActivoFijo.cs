@@ -36,3 +36,34 @@ public static class EstadoActivoFijo
     /// </summary>
     public static string Nombre(string e) => e == DadoDeBaja ? "Dado de baja" : "En uso";
 }
+
+/// <summary>
+/// Bien del activo fijo que se deprecia en línea recta desde el mes siguiente a FechaInicioUso.
+/// </summary>
+public class ActivoFijo : EntidadBase
+{
+    public string Codigo { get; set; } = "";
+    public string Descripcion { get; set; } = "";
+    /// <summary>Una de CategoriaActivoFijo.Todas, o texto libre.</summary>
+    public string Categoria { get; set; } = "";
+    public string? Marca { get; set; }
+    public string? Modelo { get; set; }
+    public string? Serie { get; set; }
+    public DateOnly FechaAdquisicion { get; set; }
+    public DateOnly FechaInicioUso { get; set; }
+    /// <summary>Costo sin IGV.</summary>
+    [Decimales(2)] public decimal Costo { get; set; }
+    /// <summary>Porcentaje anual.</summary>
+    [Decimales(2)] public decimal TasaDepreciacion { get; set; }
+    public long? ProveedorId { get; set; }
+    public Proveedor? Proveedor { get; set; }
+    public string? Comprobante { get; set; }
+    /// <summary>Egreso de tesorería con que se pagó, si se registró.</summary>
+    public long? MovimientoFinancieroId { get; set; }
+    public string? Ubicacion { get; set; }
+    public string? Responsable { get; set; }
+    /// <summary>Ver EstadoActivoFijo.</summary>
+    public string Estado { get; set; } = EstadoActivoFijo.EnUso;
+    public DateOnly? FechaBaja { get; set; }
+    public string? MotivoBaja { get; set; }
+}

@@ -28,7 +28,7 @@ public static class PeriodicidadContrato
     /// <summary>
     /// Months between payments; a single payment uses 0, meaning no repetition.
     /// </summary>
-    public static readonly (string Clave, string Nombre, int Meses)[] Todas =
+    public static readonly (string Codigo, string Texto, int Meses)[] Todas =
     {
         ("unico", "Pago único", 0),
         ("mensual", "Mensual", 1),
@@ -42,7 +42,7 @@ public static class PeriodicidadContrato
     /// An unknown key returns itself, because the default tuple has a null name.
     /// </summary>
     public static string Nombre(string p) =>
-        Todas.FirstOrDefault(t => t.Clave == p).Nombre ?? p;
+        Todas.FirstOrDefault(t => t.Codigo == p).Texto ?? p;
 }
 
 /// <summary>

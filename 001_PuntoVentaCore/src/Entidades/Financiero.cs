@@ -64,4 +64,6 @@ public class CuotaPrestamo : EntidadBase
     /// </summary>
     public DateOnly? FechaPago { get; set; }
     public long? MovimientoPagoId { get; set; }
+
+    public bool Pagada => FechaPago != null;
 }

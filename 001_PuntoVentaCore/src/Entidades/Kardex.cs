@@ -7,6 +7,12 @@ namespace PuntoVenta.Core.Entidades;
 /// </summary>
 public class Kardex : EntidadBase
 {
+    // Tipos de movimiento manual de almacén (MovimientoAlmacen.Tipo) y el tipo con que el kardex
+    // asienta esos movimientos.
+    public const string Ingreso = "ingreso";
+    public const string Salida = "salida";
+    public const string Ajuste = "ajuste";
+
     public long ProductoId { get; set; }
     public Producto? Producto { get; set; }
 

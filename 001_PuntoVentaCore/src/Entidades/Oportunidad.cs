@@ -17,7 +17,7 @@ public static class EtapaOportunidad
     /// Each stage carries its default closing probability, so moving a stage can reset
     /// Probabilidad; Ganada is 100 and Perdida 0.
     /// </summary>
-    public static readonly (string Clave, string Nombre, int Probabilidad)[] Todas =
+    public static readonly (string Codigo, string Nombre, int Probabilidad)[] Todas =
     {
         (Prospecto, "Prospecto", 10),
         (Contactado, "Contactado", 25),
@@ -32,7 +32,7 @@ public static class EtapaOportunidad
     /// itself is shown.
     /// </summary>
     public static string Nombre(string e) =>
-        Todas.FirstOrDefault(t => t.Clave == e).Nombre ?? e;
+        Todas.FirstOrDefault(t => t.Codigo == e).Nombre ?? e;
 
     /// <summary>Una oportunidad cerrada (ganada/perdida) ya no admite etapas.</summary>
     public static bool Abierta(string e) => e is not (Ganada or Perdida);

@@ -13,8 +13,8 @@ public class ReglaComision : EntidadBase
     public long? UsuarioId { get; set; }
     public Usuario? Usuario { get; set; }
     /// <summary>
-    /// A rule can target a product, a category or neither; this class does not say which one wins
-    /// when several match.
+    /// A rule can target a product, a category or neither; Especificidad says which one wins when
+    /// several match.
     /// </summary>
     public long? ProductoId { get; set; }
     public Producto? Producto { get; set; }
@@ -27,6 +27,12 @@ public class ReglaComision : EntidadBase
     [Decimales(2)] public decimal Porcentaje { get; set; }
     [Decimales(2)] public decimal MontoPorUnidad { get; set; }
     public bool Activa { get; set; } = true;
+
+    /// <summary>
+    /// How concrete the rule is: a product outweighs a category, which outweighs a seller, so among
+    /// matching rules the highest value rules the line.
+    /// </summary>
+    public int Especificidad => (ProductoId is null ? 0 : 4) + (CategoriaId is null ? 0 : 2) + (UsuarioId is null ? 0 : 1);
 }
 
 /// <summary>Pago al vendedor por su comisión sobre un rango de fechas. El egreso de plata queda ligado por <see cref="MovimientoFinancieroId"/>.</summary>
@@ -41,6 +47,7 @@ public class LiquidacionComision : EntidadBase
     /// </summary>
     [Decimales(2)] public decimal BaseVentas { get; set; }
     [Decimales(2)] public decimal Comision { get; set; }
+    [Decimales(2)] public decimal PorcentajeAplicado { get; set; }
     public DateTime PagadaEn { get; set; }
     /// <summary>El egreso en tesorería. Null si solo se registró sin movimiento de plata.</summary>
     public long? MovimientoFinancieroId { get; set; }

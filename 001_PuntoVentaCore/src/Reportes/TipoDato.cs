@@ -13,5 +13,11 @@ public enum TipoDato
     Cantidad,   // decimales útiles: cantidades vendidas, toneladas
     Entero,     // número puro
     Fecha,
-    FechaHora
+    FechaHora,
+    // Otros nombres con que los módulos piden los mismos formatos.
+    Moneda = Monto,
+    Dinero = Monto,
+    Decimal2 = Monto,
+    Numero = Cantidad,
+    Decimal3 = Cantidad,
 }

@@ -1,7 +1,7 @@
 namespace PuntoVenta.Core.Tributos;
 
 /// <summary>
-/// Valores tributarios base de una línea, calculados por <see cref="CalculadoraVenta"/>.
+/// Valores tributarios base de una línea, calculados por <see cref="CalculadoraTributaria"/>.
 /// </summary>
 public sealed record LineaCalculada(
     decimal PrecioVenta,

@@ -1,7 +1,7 @@
 namespace PuntoVenta.Core.Tributos;
 
 /// <summary>
-/// Totales de un comprobante, calculados por <see cref="CalculadoraVenta"/>.
+/// Totales de un comprobante, calculados por <see cref="CalculadoraTributaria"/>.
 /// </summary>
 public sealed record TotalesComprobante(
     decimal SubtotalGravado,

@@ -81,7 +81,7 @@ public sealed class CarritoVenta
     /// (el banner) manda; si no, el del producto sujeto de mayor importe (el mismo
     /// criterio que la factura). null si la venta no lleva detracción.
     /// </summary>
-    public (string Codigo, decimal Tasa)? DetraccionEfectiva()
+    public (string Codigo, decimal Porcentaje)? DetraccionEfectiva()
     {
         if (TieneDetraccion) return (DetraccionCodigo!, DetraccionPorcentaje);
 

@@ -23,7 +23,7 @@ public sealed record DatosTicket(
     IReadOnlyList<LineaTicket> Lineas,
     TotalesComprobante Totales,
     IReadOnlyList<PagoIngresado> Pagos,
-    decimal Vuelto)
+    decimal Vuelto = 0)
 {
     public string? Hash { get; init; }
     public string? TextoQr { get; init; }

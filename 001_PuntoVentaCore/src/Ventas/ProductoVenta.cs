@@ -3,7 +3,7 @@ namespace PuntoVenta.Core.Ventas;
 /// <summary>
 /// Producto en memoria para armar una venta.
 /// PrecioVenta, AfectacionIgv y UnidadMedida se CONGELAN al momento de agregar al carrito:
-/// — AfectacionIgv guarda la CLAVE canónica ("gravado"/"gravado_oneroso"/"exonerado"/"inafecto").
+/// — AfectacionIgv guarda el código del catálogo 07 de SUNAT ("10" gravado, "20" exonerado, "30" inafecto).
 /// — Stock es el snapshot del stock al momento de agregar. No confiar en este valor como definitivo.
 /// Este record INMUTABLE con `with`-expressions refleja "no mutar por stock" en la UI.
 /// </summary>
@@ -12,7 +12,7 @@ public sealed record ProductoVenta(
     string Codigo,
     string Nombre,
     string UnidadMedida,      // congelada: "NIU"/"KGM"
-    string AfectacionIgv,     // congelada: "gravado"/"gravado_oneroso"/"exonerado"/"inafecto"
+    string AfectacionIgv,     // congelada: "10"/"20"/"30"
     decimal PrecioVenta,      // congelado
     bool EsPesable,           // congelado
     decimal Stock,            // snapshot

@@ -15,14 +15,11 @@ namespace PuntoVenta.Data.Migraciones;
 /// 2. Notas de débito desde cero (producto_id y venta_detalle_id nullable).
 /// 3. Comprobantes de retención (cabecera y detalle).
 /// </summary>
-[DbContext(typeof(PuntoVentaDbContext))]
-[Migration("20260913055943_AnulacionesNotasDebitoRetenciones")]
 public partial class AnulacionesNotasDebitoRetenciones : Migration
 {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
     {
-        // ── 2. productoId y ventaDetalleId nullables en comprobante_detalle ──
         migrationBuilder.AlterColumn<long>(
             name: "venta_detalle_id",
             table: "comprobante_detalle",
@@ -39,7 +36,6 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
             oldClrType: typeof(long),
             oldType: "INTEGER");
 
-        // ── 1. Columnas de anulación en comprobante ──
         migrationBuilder.AddColumn<DateTime>(
             name: "anulacion_solicitada_en",
             table: "comprobante",
@@ -58,48 +54,46 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
             type: "TEXT",
             nullable: true);
 
-        // ── 3. Tabla comprobante_retencion ──
         migrationBuilder.CreateTable(
             name: "comprobante_retencion",
             columns: table => new
             {
                 id = table.Column<long>(type: "INTEGER", nullable: false)
                     .Annotation("Sqlite:Autoincrement", true),
-                tipo = table.Column<string>(type: "TEXT", nullable: false),
-                serie = table.Column<string>(type: "TEXT", nullable: false),
-                correlativo = table.Column<long>(type: "INTEGER", nullable: false),
-                fecha_emision = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                proveedor_id = table.Column<long>(type: "INTEGER", nullable: true),
-                compra_id = table.Column<long>(type: "INTEGER", nullable: true),
-                proveedor_tipo_doc = table.Column<string>(type: "TEXT", nullable: false),
-                proveedor_num_doc = table.Column<string>(type: "TEXT", nullable: false),
-                proveedor_razon_social = table.Column<string>(type: "TEXT", nullable: false),
-                proveedor_direccion = table.Column<string>(type: "TEXT", nullable: true),
-                regimen = table.Column<string>(type: "TEXT", nullable: false),
-                porcentaje_retencion = table.Column<long>(type: "INTEGER", nullable: false),
-                importe_total_pagado = table.Column<long>(type: "INTEGER", nullable: false),
-                importe_retenido = table.Column<long>(type: "INTEGER", nullable: false),
-                observaciones = table.Column<string>(type: "TEXT", nullable: true),
-                estado_sunat = table.Column<string>(type: "TEXT", nullable: false),
-                xml_path = table.Column<string>(type: "TEXT", nullable: true),
-                cdr_path = table.Column<string>(type: "TEXT", nullable: true),
-                pdf_path = table.Column<string>(type: "TEXT", nullable: true),
-                mensaje_sunat = table.Column<string>(type: "TEXT", nullable: true),
-                zip_bytes = table.Column<byte[]>(type: "BLOB", nullable: true),
-                intentos = table.Column<int>(type: "INTEGER", nullable: false),
-                ultimo_intento_en = table.Column<DateTime>(type: "TEXT", nullable: true),
-                proximo_intento_en = table.Column<DateTime>(type: "TEXT", nullable: true),
-                usuario_id = table.Column<long>(type: "INTEGER", nullable: false),
-                creado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
                 actualizado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
-                remote_id = table.Column<long>(type: "INTEGER", nullable: true)
+                cdr = table.Column<byte[]>(type: "BLOB", nullable: true),
+                cliente_id = table.Column<long>(type: "INTEGER", nullable: true),
+                codigo_respuesta = table.Column<string>(type: "TEXT", nullable: true),
+                correlativo = table.Column<long>(type: "INTEGER", nullable: false),
+                creado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
+                creado_por = table.Column<long>(type: "INTEGER", nullable: true),
+                enviado_en = table.Column<DateTime>(type: "TEXT", nullable: true),
+                estado_sunat = table.Column<string>(type: "TEXT", nullable: false),
+                fecha_emision = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                hash = table.Column<string>(type: "TEXT", nullable: true),
+                intentos = table.Column<int>(type: "INTEGER", nullable: false),
+                mensaje_respuesta = table.Column<string>(type: "TEXT", nullable: true),
+                observacion = table.Column<string>(type: "TEXT", nullable: true),
+                parte_direccion = table.Column<string>(type: "TEXT", nullable: true),
+                parte_nombre = table.Column<string>(type: "TEXT", nullable: false),
+                parte_num_doc = table.Column<string>(type: "TEXT", nullable: false),
+                parte_tipo_doc = table.Column<string>(type: "TEXT", nullable: false),
+                proveedor_id = table.Column<long>(type: "INTEGER", nullable: true),
+                proximo_intento_en = table.Column<DateTime>(type: "TEXT", nullable: true),
+                regimen = table.Column<string>(type: "TEXT", nullable: false),
+                serie = table.Column<string>(type: "TEXT", nullable: false),
+                tasa = table.Column<long>(type: "INTEGER", nullable: false),
+                tipo = table.Column<string>(type: "TEXT", nullable: false),
+                total_impuesto = table.Column<long>(type: "INTEGER", nullable: false),
+                total_neto = table.Column<long>(type: "INTEGER", nullable: false),
+                usuario_id = table.Column<long>(type: "INTEGER", nullable: false),
+                xml_firmado = table.Column<string>(type: "TEXT", nullable: true)
             },
             constraints: table =>
             {
                 table.PrimaryKey("PK_comprobante_retencion", x => x.id);
             });
 
-        // ── 4. Tabla comprobante_retencion_detalle ──
         migrationBuilder.CreateTable(
             name: "comprobante_retencion_detalle",
             columns: table => new
@@ -107,21 +101,21 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
                 id = table.Column<long>(type: "INTEGER", nullable: false)
                     .Annotation("Sqlite:Autoincrement", true),
                 comprobante_retencion_id = table.Column<long>(type: "INTEGER", nullable: false),
-                tipo_comprobante = table.Column<string>(type: "TEXT", nullable: false),
-                serie_comprobante = table.Column<string>(type: "TEXT", nullable: false),
-                correlativo_comprobante = table.Column<long>(type: "INTEGER", nullable: false),
-                fecha_emision = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                importe_total_comprobante = table.Column<long>(type: "INTEGER", nullable: false),
-                fecha_pago = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                numero_pago = table.Column<int>(type: "INTEGER", nullable: false),
-                importe_pagado = table.Column<long>(type: "INTEGER", nullable: false),
-                importe_retenido = table.Column<long>(type: "INTEGER", nullable: false),
-                total_a_pagar = table.Column<long>(type: "INTEGER", nullable: false),
-                importe_total_cobrado = table.Column<long>(type: "INTEGER", nullable: true),
-                tipo_cambio = table.Column<long>(type: "INTEGER", nullable: true),
-                creado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
                 actualizado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
-                remote_id = table.Column<long>(type: "INTEGER", nullable: true)
+                compra_id = table.Column<long>(type: "INTEGER", nullable: true),
+                comprobante_id = table.Column<long>(type: "INTEGER", nullable: true),
+                correlativo = table.Column<long>(type: "INTEGER", nullable: false),
+                creado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
+                creado_por = table.Column<long>(type: "INTEGER", nullable: true),
+                fecha_emision_documento = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                fecha_pago = table.Column<DateOnly>(type: "TEXT", nullable: false),
+                importe = table.Column<long>(type: "INTEGER", nullable: false),
+                importe_pago = table.Column<long>(type: "INTEGER", nullable: false),
+                neto = table.Column<long>(type: "INTEGER", nullable: false),
+                numero_pago = table.Column<int>(type: "INTEGER", nullable: false),
+                serie = table.Column<string>(type: "TEXT", nullable: false),
+                tipo_documento = table.Column<string>(type: "TEXT", nullable: false),
+                total_documento = table.Column<long>(type: "INTEGER", nullable: false)
             },
             constraints: table =>
             {
@@ -154,46 +148,5 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
             name: "ix_comprobante_retencion_detalle_comprobante_retencion_id",
             table: "comprobante_retencion_detalle",
             column: "comprobante_retencion_id");
-    }
-
-    /// <inheritdoc />
-    protected override void Down(MigrationBuilder migrationBuilder)
-    {
-        migrationBuilder.DropTable(name: "comprobante_retencion_detalle");
-        migrationBuilder.DropTable(name: "comprobante_retencion");
-
-        migrationBuilder.DropIndex(
-            name: "ix_comprobante_estado_anulacion",
-            table: "comprobante");
-
-        migrationBuilder.DropColumn(
-            name: "anulacion_solicitada_en",
-            table: "comprobante");
-
-        migrationBuilder.DropColumn(
-            name: "estado_anulacion",
-            table: "comprobante");
-
-        migrationBuilder.DropColumn(
-            name: "motivo_anulacion",
-            table: "comprobante");
-
-        migrationBuilder.AlterColumn<long>(
-            name: "venta_detalle_id",
-            table: "comprobante_detalle",
-            type: "INTEGER",
-            nullable: false,
-            oldClrType: typeof(long),
-            oldType: "INTEGER",
-            oldNullable: true);
-
-        migrationBuilder.AlterColumn<long>(
-            name: "producto_id",
-            table: "comprobante_detalle",
-            type: "INTEGER",
-            nullable: false,
-            oldClrType: typeof(long),
-            oldType: "INTEGER",
-            oldNullable: true);
     }
 }

@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace PuntoVenta.Data.Migraciones
 {
     /// <inheritdoc />
-    [DbContext(typeof(PuntoVentaDbContext))]
-    [Migration("20260913064019_ComisionesContabilidad")]
     public partial class ComisionesContabilidad : Migration
     {
     }

@@ -6,8 +6,6 @@ using PuntoVenta.Data;
 
 namespace PuntoVenta.Data.Migraciones
 {
-    [DbContext(typeof(PuntoVentaDbContext))]
-    [Migration("20260913205439_DetraccionEnProducto")]
     public partial class DetraccionEnProducto : Migration
     {
     }

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -5,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace PuntoVenta.Data.Migraciones
 {
     /// <inheritdoc />
+    [DbContext(typeof(PuntoVentaDbContext))]
+    [Migration("20260913130000_KitsMarcasListasPrecio")]
     public partial class KitsMarcasListasPrecio : Migration
     {
     }

@@ -10,16 +10,5 @@ namespace PuntoVenta.Data.Migraciones
     [Migration("20260913164850_MaquinariaEmbalajeTiposTramiteGrados")]
     public partial class MaquinariaEmbalajeTiposTramiteGrados : Migration
     {
-        /// <inheritdoc />
-        protected override void Up(MigrationBuilder migrationBuilder)
-        {
-
-        }
-
-        /// <inheritdoc />
-        protected override void Down(MigrationBuilder migrationBuilder)
-        {
-
-        }
     }
 }

@@ -7,8 +7,6 @@ using PuntoVenta.Data;
 
 namespace PuntoVenta.Data.Migraciones
 {
-    [DbContext(typeof(PuntoVentaDbContext))]
-    [Migration("20260913182036_MovimientosAlmacenTipoSucursal")]
     public partial class MovimientosAlmacenTipoSucursal : Migration
     {
         /// <summary>

@@ -8,6 +8,8 @@ using PuntoVenta.Data;
 namespace PuntoVenta.Data.Migraciones
 {
     /// <inheritdoc />
+    [DbContext(typeof(PuntoVentaDbContext))]
+    [Migration("20260913110000_OrdenesCompraServicioTecnico")]
     public partial class OrdenesCompraServicioTecnico : Migration
     {
     }

@@ -6,8 +6,6 @@ using PuntoVenta.Data;
 
 namespace PuntoVenta.Data.Migraciones
 {
-    [DbContext(typeof(PuntoVentaDbContext))]
-    [Migration("20260913155725_SolicitudCotizacionActivosFijosPrestamos")]
     public partial class SolicitudCotizacionActivosFijosPrestamos : Migration
     {
         /// <summary>

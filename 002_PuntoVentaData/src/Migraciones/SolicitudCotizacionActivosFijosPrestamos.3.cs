@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace PuntoVenta.Data.Migraciones
 {
-    [DbContext(typeof(PuntoVentaDbContext))]
-    [Migration("20260913155725_SolicitudCotizacionActivosFijosPrestamos")]
     public partial class SolicitudCotizacionActivosFijosPrestamos : Migration
     {
     }

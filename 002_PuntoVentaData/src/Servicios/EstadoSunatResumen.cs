@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.Core.Entidades;
-using PuntoVenta.Core.Extensiones;
 using PuntoVenta.Sunat;
 
 namespace PuntoVenta.Data.Servicios;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.Core.Entidades;
-using PuntoVenta.Core.Security;
 using PuntoVenta.Data;
 using PuntoVenta.Sunat;
 

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.Core.Entidades;
-using PuntoVenta.Core.Enums;
 using PuntoVenta.Data;
 
 namespace PuntoVenta.Data.Servicios;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.Core.Ventas;
-using PuntoVenta.Data.Repositorios.Base;
 
 namespace PuntoVenta.Data.Servicios;
 

@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using PuntoVenta.Core.Entities;
-using PuntoVenta.Data.Context;
 
 namespace PuntoVenta.Data.Servicios;
 

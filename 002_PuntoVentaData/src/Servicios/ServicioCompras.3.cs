@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.Core.Entidades;
-using PuntoVenta.Core.Enums;
-using PuntoVenta.Core.Interfaces;
 
 namespace PuntoVenta.Data.Servicios;
 

@@ -458,7 +458,3 @@ public sealed class ServicioComprasFinanzasAvanzado(PuntoVentaDbContext db)
     public Task<int> CuotasVencidasAsync(DateOnly hasta, CancellationToken ct = default)
         => db.CuotasPrestamo.CountAsync(c => c.FechaPago == null && c.Vencimiento <= hasta, ct);
 }
-
-/// <summary>Cronograma calculado de una cuota, antes de guardarlo.</summary>
-public sealed record CuotaCalculada(int Numero, DateOnly Vencimiento, decimal Capital, decimal Interes,
-    decimal Cargos, decimal Cuota, decimal SaldoCapital);

@@ -504,7 +504,7 @@ public sealed class ServicioGuiasRemision
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Un fallo local (certificado, datos inválidos) queda como error, sin reintento automático.
-            Programar(g, ResultadoEnvio.Error, null, "No se pudo generar o firmar el XML: " + ex.Message);
+            Programar(g, ResultadoEnvio.ErrorContenido, null, "No se pudo generar o firmar el XML: " + ex.Message);
             await _db.SaveChangesAsync(ct);
             return;
         }
@@ -555,8 +555,8 @@ public sealed class ServicioGuiasRemision
             ResultadoEnvio.Aceptado => "aceptado",
             ResultadoEnvio.Observado => "observado",
             ResultadoEnvio.Rechazado => "rechazado",
-            ResultadoEnvio.Error => "error",
-            ResultadoEnvio.Recibido or ResultadoEnvio.EnProceso => "enviado",
+            ResultadoEnvio.ErrorContenido => "error",
+            ResultadoEnvio.TicketRecibido or ResultadoEnvio.EnProceso => "enviado",
             _ => g.Ticket is null ? "pendiente" : "enviado",
         };
 
@@ -568,13 +568,13 @@ public sealed class ServicioGuiasRemision
         // ProcesarAsync never picks them up again.
         g.ProximoIntentoEn = g.EstadoSunat switch
         {
-            "enviado" when resultado is ResultadoEnvio.Recibido or ResultadoEnvio.EnProceso => ConfiguracionRegional.AhoraLima().AddSeconds(20),
+            "enviado" when resultado is ResultadoEnvio.TicketRecibido or ResultadoEnvio.EnProceso => ConfiguracionRegional.AhoraLima().AddSeconds(20),
             "enviado" or "pendiente" => ConfiguracionRegional.AhoraLima() + ServicioEmisionElectronica.Esperas[Math.Min(Math.Max(g.Intentos - 1, 0), ServicioEmisionElectronica.Esperas.Length - 1)],
             _ => null,
         };
 
         // Error con código menor a 2000: el ticket se descarta para volver a enviar.
-        if (resultado == ResultadoEnvio.Error && g.Ticket is not null && codigo is not null && int.TryParse(codigo, out var num) && num < 2000)
+        if (resultado == ResultadoEnvio.ErrorContenido && g.Ticket is not null && codigo is not null && int.TryParse(codigo, out var num) && num < 2000)
             g.Ticket = null;
     }
 

@@ -440,13 +440,3 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
     /// </summary>
     private static string? Limpio(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
 }
-
-/// <summary>Lo que falta cobrar de una estadía: noches y líneas de consumo.</summary>
-public sealed record PendienteEstadia(
-    int Noches, decimal MontoNoches, List<EstadiaConsumo> Consumos)
-{
-    public decimal Total => MontoNoches + Consumos.Sum(c => c.Importe);
-}
-
-/// <summary>Fila del tablero de habitaciones.</summary>
-public sealed record EstadoRack(Habitacion Habitacion, Estadia? Activa, Estadia? ReservaProxima);

@@ -144,15 +144,3 @@ public sealed class ServicioOrdenesCompra
         return t;
     }
 }
-
-/// <summary>Línea de una orden de compra editable en pantalla.</summary>
-public sealed class LineaOrdenIngresada
-{
-    public long ProductoId { get; set; }
-    public decimal Cantidad { get; set; }
-    public decimal CostoUnitarioConIgv { get; set; }
-}
-
-/// <summary>Producto sugerido para reponer por bajo stock mínimo.</summary>
-public sealed record SugerenciaReposicion(long ProductoId, string Nombre, decimal Stock, decimal StockMinimo,
-    decimal CantidadSugerida, decimal CostoUnitario);

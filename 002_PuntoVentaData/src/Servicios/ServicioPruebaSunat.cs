@@ -45,7 +45,7 @@ public static class ServicioPruebaSunat
             new[] { new LineaCpe(
                 1, "PRUEBA", "PRODUCTO DE PRUEBA (AMBIENTE BETA)",
                 "NIU", linea.Cantidad, linea.PrecioVenta, linea.ValorUnitario,
-                linea.ValorVenta, linea.Igv, linea.AfectacionIgv, 0m) },
+                linea.ValorVenta, linea.Igv, linea.AfectacionIgv, 0) },
             totales.SubtotalGravado, totales.SubtotalExonerado,
             totales.SubtotalInafecto, totales.Igv, totales.Icbper,
             totales.Total, cfg.TasaIgv, cfg.IcbperPorBolsa,

@@ -92,7 +92,7 @@ public sealed class ServicioUsuarios
         // after lower-casing.
         if (nombreUsuario.Length < 3 || !nombreUsuario.All(c => char.IsAsciiLetterOrDigit(c) || c == '-' || c == '.' || c == '_'))
             return "El usuario debe tener al menos 3 caracteres: letras, números, punto, guion o guion bajo.";
-        if (rol is not (Roles.Cajero or Roles.Supervisor or Roles.Administrador))
+        if (rol is not (RolUsuario.Cajero or RolUsuario.Supervisor or RolUsuario.Administrador))
             return "Elija un rol.";
         // A new user needs a password. When editing, an empty password keeps the current hash.
         if (id == 0 && string.IsNullOrEmpty(claveNueva))
@@ -108,14 +108,14 @@ public sealed class ServicioUsuarios
             : await db.Usuarios.FirstAsync(u => u.Id == id, ct);
 
         // Una instalación sin administrador activo queda bloqueada: ya no hay quién gestione usuarios.
-        if (id != 0 && usuario.Rol == Roles.Administrador && usuario.Activo && (rol != Roles.Administrador || !activo)
-            && await db.Usuarios.CountAsync(u => u.Rol == Roles.Administrador && u.Activo, ct) <= 1)
+        if (id != 0 && usuario.Rol == RolUsuario.Administrador && usuario.Activo && (rol != RolUsuario.Administrador || !activo)
+            && await db.Usuarios.CountAsync(u => u.Rol == RolUsuario.Administrador && u.Activo, ct) <= 1)
             return "Debe quedar al menos un administrador activo.";
 
         // Salvaguarda contra el error simple de la pantalla: uno mismo no se degrada ni se desactiva.
         // (Un administrador que pierde sus privilegios no podría volver a gestionarlos.)
-        if (id == editorId && (!activo || rol != Roles.Administrador)
-            && usuario.Rol == Roles.Administrador)
+        if (id == editorId && (!activo || rol != RolUsuario.Administrador)
+            && usuario.Rol == RolUsuario.Administrador)
             return "No puede quitarse a sí mismo el rol de administrador ni desactivarse.";
 
         var ahora = ConfiguracionRegional.AhoraLima();
@@ -144,7 +144,7 @@ public sealed class ServicioUsuarios
             // Con el rol Administrador se guardan los privilegios por defecto del rol, sin tomar
             // en cuenta la pantalla. Con Supervisor o Cajero, la pantalla manda: la lista marcada
             // es la que se guarda, así que cada usuario puede terminar con privilegios distintos a los de su rol.
-            IReadOnlySet<string> efectivos = rol == Roles.Administrador
+            IReadOnlySet<string> efectivos = rol == RolUsuario.Administrador
                 ? PuntoVenta.Core.Seguridad.Permiso.PorDefecto(rol)
                 : permisos.ToHashSet();
             // Only the difference is applied: rows that are no longer chosen are removed and

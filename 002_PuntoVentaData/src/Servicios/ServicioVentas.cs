@@ -392,7 +392,7 @@ public sealed class ServicioVentas
             VentaId: c.VentaId,
             ComprobanteId: c.Id,
             Hora: c.FechaEmision,
-            Tipo: TipoComprobante.Nombre(c.Tipo).Replace(" electrónica", ""),
+            Documento: TipoComprobante.Nombre(c.Tipo).Replace(" electrónica", ""),
             Numero: GeneradorTicket.NumeroComprobante(c.Serie, c.Correlativo),
             Cliente: c.ClienteNombre ?? "Público general",
             // La nota de crédito resta de las ventas; la de débito suma su propio cargo.
@@ -403,8 +403,8 @@ public sealed class ServicioVentas
             Medios: esNota ? (c.MotivoDescripcion ?? "")
                             : string.Join(", ", c.Venta.Pagos.Select(p => GeneradorTicket.NombreMedio(p.Medio))),
             Estado: estado,
-            SunatRespuesta: EstadoSunat.Nombre(c.EstadoSunat),
-            Vendedor: c.Venta.Usuario?.Nombre ?? "")
+            EstadoSunat: EstadoSunat.Nombre(c.EstadoSunat),
+            Cajero: c.Venta.Usuario?.Nombre ?? "")
         { Tipo = c.Tipo };
         }).ToList();
     }

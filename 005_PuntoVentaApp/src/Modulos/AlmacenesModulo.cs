@@ -52,7 +52,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
 
     private static DataGrid GridDe(TablaReporte t)
     {
-        var grid = Piezas.Tabla(alto: 30, fuente: 13.5);
+        var grid = Piezas.Tabla(altoFila: 30, fuente: 13.5);
         for (var i = 0; i < t.Columnas.Count; i++)
         {
             var c = t.Columnas[i];
@@ -111,7 +111,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
         panel.Children.Add(GridDe(tabla));
 
         Contenido.Content = ConPie(panel,
-            Piezas.Accion("\uE8AB", "Nuevo traslado", async (_, _) => await NuevoTrasladoAsync(), "INS", primaria: true),
+            Piezas.Accion("\uE8AB", "Nuevo traslado", async (_, _) => await NuevoTrasladoAsync(), "INS", primario: true),
             Piezas.Accion("\uE896", "Ingreso", async (_, _) => await NuevoMovimientoAsync("ingreso")),
             Piezas.Accion("\uE898", "Salida", async (_, _) => await NuevoMovimientoAsync("salida")));
         Tabla_ = tabla;
@@ -157,7 +157,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
         panel.Children.Add(aviso);
         panel.Children.Add(GridDe(tabla));
         Contenido.Content = ConPie(panel,
-            Piezas.Accion("\uE896", "Registrar ingreso", async (_, _) => await NuevoMovimientoAsync("ingreso"), "INS", primaria: true),
+            Piezas.Accion("\uE896", "Registrar ingreso", async (_, _) => await NuevoMovimientoAsync("ingreso"), "INS", primario: true),
             Piezas.Accion("\uE898", "Registrar salida", async (_, _) => await NuevoMovimientoAsync("salida")));
         Tabla_ = tabla;
     }
@@ -184,7 +184,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
 
         var f = new Ficha(Dueño, ingreso ? "Registrar ingreso" : "Registrar salida", 520,
             (ingreso ? "Registrar ingreso" : "Registrar salida") + " (F12)");
-        var almacen = f.Lista("Almacén", listaAlmacenes, nameof(Almacen.Nombre), listaAlmacenes[0], arriba: false);
+        var almacen = f.Lista("Almacén", listaAlmacenes, nameof(Almacen.Nombre), listaAlmacenes[0]);
         Producto? producto = null;
         var productoTexto = f.Texto("Producto");
         productoTexto.IsReadOnly = true;
@@ -193,7 +193,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
         TextBlock disponible = new() { Foreground = Ui.Recurso("TintaSuave"), Margin = new Thickness(0, 4, 0, 0) };
         f.Panel.Children.Add(disponible);
         var cantidad = f.Texto("Cantidad", "1", 160);
-        var motivo = f.Lista("Motivo", ingreso ? MotivosIngreso : MotivosSalida, "", (ingreso ? MotivosIngreso : MotivosSalida)[0], arriba: true);
+        var motivo = f.Lista("Motivo", ingreso ? MotivosIngreso : MotivosSalida, "", (ingreso ? MotivosIngreso : MotivosSalida)[0]);
         // Only receipts ask for a cost. When this field is left empty, null is passed, which the
         // label describes as the average cost.
         var costo = ingreso ? f.Texto("Costo unitario (opcional; vacío = costo promedio)", null, 180) : null;
@@ -261,7 +261,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
             tabla.Agregar(t.NumeroTexto, string.Join(", ", t.Detalles.Select(d => $"{d.Cantidad:0.###} {d.Descripcion}"))
                 + (t.Nota == null ? "" : " · " + t.Nota), t.Fecha, t.Origen?.Nombre ?? "Principal (tienda)", t.Destino?.Nombre ?? "Principal (tienda)", t.Detalles.Sum(d => d.Cantidad));
         Contenido.Content = ConPie(GridDe(tabla),
-            Piezas.Accion("\uE8AB", "Nuevo traslado", async (_, _) => await NuevoTrasladoAsync(), "INS", primaria: true));
+            Piezas.Accion("\uE8AB", "Nuevo traslado", async (_, _) => await NuevoTrasladoAsync(), "INS", primario: true));
         Tabla_ = tabla;
     }
 
@@ -286,11 +286,11 @@ public sealed class AlmacenesModulo : ModuloPeriodo
         lista.AddRange(almacenes);
 
         var f = new Ficha(Dueño, "Nuevo traslado", 640, "Trasladar (F12)");
-        var origen = f.Lista("Desde", lista, nameof(Almacen.Nombre), lista[0], arriba: false);
+        var origen = f.Lista("Desde", lista, nameof(Almacen.Nombre), lista[0]);
         // lista[1] always exists here, because the method returned earlier when there were no
         // extra warehouses. By default the transfer goes from the main store to the first extra
         // warehouse.
-        var destino = f.Lista("Hacia", lista, nameof(Almacen.Nombre), lista[1], arriba: false);
+        var destino = f.Lista("Hacia", lista, nameof(Almacen.Nombre), lista[1]);
         var nota = f.Texto("Nota (motivo, guía, responsable)");
 
         f.Panel.Children.Add(Ui.Etiqueta("Productos"));
@@ -345,7 +345,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
         Subtitulo.Text = "Almacenes y sucursales";
         await using var db = Sesion.NuevoContexto();
         var almacenes = await new ServicioAlmacenes(db).AlmacenesAsync(incluirInactivos: true);
-        var grid = Piezas.Tabla(alto: 34);
+        var grid = Piezas.Tabla(altoFila: 34);
         Piezas.Columna(grid, "Nombre", nameof(Almacen.Nombre), ancho: 220);
         Piezas.Columna(grid, "Tipo", nameof(Almacen.TipoNombre), ancho: 130);
         Piezas.Columna(grid, "Dirección", nameof(Almacen.Direccion));
@@ -363,7 +363,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
         DockPanel.SetDock(aviso, Dock.Top);
         panel.Children.Add(aviso); panel.Children.Add(grid);
         Contenido.Content = ConPie(panel,
-            Piezas.Accion("\uE710", "Nuevo almacén / sucursal", async (_, _) => await ModificarAsync(null), "INS", primaria: true),
+            Piezas.Accion("\uE710", "Nuevo almacén / sucursal", async (_, _) => await ModificarAsync(null), "INS", primario: true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) =>
             {
                 if (grid.SelectedItem is Almacen a) await ModificarAsync(a);
@@ -396,7 +396,7 @@ public sealed class AlmacenesModulo : ModuloPeriodo
         var tipos = TipoAlmacen.Todos.Select(t => Tuple.Create(t.Item1, t.Item2)).ToList();
         // Items are matched by their code (Item1) and shown by their name (Item2). A new
         // warehouse, or one whose type matches no code, starts on the first type.
-        var tipo = f.Lista("Tipo", tipos, "Item2", tipos.FirstOrDefault(t => t.Item1 == a.Tipo) ?? tipos[0], arriba: false);
+        var tipo = f.Lista("Tipo", tipos, "Item2", tipos.FirstOrDefault(t => t.Item1 == a.Tipo) ?? tipos[0]);
         var direccion = f.Texto("Dirección", a.Direccion);
         var responsable = f.Texto("Responsable", a.Responsable);
         var telefono = f.Texto("Teléfono", a.Telefono, 200);

@@ -35,9 +35,9 @@ public sealed class ClientesModulo : UserControl, IModulo
         Piezas.Columna(_grid, "Documento", nameof(Fila.Documento), 170);
         Piezas.Columna(_grid, "Nombre o razón social", nameof(Fila.Nombre));
         Piezas.Columna(_grid, "Celular", nameof(Fila.Telefono), 130);
-        Piezas.Columna(_grid, "Límite de crédito", nameof(Fila.Limite), 140, "#,##0.00", monto: true);
-        Piezas.Columna(_grid, "Debe", nameof(Fila.Saldo), 120, "#,##0.00", monto: true, negrita: true);
-        Piezas.Columna(_grid, "Disponible", nameof(Fila.Disponible), 120, "#,##0.00", monto: true);
+        Piezas.Columna(_grid, "Límite de crédito", nameof(Fila.Limite), 140, "#,##0.00", derecha: true);
+        Piezas.Columna(_grid, "Debe", nameof(Fila.Saldo), 120, "#,##0.00", derecha: true, negrita: true);
+        Piezas.Columna(_grid, "Disponible", nameof(Fila.Disponible), 120, "#,##0.00", derecha: true);
         // The row style is based on the application's implicit DataGridRow style, so the trigger
         // below adds to the theme instead of replacing it.
         _grid.RowStyle = new Style(typeof(DataGridRow), (Style)Application.Current.FindResource(typeof(DataGridRow)));
@@ -178,8 +178,8 @@ public sealed class ClientesModulo : UserControl, IModulo
         Piezas.Columna(g, "Documento", nameof(Cliente.NumDoc), 140);
         Piezas.Columna(g, "Cliente", nameof(Cliente.NombreRazonSocial));
         Piezas.Columna(g, "Celular", nameof(Cliente.Telefono), 120);
-        Piezas.Columna(g, "Límite", nameof(Cliente.LimiteCredito), 110, "#,##0.00", monto: true);
-        Piezas.Columna(g, "Debe", nameof(Cliente.SaldoActual), 110, "#,##0.00", monto: true, negrita: true);
+        Piezas.Columna(g, "Límite", nameof(Cliente.LimiteCredito), 110, "#,##0.00", derecha: true);
+        Piezas.Columna(g, "Debe", nameof(Cliente.SaldoActual), 110, "#,##0.00", derecha: true, negrita: true);
         g.ItemsSource = deudores;
 
         var panel = new DockPanel { Margin = new Thickness(14) };

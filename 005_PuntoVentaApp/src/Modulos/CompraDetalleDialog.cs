@@ -19,8 +19,8 @@ internal static class CompraDetalleDialog
         cuerpo.Children.Add(cabecera);
         var detalle = Piezas.Tabla(34, 13.5);
         Piezas.Columna(detalle, "Producto", "Producto", 0);
-        Piezas.Columna(detalle, "Cantidad", "Cantidad", 90, numero: true);
-        Piezas.Columna(detalle, "Costo", "Costo", 100, numero: true);
+        Piezas.Columna(detalle, "Cantidad", "Cantidad", 90, derecha: true);
+        Piezas.Columna(detalle, "Costo", "Costo", 100, derecha: true);
         Piezas.Columna(detalle, "Importe", "Importe", 110, "#,##0.00", true, negrita: true);
         var pagos = Piezas.Tabla(26, 13);
         Piezas.Columna(pagos, "Fecha", "Fecha", 140, "dd/MM/yyyy HH:mm");

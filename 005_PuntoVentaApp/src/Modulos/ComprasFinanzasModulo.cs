@@ -519,14 +519,14 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
         {
             FechaAdquisicion = DateOnly.FromDateTime(DateTime.Today),
             FechaInicioUso = DateOnly.FromDateTime(DateTime.Today),
-            Categoria = CategoriaActivoFijo.Todas[^1].Nombre,
+            Categoria = CategoriaActivoFijo.Todas[^1].Categoria,
             TasaDepreciacion = 10
         };
         var ficha = new Ficha(Dueño, existente is null ? "Registrar activo fijo" : $"{activo.Codigo} · {activo.Descripcion}", 620, "Guardar (F12)");
         var descripcion = ficha.Texto("Descripción *", activo.Descripcion);
         // La lista entra con la categoría del activo (o la última si es nuevo); la tasa queda editable.
         var categorias = CategoriaActivoFijo.Todas.Select(c =>
-            new OpcionCategoria(c.Nombre, c.Tasa, $"{c.Nombre} (máx. {c.Tasa:0.##} %)")).ToList();
+            new OpcionCategoria(c.Categoria, c.TasaAnual, $"{c.Categoria} (máx. {c.TasaAnual:0.##} %)")).ToList();
         var categoria = ficha.Lista("Categoría", categorias, "Texto",
             categorias.FirstOrDefault(c => c.Nombre == activo.Categoria), false);
         var tasa = ficha.Texto("Tasa de depreciación anual (%)", activo.TasaDepreciacion.ToString("0.##"), ancho: 120);

@@ -125,7 +125,7 @@ public sealed class ComprasModulo : UserControl, IModulo
         Piezas.Columna(grid, "Fecha", nameof(Compra.Fecha), 100);
         Piezas.Columna(grid, "Proveedor", nameof(Compra.Proveedor));
         Piezas.Columna(grid, "Documento", "Documento", 150);
-        Piezas.Columna(grid, "Total", nameof(Compra.Total), 100, "#,##0.00", derecha: true, enfatizada: true);
+        Piezas.Columna(grid, "Total", nameof(Compra.Total), 100, "#,##0.00", derecha: true, negrita: true);
         Piezas.Columna(grid, "Pagado", "Pagado", 100, "#,##0.00", derecha: true);
         Piezas.Columna(grid, "Saldo", "Saldo", 100, "#,##0.00", derecha: true);
         Piezas.Columna(grid, "Estado", "Estado", 100);
@@ -223,7 +223,7 @@ public sealed class ComprasModulo : UserControl, IModulo
         Piezas.Columna(grid, "Proveedor", nameof(OrdenCompra.Proveedor));
         Piezas.Columna(grid, "Entrega", "Entrega", 100);
         Piezas.Columna(grid, "Productos", "Items", 90, derecha: true);
-        Piezas.Columna(grid, "Total", nameof(OrdenCompra.Total), 110, "#,##0.00", derecha: true, enfatizada: true);
+        Piezas.Columna(grid, "Total", nameof(OrdenCompra.Total), 110, "#,##0.00", derecha: true, negrita: true);
         Piezas.Columna(grid, "Estado", nameof(OrdenCompra.Estado), 100);
 
         async Task RecargarAsync()
@@ -293,7 +293,7 @@ public sealed class ComprasModulo : UserControl, IModulo
                 if (orden is null) return;
                 await Exportador.GuardarAsync(Dueño,
                     ServicioOrdenesCompra.Tabla(orden, $"{Sesion.Configuracion.RazonSocial} · RUC {Sesion.Configuracion.Ruc}"),
-                    porDefecto: orden.NumeroTexto);
+                    excel: false, nombreArchivo: orden.NumeroTexto);
             }),
             Piezas.Accion("\uE74D", "Anular", async (_, _) =>
             {
@@ -339,7 +339,7 @@ public sealed class ComprasModulo : UserControl, IModulo
         Piezas.Columna(grid, "Vence", nameof(CuentaPorPagar.Vence), 100, "dd/MM/yyyy");
         Piezas.Columna(grid, "Total", nameof(CuentaPorPagar.Total), 100, "#,##0.00", derecha: true);
         Piezas.Columna(grid, "Pagado", nameof(CuentaPorPagar.Pagado), 100, "#,##0.00", derecha: true);
-        Piezas.Columna(grid, "Saldo", nameof(CuentaPorPagar.Saldo), 110, "#,##0.00", derecha: true, enfatizada: true);
+        Piezas.Columna(grid, "Saldo", nameof(CuentaPorPagar.Saldo), 110, "#,##0.00", derecha: true, negrita: true);
 
         var resumen = new TextBlock { FontSize = 16, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
 
@@ -401,12 +401,12 @@ public sealed class ComprasModulo : UserControl, IModulo
         Piezas.Columna(grid, "Descripción", nameof(Gasto.Descripcion));
         Piezas.Columna(grid, "Pago", "Pago", 150);
         Piezas.Columna(grid, "Comprobante", nameof(Gasto.ComprobanteAdjunto), 130);
-        Piezas.Columna(grid, "Monto", nameof(Gasto.Monto), 100, "#,##0.00", derecha: true, enfatizada: true);
+        Piezas.Columna(grid, "Monto", nameof(Gasto.Monto), 100, "#,##0.00", derecha: true, negrita: true);
         Piezas.Columna(grid, "Estado", "Estado", 90);
 
         var categorias = Piezas.Tabla(26, 13);
         Piezas.Columna(categorias, "Categoría", nameof(GastoPorCategoria.Categoria));
-        Piezas.Columna(categorias, "Total", nameof(GastoPorCategoria.Total), 100, "#,##0.00", derecha: true, enfatizada: true);
+        Piezas.Columna(categorias, "Total", nameof(GastoPorCategoria.Total), 100, "#,##0.00", derecha: true, negrita: true);
         categorias.Width = 300;
         categorias.Margin = new Thickness(12, 0, 0, 0);
 

@@ -103,7 +103,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
         var filas = ServicioContabilidad.Diario(asientos);
 
         var grid = Piezas.Tabla(28, 13);
-        Piezas.Columna(grid, "N.º", nameof(FilaDiario.Numero), 55, alin: true);
+        Piezas.Columna(grid, "N.º", nameof(FilaDiario.Numero), 55, derecha: true);
         Piezas.Columna(grid, "Fecha", nameof(FilaDiario.Fecha), 90, "dd/MM/yyyy");
         Piezas.Columna(grid, "Origen", nameof(FilaDiario.Origen), 110);
         Piezas.Columna(grid, "Documento", nameof(FilaDiario.Documento), 120);
@@ -112,8 +112,8 @@ public sealed class ContabilidadModulo : ModuloPeriodo
         Piezas.Columna(grid, "Denominación", nameof(FilaDiario.Nombre), 230);
         // The empty third section of this format makes zero amounts blank, so each line shows only
         // the side it posts to. Negative amounts fall back to the first section with a minus sign.
-        Piezas.Columna(grid, "Debe", nameof(FilaDiario.Debe), 95, "#,##0.00;;''", alin: true);
-        Piezas.Columna(grid, "Haber", nameof(FilaDiario.Haber), 95, "#,##0.00;;''", alin: true);
+        Piezas.Columna(grid, "Debe", nameof(FilaDiario.Debe), 95, "#,##0.00;;''", derecha: true);
+        Piezas.Columna(grid, "Haber", nameof(FilaDiario.Haber), 95, "#,##0.00;;''", derecha: true);
         grid.ItemsSource = filas;
 
         // Balance is checked per entry, so the count names how many entries fail even when the
@@ -184,13 +184,13 @@ public sealed class ContabilidadModulo : ModuloPeriodo
         var libro = ServicioContabilidad.Mayor(asientos, codigo);
         var grid = Piezas.Tabla(30, 13.5);
         Piezas.Columna(grid, "Fecha", nameof(FilaMayor.Fecha), 95, "dd/MM/yyyy");
-        Piezas.Columna(grid, "Asiento", nameof(FilaMayor.Numero), 70, alin: true);
+        Piezas.Columna(grid, "Asiento", nameof(FilaMayor.Numero), 70, derecha: true);
         Piezas.Columna(grid, "Documento", nameof(FilaMayor.Documento), 130);
         Piezas.Columna(grid, "Glosa", nameof(FilaMayor.Glosa));
-        Piezas.Columna(grid, "Debe", nameof(FilaMayor.Debe), 100, "#,##0.00;;''", alin: true);
-        Piezas.Columna(grid, "Haber", nameof(FilaMayor.Haber), 100, "#,##0.00;;''", alin: true);
+        Piezas.Columna(grid, "Debe", nameof(FilaMayor.Debe), 100, "#,##0.00;;''", derecha: true);
+        Piezas.Columna(grid, "Haber", nameof(FilaMayor.Haber), 100, "#,##0.00;;''", derecha: true);
         // No zero section here, so a zero balance still shows as 0.00.
-        Piezas.Columna(grid, "Saldo", nameof(FilaMayor.Saldo), 110, "#,##0.00", alin: true, negrita: true);
+        Piezas.Columna(grid, "Saldo", nameof(FilaMayor.Saldo), 110, "#,##0.00", derecha: true, negrita: true);
         grid.ItemsSource = libro;
         Contenido.Content = grid;
 
@@ -223,10 +223,10 @@ public sealed class ContabilidadModulo : ModuloPeriodo
         var grid = Piezas.Tabla(30, 13.5);
         Piezas.Columna(grid, "Cuenta", nameof(FilaBalance.Cuenta), 80);
         Piezas.Columna(grid, "Denominación", nameof(FilaBalance.Nombre));
-        Piezas.Columna(grid, "Debe", nameof(FilaBalance.Debe), 110, "#,##0.00", alin: true);
-        Piezas.Columna(grid, "Haber", nameof(FilaBalance.Haber), 110, "#,##0.00", alin: true);
-        Piezas.Columna(grid, "Saldo deudor", nameof(FilaBalance.Deudor), 120, "#,##0.00;;''", alin: true, negrita: true);
-        Piezas.Columna(grid, "Saldo acreedor", nameof(FilaBalance.Acreedor), 120, "#,##0.00;;''", alin: true, negrita: true);
+        Piezas.Columna(grid, "Debe", nameof(FilaBalance.Debe), 110, "#,##0.00", derecha: true);
+        Piezas.Columna(grid, "Haber", nameof(FilaBalance.Haber), 110, "#,##0.00", derecha: true);
+        Piezas.Columna(grid, "Saldo deudor", nameof(FilaBalance.Deudor), 120, "#,##0.00;;''", derecha: true, negrita: true);
+        Piezas.Columna(grid, "Saldo acreedor", nameof(FilaBalance.Acreedor), 120, "#,##0.00;;''", derecha: true, negrita: true);
         grid.ItemsSource = filas;
 
         // This is exact decimal equality of the summed movements, so any difference of 0.01 marks
@@ -285,12 +285,12 @@ public sealed class ContabilidadModulo : ModuloPeriodo
         Piezas.Columna(grid, "Fecha", "Fecha", 100, "dd/MM/yyyy");
         Piezas.Columna(grid, "Glosa", "Glosa");
         Piezas.Columna(grid, "Cuentas", "Cuentas", 260);
-        Piezas.Columna(grid, "Importe", "Importe", 110, "#,##0.00", alin: true, negrita: true);
+        Piezas.Columna(grid, "Importe", "Importe", 110, "#,##0.00", derecha: true, negrita: true);
         Piezas.Columna(grid, "Estado", "Estado", 90);
         grid.ItemsSource = filas;
 
         Contenido.Content = ConPie(grid,
-            Piezas.Accion("\uE710", "Nuevo asiento", async (_, _) => await NuevoAsientoAsync(), enfatizado: true),
+            Piezas.Accion("\uE710", "Nuevo asiento", async (_, _) => await NuevoAsientoAsync(), primario: true),
             Piezas.Accion("\uE74D", "Anular", async (_, _) =>
             {
                 if (grid.SelectedItem is null) return;
@@ -464,7 +464,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
             // A non-null return is a message for the user. The view is rebuilt either way.
             if (aviso2 != null) MessageBox.Show(Dueño, aviso2, Titulo);
             await Vista();
-        }, enfatizado: true));
+        }, primario: true));
         // The chart of accounts does not depend on the period, so no period is given.
         Tabla_ = new("Plan de cuentas", "",
             new[] { new ColumnaReporte("Código"), new ColumnaReporte("Denominación", Ancho: 2), new ColumnaReporte("Uso automático") });
@@ -491,7 +491,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
             Piezas.Columna(grid, col.Titulo, $"[{i}]",
                 i is 4 or 20 ? 220 : 95,
                 formato: col.Tipo == TipoDato.Monto ? "#,##0.00" : col.Tipo == TipoDato.Fecha ? "dd/MM/yyyy" : null,
-                alin: col.Tipo == TipoDato.Monto);
+                derecha: col.Tipo == TipoDato.Monto);
         }
         grid.ItemsSource = tabla.Filas;
 
@@ -547,7 +547,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
             // The count assumes one receipt per CRLF-terminated line. Empty pieces are dropped, so
             // an empty file reports 0.
             MessageBox.Show(Dueño, $"Archivo guardado con {contenido.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Length} comprobante(s).", Titulo, MessageBoxButton.OK, MessageBoxImage.Information);
-        }, enfatizado: true);
+        }, primario: true);
         boton.HorizontalAlignment = HorizontalAlignment.Left;
         panel.Children.Add(boton);
         Contenido.Content = panel;

@@ -112,7 +112,7 @@ public sealed class CorteModulo : UserControl, IModulo
         var contado = EntradaNumeroDialog.Pedir(Dueño, "Corte de caja (Z)",
             "Cuente el EFECTIVO que hay en el cajón (billetes y monedas) y escriba el total.\n" +
             "El sistema le mostrará después cuánto debía haber.",
-            max: 9_999_999, decimales: 2);
+            valorInicial: 0, decimales: 2, minimo: 0, maximo: 9_999_999);
         // Null means the cashier cancelled. Nothing has been written yet, so the shift stays open.
         if (contado is null) return;
 
@@ -177,7 +177,7 @@ public sealed class CorteModulo : UserControl, IModulo
 
         // ---- Resumen superior ----
         var fila = new WrapPanel();
-        fila.Children.Add(Piezas.Tarjeta("Ventas", out var tV, tintaValor: null));
+        fila.Children.Add(Piezas.Tarjeta("Ventas", out var tV, color: null));
         tV.Text = $"{r.CantidadVentas} · {M(r.VentasTotales)}";
         // The credit-note card appears only when there is something to subtract.
         if (r.NotasCredito > 0)

@@ -35,7 +35,7 @@ internal static class ElegirCotizacionDialog
 
         var grid = Piezas.Tabla();
         grid.Margin = new Thickness(0, 8, 0, 0);
-        Piezas.Columna(grid, "Número", nameof(Cotizacion.NumeroTexto), 110, esNumero: true);
+        Piezas.Columna(grid, "Número", nameof(Cotizacion.NumeroTexto), 110, derecha: true);
         Piezas.Columna(grid, "Fecha", nameof(Cotizacion.Fecha), 120, "dd/MM/yy HH:mm");
         Piezas.Columna(grid, "Cliente", nameof(Cotizacion.ClienteNombre), 0);
         Piezas.Columna(grid, "Celular", nameof(Cotizacion.ClienteTelefono), 110);

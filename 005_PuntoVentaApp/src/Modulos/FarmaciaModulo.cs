@@ -162,11 +162,11 @@ public sealed class FarmaciaModulo : UserControl, IModulo
         Piezas.Columna(tabla, "Código", nameof(FilaLoteVista.Codigo), 130);
         Piezas.Columna(tabla, "Producto", nameof(FilaLoteVista.Producto));
         Piezas.Columna(tabla, "Laboratorio", nameof(FilaLoteVista.Laboratorio), 130);
-        Piezas.Columna(tabla, "Lote", nameof(FilaLoteVista.Lote), 120, sort: true);
+        Piezas.Columna(tabla, "Lote", nameof(FilaLoteVista.Lote), 120);
         Piezas.Columna(tabla, "Vence", nameof(FilaLoteVista.Vencimiento), 105, "dd/MM/yyyy");
         if (conDias)
         {
-            Piezas.Columna(tabla, "Días", nameof(FilaLoteVista.Dias), 70, alinear: true, sort: true);
+            Piezas.Columna(tabla, "Días", nameof(FilaLoteVista.Dias), 70, derecha: true);
         }
         Piezas.Columna(tabla, "Cantidad", nameof(FilaLoteVista.Cantidad), 90, "#,##0.###", true);
         Piezas.Columna(tabla, "Valor costo", nameof(FilaLoteVista.ValorCosto), 100, "#,##0.00", true);
@@ -282,9 +282,9 @@ public sealed class FarmaciaModulo : UserControl, IModulo
         var detalle = new TextBlock { Foreground = Ui.Recurso("TintaSuave"), Margin = new Thickness(0, 4, 0, 8), TextWrapping = TextWrapping.Wrap };
         var agotados = new CheckBox { Content = "Ver lotes agotados", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0, 0, 0) };
         var grid = Piezas.Tabla(34, 13.5);
-        Piezas.Columna(grid, "Lote", "Numero", 160, sort: true);
+        Piezas.Columna(grid, "Lote", "Numero", 160);
         Piezas.Columna(grid, "Vence", "Vencimiento", 110, "dd/MM/yyyy");
-        Piezas.Columna(grid, "Días", "Dias", 80, alinear: true);
+        Piezas.Columna(grid, "Días", "Dias", 80, derecha: true);
         Piezas.Columna(grid, "Cantidad", "Cantidad", 110, "#,##0.###", true, true);
         Piezas.Columna(grid, "Estado", "Estado");
         // Read when a button is clicked, not when the panel is built.
@@ -351,7 +351,7 @@ public sealed class FarmaciaModulo : UserControl, IModulo
             // Assigning a lot to stock that has none asks for no cost. Only new stock is entered
             // with a cost.
             var datos = LoteDialog.Pedir(Dueño, sinLote ? "Asignar lote al stock sin lote" : "Ingresar mercadería con lote",
-                conCosto: !sinLote);
+                pedirCosto: !sinLote, numero: null, vencimiento: null);
             if (datos is null)
             {
                 return;
@@ -381,8 +381,8 @@ public sealed class FarmaciaModulo : UserControl, IModulo
             }
             // A correction changes only the lot number and expiry. The quantity is not asked for
             // and not passed on.
-            var datos = LoteDialog.Pedir(Dueño, "Corregir lote", conCosto: false, conCantidad: false,
-                numeroInicial: fila.Numero, vencimientoInicial: fila.Vencimiento);
+            var datos = LoteDialog.Pedir(Dueño, "Corregir lote", pedirCosto: false, pedirCantidad: false,
+                numero: fila.Numero, vencimiento: fila.Vencimiento);
             if (datos is null)
             {
                 return;
@@ -433,7 +433,7 @@ public sealed class FarmaciaModulo : UserControl, IModulo
         var buscar = new TextBox { FontSize = 18, Width = 420 };
         var grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(grid, "Producto", nameof(FilaAlternativa.Producto));
-        Piezas.Columna(grid, "Principio activo", nameof(FilaAlternativa.PrincipioActivo), 160, sort: true);
+        Piezas.Columna(grid, "Principio activo", nameof(FilaAlternativa.PrincipioActivo), 160);
         Piezas.Columna(grid, "Concentración", nameof(FilaAlternativa.Concentracion), 110);
         Piezas.Columna(grid, "Forma", nameof(FilaAlternativa.Forma), 100);
         Piezas.Columna(grid, "Laboratorio", nameof(FilaAlternativa.Laboratorio), 120);
@@ -469,7 +469,7 @@ public sealed class FarmaciaModulo : UserControl, IModulo
             {
                 if (tabla is not null)
                 {
-                    await Exportador.GuardarAsync(Dueño, tabla, incluirExcel: true, $"Precios DIGEMID {Hoy:yyyy-MM-dd}");
+                    await Exportador.GuardarAsync(Dueño, tabla, excel: true, $"Precios DIGEMID {Hoy:yyyy-MM-dd}");
                 }
             }, null, true));
         return ("PRECIOS PARA EL OBSERVATORIO DIGEMID", Armar(resumen, grid, barra,
@@ -489,7 +489,7 @@ public sealed class FarmaciaModulo : UserControl, IModulo
                 // column 1 is passed 0 as width, other text 120, other types 100.
                 Piezas.Columna(grid, tabla.Columnas[i].Titulo, $"[{i}]",
                     tabla.Columnas[i].Tipo == TipoDato.Texto ? (i == 1 ? 0 : 120) : 100,
-                    alinear: tabla.Columnas[i].Derecha);
+                    derecha: tabla.Columnas[i].Derecha);
             }
             // Values are formatted by the report beforehand, so the grid shows the same text as
             // the export.

@@ -78,9 +78,9 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         _grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(_grid, "Documento", nameof(FilaCliente.Documento), 120);
         Piezas.Columna(_grid, "Cliente", nameof(FilaCliente.Nombre));
-        Piezas.Columna(_grid, "Puntos", nameof(FilaCliente.Puntos), 90, "#,##0", alinear: true, negrita: true);
-        Piezas.Columna(_grid, "Valen (S/)", nameof(FilaCliente.ValorPuntos), 100, "#,##0.00", alinear: true);
-        Piezas.Columna(_grid, "Monedero (S/)", nameof(FilaCliente.Monedero), 120, "#,##0.00", alinear: true, negrita: true);
+        Piezas.Columna(_grid, "Puntos", nameof(FilaCliente.Puntos), 90, "#,##0", derecha: true, negrita: true);
+        Piezas.Columna(_grid, "Valen (S/)", nameof(FilaCliente.ValorPuntos), 100, "#,##0.00", derecha: true);
+        Piezas.Columna(_grid, "Monedero (S/)", nameof(FilaCliente.Monedero), 120, "#,##0.00", derecha: true, negrita: true);
         Piezas.Columna(_grid, "Teléfono", nameof(FilaCliente.Telefono), 120);
         _grid.ItemsSource = clientes;
         var leyenda = new TextBlock
@@ -97,7 +97,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         contenido.Children.Add(leyenda);
         contenido.Children.Add(_grid);
         Contenido.Content = ConPie(contenido,
-            Piezas.Accion("\uE734", "Canjear puntos al monedero", async (_, _) => await CanjearPuntosAsync(), bonito: true),
+            Piezas.Accion("\uE734", "Canjear puntos al monedero", async (_, _) => await CanjearPuntosAsync(), primario: true),
             Piezas.Accion("\uE8C7", "Canjear tarjeta de regalo", async (_, _) => await CanjearTarjetaAsync()),
             Piezas.Accion("\uE70F", "Ajustar puntos", async (_, _) => await AjustarAsync()),
             Piezas.Accion("\uE8FD", "Historial", async (_, _) => await HistorialAsync()));
@@ -199,7 +199,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         _grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(_grid, "Promoción", nameof(FilaPromo.Nombre), 220);
         Piezas.Columna(_grid, "Aplica a", nameof(FilaPromo.Aplica));
-        Piezas.Columna(_grid, "Descuento %", nameof(FilaPromo.Porcentaje), 110, "0.##", alinear: true, negrita: true);
+        Piezas.Columna(_grid, "Descuento %", nameof(FilaPromo.Porcentaje), 110, "0.##", derecha: true, negrita: true);
         Piezas.Columna(_grid, "Vigencia", nameof(FilaPromo.Vigencia), 190);
         Piezas.Columna(_grid, "Para", nameof(FilaPromo.Clientes), 110);
         Piezas.Columna(_grid, "Estado", nameof(FilaPromo.Estado), 100);
@@ -215,7 +215,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         contenido.Children.Add(leyenda);
         contenido.Children.Add(_grid);
         Contenido.Content = ConPie(contenido,
-            Piezas.Accion("\uE710", "Nueva promoción", async (_, _) => await EditarPromoAsync(null), bonito: true),
+            Piezas.Accion("\uE710", "Nueva promoción", async (_, _) => await EditarPromoAsync(null), primario: true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) => { if (_grid.SelectedItem is FilaPromo f) await EditarPromoAsync(f.P); }),
             Piezas.Accion("\uE8AB", "Activar / desactivar", async (_, _) =>
             {
@@ -260,7 +260,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
             : incluirTodo ? "" : opciones.FirstOrDefault()?.Item1;
         // incluirVacio allows an empty choice, which LeerAplicacion reads as neither product nor
         // department.
-        return f.Lista("Aplica a", opciones, "Item2", opciones.FirstOrDefault(o => o.Item1 == clave), incluirVacio: true);
+        return f.Lista("Aplica a", opciones, "Item2", opciones.FirstOrDefault(o => o.Item1 == clave));
     }
 
     private static (long? ProductoId, long? CategoriaId) LeerAplicacion(ComboBox combo)
@@ -305,7 +305,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
             var error = await Servicio(db).GuardarPromocionAsync(p);
             if (error is not null) throw new InvalidOperationException(error);
             return true;
-        }, validar: nombre))
+        }, foco: nombre))
             await Vista();
     }
 
@@ -333,14 +333,14 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         _grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(_grid, "Código", "Codigo", 140);
         Piezas.Columna(_grid, "Emitida", "EmitidaEn", 130, "dd/MM/yyyy HH:mm");
-        Piezas.Columna(_grid, "Monto", "Monto", 100, "#,##0.00", alinear: true, negrita: true);
+        Piezas.Columna(_grid, "Monto", "Monto", 100, "#,##0.00", derecha: true, negrita: true);
         Piezas.Columna(_grid, "Vence", "Vence", 100);
         Piezas.Columna(_grid, "Pagada con", "Medio", 120);
         Piezas.Columna(_grid, "Estado", "Estado", 110);
         Piezas.Columna(_grid, "Canjeada por", "Cliente");
         _grid.ItemsSource = filas;
         Contenido.Content = ConPie(_grid,
-            Piezas.Accion("\uE710", "Vender tarjeta de regalo", async (_, _) => await EmitirTarjetaAsync(), bonito: true));
+            Piezas.Accion("\uE710", "Vender tarjeta de regalo", async (_, _) => await EmitirTarjetaAsync(), primario: true));
         Tabla_ = new TablaReporte("Tarjetas de regalo", "", new[] { new ColumnaReporte("Código"), new ColumnaReporte("Emitida", TipoDato.FechaHora), new ColumnaReporte("Monto", TipoDato.Moneda), new ColumnaReporte("Vence"), new ColumnaReporte("Estado"), new ColumnaReporte("Cliente", width: 2) });
         foreach (var t in filas) Tabla_.Agregar(t.Codigo, t.EmitidaEn, t.Monto, t.Vence, t.Estado, t.Cliente);
     }
@@ -353,7 +353,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         var vence = f.Fecha("Vence (opcional)", ConfiguracionRegional.AhoraLima().Date.AddMonths(6));
         var medios = new[] { "efectivo", "yape", "plin", "tarjeta", "transferencia" }
             .Select(m => Tuple.Create(m, GeneradorTicket.NombreMedio(m))).ToList();
-        var medio = f.Lista("Pagada con", medios, "Item2", medios[0], incluirVacio: false);
+        var medio = f.Lista("Pagada con", medios, "Item2", medios[0]);
         f.Panel.Children.Add(Ui.Pista("Si se paga en efectivo, entra a la caja del turno. El código se imprime para entregarlo al cliente."));
         // The card is captured from the callback so it can be printed only after the dialog closes
         // with success.
@@ -368,7 +368,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
                 ((Tuple<string, string>)medio.SelectedItem).Item1, Sesion.CajaSesionId, Sesion.Usuario.Id);
             emitida = tarjeta;
             return true;
-        }, validar: monto) && emitida is not null)
+        }, foco: monto) && emitida is not null)
         {
             var empresa = Sesion.Empresa;
             var texto = $"{empresa.RazonSocial}\nTARJETA DE REGALO\n\nCÓDIGO: {emitida.Codigo}\nVALOR: S/ {emitida.Monto:0.00}\n" +
@@ -391,18 +391,18 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         var filas = await Servicio(db).BonosAsync(Desde, Hasta);
         _grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(_grid, "Vendedor", nameof(FilaBonoVendedor.Vendedor));
-        Piezas.Columna(_grid, "Unidades", nameof(FilaBonoVendedor.Unidades), 110, "#,##0.###", alinear: true);
-        Piezas.Columna(_grid, "Puntos", nameof(FilaBonoVendedor.Puntos), 110, "#,##0.##", alinear: true, negrita: true);
-        Piezas.Columna(_grid, "Bono S/", nameof(FilaBonoVendedor.Monto), 110, "#,##0.00", alinear: true, negrita: true);
-        Piezas.Columna(_grid, "Liquidado", nameof(FilaBonoVendedor.Liquidado), 110, "#,##0.00", alinear: true);
-        Piezas.Columna(_grid, "Por pagar", nameof(FilaBonoVendedor.PorPagar), 110, "#,##0.00", alinear: true, negrita: true);
+        Piezas.Columna(_grid, "Unidades", nameof(FilaBonoVendedor.Unidades), 110, "#,##0.###", derecha: true);
+        Piezas.Columna(_grid, "Puntos", nameof(FilaBonoVendedor.Puntos), 110, "#,##0.##", derecha: true, negrita: true);
+        Piezas.Columna(_grid, "Bono S/", nameof(FilaBonoVendedor.Monto), 110, "#,##0.00", derecha: true, negrita: true);
+        Piezas.Columna(_grid, "Liquidado", nameof(FilaBonoVendedor.Liquidado), 110, "#,##0.00", derecha: true);
+        Piezas.Columna(_grid, "Por pagar", nameof(FilaBonoVendedor.PorPagar), 110, "#,##0.00", derecha: true, negrita: true);
         _grid.ItemsSource = filas;
         // With no rows the grid is not shown, but the payout button stays. Its handler then finds
         // no selection and asks for a seller.
         Contenido.Content = ConPie(filas.Count == 0
                 ? new TextBlock { Text = "Sin puntos en el periodo. Configure las reglas de bonificación (Alt+5).", FontSize = 16, Margin = new Thickness(10) }
                 : _grid,
-            Piezas.Accion("\uE8C7", "Liquidar (pagar bono)", async (_, _) => await LiquidarAsync(), bonito: true));
+            Piezas.Accion("\uE8C7", "Liquidar (pagar bono)", async (_, _) => await LiquidarAsync(), primario: true));
         Tabla_ = new TablaReporte("Puntos de vendedores", Periodo,
             new[] { new ColumnaReporte("Vendedor", width: 1.5), new ColumnaReporte("Unidades", TipoDato.Decimal2),
                 new ColumnaReporte("Puntos", TipoDato.Decimal2), new ColumnaReporte("Bono", TipoDato.Moneda),
@@ -437,7 +437,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
             // for this seller.
             await Servicio(d).LiquidarBonoAsync(fila.UsuarioId, Desde, Hasta, elegida.Id == 0 ? null : elegida.Id, Sesion.Usuario.Id);
             return true;
-        }, validar: null)) await Vista();
+        }, foco: null)) await Vista();
     }
 
     /// Reglas de bonificación a vendedores.
@@ -448,11 +448,11 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         var reglas = (await Servicio(db).ReglasBonoAsync()).Select(r => new FilaReglaBono(r)).ToList();
         var grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(grid, "Aplica a", nameof(FilaReglaBono.Aplica));
-        Piezas.Columna(grid, "Puntos por unidad vendida", nameof(FilaReglaBono.Puntos), 200, "0.##", alinear: true, negrita: true);
+        Piezas.Columna(grid, "Puntos por unidad vendida", nameof(FilaReglaBono.Puntos), 200, "0.##", derecha: true, negrita: true);
         Piezas.Columna(grid, "Estado", nameof(FilaReglaBono.Estado), 100);
         grid.ItemsSource = reglas;
         Contenido.Content = ConPie(grid,
-            Piezas.Accion("\uE710", "Nueva regla", async (_, _) => await EditarReglaAsync(null), bonito: true),
+            Piezas.Accion("\uE710", "Nueva regla", async (_, _) => await EditarReglaAsync(null), primario: true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) => { if (grid.SelectedItem is FilaReglaBono f) await EditarReglaAsync(f.R); }),
             Piezas.Accion("\uE8AB", "Activar / desactivar", async (_, _) =>
             {
@@ -489,7 +489,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
             var error = await Servicio(db).GuardarReglaBonoAsync(r);
             if (error is not null) throw new InvalidOperationException(error);
             return true;
-        }, validar: puntos))
+        }, foco: puntos))
             await Vista();
     }
 
@@ -506,8 +506,8 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         Piezas.Columna(grid, "Pagada", "PagadaEn", 130, "dd/MM/yyyy HH:mm");
         Piezas.Columna(grid, "Vendedor", "Vendedor");
         Piezas.Columna(grid, "Periodo", "Periodo", 200);
-        Piezas.Columna(grid, "Puntos", "Puntos", 100, "#,##0.##", alinear: true);
-        Piezas.Columna(grid, "Monto", "Monto", 110, "#,##0.00", alinear: true, negrita: true);
+        Piezas.Columna(grid, "Puntos", "Puntos", 100, "#,##0.##", derecha: true);
+        Piezas.Columna(grid, "Monto", "Monto", 110, "#,##0.00", derecha: true, negrita: true);
         grid.ItemsSource = filas;
         Contenido.Content = grid;
         Tabla_ = new TablaReporte("Liquidaciones de bonos", "Últimas 300",

@@ -61,7 +61,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
         raiz.Children.Add(banda);
 
         var acciones = Piezas.BarraAcciones(
-            Piezas.Accion("\uE8C7", "Cuentas y saldos", async (_, _) => await MostrarAsync(SaldosAsync), tecla: "ALT+1", principal: true),
+            Piezas.Accion("\uE8C7", "Cuentas y saldos", async (_, _) => await MostrarAsync(SaldosAsync), tecla: "ALT+1", primario: true),
             Piezas.Accion("\uE8FD", "Movimientos", async (_, _) => await MostrarAsync(MovimientosAsync), tecla: "ALT+2"),
             Piezas.Accion("\uE9D9", "Flujo de caja", async (_, _) => await MostrarAsync(FlujoAsync), tecla: "ALT+3"),
             Piezas.Accion("\uE896", "Ingreso", async (_, _) => await MovimientoManualAsync("ingreso"), tecla: "CTRL+I"),
@@ -235,7 +235,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
         Piezas.Columna(grid, "Número", nameof(CuentaFinanciera.Numero), ancho: 170);
         Piezas.Columna(grid, "Medios de pago", "Medios", ancho: 220);
         Piezas.Columna(grid, "Desde", "Desde", formato: "dd/MM/yyyy", ancho: 95);
-        Piezas.Columna(grid, "Saldo", "Saldo", ancho: 120, formato: "#,##0.00", centrada: true, negrita: true);
+        Piezas.Columna(grid, "Saldo", "Saldo", ancho: 120, formato: "#,##0.00", derecha: true, negrita: true);
         grid.ItemsSource = filas;
         grid.MouseDoubleClick += async (_, _) =>
         {
@@ -246,7 +246,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
         };
 
         var acciones = Piezas.BarraAcciones(
-            Piezas.Accion("\uE710", "Nueva cuenta", async (_, _) => await EditarCuentaAsync(null), tecla: "INS", principal: true),
+            Piezas.Accion("\uE710", "Nueva cuenta", async (_, _) => await EditarCuentaAsync(null), tecla: "INS", primario: true),
             Piezas.Accion("\uE70F", "Editar cuenta", async (_, _) =>
             {
                 if (grid.SelectedItem is not null)
@@ -465,9 +465,9 @@ public sealed class FinanzasModulo : UserControl, IModulo
         // The three-section format leaves zero blank and never sets a negative pattern. For
         // example, 0 shows nothing, so a pure income line has an empty Egreso cell, and 1234.5
         // shows "1,234.50".
-        Piezas.Columna(_gridLibro, "Ingreso", "Ingreso", ancho: 100, formato: "#,##0.00;;''", centrada: true);
-        Piezas.Columna(_gridLibro, "Egreso", "Egreso", ancho: 100, formato: "#,##0.00;;''", centrada: true);
-        Piezas.Columna(_gridLibro, "Saldo", "Saldo", ancho: 110, formato: "#,##0.00", centrada: true, negrita: true);
+        Piezas.Columna(_gridLibro, "Ingreso", "Ingreso", ancho: 100, formato: "#,##0.00;;''", derecha: true);
+        Piezas.Columna(_gridLibro, "Egreso", "Egreso", ancho: 100, formato: "#,##0.00;;''", derecha: true);
+        Piezas.Columna(_gridLibro, "Saldo", "Saldo", ancho: 110, formato: "#,##0.00", derecha: true, negrita: true);
         _gridLibro.ItemsSource = _libro.Lineas;
 
         var acciones = Piezas.BarraAcciones(
@@ -793,7 +793,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
     {
         var grid = Piezas.Tabla();
         Piezas.Columna(grid, titulo, nameof(FilaFlujo.Categoria), ancho: 0);
-        Piezas.Columna(grid, "Monto", nameof(FilaFlujo.Monto), ancho: 130, formato: "#,##0.00", centrada: true, negrita: true);
+        Piezas.Columna(grid, "Monto", nameof(FilaFlujo.Monto), ancho: 130, formato: "#,##0.00", derecha: true, negrita: true);
         grid.ItemsSource = filas;
         grid.Margin = new Thickness(0, 0, 8, 0);
         return grid;

@@ -466,7 +466,7 @@ internal static class GuiaRemisionDialog
         Piezas.Columna(bienes, "Descripción", "Descripcion");
         Piezas.Columna(bienes, "Unidad", nameof(LineaBorradorGuia.UnidadMedida), 80);
         Piezas.Columna(bienes, "Cantidad", nameof(LineaBorradorGuia.Cantidad), 100,
-            formato: "#,##0.###", numerica: true, editable: true);
+            formato: "#,##0.###", derecha: true);
 
         void Agregar()
         {

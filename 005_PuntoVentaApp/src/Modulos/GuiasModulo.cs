@@ -39,7 +39,7 @@ public sealed class GuiasModulo : UserControl, IModulo
         raiz.Children.Add(banda);
 
         var acciones = Piezas.BarraAcciones(
-            Piezas.Accion("\uE710", "Nueva guía", async (_, _) => await NuevaAsync("09"), "INS", primaria: true),
+            Piezas.Accion("\uE710", "Nueva guía", async (_, _) => await NuevaAsync("09"), "INS", primario: true),
             Piezas.Accion("\uE898", "Guía transportista", async (_, _) => await NuevaAsync("31"), "CTRL+T"),
             Piezas.Accion("\uE8A5", "Desde una venta", async (_, _) => await DesdeVentaAsync(), "CTRL+V"),
             Piezas.Accion("\uE749", "Ver / imprimir", async (_, _) => await VerAsync(), "ENTER"),
@@ -64,13 +64,13 @@ public sealed class GuiasModulo : UserControl, IModulo
         DockPanel.SetDock(fechas, Dock.Top);
         raiz.Children.Add(fechas);
 
-        Piezas.Columna(_grid, "Número", nameof(Fila.Numero), 125, primaria: true);
+        Piezas.Columna(_grid, "Número", nameof(Fila.Numero), 125, negrita: true);
         Piezas.Columna(_grid, "Emisión", nameof(Fila.Fecha), 120);
         Piezas.Columna(_grid, "Destinatario", nameof(Fila.Destinatario), 0);
         Piezas.Columna(_grid, "Motivo", nameof(Fila.Motivo), 120);
         Piezas.Columna(_grid, "Llegada", nameof(Fila.Llegada), 170);
         Piezas.Columna(_grid, "Comprobante", nameof(Fila.Comprobante), 115);
-        Piezas.Columna(_grid, "SUNAT", nameof(Fila.Estado), 120, primaria: true);
+        Piezas.Columna(_grid, "SUNAT", nameof(Fila.Estado), 120, negrita: true);
         Piezas.Columna(_grid, "Respuesta", nameof(Fila.Mensaje), 150);
         // Built on the application's default row style so the theme is kept and only the
         // background changes.

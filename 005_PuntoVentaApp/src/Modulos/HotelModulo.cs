@@ -319,7 +319,7 @@ public sealed class HotelModulo : UserControl, IModulo
         // The time is dropped here, so the default dates fall at midnight.
         DateTime hoy = ConfiguracionRegional.AhoraLima().Date;
         Ficha f = new(Dueño, ingresarAhora ? "Check-in habitación " + h.Numero : "Reserva habitación " + h.Numero,
-            ancho: 540, accion: ingresarAhora ? "Registrar ingreso (F12)" : "Reservar (F12)");
+            ancho: 540, boton: ingresarAhora ? "Registrar ingreso (F12)" : "Reservar (F12)");
         TextBox dni = f.Texto("DNI / pasaporte / RUC del huésped (Enter consulta)", ancho: 220);
         TextBox nombre = f.Texto("Nombre del huésped *");
         // Enter en el documento lo consulta y rellena el nombre.
@@ -389,7 +389,7 @@ public sealed class HotelModulo : UserControl, IModulo
                 await servicio.CheckInAsync(e.Id);
             }
             return true;
-        }, enfocar: dni))
+        }, foco: dni))
         {
             await _vista();
         }
@@ -478,7 +478,7 @@ public sealed class HotelModulo : UserControl, IModulo
         Piezas.Columna(grid, "Documento", nameof(Estadia.HuespedNumDoc), 110);
         Piezas.Columna(grid, "Ingreso", "Ingreso", 100, "dd/MM/yyyy");
         Piezas.Columna(grid, "Salida", "Salida", 100, "dd/MM/yyyy");
-        Piezas.Columna(grid, "Pers.", nameof(Estadia.Personas), 60, alinear: true);
+        Piezas.Columna(grid, "Pers.", nameof(Estadia.Personas), 60, derecha: true);
         Piezas.Columna(grid, "Teléfono", nameof(Estadia.Telefono), 110);
         grid.ItemsSource = filas;
 
@@ -491,7 +491,7 @@ public sealed class HotelModulo : UserControl, IModulo
                 {
                     await Intentar(s => s.CheckInAsync(id));
                 }
-            }, enter: true),
+            }, primario: true),
             Piezas.Accion("\uE8C7", "Cobrar adelanto", async (_, _) =>
             {
                 if (grid.SelectedItem?.GetType().GetProperty("Id")?.GetValue(grid.SelectedItem) is long id)
@@ -527,15 +527,15 @@ public sealed class HotelModulo : UserControl, IModulo
         DataGrid grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(grid, "Número", nameof(Habitacion.Numero), 90);
         Piezas.Columna(grid, "Tipo", nameof(Habitacion.Tipo), 140);
-        Piezas.Columna(grid, "Piso", nameof(Habitacion.Piso), 70, alinear: true);
-        Piezas.Columna(grid, "Capacidad", nameof(Habitacion.Capacidad), 90, alinear: true);
-        Piezas.Columna(grid, "Tarifa / noche", nameof(Habitacion.TarifaNoche), 120, "#,##0.00", alinear: true, editable: true);
+        Piezas.Columna(grid, "Piso", nameof(Habitacion.Piso), 70, derecha: true);
+        Piezas.Columna(grid, "Capacidad", nameof(Habitacion.Capacidad), 90, derecha: true);
+        Piezas.Columna(grid, "Tarifa / noche", nameof(Habitacion.TarifaNoche), 120, "#,##0.00", derecha: true);
         Piezas.Columna(grid, "Descripción", nameof(Habitacion.Descripcion));
         Piezas.Columna(grid, "Activa", nameof(Habitacion.Activa), 70);
         grid.ItemsSource = habitaciones;
 
         WrapPanel barra = Piezas.BarraAcciones(
-            Piezas.Accion("\uE710", "Nueva habitación", async (_, _) => await EditarHabitacionAsync(null), enter: true),
+            Piezas.Accion("\uE710", "Nueva habitación", async (_, _) => await EditarHabitacionAsync(null), primario: true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) =>
             {
                 if (grid.SelectedItem is Habitacion h)
@@ -559,7 +559,7 @@ public sealed class HotelModulo : UserControl, IModulo
             return;
         }
         Habitacion h = existente ?? new Habitacion();
-        Ficha f = new(Dueño, existente is null ? "Nueva habitación" : "Habitación " + h.Numero, ancho: 460, accion: "Guardar (F12)");
+        Ficha f = new(Dueño, existente is null ? "Nueva habitación" : "Habitación " + h.Numero, ancho: 460, boton: "Guardar (F12)");
         TextBox numero = f.Texto("Número *", h.Numero, 140);
         // A saved type that is not in the list shows the first type instead.
         ComboBox tipo = f.Lista("Tipo", ServicioHotel.Tipos, "", ServicioHotel.Tipos.Contains(h.Tipo) ? h.Tipo : ServicioHotel.Tipos[0]);
@@ -595,7 +595,7 @@ public sealed class HotelModulo : UserControl, IModulo
                 throw new InvalidOperationException(error);
             }
             return true;
-        }, enfocar: numero))
+        }, foco: numero))
         {
             await _vista();
         }

@@ -97,7 +97,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         _grid.ItemsSource = series;
         Contenido.Content = ConPie(ConNota("Registre los números de serie o IMEI de cada unidad. Al vender ese producto el sistema pide elegir la serie " +
             "(o escanéela directo en la caja) y el número sale en el comprobante. Si anula la venta, la serie vuelve a estar disponible.", _grid),
-            Piezas.Accion("\uE710", "Registrar series", async (_, _) => await RegistrarSeriesAsync(), "INS", acento: true),
+            Piezas.Accion("\uE710", "Registrar series", async (_, _) => await RegistrarSeriesAsync(), "INS", primario: true),
             Piezas.Accion("\uE74D", "Eliminar serie", async (_, _) => await EliminarSerieAsync()));
         // This list is not tied to a period, so the report header carries the print time instead.
         Tabla_ = new TablaReporte("Series / IMEI", DateTime.Now.ToString("dd/MM/yyyy HH:mm"),
@@ -178,7 +178,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         _grid.ItemsSource = devoluciones;
         Contenido.Content = ConPie(ConNota("La mercadería sale del inventario (kardex \"devolución entregada\"). Registre luego la nota de crédito que le emita " +
             "el proveedor para descontarla de lo que le debe.", _grid),
-            Piezas.Accion("\uE898", "Nueva devolución", async (_, _) => await NuevaDevolucionAsync(), "INS", acento: true),
+            Piezas.Accion("\uE898", "Nueva devolución", async (_, _) => await NuevaDevolucionAsync(), "INS", primario: true),
             Piezas.Accion("\uE8A5", "Registrar nota de crédito del proveedor", async (_, _) => await NotaCreditoAsync()));
         Tabla_ = new TablaReporte("Devoluciones a proveedor", Periodo,
             new[] { new ColumnaReporte("Número", peso: 1), new ColumnaReporte("Fecha", TipoDato.Fecha), new ColumnaReporte("Proveedor", peso: 1.5),
@@ -202,7 +202,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         { MessageBox.Show(Dueño, "Primero registre el proveedor en Compras → Proveedores.", Titulo); return; }
 
         var f = new Ficha(Dueño, "Devolución a proveedor", 760, "Registrar devolución (F12)");
-        var proveedor = f.Lista<Proveedor>("Proveedor", proveedores, nameof(Proveedor.RazonSocial), primera: true);
+        var proveedor = f.Lista<Proveedor>("Proveedor", proveedores, nameof(Proveedor.RazonSocial), proveedores.FirstOrDefault());
         f.Panel.Children.Add(Ui.Etiqueta("Compra de origen (opcional)"));
         var compra = new ComboBox { FontSize = 15, DisplayMemberPath = "Item2", SelectedValuePath = "Item1" };
         f.Panel.Children.Add(compra);
@@ -349,7 +349,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         _grid.MouseDoubleClick += async (_, _) => await DetalleKardexAsync(filas);
         Contenido.Content = ConPie(ConNota("Registro de inventario permanente valorizado (formato 13.1 resumido). " +
             "Doble clic o Enter en un producto para ver el detalle de movimientos.", _grid),
-            Piezas.Accion("\uE8FD", "Detalle del producto", async (_, _) => await DetalleKardexAsync(filas), "ENTER", acento: true));
+            Piezas.Accion("\uE8FD", "Detalle del producto", async (_, _) => await DetalleKardexAsync(filas), "ENTER", primario: true));
         _grid.PreviewKeyDown += async (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; await DetalleKardexAsync(filas); } };
         Tabla_ = tabla;
     }
@@ -387,7 +387,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         Piezas.Columna(_grid, "Activo", nameof(FilaTipo.Activo), 80);
         _grid.ItemsSource = tipos;
         Contenido.Content = ConPie(ConNota("Clasifique a sus clientes; el tipo se asigna en la ficha del cliente (Clientes → Modificar).", _grid),
-            Piezas.Accion("\uE710", "Nuevo tipo", async (_, _) => await TipoAsync(null), acento: true),
+            Piezas.Accion("\uE710", "Nuevo tipo", async (_, _) => await TipoAsync(null), primario: true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) => { if (_grid.SelectedItem is FilaTipo f) await TipoAsync(f.T); }));
         Tabla_ = new TablaReporte("Tipos de clientes", DateTime.Now.ToString("dd/MM/yyyy"), new[]
         {

@@ -180,7 +180,7 @@ public sealed class InventarioModulo : System.Windows.Controls.UserControl, IMod
         // is made here.
         Fila(ajuste ? "Motivo *" : "Nota (factura, proveedor)", nota);
 
-        var btn = Piezas.Accion(ajuste ? "\uE70F" : "\uE710", ajuste ? "Ajustar inventario" : "Agregar cantidad a inventario", async (_, _) => await GuardarAsync(), "F12", conIcono: true);
+        var btn = Piezas.Accion(ajuste ? "\uE70F" : "\uE710", ajuste ? "Ajustar inventario" : "Agregar cantidad a inventario", async (_, _) => await GuardarAsync(), "F12");
         btn.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         btn.Margin = new System.Windows.Thickness(250, 10, 0, 0);
 
@@ -375,8 +375,8 @@ public sealed class InventarioModulo : System.Windows.Controls.UserControl, IMod
         Piezas.Columna(grid, "Tipo", "Tipo", 100);
         // The format shows a sign on non-zero quantities, so entries and exits can be told apart
         // in the Cantidad column.
-        Piezas.Columna(grid, "Cantidad", "Cantidad", 100, "+0.###;-0.###;0", alineadoDerecha: true, enMayuscula: true);
-        Piezas.Columna(grid, "Existencia", "Saldo", 100, "0.###", alineadoDerecha: true);
+        Piezas.Columna(grid, "Cantidad", "Cantidad", 100, "+0.###;-0.###;0", derecha: true);
+        Piezas.Columna(grid, "Existencia", "Saldo", 100, "0.###", derecha: true);
         Piezas.Columna(grid, "Referencia", "Referencia", 220);
         Piezas.Columna(grid, "Usuario", "Usuario", 100);
         var barra = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 0, 0, 8) };
@@ -434,11 +434,11 @@ public sealed class InventarioModulo : System.Windows.Controls.UserControl, IMod
         Piezas.Columna(grid, "Código", "Codigo", 140);
         Piezas.Columna(grid, "Producto", "Nombre");
         Piezas.Columna(grid, "Departamento", "Departamento", 140);
-        Piezas.Columna(grid, "Existencia", "Stock", 100, "0.###", alineadoDerecha: true, enMayuscula: true);
-        Piezas.Columna(grid, "Mínimo", "StockMinimo", 90, "0.###", alineadoDerecha: true);
-        Piezas.Columna(grid, "Costo", "Costo", 90, "#,##0.00", alineadoDerecha: true);
-        Piezas.Columna(grid, "Valor al costo", "ValorCosto", 120, "#,##0.00", alineadoDerecha: true);
-        Piezas.Columna(grid, "Valor a venta", "ValorVenta", 120, "#,##0.00", alineadoDerecha: true);
+        Piezas.Columna(grid, "Existencia", "Stock", 100, "0.###", derecha: true);
+        Piezas.Columna(grid, "Mínimo", "StockMinimo", 90, "0.###", derecha: true);
+        Piezas.Columna(grid, "Costo", "Costo", 90, "#,##0.00", derecha: true);
+        Piezas.Columna(grid, "Valor al costo", "ValorCosto", 120, "#,##0.00", derecha: true);
+        Piezas.Columna(grid, "Valor a venta", "ValorVenta", 120, "#,##0.00", derecha: true);
         return grid;
     }
 

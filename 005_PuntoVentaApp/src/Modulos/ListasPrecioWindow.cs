@@ -22,8 +22,8 @@ internal static class ListasPrecioWindow
         panel.Children.Add(ayuda);
         var grid = Piezas.Tabla(34);
         Piezas.Columna(grid, "Lista", "Nombre");
-        Piezas.Columna(grid, "Productos con precio", "Productos", 170, numero: true);
-        Piezas.Columna(grid, "Descuento general %", "Descuento", 160, "0.##", numero: true);
+        Piezas.Columna(grid, "Productos con precio", "Productos", 170, derecha: true);
+        Piezas.Columna(grid, "Descuento general %", "Descuento", 160, "0.##", derecha: true);
         Piezas.Columna(grid, "Estado", "Estado", 100);
         var acciones = Piezas.BarraAcciones(
             Piezas.Accion("\uE710", "Nueva lista", async (_, _) => { if (await EditarAsync(v, null)) await Cargar(); }, null, true),

@@ -11,7 +11,7 @@ namespace PuntoVenta.App.Modulos;
 internal static class LoteDialog
 {
     /// <returns>(lote, vencimiento, cantidad, costo o null), o null si canceló.</returns>
-    public static (string, DateOnly, decimal, decimal?)? Pedir(
+    public static (string Numero, DateOnly Vencimiento, decimal Cantidad, decimal? ValorCosto)? Pedir(
         Window owner, string titulo, bool pedirCosto, string? numero, DateOnly? vencimiento,
         bool pedirCantidad = true)
     {

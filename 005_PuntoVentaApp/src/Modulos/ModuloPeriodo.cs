@@ -85,8 +85,8 @@ public abstract class ModuloPeriodo : UserControl, IModulo
             var (texto, icono, vista) = vistas[i];
             _vistas.Add(vista);
             acciones.Add(Piezas.Accion(texto, icono,
-                async (_, _) => await MostrarAsync(vista), atajo: i < 9 ? $"ALT+{i + 1}" : null,
-                principal: i == 0));
+                async (_, _) => await MostrarAsync(vista), tecla: i < 9 ? $"ALT+{i + 1}" : null,
+                primario: i == 0));
         }
 
         acciones.Add(Piezas.Accion("\uE74E", "Excel", async (_, _) =>

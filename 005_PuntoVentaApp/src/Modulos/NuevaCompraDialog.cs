@@ -99,10 +99,10 @@ internal static class NuevaCompraDialog
             grid.ItemsSource = filas;
             Piezas.Columna(grid, "Código", nameof(Fila.Codigo), 130);
             Piezas.Columna(grid, "Producto", nameof(Fila.Nombre), 0);
-            Piezas.Columna(grid, "Cantidad", nameof(Fila.CantidadTexto), 90, alinear: true);
-            Piezas.Columna(grid, "Costo", nameof(Fila.CostoTexto), 100, alinear: true);
-            Piezas.Columna(grid, "Importe", nameof(Fila.Importe), 110, "#,##0.00", alinear: true, totalizar: true);
-            Piezas.Columna(grid, "Margen s/ precio", nameof(Fila.Margen), 120, alinear: true);
+            Piezas.Columna(grid, "Cantidad", nameof(Fila.CantidadTexto), 90, derecha: true);
+            Piezas.Columna(grid, "Costo", nameof(Fila.CostoTexto), 100, derecha: true);
+            Piezas.Columna(grid, "Importe", nameof(Fila.Importe), 110, "#,##0.00", derecha: true);
+            Piezas.Columna(grid, "Margen s/ precio", nameof(Fila.Margen), 120, derecha: true);
             // The lot column exists only in pharmacy mode.
             if (Sesion.Configuracion.ModoFarmacia) Piezas.Columna(grid, "Lote · vence", nameof(Fila.LoteTexto), 170);
 

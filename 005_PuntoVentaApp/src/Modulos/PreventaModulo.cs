@@ -119,9 +119,9 @@ public sealed class PreventaModulo : ModuloPeriodo
         Piezas.Columna(_grid, "Fecha", nameof(FilaOportunidad.Fecha), 100, "dd/MM/yyyy");
         Piezas.Columna(_grid, "Cliente / prospecto", nameof(FilaOportunidad.Cliente), 220);
         Piezas.Columna(_grid, "Oportunidad", nameof(FilaOportunidad.Titulo), 0);
-        Piezas.Columna(_grid, "Etapa", nameof(FilaOportunidad.Etapa), 105, conColor: true);
+        Piezas.Columna(_grid, "Etapa", nameof(FilaOportunidad.Etapa), 105, negrita: true);
         Piezas.Columna(_grid, "Monto est.", nameof(FilaOportunidad.Monto), 100, "#,##0.00", true);
-        Piezas.Columna(_grid, "Prob.", nameof(FilaOportunidad.Probabilidad), 60, alinear: true);
+        Piezas.Columna(_grid, "Prob.", nameof(FilaOportunidad.Probabilidad), 60, derecha: true);
         Piezas.Columna(_grid, "Ponderado", nameof(FilaOportunidad.Ponderado), 100, "#,##0.00", true);
         Piezas.Columna(_grid, "Próx. acción", nameof(FilaOportunidad.Proxima), 105);
         Piezas.Columna(_grid, "Responsable", nameof(FilaOportunidad.Responsable), 110);
@@ -347,7 +347,7 @@ public sealed class PreventaModulo : ModuloPeriodo
         Piezas.Columna(_grid, "Fin", nameof(FilaContrato.Fin), 100);
         Piezas.Columna(_grid, "Monto", nameof(FilaContrato.Monto), 100, "#,##0.00", true);
         Piezas.Columna(_grid, "Pago", nameof(FilaContrato.Periodicidad), 90);
-        Piezas.Columna(_grid, "Estado", nameof(FilaContrato.Estado), 120, conColor: true);
+        Piezas.Columna(_grid, "Estado", nameof(FilaContrato.Estado), 120, negrita: true);
         Piezas.Columna(_grid, "", nameof(FilaContrato.Archivo), 35);
         _grid.ItemsSource = filas;
         _grid.MouseDoubleClick += async (_, _) => { if (_grid.SelectedItem is FilaContrato f) await EditarContratoAsync(f.C); };

@@ -44,19 +44,19 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         Piezas.Columna(_ordenes, "Fecha", nameof(FilaOrden.Fecha), 95, "dd/MM/yyyy");
         Piezas.Columna(_ordenes, "Producto", nameof(FilaOrden.Producto), 0);
         Piezas.Columna(_ordenes, "Máquina · operario", nameof(FilaOrden.Recursos), 190);
-        Piezas.Columna(_ordenes, "Planificada", nameof(FilaOrden.Planificada), 100, "0.###", alinear: true);
+        Piezas.Columna(_ordenes, "Planificada", nameof(FilaOrden.Planificada), 100, "0.###", derecha: true);
         // The empty third format section leaves the cell blank when the value is zero, so an order
         // with nothing produced yet shows no number.
-        Piezas.Columna(_ordenes, "Producida", nameof(FilaOrden.Producida), 100, "0.###;;''", alinear: true);
+        Piezas.Columna(_ordenes, "Producida", nameof(FilaOrden.Producida), 100, "0.###;;''", derecha: true);
         Piezas.Columna(_ordenes, "Estado", nameof(FilaOrden.Estado), 110);
         // Zero costs are blanked the same way as zero produced quantities.
-        Piezas.Columna(_ordenes, "Costo total", nameof(FilaOrden.Costo), 110, "#,##0.00;;''", alinear: true, bold: true);
-        Piezas.Columna(_ordenes, "Costo unit.", nameof(FilaOrden.Unitario), 100, "#,##0.0000;;''", alinear: true);
+        Piezas.Columna(_ordenes, "Costo total", nameof(FilaOrden.Costo), 110, "#,##0.00;;''", derecha: true, negrita: true);
+        Piezas.Columna(_ordenes, "Costo unit.", nameof(FilaOrden.Unitario), 100, "#,##0.0000;;''", derecha: true);
         _ordenes.ItemsSource = lista;
 
         Contenido.Content = ConPie(_ordenes,
             Piezas.Accion("\uE710", "Nueva orden", async (_, _) => await NuevaOrdenAsync(), "INS"),
-            Piezas.Accion("\uE74E", "Terminar orden", async (_, _) => await TerminarAsync(), "F12", relleno: false),
+            Piezas.Accion("\uE74E", "Terminar orden", async (_, _) => await TerminarAsync(), "F12", primario: false),
             Piezas.Accion("\uE74D", "Anular", async (_, _) =>
             {
                 if (_ordenes.SelectedItem is FilaOrden f)
@@ -65,7 +65,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
                         await using var d = Sesion.NuevoContexto();
                         await new ServicioProduccion(d).AnularAsync(f.O.Id);
                     });
-            }, relleno: false));
+            }, primario: false));
 
         Tabla_ = new TablaReporte("Órdenes de producción", Periodo,
         [
@@ -251,11 +251,11 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         }
 
         Contenido.Content = ConPie(_extra,
-            Piezas.Accion("\uE710", "Nueva máquina", async (_, _) => await Editar(null), relleno: true),
+            Piezas.Accion("\uE710", "Nueva máquina", async (_, _) => await Editar(null), primario: true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) =>
             {
                 if (_extra.SelectedItem is Maquina m) await Editar(m);
-            }, relleno: false));
+            }, primario: false));
 
         // These lists have no date filter, so the report is labelled with the current date instead
         // of a period.
@@ -311,11 +311,11 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         }
 
         Contenido.Content = ConPie(_extra,
-            Piezas.Accion("\uE710", "Nuevo operario", async (_, _) => await Editar(null), relleno: true),
+            Piezas.Accion("\uE710", "Nuevo operario", async (_, _) => await Editar(null), primario: true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) =>
             {
                 if (_extra.SelectedItem is Operario o) await Editar(o);
-            }, relleno: false));
+            }, primario: false));
 
         Tabla_ = new TablaReporte("Operarios", DateTime.Now.ToString("dd/MM/yyyy"),
         [
@@ -340,14 +340,14 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         Piezas.Columna(_extra, "Orden / lote", nameof(FilaEmbalaje.Orden), 160);
         Piezas.Columna(_extra, "Producto", nameof(FilaEmbalaje.Producto), 0);
         Piezas.Columna(_extra, "Empaque", nameof(FilaEmbalaje.Empaque), 150);
-        Piezas.Columna(_extra, "Bultos", nameof(FilaEmbalaje.Bultos), 80, alinear: true, bold: true);
-        Piezas.Columna(_extra, "Und./bulto", nameof(FilaEmbalaje.PorBulto), 90, "0.###", alinear: true);
-        Piezas.Columna(_extra, "Unidades", nameof(FilaEmbalaje.Unidades), 90, "0.###", alinear: true);
+        Piezas.Columna(_extra, "Bultos", nameof(FilaEmbalaje.Bultos), 80, derecha: true, negrita: true);
+        Piezas.Columna(_extra, "Und./bulto", nameof(FilaEmbalaje.PorBulto), 90, "0.###", derecha: true);
+        Piezas.Columna(_extra, "Unidades", nameof(FilaEmbalaje.Unidades), 90, "0.###", derecha: true);
         Piezas.Columna(_extra, "Operario", nameof(FilaEmbalaje.Operario), 150);
         _extra.ItemsSource = lista;
 
         Contenido.Content = ConPie(_extra,
-            Piezas.Accion("\uE7B8", "Registrar embalaje", async (_, _) => await RegistrarEmbalajeAsync(), relleno: true));
+            Piezas.Accion("\uE7B8", "Registrar embalaje", async (_, _) => await RegistrarEmbalajeAsync(), primario: true));
 
         Tabla_ = new TablaReporte("Embalaje de producción", Periodo,
         [
@@ -417,9 +417,9 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         _recetas = Piezas.Tabla();
         Piezas.Columna(_recetas, "Receta", nameof(FilaReceta.Nombre), 220);
         Piezas.Columna(_recetas, "Produce", nameof(FilaReceta.Producto), 200);
-        Piezas.Columna(_recetas, "Rinde", nameof(FilaReceta.Rendimiento), 80, "0.###", alinear: true);
+        Piezas.Columna(_recetas, "Rinde", nameof(FilaReceta.Rendimiento), 80, "0.###", derecha: true);
         Piezas.Columna(_recetas, "Insumos", nameof(FilaReceta.Insumos), 0);
-        Piezas.Columna(_recetas, "Costo unit. hoy", nameof(FilaReceta.CostoUnitario), 120, "#,##0.0000", alinear: true, bold: true);
+        Piezas.Columna(_recetas, "Costo unit. hoy", nameof(FilaReceta.CostoUnitario), 120, "#,##0.0000", derecha: true, negrita: true);
         _recetas.ItemsSource = lista;
 
         Contenido.Content = ConPie(_recetas,
@@ -427,7 +427,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
             Piezas.Accion("\uE70F", "Editar", async (_, _) =>
             {
                 if (_recetas.SelectedItem is FilaReceta f) await EditarRecetaAsync(f.R);
-            }, relleno: false));
+            }, primario: false));
 
         // Recipes are not dated, so the report has no period text.
         Tabla_ = new TablaReporte("Recetas", "", [

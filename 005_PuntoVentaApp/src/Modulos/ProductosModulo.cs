@@ -43,14 +43,14 @@ public sealed class ProductosModulo : UserControl, IModulo
         Piezas.Columna(_grid, "Estado", nameof(Fila.Estado), 90);
 
         var raiz = new DockPanel();
-        var banda = Piezas.Banda("PRODUCTOS", ColorModulo, out _, hasta: null);
+        var banda = Piezas.Banda("PRODUCTOS", ColorModulo, out _, derecha: null);
         DockPanel.SetDock(banda, Dock.Top);
         raiz.Children.Add(banda);
 
         var barra = Piezas.BarraAcciones(
-            Piezas.Accion("\uE710", "Nuevo", async (_, _) => await NuevoAsync(), clave: "INS", predeterminado: true),
-            Piezas.Accion("\uE70F", "Modificar", async (_, _) => await ModificarAsync(), clave: "ENTER"),
-            Piezas.Accion("\uE74D", "Eliminar", async (_, _) => await EliminarAsync(), clave: "DEL"),
+            Piezas.Accion("\uE710", "Nuevo", async (_, _) => await NuevoAsync(), tecla: "INS", primario: true),
+            Piezas.Accion("\uE70F", "Modificar", async (_, _) => await ModificarAsync(), tecla: "ENTER"),
+            Piezas.Accion("\uE74D", "Eliminar", async (_, _) => await EliminarAsync(), tecla: "DEL"),
             Piezas.Accion("\uE8FD", "Departamentos", async (_, _) => await DepartamentosAsync()),
             Piezas.Accion("\uE9D9", "Ventas por periodo", async (_, _) => await VentasPorPeriodoWindow.MostrarAsync(Dueño)),
             Piezas.Accion("\uE8B5", "Importar…", async (_, _) => await ImportarAsync()),
@@ -286,7 +286,7 @@ public sealed class ProductosModulo : UserControl, IModulo
 
         var raiz = new DockPanel { Margin = new Thickness(16) };
         var barra = Piezas.BarraAcciones(
-            Piezas.Accion("\uE710", "Nuevo", async (_, _) => await Nuevo(), predeterminado: true),
+            Piezas.Accion("\uE710", "Nuevo", async (_, _) => await Nuevo(), primario: true),
             Piezas.Accion("\uE70F", "Renombrar", async (_, _) => { if (lista.SelectedItem is Categoria c) await Nuevo(c); }),
             Piezas.Accion("\uE74D", "Eliminar", async (_, _) => await Eliminar()));
         DockPanel.SetDock(barra, Dock.Top);

@@ -45,7 +45,7 @@ internal static class ReporteTablaWindow
             };
             // Each column binds to position i of the row array, so a row's values must be added in
             // the same order as the columns.
-            Piezas.Columna(grid, c.Titulo, $"[{i}]", 0, fmt, numerico: c.Tipo is
+            Piezas.Columna(grid, c.Titulo, $"[{i}]", 0, fmt, derecha: c.Tipo is
                 Core.Reportes.TipoDato.Dinero or Core.Reportes.TipoDato.Cantidad or Core.Reportes.TipoDato.Entero);
         }
         // DateOnly cells are shown as DateTime at midnight and other values pass through as they

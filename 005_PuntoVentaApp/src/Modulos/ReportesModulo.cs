@@ -45,7 +45,7 @@ public sealed class ReportesModulo : UserControl, IModulo
         DockPanel.SetDock(banda, Dock.Top);
 
         var acciones = Piezas.BarraAcciones(
-            Piezas.Accion("\uE9D9", "Tablero", async (_, _) => await MostrarAsync(TableroAsync), "ALT+1", resaltada: true),
+            Piezas.Accion("\uE9D9", "Tablero", async (_, _) => await MostrarAsync(TableroAsync), "ALT+1", primario: true),
             Piezas.Accion("\uE8A5", "Registro de ventas", async (_, _) => await MostrarAsync(RegistroAsync), "ALT+2"),
             Piezas.Accion("\uE9D2", "Resumen IGV", async (_, _) => await MostrarAsync(IgvAsync), "ALT+3"),
             Piezas.Accion("\uE8EC", "Productos", async (_, _) => await MostrarAsync(ProductosAsync), "ALT+4"),

@@ -904,12 +904,12 @@ public sealed class RestauranteModulo : UserControl, IModulo
         pagina.Children.Add(acciones);
 
         _gridCocina = Piezas.Tabla(38, 15);
-        Piezas.Columna(_gridCocina, "Min", nameof(PlatoCocina.Minutos), 60, alineacion: true, negrita: true);
+        Piezas.Columna(_gridCocina, "Min", nameof(PlatoCocina.Minutos), 60, derecha: true, negrita: true);
         Piezas.Columna(_gridCocina, "Mesa / pedido", nameof(PlatoCocina.Lugar), 190);
         Piezas.Columna(_gridCocina, "Cant.", nameof(PlatoCocina.Cantidad), 60, "0.###", true);
         Piezas.Columna(_gridCocina, "Plato", nameof(PlatoCocina.Descripcion), 0);
         Piezas.Columna(_gridCocina, "Nota", nameof(PlatoCocina.Nota), 220);
-        Piezas.Columna(_gridCocina, "Ronda", nameof(PlatoCocina.Ronda), 70, alineacion: true);
+        Piezas.Columna(_gridCocina, "Ronda", nameof(PlatoCocina.Ronda), 70, derecha: true);
         Piezas.Columna(_gridCocina, "Estado", nameof(PlatoCocina.EstadoTexto), 110);
         _gridCocina.ItemsSource = platos;
         // The selection falls back in order: the same dish as before the reload, then the first
@@ -950,7 +950,7 @@ public sealed class RestauranteModulo : UserControl, IModulo
         var grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(grid, "Mesa", nameof(MesaRestaurante.Nombre), 0);
         Piezas.Columna(grid, "Área", nameof(MesaRestaurante.Area), 160);
-        Piezas.Columna(grid, "Capacidad", nameof(MesaRestaurante.Capacidad), 90, alineacion: true);
+        Piezas.Columna(grid, "Capacidad", nameof(MesaRestaurante.Capacidad), 90, derecha: true);
         Piezas.Columna(grid, "Activa", nameof(MesaRestaurante.Activa), 70);
         grid.ItemsSource = mesas;
 

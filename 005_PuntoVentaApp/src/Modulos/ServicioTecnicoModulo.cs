@@ -56,7 +56,7 @@ public sealed class ServicioTecnicoModulo : ModuloPeriodo
         _grid.MouseDoubleClick += async (_, _) => await AbrirAsync();
 
         Contenido.Content = ConPie(_grid,
-            Piezas.Accion("\uE710", "Recibir equipo", async (_, _) => await RecibirAsync(), tecla: "INS", principal: true),
+            Piezas.Accion("\uE710", "Recibir equipo", async (_, _) => await RecibirAsync(), tecla: "INS", primario: true),
             Piezas.Accion("\uE70F", "Diagnóstico y repuestos", async (_, _) => await AbrirAsync(), tecla: "ENTER"),
             Piezas.Accion("\uE8AB", "Cambiar estado", async (_, _) => await EstadoAsync(), tecla: "F9"),
             Piezas.Accion("\uE8BD", "Avisar por WhatsApp", async (_, _) => await AvisarAsync()),
@@ -181,7 +181,7 @@ public sealed class ServicioTecnicoModulo : ModuloPeriodo
         var falla = f.Texto("Falla que reporta el cliente *", null);
         var estimado = f.Texto("Costo estimado S/", "", 140);
         var promesa = f.Fecha("Fecha prometida de entrega", ConfiguracionRegional.AhoraLima().Date.AddDays(2));
-        var tecnico = f.Lista("Técnico asignado", tecnicos, "Nombre", null, permitirVacio: false);
+        var tecnico = f.Lista("Técnico asignado", tecnicos, "Nombre", null);
         OrdenServicio? creada = null;
 
         async Task<bool> guardarAsync()
@@ -258,7 +258,7 @@ public sealed class ServicioTecnicoModulo : ModuloPeriodo
         var estados = EstadoOrdenServicio.Todos.Where(e => e.Item1 is not ("recibido" or "entregado")).Select(e => Tuple.Create(e.Item1, e.Item2)).ToList();
         Ficha f = new(Dueño, "Estado de " + o.NumeroTexto, 460, "Cambiar (F12)");
         f.Panel.Children.Add(new TextBlock { Text = "Actual: " + EstadoOrdenServicio.Nombre(o.Estado), Foreground = Ui.Recurso("TintaSuave") });
-        var estado = f.Lista("Nuevo estado", estados, "Item2", estados.FirstOrDefault(e => e.Item1 == "listo"), permitirVacio: false);
+        var estado = f.Lista("Nuevo estado", estados, "Item2", estados.FirstOrDefault(e => e.Item1 == "listo"));
         var comentario = f.Texto("Comentario (visible en el historial)", null);
         f.Panel.Children.Add(Ui.Pista("Para entregar use \"Cobrar y entregar\" (F12). Si no hay nada que cobrar, se entrega desde ahí mismo."));
         if (f.Mostrar(async () =>
@@ -335,7 +335,7 @@ public sealed class ServicioTecnicoModulo : ModuloPeriodo
         var diagnostico = f.Texto("Diagnóstico", orden.Diagnostico);
         var trabajo = f.Texto("Trabajo realizado", orden.TrabajoRealizado);
         // Only active users are listed, so an inactive assigned technician isn't preselected.
-        var tecnico = f.Lista("Técnico", tecnicos, "Nombre", tecnicos.FirstOrDefault(t => t.Id == orden.TecnicoId), permitirVacio: false);
+        var tecnico = f.Lista("Técnico", tecnicos, "Nombre", tecnicos.FirstOrDefault(t => t.Id == orden.TecnicoId));
         // The stored date is shown as midnight of that day.
         var promesa = f.Fecha("Fecha prometida", orden.FechaPrometida?.ToDateTime(TimeOnly.MinValue));
         var estimado = f.Texto("Costo estimado S/", Numeros.Monto(orden.CostoEstimado), 140);

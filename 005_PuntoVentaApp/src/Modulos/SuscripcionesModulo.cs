@@ -64,8 +64,8 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 		Piezas.Columna(_grid, "Documento", "Documento", 110);
 		Piezas.Columna(_grid, "Plan", "Plan", 180);
 		Piezas.Columna(_grid, "Referencia", "Referencia", 140);
-		Piezas.Columna(_grid, "Precio", "Precio", 90, format: "#,##0.00", derecha: true, numero: true);
-		Piezas.Columna(_grid, "Próximo cobro", "Proximo", 120, format: "dd/MM/yyyy");
+		Piezas.Columna(_grid, "Precio", "Precio", 90, formato: "#,##0.00", derecha: true);
+		Piezas.Columna(_grid, "Próximo cobro", "Proximo", 120, formato: "dd/MM/yyyy");
 		Piezas.Columna(_grid, "Estado", "Estado", 130);
 		Piezas.Columna(_grid, "Teléfono", "Telefono", 110);
 		_grid.ItemsSource = filas;
@@ -80,7 +80,7 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 		var filas = (await new ServicioSuscripciones(db).PendientesAsync(7)).Select(s => new Fila(s)).ToList();
 		Contenido.Content = ConPie(filas.Count == 0
 			? (FrameworkElement)new TextBlock { Text = "No hay cobros pendientes.", FontSize = 16, Margin = new Thickness(10) } : GridSuscripciones(filas),
-			Piezas.Accion("\uE8C7", "Cobrar en Ventas", async (_, _) => await CobrarAsync(), "F12", predeterminado: true),
+			Piezas.Accion("\uE8C7", "Cobrar en Ventas", async (_, _) => await CobrarAsync(), "F12", primario: true),
 			Piezas.Accion("\uE8BD", "Recordar por WhatsApp", (_, _) => Recordar()));
 		Tabla_ = TablaDe("Suscripciones por cobrar", filas);
 	}
@@ -141,7 +141,7 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 		var svc = new ServicioSuscripciones(db);
 		var filas = (await svc.ListarAsync(true)).Select(s => new Fila(s)).ToList();
 		Contenido.Content = ConPie(GridSuscripciones(filas),
-			Piezas.Accion("\uE710", "Nueva suscripción", async (_, _) => await NuevaAsync(), "INS", predeterminado: true),
+			Piezas.Accion("\uE710", "Nueva suscripción", async (_, _) => await NuevaAsync(), "INS", primario: true),
 			Piezas.Accion("\uE8C7", "Cobrar", async (_, _) => await CobrarAsync(), "F12"),
 			Piezas.Accion("\uE8FD", "Historial de cobros", async (_, _) => await HistorialAsync()),
 			Piezas.Accion("\uE823", "Pausar", async (_, _) => await EstadoAsync("pausada")),
@@ -204,10 +204,10 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 		var grid = Piezas.Tabla(34, 13.5);
 		Piezas.Columna(grid, "Grado", "Grado", 0);
 		Piezas.Columna(grid, "Sección", "Seccion", 100);
-		Piezas.Columna(grid, "Alumnos", "Alumnos", 100, derecha: true, numero: true);
+		Piezas.Columna(grid, "Alumnos", "Alumnos", 100, derecha: true);
 		Piezas.Columna(grid, "Al día", "AlDia", 100, null, true);
 		Piezas.Columna(grid, "Con deuda", "Vencidos", 100, null, true);
-		Piezas.Columna(grid, "Monto vencido", "MontoVencido", 140, format: "#,##0.00", derecha: true, numero: true);
+		Piezas.Columna(grid, "Monto vencido", "MontoVencido", 140, formato: "#,##0.00", derecha: true);
 		grid.ItemsSource = filas;
 		var nota = new TextBlock
 		{
@@ -242,11 +242,11 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 		var grid = Piezas.Tabla(34, 13.5);
 		Piezas.Columna(grid, "Plan", "Nombre", 0);
 		Piezas.Columna(grid, "Periodicidad", "Periodicidad", 130);
-		Piezas.Columna(grid, "Precio", "Precio", 110, format: "#,##0.00", derecha: true, numero: true);
+		Piezas.Columna(grid, "Precio", "Precio", 110, formato: "#,##0.00", derecha: true);
 		Piezas.Columna(grid, "Estado", "Estado", 90);
 		grid.ItemsSource = filas;
 		Contenido.Content = ConPie(grid,
-			Piezas.Accion("\uE710", "Nuevo plan", async (_, _) => await PlanEditarAsync(), predeterminado: true),
+			Piezas.Accion("\uE710", "Nuevo plan", async (_, _) => await PlanEditarAsync(), primario: true),
 			Piezas.Accion("\uE70F", "Editar", async (_, _) => { if (grid.SelectedItem != null) await PlanEditarAsync((PlanSuscripcion)grid.SelectedItem.GetType().GetProperty("Plan")!.GetValue(grid.SelectedItem)!); }));
 		// Planes has no exportable report table.
 		Tabla_ = null;
@@ -257,7 +257,7 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 		var p = existente ?? new PlanSuscripcion();
 		var f = new Ficha(Dueño, existente is null ? "Nuevo plan" : "Editar plan", 480);
 		var nombre = f.Texto("Nombre *", p.Nombre);
-		var periodicidades = PeriodicidadSuscripcion.Todas.Select(x => Tuple.Create(x.codigo, x.nombre)).ToList();
+		var periodicidades = PeriodicidadSuscripcion.Todas.Select(x => Tuple.Create(x.Codigo, x.Nombre)).ToList();
 		// First throws if p.Periodicidad matches no code in Todas, so a new plan's default code
 		// must be one of them.
 		var periodicidad = f.Lista("Periodicidad", periodicidades, "Item2", periodicidades.First(x => x.Item1 == p.Periodicidad));

@@ -67,9 +67,9 @@ public sealed class TramiteModulo : ModuloPeriodo
         var lista = await servicio.BuscarAsync(_buscar.Text, area, (string?)_estado.SelectedValue, Desde, Hasta);
         var filas = lista.Select(e => new Fila(e)).ToList();
 
-        _grid = Piezas.Tabla(rowHeight: 34);
+        _grid = Piezas.Tabla(altoFila: 34);
         Piezas.Columna(_grid, "Expediente", nameof(Fila.Numero), 140);
-        Piezas.Columna(_grid, "Fecha", nameof(Fila.Fecha), 120, formato: "dd/MM/yyyy HH:mm", alinear: false);
+        Piezas.Columna(_grid, "Fecha", nameof(Fila.Fecha), 120, formato: "dd/MM/yyyy HH:mm", derecha: false);
         Piezas.Columna(_grid, "Remitente", nameof(Fila.Remitente), 170);
         Piezas.Columna(_grid, "Asunto", nameof(Fila.Asunto), 0);
         Piezas.Columna(_grid, "Documento", nameof(Fila.Documento), 110);
@@ -103,10 +103,10 @@ public sealed class TramiteModulo : ModuloPeriodo
         var tipos = await servicio.TiposAsync(true);
         var areas = servicio.Areas;
 
-        var grid = Piezas.Tabla(rowHeight: 34);
+        var grid = Piezas.Tabla(altoFila: 34);
         Piezas.Columna(grid, "Trámite", nameof(TipoTramite.Nombre), 240);
         Piezas.Columna(grid, "Área inicial", nameof(TipoTramite.AreaInicial), 150);
-        Piezas.Columna(grid, "Plazo (días)", nameof(TipoTramite.PlazoDias), 100, alinear: true);
+        Piezas.Columna(grid, "Plazo (días)", nameof(TipoTramite.PlazoDias), 100, derecha: true);
         // The empty third format section hides zero, so free procedures show a blank cell, e.g. 0
         // → "" and 1500 → "1,500.00" (separators follow the culture).
         Piezas.Columna(grid, "Costo", nameof(TipoTramite.Costo), 90, "#,##0.00;;''", alinear: true);
@@ -193,17 +193,17 @@ public sealed class TramiteModulo : ModuloPeriodo
         DataGrid Seccion(string titulo, List<ServicioTramite.Conteo> filas)
         {
             panel.Children.Add(new TextBlock { Text = titulo, FontWeight = FontWeights.Bold, Foreground = Ui.Recurso("MarcaTexto"), Margin = new Thickness(0, 8, 0, 4) });
-            var g = Piezas.Tabla(rowHeight: 28);
+            var g = Piezas.Tabla(altoFila: 28);
             // The header is built from the section title, e.g. "Por tipo de trámite" → "TIPO DE
             // TRÁMITE".
             Piezas.Columna(g, titulo.Replace("Por ", "").ToUpperInvariant(), nameof(ServicioTramite.Conteo.Grupo), 0);
-            Piezas.Columna(g, "Total", nameof(ServicioTramite.Conteo.Total), 80, alinear: true, negrita: true);
-            Piezas.Columna(g, "Pendientes", nameof(ServicioTramite.Conteo.Pendientes), 100, alinear: true);
-            Piezas.Columna(g, "Atendidos", nameof(ServicioTramite.Conteo.Atendidos), 100, alinear: true);
-            Piezas.Columna(g, "Vencidos", nameof(ServicioTramite.Conteo.Vencidos), 90, alinear: true);
+            Piezas.Columna(g, "Total", nameof(ServicioTramite.Conteo.Total), 80, derecha: true, negrita: true);
+            Piezas.Columna(g, "Pendientes", nameof(ServicioTramite.Conteo.Pendientes), 100, derecha: true);
+            Piezas.Columna(g, "Atendidos", nameof(ServicioTramite.Conteo.Atendidos), 100, derecha: true);
+            Piezas.Columna(g, "Vencidos", nameof(ServicioTramite.Conteo.Vencidos), 90, derecha: true);
             // 0.0 format, e.g. 4.26 → "4.3". The value is nullable, as the report lines below
             // show.
-            Piezas.Columna(g, "Días prom. de atención", nameof(ServicioTramite.Conteo.DiasPromedioAtencion), 170, "0.0", alinear: true);
+            Piezas.Columna(g, "Días prom. de atención", nameof(ServicioTramite.Conteo.DiasPromedioAtencion), 170, "0.0", derecha: true);
             g.ItemsSource = filas;
             // Caps each grid so both sections fit inside the outer ScrollViewer; a longer list
             // scrolls inside its own grid.
@@ -250,10 +250,10 @@ public sealed class TramiteModulo : ModuloPeriodo
         // El tipo es opcional: si no eligen uno, queda el tramiteo libre de siempre.
         List<TipoTramite> tipos = [new TipoTramite { Nombre = "(sin tipo)" }, .. await servicio.TiposAsync(false)];
         var f = new Ficha(Dueño, "Registrar expediente", 600, "Registrar (F12)");
-        var tipoTramite = f.Lista("Tipo de trámite", tipos, "Nombre", tipos[0], requerido: false);
+        var tipoTramite = f.Lista("Tipo de trámite", tipos, "Nombre", tipos[0]);
         var requisitosTexto = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Ui.Recurso("TintaSuave"), Margin = new Thickness(0, 4, 0, 0) };
         f.Panel.Children.Add(requisitosTexto);
-        var tipo = f.Lista("Tipo de documento", ServicioTramite.TiposDocumento, "", ServicioTramite.TiposDocumento[0], requerido: false);
+        var tipo = f.Lista("Tipo de documento", ServicioTramite.TiposDocumento, "", ServicioTramite.TiposDocumento[0]);
         var numeroDoc = f.Texto("N.º del documento (opcional)");
         var dni = f.Texto("DNI / RUC del remitente", null, 200);
         var nombre = f.Texto("Nombre o razón social del remitente *");
@@ -398,10 +398,10 @@ public sealed class TramiteModulo : ModuloPeriodo
             m.Fecha, De = m.AreaOrigen ?? "—", A = m.AreaDestino, Estado = EstadoExpediente.Nombre(m.Estado), m.Comentario,
             Usuario = m.Usuario?.Nombre ?? "", Adjunto = m.Adjunto == null ? "" : Path.GetFileName(m.Adjunto), Ruta = m.Adjunto
         }).ToList();
-        var grid = Piezas.Tabla(rowHeight: 30);
+        var grid = Piezas.Tabla(altoFila: 30);
         // nameof(Fila.Fecha) resolves to "Fecha", which is also the property name on the movement
         // rows.
-        Piezas.Columna(grid, "Fecha", nameof(Fila.Fecha), 120, formato: "dd/MM/yyyy HH:mm", alinear: false);
+        Piezas.Columna(grid, "Fecha", nameof(Fila.Fecha), 120, formato: "dd/MM/yyyy HH:mm", derecha: false);
         Piezas.Columna(grid, "De", "De", 130);
         Piezas.Columna(grid, "A", "A", 130);
         Piezas.Columna(grid, "Estado", "Estado", 100);

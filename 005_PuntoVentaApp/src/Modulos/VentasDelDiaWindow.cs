@@ -115,7 +115,7 @@ internal static class VentasDelDiaWindow
             Piezas.Accion("\uE749", "Ver / reimprimir", async (_, _) =>
             {
                 if (Sel() is { } f) await VistaTicketDialog.MostrarAsync(v, f.ComprobanteId);
-            }, "ENTER", primaria: true),
+            }, "ENTER", primario: true),
             Piezas.Accion("\uE8BD", "WhatsApp", async (_, _) =>
             {
                 if (Sel() is { } f) await Comprobantes.EnviarWhatsAppAsync(v, f.ComprobanteId);

@@ -102,12 +102,12 @@ public sealed partial class VentasModulo : UserControl, IModulo
         _ultimaVenta.Foreground = Ui.Recurso("TintaSecundaria");
 
         _grid.ItemsSource = _filas;
-        Piezas.Columna(_grid, "Cant", nameof(FilaTicket.Cantidad), 80, numerico: true, ancho: true);
+        Piezas.Columna(_grid, "Cant", nameof(FilaTicket.Cantidad), 80, derecha: true);
         Piezas.Columna(_grid, "Producto", nameof(FilaTicket.Descripcion), 0);
         Piezas.Columna(_grid, "Código", nameof(FilaTicket.Codigo), 140);
-        Piezas.Columna(_grid, "P. Unit", nameof(FilaTicket.Precio), 100, numerico: true);
-        Piezas.Columna(_grid, "Importe", nameof(FilaTicket.Importe), 110, numerico: true, ancho: true);
-        Piezas.Columna(_grid, "Stock", nameof(FilaTicket.Existencia), 80, numerico: true);
+        Piezas.Columna(_grid, "P. Unit", nameof(FilaTicket.Precio), 100, derecha: true);
+        Piezas.Columna(_grid, "Importe", nameof(FilaTicket.Importe), 110, derecha: true);
+        Piezas.Columna(_grid, "Stock", nameof(FilaTicket.Existencia), 80, derecha: true);
 
         // Los datos de detalle, en gris y con cifras alineadas: son información secundaria.
         foreach (var col in _grid.Columns.OfType<DataGridTextColumn>().Where(c => (string)c.Header is "CÓDIGO" or "STOCK"))
@@ -204,7 +204,7 @@ public sealed partial class VentasModulo : UserControl, IModulo
         // Los accesos de abajo son seguros: una ventana más o menos, sin efectos permanentes.
         Button Silencioso(string icono, string texto, string tecla, Func<Task> accion)
         {
-            var boton = Piezas.Accion(icono, texto, async (_, _) => await Ejecutar(accion), tecla, destacada: false);
+            var boton = Piezas.Accion(icono, texto, async (_, _) => await Ejecutar(accion), tecla, primario: false);
             boton.Style = (Style)Application.Current.FindResource("Silencioso");
             boton.Margin = new Thickness(0, 0, 2, 2); boton.Padding = new Thickness(6, 4, 8, 4); boton.MinHeight = 28;
             return boton;
@@ -1408,7 +1408,7 @@ public sealed partial class VentasModulo : UserControl, IModulo
                           (Carrito.Cliente is { } cli && !string.IsNullOrWhiteSpace(cli.NumDoc)
                               ? " · " + ValidadorDocumento.NombreTipo(cli.TipoDoc) + " " + cli.NumDoc : "") +
                           (detraccion is null ? ""
-                              : $" · Detracción {detraccion.Value.porcentaje:0.##}% (S/ {Numeros.Monto(Detraccion.Monto(Carrito.Totales.Total, detraccion.Value.porcentaje))})") +
+                              : $" · Detracción {detraccion.Value.Porcentaje:0.##}% (S/ {Numeros.Monto(Detraccion.Monto(Carrito.Totales.Total, detraccion.Value.Porcentaje))})") +
                           (Carrito.Referencia is not null ? $" · desde {Carrito.Referencia}" : "");
 
         // Pestañas de venta en espera (ENT-90): solo aparecen cuando hay más de una abierta.

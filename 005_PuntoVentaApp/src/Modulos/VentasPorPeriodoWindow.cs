@@ -23,10 +23,10 @@ static class VentasPorPeriodoWindow
         Piezas.Columna(grid, "Código", nameof(ServicioProductos.VentaProducto.Codigo), 130, null);
         Piezas.Columna(grid, "Producto", nameof(ServicioProductos.VentaProducto.Producto), 0);
         Piezas.Columna(grid, "Departamento", nameof(ServicioProductos.VentaProducto.Departamento), 140, null);
-        Piezas.Columna(grid, "Cantidad", nameof(ServicioProductos.VentaProducto.Cantidad), 90, "0.###", esNumero: true);
-        Piezas.Columna(grid, "Vendido", nameof(ServicioProductos.VentaProducto.Importe), 110, "#,##0.00", negrita: true, esNumero: true);
-        Piezas.Columna(grid, "Costo", nameof(ServicioProductos.VentaProducto.Costo), 100, "#,##0.00", esNumero: true);
-        Piezas.Columna(grid, "Ganancia", nameof(ServicioProductos.VentaProducto.Ganancia), 110, "#,##0.00", esNumero: true);
+        Piezas.Columna(grid, "Cantidad", nameof(ServicioProductos.VentaProducto.Cantidad), 90, "0.###", derecha: true);
+        Piezas.Columna(grid, "Vendido", nameof(ServicioProductos.VentaProducto.Importe), 110, "#,##0.00", negrita: true, derecha: true);
+        Piezas.Columna(grid, "Costo", nameof(ServicioProductos.VentaProducto.Costo), 100, "#,##0.00", derecha: true);
+        Piezas.Columna(grid, "Ganancia", nameof(ServicioProductos.VentaProducto.Ganancia), 110, "#,##0.00", derecha: true);
         var panel = new DockPanel { Margin = new Thickness(14) };
         var cabecera = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
         cabecera.Children.Add(new TextBlock { Text = "Desde ", VerticalAlignment = VerticalAlignment.Center });
