@@ -12,7 +12,7 @@ namespace PuntoVenta.App;
 internal static class BuscarProductoDialog
 {
     /// <summary>Abre la búsqueda con <paramref name="textoInicial"/> ya escrito (el término con el que entró).</summary>
-    public static ProductoVenta? Mostrar(Window owner, string textoInicial)
+    public static ProductoVenta? Mostrar(Window owner, string textoInicial = "")
     {
         var v = Ui.Ventana(owner, "Buscar producto", 860);
         var raiz = new DockPanel { Margin = new Thickness(22) };

@@ -27,7 +27,7 @@ internal static class ClienteDialog
     };
 
     /// <param name="actual">Cliente ya fijado en la venta, si lo hay, para mostrarlo.</param>
-    public static ResultadoCliente? Mostrar(Window? owner, ClienteVenta? actual)
+    public static ResultadoCliente? Mostrar(Window? owner, ClienteVenta? actual = null)
     {
         var v = Ui.Ventana(owner, "Cliente", 520);
 

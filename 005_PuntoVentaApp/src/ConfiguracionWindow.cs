@@ -568,7 +568,7 @@ public sealed class ConfiguracionWindow : Window
                 AplicarCambiosSinValidar();
                 // The BETA client uses the RUC from the Empresa tab and the credentials typed in
                 // the dialog, not the SOL user and password of this tab.
-                var cliente = ServicioPruebaSunat.ClienteBeta(Comprobantes.Http, _cfg.Ruc, credenciales.Value.usuario, credenciales.Value.clave);
+                var cliente = ServicioPruebaSunat.ClienteBeta(Comprobantes.Http, _cfg.Ruc, credenciales.Value.usuario, credenciales.Value.clave, _cfg.UrlEnvioPersonalizada);
                 var resultado = await ServicioPruebaSunat.EnviarFacturaAsync(cliente, _cfg, certificadoElegido);
                 var detalle = $"Archivo: {resultado.NombreArchivo}\nResultado: {resultado.Respuesta.Resultado}\nCódigo: {resultado.Respuesta.Codigo ?? "-"}\n{resultado.Respuesta.Mensaje}";
                 if (resultado.Respuesta.Observaciones.Count > 0) { detalle += "\nObservaciones:\n• " + string.Join("\n• ", resultado.Respuesta.Observaciones); }

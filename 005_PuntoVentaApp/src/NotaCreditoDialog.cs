@@ -314,7 +314,7 @@ internal static class NotaCreditoDialog
         // is only logged, so the cashier still gets the confirmation.
         try
         {
-            (DatosTicket tk, Comprobante c) = await Comprobantes.DatosTicketAsync(emitida.ComprobanteId);
+            (DatosTicket tk, Comprobante c) = await Comprobantes.DatosTicketAsync(emitida.ComprobanteId, false);
             TicketPartes partes = GeneradorTicket.Partes(tk, Sesion.Configuracion.ColumnasTicket);
             await Comprobantes.GuardarArchivosAsync(partes, c);
             if (Sesion.Configuracion.ImprimirAlCobrar)

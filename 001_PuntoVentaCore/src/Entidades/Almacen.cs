@@ -36,9 +36,7 @@ public static class TipoAlmacen
 public class StockAlmacen : EntidadBase
 {
     public long AlmacenId { get; set; }
-    public Almacen? Almacen { get; set; }
     public long ProductoId { get; set; }
-    public Producto? Producto { get; set; }
     [Decimales(3)] public decimal Cantidad { get; set; }
 }
 
@@ -66,7 +64,6 @@ public class TrasladoDetalle : EntidadBase
     public long TrasladoId { get; set; }
     public Traslado? Traslado { get; set; }
     public long ProductoId { get; set; }
-    public Producto? Producto { get; set; }
     public string Descripcion { get; set; } = "";
     [Decimales(3)] public decimal Cantidad { get; set; }
 }

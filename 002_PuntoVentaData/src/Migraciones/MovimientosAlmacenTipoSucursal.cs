@@ -35,8 +35,6 @@ namespace PuntoVenta.Data.Migraciones
                 nullable: false,
                 defaultValue: "deposito");
 
-            // cantidad and cantidad_resultante are stored as whole numbers, so fractional stock
-            // quantities cannot be recorded in this log.
             migrationBuilder.CreateTable(
                 name: "movimiento_almacen",
                 columns: table => new
@@ -47,29 +45,25 @@ namespace PuntoVenta.Data.Migraciones
                     fecha = table.Column<DateTime>(type: "TEXT", nullable: false),
                     almacen_id = table.Column<long>(type: "INTEGER", nullable: true),
                     producto_id = table.Column<long>(type: "INTEGER", nullable: false),
+                    descripcion = table.Column<string>(type: "TEXT", nullable: false),
                     tipo = table.Column<string>(type: "TEXT", nullable: false),
-                    referencia = table.Column<string>(type: "TEXT", nullable: false),
                     cantidad = table.Column<long>(type: "INTEGER", nullable: false),
-                    cantidad_resultante = table.Column<long>(type: "INTEGER", nullable: false),
-                    observaciones = table.Column<string>(type: "TEXT", nullable: false),
+                    costo_unitario = table.Column<long>(type: "INTEGER", nullable: false),
+                    motivo = table.Column<string>(type: "TEXT", nullable: false),
                     usuario_id = table.Column<long>(type: "INTEGER", nullable: false),
-                    created_at = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    updated_at = table.Column<DateTime>(type: "TEXT", nullable: false),
-                    updated_by = table.Column<long>(type: "INTEGER", nullable: true)
+                    creado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    actualizado_en = table.Column<DateTime>(type: "TEXT", nullable: false),
+                    creado_por = table.Column<long>(type: "INTEGER", nullable: true)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_movimiento_almacen", x => x.id);
-                    // almacen_id is nullable, so a movement may exist with no warehouse; Restrict
-                    // blocks deleting any warehouse that still has movements.
                     table.ForeignKey(
                         name: "FK_movimiento_almacen_almacen_almacen_id",
                         column: x => x.almacen_id,
                         principalTable: "almacen",
                         principalColumn: "id",
                         onDelete: ReferentialAction.Restrict);
-                    // Restrict means a product with logged movements cannot be deleted until those
-                    // rows are removed.
                     table.ForeignKey(
                         name: "FK_movimiento_almacen_producto_producto_id",
                         column: x => x.producto_id,
@@ -88,8 +82,6 @@ namespace PuntoVenta.Data.Migraciones
                 table: "movimiento_almacen",
                 column: "fecha");
 
-            // numero is unique across the whole table, not per warehouse, so two warehouses can
-            // never share a movement number; inserting a repeated value fails.
             migrationBuilder.CreateIndex(
                 name: "ix_movimiento_almacen_numero",
                 table: "movimiento_almacen",

@@ -55,7 +55,7 @@ public static class ServicioPruebaSunat
     }
 
     public static IClienteSunat ClienteBeta(HttpClient http, string ruc,
-        string usuarioBeta, string claveBeta)
+        string usuarioBeta, string claveBeta, string urlEnvioPersonalizada = "")
     {
         // Blank test credentials stop here instead of failing later at the remote service; the
         // user is trimmed but the password is passed as typed.
@@ -64,8 +64,11 @@ public static class ServicioPruebaSunat
             throw new InvalidOperationException(
                 "Escriba el usuario y la clave de prueba de SUNAT BETA.");
 
+        // The custom sending URL (an OSE), when configured, replaces the BETA address.
         return new ClienteSunat(http,
-            "https://e-beta.sunat.gob.pe/ol-ti-itcpfegem-beta/billService",
+            string.IsNullOrWhiteSpace(urlEnvioPersonalizada)
+                ? "https://e-beta.sunat.gob.pe/ol-ti-itcpfegem-beta/billService"
+                : urlEnvioPersonalizada.Trim(),
             new CredencialesSunat(ruc, usuarioBeta.Trim(), claveBeta));
     }
 

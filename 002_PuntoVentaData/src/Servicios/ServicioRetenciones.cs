@@ -12,7 +12,7 @@ namespace PuntoVenta.Data.Servicios;
 /// sobre los pagos a sus proveedores. Percepción: el agente la cobra al cliente
 /// sobre sus ventas.
 /// </summary>
-public sealed class ServicioRetenciones
+public sealed partial class ServicioRetenciones
 {
     private readonly PuntoVentaDbContext _db;
     private readonly ConfiguracionSistema _cfg;
@@ -26,7 +26,10 @@ public sealed class ServicioRetenciones
         _cfg = cfg;
     }
 
-    public string UrlServicio => _cfg.EsProduccion
+    /// <summary>La URL personalizada de envío, si está configurada, vale también aquí.</summary>
+    public string UrlServicio => !string.IsNullOrWhiteSpace(_cfg.UrlEnvioPersonalizada)
+        ? _cfg.UrlEnvioPersonalizada.Trim()
+        : _cfg.EsProduccion
         ? "https://e-factura.sunat.gob.pe/ol-ti-itemision-otroscpe-gem/billService"
         : "https://e-beta.sunat.gob.pe/ol-ti-itemision-otroscpe-gem-beta/billService";
 

@@ -235,7 +235,7 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
         // lists are only a snapshot.
         await using (var db = Sesion.NuevoContexto())
         {
-            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync();
+            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync("");
             s = await new ServicioComprasFinanzasAvanzado(db).SolicitudAsync(fila.S.Id);
         }
         // This check runs after loading, so it uses the current supplier list rather than the one
@@ -510,7 +510,7 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
         await using (var db = Sesion.NuevoContexto())
         {
             cuentas = await new ServicioFinanzas(db).CuentasAsync();
-            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync();
+            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync("");
         }
 
         // A new asset starts with today's dates, the last category in CategoriaActivoFijo.Todas

@@ -257,7 +257,7 @@ public sealed class ComprasModulo : UserControl, IModulo
             {
                 // Permission is checked before the dialog opens. The list reloads only when the
                 // dialog reports a save.
-                if (Puede() && await OrdenCompraDialog.MostrarAsync(Dueño)) await RecargarAsync();
+                if (Puede() && await OrdenCompraDialog.MostrarAsync(Dueño, null)) await RecargarAsync();
             }, null, true),
             Piezas.Accion("\uE70F", "Editar", async (_, _) =>
             {

@@ -37,7 +37,7 @@ internal static class CotizacionAcciones
         if (Sesion.Configuracion.ModoImpresion is "escpos" or "windows"
             && !string.IsNullOrWhiteSpace(Sesion.Configuracion.Impresora))
         {
-            var error = Comprobantes.Imprimir(ticket);
+            var error = Comprobantes.Imprimir(ticket, false);
             if (error != null) MessageBox.Show(owner, error, "Imprimir", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         else Process.Start(new ProcessStartInfo(pdf) { UseShellExecute = true });

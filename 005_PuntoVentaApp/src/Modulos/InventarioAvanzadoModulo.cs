@@ -197,7 +197,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         // The context is disposed before the form opens. The provider list is only read after
         // that.
         await using (var db = Sesion.NuevoContexto())
-            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync();
+            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync("");
         if (proveedores.Count == 0)
         { MessageBox.Show(Dueño, "Primero registre el proveedor en Compras → Proveedores.", Titulo); return; }
 

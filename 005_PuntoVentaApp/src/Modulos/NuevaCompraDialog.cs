@@ -87,7 +87,7 @@ internal static class NuevaCompraDialog
             {
                 // A fresh context per load, disposed at the end of the method.
                 using var db = Sesion.NuevoContexto();
-                var lista = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync();
+                var lista = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync("");
                 proveedor.ItemsSource = lista;
                 // After reloading, the list holds new objects, so the selection is found again by
                 // Id.

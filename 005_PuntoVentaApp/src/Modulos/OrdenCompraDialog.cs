@@ -21,7 +21,7 @@ internal static class OrdenCompraDialog
         // This context is disposed before the window opens. Suppliers are read only once per
         // dialog.
         await using (var db = Sesion.NuevoContexto())
-            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync();
+            proveedores = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync("");
 
         var f = Piezas.Ventana(owner,
             existente is null ? "Nueva orden de compra" : $"Editar {existente.NumeroTexto}", 980, 700);
@@ -225,13 +225,9 @@ internal static class OrdenCompraDialog
                 DateOnly? fechaEntrega = entrega.SelectedDate.HasValue ? DateOnly.FromDateTime(entrega.SelectedDate.Value) : null;
 
                 // With no order date picked, the current date in Lima is used.
-                if (existente is null)
-                    await servicio.CrearAsync(proveedorId, DateOnly.FromDateTime(fecha.SelectedDate ?? ConfiguracionRegional.AhoraLima()),
-                        fechaEntrega, condicion.Text.Trim(), nota.Text.Trim(), lineas);
-                else
-                    await servicio.EditarAsync(existente.Id, proveedorId,
-                        DateOnly.FromDateTime(fecha.SelectedDate ?? ConfiguracionRegional.AhoraLima()),
-                        fechaEntrega, condicion.Text.Trim(), nota.Text.Trim(), lineas);
+                await servicio.GuardarAsync(existente?.Id, proveedorId ?? throw new InvalidOperationException("Elija el proveedor."),
+                    DateOnly.FromDateTime(fecha.SelectedDate ?? ConfiguracionRegional.AhoraLima()),
+                    fechaEntrega, condicion.Text.Trim(), nota.Text.Trim(), lineas, Sesion.Usuario!.Id);
 
                 guardado = true;
                 f.Close();

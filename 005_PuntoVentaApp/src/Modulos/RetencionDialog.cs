@@ -24,7 +24,7 @@ internal static class RetencionDialog
         List<Proveedor> proveedores;
         try
         {
-            var lista = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync();
+            var lista = await new ServicioCompras(db, Sesion.Configuracion).ProveedoresAsync("");
             // Only suppliers whose RUC passes validation can be picked.
             proveedores = lista.Where(p => ValidadorDocumento.EsRucValido(p.Ruc)).ToList();
         }

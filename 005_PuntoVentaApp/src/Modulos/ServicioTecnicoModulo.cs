@@ -234,7 +234,7 @@ public sealed class ServicioTecnicoModulo : ModuloPeriodo
         // from Imprimir is an error message.
         if (Sesion.Configuracion.ModoImpresion == "vista")
             MessageBox.Show(Dueño, ticket.TextoCompleto, "Ticket de recepción");
-        else if (Comprobantes.Imprimir(ticket) is { } error)
+        else if (Comprobantes.Imprimir(ticket, false) is { } error)
             MessageBox.Show(Dueño, error, Titulo);
     }
 

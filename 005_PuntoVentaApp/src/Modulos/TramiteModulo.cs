@@ -1,4 +1,8 @@
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using PuntoVenta.Core.Entidades;
@@ -109,7 +113,7 @@ public sealed class TramiteModulo : ModuloPeriodo
         Piezas.Columna(grid, "Plazo (días)", nameof(TipoTramite.PlazoDias), 100, derecha: true);
         // The empty third format section hides zero, so free procedures show a blank cell, e.g. 0
         // → "" and 1500 → "1,500.00" (separators follow the culture).
-        Piezas.Columna(grid, "Costo", nameof(TipoTramite.Costo), 90, "#,##0.00;;''", alinear: true);
+        Piezas.Columna(grid, "Costo", nameof(TipoTramite.Costo), 90, "#,##0.00;;''", derecha: true);
         Piezas.Columna(grid, "Requisitos", nameof(TipoTramite.Requisitos), 0);
         Piezas.Columna(grid, "Activo", nameof(TipoTramite.Activo), 70);
         grid.ItemsSource = tipos;
@@ -274,7 +278,7 @@ public sealed class TramiteModulo : ModuloPeriodo
         var area = f.Lista("Área de destino", areas, "", areas.FirstOrDefault());
         var alta = new CheckBox { Content = "Prioridad alta", Margin = new Thickness(0, 8, 0, 0) };
         f.Panel.Children.Add(alta);
-        var limite = f.Fecha("Fecha límite de atención (opcional)");
+        var limite = f.Fecha("Fecha límite de atención (opcional)", null);
         // Eligiendo el trámite, el área inicial del TUPA y el plazo se llenan solos.
         tipoTramite.SelectionChanged += (_, _) =>
         {
