@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Markup;
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.App.Servicios;
-using PuntoVenta.App.ViewModels;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Data.Servicios;
 
@@ -55,8 +54,8 @@ public partial class App : Application
         // Licencia: se comprueba antes de mostrar el sistema. Bloqueada es no poder usarla sin activar;
         // por vencer avisa con tiempo para que nadie se quede sin poder trabajar de un día para otro.
         var lic = Licencia.Evaluar();
-        // A Vencida licence only forces the dialog once DiasRestantes is 3 or less.
-        if (lic.Estado == EstadoLicencia.Bloqueada || (lic.Estado == EstadoLicencia.Vencida && lic.DiasRestantes <= 3))
+        // A trial (Prueba) only brings up the dialog once DiasRestantes is 3 or less; it can still be continued from there.
+        if (lic.Estado == EstadoLicencia.Bloqueada || (lic.Estado == EstadoLicencia.Prueba && lic.DiasRestantes <= 3))
         {
             var abierta = new LicenciaWindow(lic).ShowDialog();
             if (abierta is not true) { Shutdown(); return; }   // sin licencia no se inicia

@@ -17,6 +17,10 @@ namespace PuntoVenta.App;
 /// </summary>
 internal static class CobroDialog
 {
+    /// <summary>Cobro de la venta: el monedero y el fiado dependen del cliente asignado (fiado solo con límite de crédito).</summary>
+    public static IReadOnlyCollection<PagoIngresado>? Cobrar(Window owner, decimal total, ClienteVenta? cliente) =>
+        Pedir(owner, total, cliente?.SaldoMonedero ?? 0, cliente is { LimiteCredito: > 0 });
+
     /// <summary>
     /// Returns the entered payments only when Enter confirms. Esc or closing the window returns
     /// null. When nothing was typed, the result is a single cash payment of the exact total.

@@ -746,7 +746,7 @@ public sealed class ConfiguracionWindow : Window
     {
         var f = new Formulario();
         f.Titulo("Envío de comprobantes por WhatsApp");
-        var proveedor = f.Combo("Forma de envío", PuntoVenta.Data.Servicios.ServicioWhatsApp.Proveedores.Select(p => (p.Codigo, p.Nombre)).ToList(), _cfg.WhatsAppProveedor, 0, 2);
+        var proveedor = f.Combo("Forma de envío", PuntoVenta.Data.Servicios.ServicioWhatsApp.Proveedores.Select(p => (p.Clave, p.Nombre)).ToList(), _cfg.WhatsAppProveedor, 0, 2);
         var pais = f.Texto("Código de país", _cfg.WhatsAppCodigoPais, 0);
         var version = f.Texto("Versión Graph API (Meta)", _cfg.WhatsAppVersionMeta, 1);
         var token = f.Clave("Token / API key", _cfg.WhatsAppToken, 0, 2);
@@ -824,7 +824,7 @@ public sealed class ConfiguracionWindow : Window
     {
         var f = new Formulario();
         f.Titulo("Consulta de DNI (RENIEC) y RUC (SUNAT)");
-        var proveedores = PuntoVenta.Data.Servicios.ServicioConsultaDocumento.Proveedores.Select(p => (p.Codigo, p.Nombre)).ToList();
+        var proveedores = PuntoVenta.Data.Servicios.ServicioConsultaDocumento.Proveedores.Select(p => (p.Valor, p.Nombre)).ToList();
         var proveedor = f.Combo("Servicio principal", proveedores, _cfg.ConsultaProveedor, 0);
         var url = f.Texto("URL base", _cfg.ConsultaUrlBase, 1);
         var token = f.Clave("Token del servicio principal", _cfg.ConsultaToken, 0, 2);

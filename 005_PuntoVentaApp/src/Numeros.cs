@@ -23,6 +23,10 @@ public static class Numeros
         return decimal.TryParse(limpio, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out valor);
     }
 
+    /// <summary>Lee un monto escrito por el usuario; si no es un número, la validación del formulario muestra el error.</summary>
+    public static decimal Leer(string? texto) =>
+        TryLeer(texto, out var valor) ? valor : throw new InvalidOperationException($"«{texto}» no es un número válido.");
+
     /// <summary>
     /// Uses the regional culture, unlike reading, so the separators depend on
     /// ConfiguracionRegional.

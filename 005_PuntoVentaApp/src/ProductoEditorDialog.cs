@@ -196,7 +196,7 @@ internal static class ProductoEditorDialog
         var pais = Tt(datos.PaisFabricacion);
         var partida = Tt(datos.PartidaArancelaria);
         var oppf = Tt(datos.CodigoOppf);
-        var vinculada = Check("Fabricado / distribuido por empresa vinculada", datos.EmpresaVinculada);
+        var vinculada = Check("Fabricado / distribuido por empresa vinculada", !string.IsNullOrEmpty(datos.EmpresaVinculada));
         var buscarDigemid = new Button
         {
             Content = "Buscar en catálogo DIGEMID…",
@@ -522,7 +522,7 @@ internal static class ProductoEditorDialog
                 copia.PaisFabricacion = pais.Text;
                 copia.PartidaArancelaria = partida.Text;
                 copia.CodigoOppf = oppf.Text;
-                copia.EmpresaVinculada = vinculada.IsChecked == true;
+                copia.EmpresaVinculada = vinculada.IsChecked == true ? "S" : null;
                 // Checked after copia is filled but before anything is stored, so a bad
                 // temperature still stops the whole save. A blank field means no temperature
                 // (null), not 0.

@@ -14,6 +14,9 @@ namespace PuntoVenta.App;
 /// </summary>
 public static class Sesion
 {
+    /// <summary>Nombre del sistema en títulos y mensajes.</summary>
+    public static string NombreSistema => Marca.Nombre;
+
     /// <summary>
     /// The derived paths below are worked out on every read, so they follow UsarCarpeta. For
     /// example, with "D:\Caja" the database is "D:\Caja\puntoventa.db".

@@ -44,11 +44,57 @@ internal static class Ui
         TextWrapping = TextWrapping.Wrap
     };
 
-    /// <summary>Etiqueta de un campo.</summary>
-    public static TextBlock Etiqueta(string texto) => new()
+    /// <summary>Etiqueta de un campo; apagada (<paramref name="muted"/>) va en la tinta suave.</summary>
+    public static TextBlock Etiqueta(string texto, bool muted = false)
+    {
+        var etiqueta = new TextBlock { Text = texto, Style = (Style)Application.Current.FindResource("Etiqueta") };
+        if (muted) etiqueta.Foreground = Recurso("TintaSuave");
+        return etiqueta;
+    }
+
+    /// <summary>Recuadro con el fondo del tema <paramref name="fondo"/> alrededor de un contenido.</summary>
+    public static Border Panel(UIElement contenido, string fondo, Thickness relleno) => new()
+    {
+        Background = Recurso(fondo),
+        CornerRadius = new CornerRadius(4),
+        Padding = relleno,
+        Child = contenido
+    };
+
+    /// <summary>Texto suelto con su tinta y tamaño; <paramref name="medium"/> lo pone en seminegrita.</summary>
+    public static TextBlock Texto(string texto, Brush tinta, double fontSize = 14, bool medium = false) => new()
     {
         Text = texto,
-        Style = (Style)Application.Current.FindResource("Etiqueta")
+        Foreground = tinta,
+        FontSize = fontSize,
+        FontWeight = medium ? FontWeights.SemiBold : FontWeights.Normal
+    };
+
+    /// <summary>Campo con su etiqueta encima.</summary>
+    public static StackPanel Campo(string etiqueta, TextBox caja)
+    {
+        var campo = new StackPanel();
+        campo.Children.Add(Etiqueta(etiqueta));
+        campo.Children.Add(caja);
+        return campo;
+    }
+
+    /// <summary>Fila de elementos uno al lado del otro.</summary>
+    public static StackPanel Apilar(params UIElement[] hijos)
+    {
+        var fila = new StackPanel { Orientation = Orientation.Horizontal };
+        foreach (var hijo in hijos) fila.Children.Add(hijo);
+        return fila;
+    }
+
+    /// <summary>Pastilla de ayuda: texto corto sobre fondo suave y bordes redondeados.</summary>
+    public static Border Pastilla(string texto) => new()
+    {
+        Background = Recurso("Superficie2"),
+        CornerRadius = new CornerRadius(10),
+        Padding = new Thickness(10, 3, 10, 3),
+        Margin = new Thickness(0, 8, 0, 0),
+        Child = new TextBlock { Text = texto, Foreground = Recurso("TintaSuave"), FontSize = 12 }
     };
 
     /// <summary>Pista de teclado bajo el formulario.</summary>

@@ -204,6 +204,24 @@ public sealed partial class UsuariosWindow : Window
         _lista.SelectedIndex = Math.Max(0, pos);
     }
 
+    /// <summary>Guarda la ficha con sus privilegios marcados; el servicio valida y devuelve el motivo si no se puede.</summary>
+    private async Task GuardarAsync()
+    {
+        _error.Visibility = Visibility.Collapsed;
+        var permisos = _permisos.Where(p => p.Value.IsChecked == true).Select(p => p.Key).ToList();
+        var clave = string.IsNullOrEmpty(_clave.Password) ? null : _clave.Password;
+        string? error;
+        await using (var db = Sesion.NuevoContexto())
+            error = await new ServicioUsuarios(db).GuardarAsync(_idActual, _nombre.Text, _usuario.Text,
+                (_rol.SelectedValue as string) ?? "", _activo.IsChecked == true, clave, permisos, Sesion.Usuario!.Id);
+        if (error is not null) { Ui.MostrarError(_error, _errorTexto, error); return; }
+
+        // A new user has no id yet here, so the reloaded list is searched by the saved user name.
+        var nombreUsuario = _usuario.Text.Trim().ToLowerInvariant();
+        await CargarAsync(_idActual);
+        if (_idActual == 0) _lista.SelectedIndex = Math.Max(0, _usuarios.FindIndex(u => u.Usuario.NombreUsuario == nombreUsuario));
+    }
+
     private void MostrarUsuario(UsuarioConPermisos u)
     {
         _idActual = u.Usuario.Id;

@@ -10,7 +10,8 @@
 // that document: code 0 when accepted, else the code and a description naming the failed check.
 // As SUNAT does, faults in the package itself (codes below 2000) come back as SOAP faults (GRE:
 // an error without CDR); rejections (2000-3999) come back inside the CDR.
-// Start: dotnet run --project stubs/SunatStandIn -- --urls http://127.0.0.1:PORT
+// Start: dotnet run --project stubs/SunatStandIn -- --urls http://127.0.0.1:PORT (Program.cs);
+// tests start it in-process with ServidorSunat.Iniciar(url).
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
@@ -26,22 +27,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace SunatStandIn;
-
-public static class Program
-{
-    public static async Task Main(string[] args)
-    {
-        var url = "http://127.0.0.1:5080";
-        for (var i = 0; i < args.Length - 1; i++)
-            if (args[i] == "--urls") url = args[i + 1].Split(';')[0];
-        using var servidor = ServidorSunat.Iniciar(url);
-        Console.WriteLine($"Stand-in de SUNAT (billService y API GRE) escuchando en {servidor.UrlBase}. Ctrl+C para terminar.");
-        var fin = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; fin.TrySetResult(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => fin.TrySetResult();
-        await fin.Task;
-    }
-}
 
 public sealed class ServidorSunat : IDisposable
 {
@@ -64,12 +49,14 @@ public sealed class ServidorSunat : IDisposable
 
     /// <summary>Documents checked, with their result, in arrival order (for whoever runs it).</summary>
     public ConcurrentQueue<string> Bitacora { get; } = new();
+    private readonly bool _eco;
 
-    private ServidorSunat(string urlBase) => UrlBase = urlBase;
+    private ServidorSunat(string urlBase, bool eco) => (UrlBase, _eco) = (urlBase, eco);
 
-    public static ServidorSunat Iniciar(string url)
+    /// <summary>Starts listening on url (http://127.0.0.1:PORT); with eco, each result is also printed.</summary>
+    public static ServidorSunat Iniciar(string url, bool eco = false)
     {
-        var s = new ServidorSunat(url.TrimEnd('/'));
+        var s = new ServidorSunat(url.TrimEnd('/'), eco);
         s._http.Prefixes.Add(s.UrlBase + "/");
         s._http.Start();
         _ = Task.Run(s.EscucharAsync);
@@ -121,7 +108,7 @@ public sealed class ServidorSunat : IDisposable
         }
         catch (Exception ex)
         {
-            try { c.Response.StatusCode = 500; Bitacora.Enqueue("Error interno: " + ex.Message); } catch { }
+            try { c.Response.StatusCode = 500; Anotar("Error interno: " + ex.Message); } catch { }
         }
         finally
         {
@@ -202,9 +189,15 @@ public sealed class ServidorSunat : IDisposable
         return new Resultado(codigo, descripcion, d, null);
     }
 
+    private void Anotar(string texto)
+    {
+        Bitacora.Enqueue(texto);
+        if (_eco) Console.WriteLine(texto);
+    }
+
     private Resultado Falla(string codigo, string descripcion)
     {
-        Bitacora.Enqueue($"falla {codigo}: {descripcion}");
+        Anotar($"falla {codigo}: {descripcion}");
         return new Resultado(codigo, descripcion, null, null);
     }
 
@@ -353,7 +346,7 @@ public sealed class ServidorSunat : IDisposable
     private Resultado ConCdr(Resultado r, string? urlConsulta = null)
     {
         if (r.Doc is null) return r;
-        Bitacora.Enqueue($"{r.Doc.NombreBase}: {r.Codigo} {r.Descripcion}");
+        Anotar($"{r.Doc.NombreBase}: {r.Codigo} {r.Descripcion}");
         return r with { Cdr = Cdr(r.Doc, r.Codigo, r.Descripcion, urlConsulta) };
     }
 
@@ -516,7 +509,7 @@ public sealed class ServidorSunat : IDisposable
 
     private (int, string, string) ErrorGre(int estado, string codigo, string mensaje)
     {
-        Bitacora.Enqueue($"falla {codigo}: {mensaje}");
+        Anotar($"falla {codigo}: {mensaje}");
         return Json(estado, new JsonObject
         {
             ["cod"] = codigo,

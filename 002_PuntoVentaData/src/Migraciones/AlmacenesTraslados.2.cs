@@ -47,18 +47,6 @@ namespace PuntoVenta.Data.Migraciones
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_stock_almacen", x => x.id);
-                    table.ForeignKey(
-                        name: "FK_stock_almacen_almacen_almacen_id",
-                        column: x => x.almacen_id,
-                        principalTable: "almacen",
-                        principalColumn: "id",
-                        onDelete: ReferentialAction.Restrict);
-                    table.ForeignKey(
-                        name: "FK_stock_almacen_producto_producto_id",
-                        column: x => x.producto_id,
-                        principalTable: "producto",
-                        principalColumn: "id",
-                        onDelete: ReferentialAction.Restrict);
                 });
 
             migrationBuilder.CreateTable(
@@ -112,12 +100,6 @@ namespace PuntoVenta.Data.Migraciones
                 {
                     table.PrimaryKey("PK_traslado_detalle", x => x.id);
                     table.ForeignKey(
-                        name: "FK_traslado_detalle_producto_producto_id",
-                        column: x => x.producto_id,
-                        principalTable: "producto",
-                        principalColumn: "id",
-                        onDelete: ReferentialAction.Restrict);
-                    table.ForeignKey(
                         name: "FK_traslado_detalle_traslado_traslado_id",
                         column: x => x.traslado_id,
                         principalTable: "traslado",
@@ -138,11 +120,6 @@ namespace PuntoVenta.Data.Migraciones
                 unique: true);
 
             migrationBuilder.CreateIndex(
-                name: "ix_stock_almacen_producto_id",
-                table: "stock_almacen",
-                column: "producto_id");
-
-            migrationBuilder.CreateIndex(
                 name: "ix_traslado_destino_id",
                 table: "traslado",
                 column: "destino_id");
@@ -157,11 +134,6 @@ namespace PuntoVenta.Data.Migraciones
                 name: "ix_traslado_origen_id",
                 table: "traslado",
                 column: "origen_id");
-
-            migrationBuilder.CreateIndex(
-                name: "ix_traslado_detalle_producto_id",
-                table: "traslado_detalle",
-                column: "producto_id");
 
             migrationBuilder.CreateIndex(
                 name: "ix_traslado_detalle_traslado_id",

@@ -4818,9 +4818,6 @@ namespace PuntoVenta.Data.Migraciones
 
                     b.HasKey("Id");
 
-                    b.HasIndex("ProductoId")
-                        .HasDatabaseName("ix_stock_almacen_producto_id");
-
                     b.HasIndex("AlmacenId", "ProductoId")
                         .IsUnique()
                         .HasDatabaseName("ix_stock_almacen_almacen_id_producto_id");
@@ -5151,9 +5148,6 @@ namespace PuntoVenta.Data.Migraciones
                         .HasColumnName("traslado_id");
 
                     b.HasKey("Id");
-
-                    b.HasIndex("ProductoId")
-                        .HasDatabaseName("ix_traslado_detalle_producto_id");
 
                     b.HasIndex("TrasladoId")
                         .HasDatabaseName("ix_traslado_detalle_traslado_id");
@@ -6231,25 +6225,6 @@ namespace PuntoVenta.Data.Migraciones
                     b.Navigation("ResumenSunat");
                 });
 
-            modelBuilder.Entity("PuntoVenta.Core.Entidades.StockAlmacen", b =>
-                {
-                    b.HasOne("PuntoVenta.Core.Entidades.Almacen", "Almacen")
-                        .WithMany()
-                        .HasForeignKey("AlmacenId")
-                        .OnDelete(DeleteBehavior.Restrict)
-                        .IsRequired();
-
-                    b.HasOne("PuntoVenta.Core.Entidades.Producto", "Producto")
-                        .WithMany()
-                        .HasForeignKey("ProductoId")
-                        .OnDelete(DeleteBehavior.Restrict)
-                        .IsRequired();
-
-                    b.Navigation("Almacen");
-
-                    b.Navigation("Producto");
-                });
-
             modelBuilder.Entity("PuntoVenta.Core.Entidades.Suscripcion", b =>
                 {
                     b.HasOne("PuntoVenta.Core.Entidades.Cliente", "Cliente")
@@ -6299,19 +6274,11 @@ namespace PuntoVenta.Data.Migraciones
 
             modelBuilder.Entity("PuntoVenta.Core.Entidades.TrasladoDetalle", b =>
                 {
-                    b.HasOne("PuntoVenta.Core.Entidades.Producto", "Producto")
-                        .WithMany()
-                        .HasForeignKey("ProductoId")
-                        .OnDelete(DeleteBehavior.Restrict)
-                        .IsRequired();
-
                     b.HasOne("PuntoVenta.Core.Entidades.Traslado", "Traslado")
                         .WithMany("Detalles")
                         .HasForeignKey("TrasladoId")
                         .OnDelete(DeleteBehavior.Restrict)
                         .IsRequired();
-
-                    b.Navigation("Producto");
 
                     b.Navigation("Traslado");
                 });

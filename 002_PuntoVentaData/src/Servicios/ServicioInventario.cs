@@ -131,10 +131,13 @@ public sealed class ServicioInventario(PuntoVentaDbContext db)
                                .ToDictionaryAsync(u => u.Id, u => u.NombreUsuario, ct);
         return movimientos.Select(k => new FilaMovimiento(
             k.Fecha, k.Producto?.Nombre ?? "", k.Tipo, k.Cantidad, k.SaldoCantidad,
-            // Short kinds ("venta") carry their document id; longer texts already describe it.
-            k.ReferenciaTipo is { } r && k.ReferenciaId is { } rid && !r.Contains(' ') && r != "stock_inicial" ? $"{r} #{rid}" : k.ReferenciaTipo,
+            Referencia(k),
             k.CreadoPor is { } u ? usuarios.GetValueOrDefault(u, "") : "")).ToList();
     }
+
+    /// <summary>Short kinds ("venta") carry their document id; longer texts already describe it.</summary>
+    internal static string? Referencia(Kardex k) =>
+        k.ReferenciaTipo is { } r && k.ReferenciaId is { } rid && !r.Contains(' ') && r != "stock_inicial" ? $"{r} #{rid}" : k.ReferenciaTipo;
 
     /// <summary>
     /// Pone a cada producto con inventario el stock que da la suma de su kardex y devuelve los que cambiaron.

@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using PuntoVenta.App.Dialogos;
-using PuntoVenta.App.Ui;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Data;

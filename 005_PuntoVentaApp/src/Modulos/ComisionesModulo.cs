@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.Core.Entidades;
-using PuntoVenta.Core.Lectores;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Reportes;
 using PuntoVenta.Data.Servicios;
@@ -156,16 +155,11 @@ public sealed class ComisionesModulo : ModuloPeriodo
         {
             try
             {
-                // The liquidation carries the period and the net sales base from the selected row;
-                // no commission amount is set here.
-                var liq = new LiquidacionComision
-                {
-                    UsuarioId = fila.UsuarioId, Desde = Desde, Hasta = Hasta,
-                    BaseVentas = fila.VentasNetas, PorcentajeAplicado = 0
-                };
+                // The liquidation covers the selected seller and the period on screen; the service
+                // works out the base and the commission.
                 await using var db = Sesion.NuevoContexto();
-                await new ServicioComisiones(db).LiquidarAsync(liq,
-                    Sesion.Usuario.Id, (cuenta.SelectedItem as CuentaFinanciera)?.Id);
+                await new ServicioComisiones(db).LiquidarAsync(fila.UsuarioId, Desde, Hasta,
+                    (cuenta.SelectedItem as CuentaFinanciera)?.Id, Sesion.Usuario.Id);
                 ventana.DialogResult = true;
             }
             catch (InvalidOperationException ex) { Ui.MostrarError(error, errorTexto, ex.Message); }

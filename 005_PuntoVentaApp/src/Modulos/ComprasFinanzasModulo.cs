@@ -184,11 +184,12 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
             var items = filas.Select(x =>
             {
                 decimal.TryParse(x.Cantidad, out var c);
-                return new ItemSolicitudCotizacion(x.ProductoId, c);
+                return new LineaSolicitudIngresada(x.ProductoId, c);
             }).ToList();
             await using var db = Sesion.NuevoContexto();
             await new ServicioComprasFinanzasAvanzado(db).CrearSolicitudAsync(
-                Sesion.Usuario.Id, limite.SelectedDate, items, nota.Text);
+                DateOnly.FromDateTime(Core.Peru.ConfiguracionRegional.AhoraLima()),
+                limite.SelectedDate is { } l ? DateOnly.FromDateTime(l) : null, nota.Text, items, Sesion.Usuario.Id);
             return true;
         }, nota))
             return;
@@ -205,7 +206,7 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
         var s = await new ServicioComprasFinanzasAvanzado(db).SolicitudAsync(fila.S.Id);
         await Exportador.GuardarAsync(
             Dueño,
-            ServicioComprasFinanzasAvanzado.TablaSolicitud(s, Sesion.Configuracion.RazonSocial + " · RUC " + Sesion.Configuracion.Ruc));
+            ServicioComprasFinanzasAvanzado.TablaSolicitud(s, Sesion.Configuracion.RazonSocial + " · RUC " + Sesion.Configuracion.Ruc), excel: false);
     }
 
     /// <summary>Registra la cotización que mandó un proveedor: el precio de cada producto de la solicitud.</summary>
@@ -620,7 +621,7 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
         {
             await using var db = Sesion.NuevoContexto();
             await new ServicioComprasFinanzasAvanzado(db).DarDeBajaAsync(
-                x.F.Activo.Id, motivo.Text, DateOnly.FromDateTime(fecha.SelectedDate ?? DateTime.Today), Sesion.Usuario.Id);
+                x.F.Activo.Id, DateOnly.FromDateTime(fecha.SelectedDate ?? DateTime.Today), motivo.Text);
             return true;
         }, motivo))
             await Vista();
@@ -774,11 +775,14 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
             if (!int.TryParse(cuotas.Text.Trim(), out var n)) throw new InvalidOperationException("Número de cuotas no válido.");
             if (!Numeros.TryLeer(cargo.Text, out var c)) throw new InvalidOperationException("Cargo no válido.");
             await using var dbg = Sesion.NuevoContexto();
-            await new ServicioComprasFinanzasAvanzado(dbg).RegistrarPrestamoAsync(
-                entidad.Text, numero.Text, ((CuentaFinanciera)cuenta.SelectedItem!).Id, m, t, n,
-                DateOnly.FromDateTime(desembolso.SelectedDate ?? DateTime.Today),
-                DateOnly.FromDateTime(primera.SelectedDate ?? DateTime.Today.AddMonths(1)),
-                c, descripcion.Text, Sesion.Usuario.Id, registrarDesembolso: registrar.IsChecked == true);
+            await new ServicioComprasFinanzasAvanzado(dbg).RegistrarPrestamoAsync(new PrestamoBancario
+            {
+                Entidad = entidad.Text, NumeroCredito = numero.Text, CuentaId = ((CuentaFinanciera)cuenta.SelectedItem!).Id,
+                Monto = m, Tea = t, NumeroCuotas = n,
+                FechaDesembolso = DateOnly.FromDateTime(desembolso.SelectedDate ?? DateTime.Today),
+                PrimerVencimiento = DateOnly.FromDateTime(primera.SelectedDate ?? DateTime.Today.AddMonths(1)),
+                CargoFijoCuota = c, Descripcion = descripcion.Text,
+            }, registrarDesembolso: registrar.IsChecked == true, Sesion.Usuario.Id);
             return true;
         }, entidad))
             await Vista();
@@ -852,7 +856,7 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
             if (grid.SelectedItem is not FilaCuota c || c.C.Pagada) return true;
             await using var dbg = Sesion.NuevoContexto();
             await new ServicioComprasFinanzasAvanzado(dbg).PagarCuotaAsync(
-                fila.P.Id, c.C.Numero, ((CuentaFinanciera)cuenta.SelectedItem!).Id,
+                c.C.Id, ((CuentaFinanciera)cuenta.SelectedItem!).Id,
                 DateOnly.FromDateTime(fecha.SelectedDate ?? DateTime.Today), referencia.Text, Sesion.Usuario.Id);
             return true;
         }))

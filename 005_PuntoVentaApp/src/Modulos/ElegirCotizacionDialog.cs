@@ -51,8 +51,8 @@ internal static class ElegirCotizacionDialog
             // time zone.
             var hoy = DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima());
             await using PuntoVentaDbContext db = Sesion.NuevoContexto();
-            grid.ItemsSource = await new ServicioCotizaciones(db).ListarAsync(
-                                                        buscar: buscar.Text, estado: "abierta",
+            grid.ItemsSource = await new ServicioCotizaciones(db).ListarAsync(tipo: null,
+                                                        texto: buscar.Text, estado: "abierta",
                                                         desde: hoy.AddDays(-90), hasta: hoy);
             // Preselecting the first row lets Enter load it right after typing.
             if (grid.Items.Count > 0) grid.SelectedIndex = 0;

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PuntoVenta.Core.Modelos;
-using PuntoVenta.Core.Repositorios;
 
 namespace PuntoVenta.App.Modulos;
 

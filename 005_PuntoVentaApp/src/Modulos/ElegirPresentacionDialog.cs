@@ -1,5 +1,4 @@
 using System.Windows;
-using PuntoVenta.App.Controles;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Ventas;
 using PuntoVenta.Data.Servicios;

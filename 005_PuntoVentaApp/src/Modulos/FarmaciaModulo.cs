@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PuntoVenta.App.Ventas;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Reportes;

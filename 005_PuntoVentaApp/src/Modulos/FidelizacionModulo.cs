@@ -103,7 +103,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
             Piezas.Accion("\uE8FD", "Historial", async (_, _) => await HistorialAsync()));
         // The report is dated with the current Lima date.
         Tabla_ = new TablaReporte("Puntos y monedero de clientes", ConfiguracionRegional.AhoraLima().ToString("dd/MM/yyyy"),
-            new[] { new ColumnaReporte("Documento"), new ColumnaReporte("Cliente", width: 2), new ColumnaReporte("Puntos", TipoDato.Cantidad),
+            new[] { new ColumnaReporte("Documento"), new ColumnaReporte("Cliente", Ancho: 2), new ColumnaReporte("Puntos", TipoDato.Cantidad),
                 new ColumnaReporte("Monedero", TipoDato.Moneda) });
         foreach (var c in clientes)
             Tabla_.Agregar(c.Documento, c.Nombre, c.Puntos, c.Monedero);
@@ -184,7 +184,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         await using var db = Sesion.NuevoContexto();
         var movimientos = await Servicio(db).HistorialAsync(fila.C.Id);
         var tabla = new TablaReporte("Historial de " + fila.Nombre, $"Puntos {fila.Puntos} · Monedero S/ {fila.Monedero:0.00}",
-            new[] { new ColumnaReporte("Fecha", TipoDato.FechaHora), new ColumnaReporte("Movimiento"), new ColumnaReporte("Detalle", width: 2),
+            new[] { new ColumnaReporte("Fecha", TipoDato.FechaHora), new ColumnaReporte("Movimiento"), new ColumnaReporte("Detalle", Ancho: 2),
                 new ColumnaReporte("Puntos", TipoDato.Cantidad), new ColumnaReporte("Monedero", TipoDato.Moneda) });
         // The tuple items follow the column order: date, movement, detail, points, wallet.
         foreach (var m in movimientos) tabla.Agregar(m.Item1, m.Item2, m.Item3, m.Item4, m.Item5);
@@ -341,7 +341,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         _grid.ItemsSource = filas;
         Contenido.Content = ConPie(_grid,
             Piezas.Accion("\uE710", "Vender tarjeta de regalo", async (_, _) => await EmitirTarjetaAsync(), primario: true));
-        Tabla_ = new TablaReporte("Tarjetas de regalo", "", new[] { new ColumnaReporte("Código"), new ColumnaReporte("Emitida", TipoDato.FechaHora), new ColumnaReporte("Monto", TipoDato.Moneda), new ColumnaReporte("Vence"), new ColumnaReporte("Estado"), new ColumnaReporte("Cliente", width: 2) });
+        Tabla_ = new TablaReporte("Tarjetas de regalo", "", new[] { new ColumnaReporte("Código"), new ColumnaReporte("Emitida", TipoDato.FechaHora), new ColumnaReporte("Monto", TipoDato.Moneda), new ColumnaReporte("Vence"), new ColumnaReporte("Estado"), new ColumnaReporte("Cliente", Ancho: 2) });
         foreach (var t in filas) Tabla_.Agregar(t.Codigo, t.EmitidaEn, t.Monto, t.Vence, t.Estado, t.Cliente);
     }
 
@@ -404,7 +404,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
                 : _grid,
             Piezas.Accion("\uE8C7", "Liquidar (pagar bono)", async (_, _) => await LiquidarAsync(), primario: true));
         Tabla_ = new TablaReporte("Puntos de vendedores", Periodo,
-            new[] { new ColumnaReporte("Vendedor", width: 1.5), new ColumnaReporte("Unidades", TipoDato.Decimal2),
+            new[] { new ColumnaReporte("Vendedor", Ancho: 1.5), new ColumnaReporte("Unidades", TipoDato.Decimal2),
                 new ColumnaReporte("Puntos", TipoDato.Decimal2), new ColumnaReporte("Bono", TipoDato.Moneda),
                 new ColumnaReporte("Liquidado", TipoDato.Moneda), new ColumnaReporte("Por pagar", TipoDato.Moneda) });
         foreach (var f in filas)
@@ -511,7 +511,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         grid.ItemsSource = filas;
         Contenido.Content = grid;
         Tabla_ = new TablaReporte("Liquidaciones de bonos", "Últimas 300",
-            new[] { new ColumnaReporte("Pagada", TipoDato.FechaHora), new ColumnaReporte("Vendedor", width: 1.5),
+            new[] { new ColumnaReporte("Pagada", TipoDato.FechaHora), new ColumnaReporte("Vendedor", Ancho: 1.5),
                 new ColumnaReporte("Periodo"), new ColumnaReporte("Puntos", TipoDato.Decimal2), new ColumnaReporte("Monto", TipoDato.Moneda) });
         foreach (var f in filas) Tabla_.Agregar(f.PagadaEn, f.Vendedor, f.Periodo, f.Puntos, f.Monto);
     }

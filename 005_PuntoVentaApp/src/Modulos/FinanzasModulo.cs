@@ -67,7 +67,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
             Piezas.Accion("\uE896", "Ingreso", async (_, _) => await MovimientoManualAsync("ingreso"), tecla: "CTRL+I"),
             Piezas.Accion("\uE898", "Egreso", async (_, _) => await MovimientoManualAsync("egreso"), tecla: "CTRL+E"),
             Piezas.Accion("\uE8AB", "Transferencia", async (_, _) => await TransferenciaAsync(), tecla: "CTRL+T"),
-            Piezas.Accion("\uE74E", "Excel", async (_, _) => { if (_tabla is not null) await Exportador.GuardarAsync(Dueño, _tabla); }));
+            Piezas.Accion("\uE74E", "Excel", async (_, _) => { if (_tabla is not null) await Exportador.GuardarAsync(Dueño, _tabla, excel: true); }));
         DockPanel.SetDock(acciones, Dock.Top);
         raiz.Children.Add(acciones);
 
@@ -281,7 +281,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
 
         _tabla = new TablaReporte("Saldos de cuentas", $"Al {Hasta:dd/MM/yyyy} (generado {al:dd/MM/yyyy HH:mm})",
         [
-            new ColumnaReporte("Cuenta", Anchura: 1.5),
+            new ColumnaReporte("Cuenta", Ancho: 1.5),
             new ColumnaReporte("Tipo"),
             new ColumnaReporte("Banco"),
             new ColumnaReporte("Número"),
@@ -488,7 +488,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
             new ColumnaReporte("Fecha", TipoDato.FechaHora),
             new ColumnaReporte("Origen"),
             new ColumnaReporte("Categoría"),
-            new ColumnaReporte("Concepto", Anchura: 2),
+            new ColumnaReporte("Concepto", Ancho: 2),
             new ColumnaReporte("Ingreso", TipoDato.Monto),
             new ColumnaReporte("Egreso", TipoDato.Monto),
             new ColumnaReporte("Saldo", TipoDato.Monto),
@@ -775,7 +775,7 @@ public sealed class FinanzasModulo : UserControl, IModulo
         _contenido.Content = dock;
         _tabla = new TablaReporte("Flujo de caja", $"Del {Desde:dd/MM/yyyy} al {Hasta:dd/MM/yyyy}",
         [
-            new ColumnaReporte("Tipo"), new ColumnaReporte("Categoría", Anchura: 2), new ColumnaReporte("Monto", TipoDato.Monto),
+            new ColumnaReporte("Tipo"), new ColumnaReporte("Categoría", Ancho: 2), new ColumnaReporte("Monto", TipoDato.Monto),
         ]);
         foreach (var f in flujo.Ingresos) _tabla.Agregar("Ingreso", f.Categoria, f.Monto);
         // Egresos go out negative here while the screen shows them positive, so the exported

@@ -82,7 +82,7 @@ internal static class GastoDialog
                     categoria.Text, importe, (string?)medio.SelectedValue,
                     desdeCaja: desdeCaja.IsChecked == true && desdeCaja.IsEnabled,
                     cajaSesionId: Sesion.CajaSesionId,
-                    descripcion: descripcion.Text, comprobanteTexto: comprobante.Text,
+                    descripcion: descripcion.Text, comprobante: comprobante.Text, proveedorId: null,
                     usuarioId: Sesion.Usuario.Id);
                 // The drawer opens only when the saved expense actually got a till session, not
                 // merely because the box was checked.

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PuntoVenta.Core.Clientes;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Ventas;
@@ -183,7 +182,7 @@ public sealed class HotelModulo : UserControl, IModulo
 
         if (r.Actual is { } activa)
         {
-            PendienteEstadia pendiente = ServicioHotel.Pendiente(activa);
+            PendienteEstadia pendiente = ServicioHotel.Pendiente(activa, previstas: false);
             w.Children.Add(new TextBlock { Text = activa.HuespedNombre, FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis });
             w.Children.Add(new TextBlock
             {
@@ -523,7 +522,7 @@ public sealed class HotelModulo : UserControl, IModulo
     {
         await using PuntoVentaDbContext db = Sesion.NuevoContexto();
         // Inactive rooms are included so they can be reactivated from here.
-        List<Habitacion> habitaciones = await new ServicioHotel(db).HabitacionesAsync(conInactivas: true);
+        List<Habitacion> habitaciones = await new ServicioHotel(db).HabitacionesAsync(incluirInactivas: true);
         DataGrid grid = Piezas.Tabla(34, 13.5);
         Piezas.Columna(grid, "Número", nameof(Habitacion.Numero), 90);
         Piezas.Columna(grid, "Tipo", nameof(Habitacion.Tipo), 140);

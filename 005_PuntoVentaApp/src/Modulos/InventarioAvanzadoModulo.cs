@@ -101,8 +101,8 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
             Piezas.Accion("\uE74D", "Eliminar serie", async (_, _) => await EliminarSerieAsync()));
         // This list is not tied to a period, so the report header carries the print time instead.
         Tabla_ = new TablaReporte("Series / IMEI", DateTime.Now.ToString("dd/MM/yyyy HH:mm"),
-            new[] { new ColumnaReporte("Producto", peso: 2), new ColumnaReporte("Serie", peso: 1), new ColumnaReporte("Estado", peso: 1),
-                new ColumnaReporte("Ingreso", peso: 1), new ColumnaReporte("Venta"), new ColumnaReporte("Nota") });
+            new[] { new ColumnaReporte("Producto", Ancho: 2), new ColumnaReporte("Serie", Ancho: 1), new ColumnaReporte("Estado", Ancho: 1),
+                new ColumnaReporte("Ingreso", Ancho: 1), new ColumnaReporte("Venta"), new ColumnaReporte("Nota") });
         foreach (var fila in series)
             Tabla_.Agregar(fila.Producto, fila.Numero, fila.Estado, fila.S.FechaIngreso.ToString("dd/MM/yyyy"), fila.Venta, fila.Nota);
     }
@@ -181,8 +181,8 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
             Piezas.Accion("\uE898", "Nueva devolución", async (_, _) => await NuevaDevolucionAsync(), "INS", primario: true),
             Piezas.Accion("\uE8A5", "Registrar nota de crédito del proveedor", async (_, _) => await NotaCreditoAsync()));
         Tabla_ = new TablaReporte("Devoluciones a proveedor", Periodo,
-            new[] { new ColumnaReporte("Número", peso: 1), new ColumnaReporte("Fecha", TipoDato.Fecha), new ColumnaReporte("Proveedor", peso: 1.5),
-                new ColumnaReporte("Compra"), new ColumnaReporte("Detalle", peso: 2.5), new ColumnaReporte("Motivo"),
+            new[] { new ColumnaReporte("Número", Ancho: 1), new ColumnaReporte("Fecha", TipoDato.Fecha), new ColumnaReporte("Proveedor", Ancho: 1.5),
+                new ColumnaReporte("Compra"), new ColumnaReporte("Detalle", Ancho: 2.5), new ColumnaReporte("Motivo"),
                 new ColumnaReporte("Total", TipoDato.Moneda), new ColumnaReporte("N. crédito") });
         foreach (var d in devoluciones)
             Tabla_.Agregar(d.Numero, d.Fecha, d.Proveedor, d.Compra, d.Detalle, d.Motivo, d.Total, d.NotaCredito);
@@ -318,7 +318,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         // The shared search box doubles as the product filter here.
         var filas = await new ServicioInventarioAvanzado(db).ResumenValorizadoAsync(Desde, Hasta, _buscar.Text);
         var tabla = new TablaReporte("Kardex valorizado (costo promedio)", Periodo,
-            new[] { new ColumnaReporte("Código"), new ColumnaReporte("Producto", peso: 2.5), new ColumnaReporte("Und."),
+            new[] { new ColumnaReporte("Código"), new ColumnaReporte("Producto", Ancho: 2.5), new ColumnaReporte("Und."),
                 new ColumnaReporte("Inicial cant.", TipoDato.Cantidad), new ColumnaReporte("Inicial S/", TipoDato.Moneda),
                 new ColumnaReporte("Entradas cant.", TipoDato.Cantidad), new ColumnaReporte("Entradas S/", TipoDato.Moneda),
                 new ColumnaReporte("Salidas cant.", TipoDato.Cantidad), new ColumnaReporte("Salidas S/", TipoDato.Moneda),
@@ -364,7 +364,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         await using var db = Sesion.NuevoContexto();
         var mov = await new ServicioInventarioAvanzado(db).DetalleValorizadoAsync(fila.ProductoId, Desde, Hasta);
         var tabla = new TablaReporte($"Kardex valorizado · {fila.Producto}", Periodo,
-            new[] { new ColumnaReporte("Fecha", TipoDato.Fecha), new ColumnaReporte("Operación", peso: 1.3), new ColumnaReporte("Referencia"),
+            new[] { new ColumnaReporte("Fecha", TipoDato.Fecha), new ColumnaReporte("Operación", Ancho: 1.3), new ColumnaReporte("Referencia"),
                 new ColumnaReporte("Ent. cant.", TipoDato.Cantidad), new ColumnaReporte("Ent. costo", TipoDato.Moneda), new ColumnaReporte("Ent. S/", TipoDato.Moneda),
                 new ColumnaReporte("Sal. cant.", TipoDato.Cantidad), new ColumnaReporte("Sal. costo", TipoDato.Moneda), new ColumnaReporte("Sal. S/", TipoDato.Moneda),
                 new ColumnaReporte("Saldo cant.", TipoDato.Cantidad), new ColumnaReporte("Saldo costo", TipoDato.Moneda), new ColumnaReporte("Saldo S/", TipoDato.Moneda) });
@@ -391,7 +391,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
             Piezas.Accion("\uE70F", "Editar", async (_, _) => { if (_grid.SelectedItem is FilaTipo f) await TipoAsync(f.T); }));
         Tabla_ = new TablaReporte("Tipos de clientes", DateTime.Now.ToString("dd/MM/yyyy"), new[]
         {
-            new ColumnaReporte("Tipo"), new ColumnaReporte("Descripción", peso: 2), new ColumnaReporte("Clientes", TipoDato.Numero, 1), new ColumnaReporte("Activo"),
+            new ColumnaReporte("Tipo"), new ColumnaReporte("Descripción", Ancho: 2), new ColumnaReporte("Clientes", TipoDato.Numero, 1), new ColumnaReporte("Activo"),
         });
         foreach (var f in tipos) Tabla_.Agregar(f.Nombre, f.Descripcion, f.Clientes, f.Activo);
     }

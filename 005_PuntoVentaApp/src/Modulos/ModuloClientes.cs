@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Data.Servicios;
-using static PuntoVenta.App.Piezas;
+using static PuntoVenta.App.Modulos.Piezas;
 
 namespace PuntoVenta.App.Modulos;
 

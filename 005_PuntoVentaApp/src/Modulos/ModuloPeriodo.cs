@@ -7,7 +7,7 @@ namespace PuntoVenta.App.Modulos;
 
 /// <summary>
 /// Plantilla de un módulo de informes por periodo: el rango de fechas, el cambio de
-/// vista (Ctrl+1..9 o los botones) y la barra de acciones con exportación llegan de serie.
+/// vista (Alt+1..9 o los botones) y la barra de acciones con exportación llegan de serie.
 /// Un módulo solo declara sus vistas.
 /// </summary>
 public abstract class ModuloPeriodo : UserControl, IModulo
@@ -92,7 +92,7 @@ public abstract class ModuloPeriodo : UserControl, IModulo
         acciones.Add(Piezas.Accion("\uE74E", "Excel", async (_, _) =>
         {
             // Does nothing until a view has set Tabla_.
-            if (Tabla_ != null) await Exportador.GuardarAsync(Dueño!, Tabla_);
+            if (Tabla_ != null) await Exportador.GuardarAsync(Dueño!, Tabla_, excel: true);
         }));
         acciones.Add(Piezas.Accion("\uE8A5", "PDF", async (_, _) =>
         {
@@ -155,11 +155,11 @@ public abstract class ModuloPeriodo : UserControl, IModulo
 
     public virtual async Task<bool> TeclaAsync(Key tecla, ModifierKeys mod)
     {
-        // HasFlag also accepts Ctrl combined with Shift or Alt.
-        if (!mod.HasFlag(ModifierKeys.Control)) return false;
+        // Alt+digit, as the buttons and the sidebar send it. HasFlag also accepts Alt combined with Shift or Ctrl.
+        if (!mod.HasFlag(ModifierKeys.Alt)) return false;
 
-        // D1..D9 and NumPad1..9 map to positions 0..8, so Ctrl+3 opens the third view; views past
-        // the ninth have no shortcut.
+        // D1..D9 and NumPad1..9 map to positions 0..8; views past
+        // the ninth have no shortcut. Alt+3 opens the third view.
         var pos = tecla switch
         {
             >= Key.D1 and <= Key.D9 => tecla - Key.D1,

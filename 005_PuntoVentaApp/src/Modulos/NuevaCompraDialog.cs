@@ -4,13 +4,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.EntityFrameworkCore;
-using PuntoVenta.App.UI;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Ventas;
 using PuntoVenta.Core.Texto;
 using PuntoVenta.Data.Servicios;
-using PuntoVenta.Core.Facturacion;
 
 namespace PuntoVenta.App.Modulos;
 
@@ -394,7 +392,7 @@ internal static class NuevaCompraDialog
                         filas.Select(f => new LineaCompraIngresada(f.Producto.Id, f.Cantidad, f.Costo, f.Lote, f.Vencimiento)).ToList(), pagado,
                         (string?)medio.SelectedValue, desdeCaja.IsChecked == true && desdeCaja.IsEnabled,
                         Sesion.CajaSesionId, nota.Text, Sesion.Usuario.Id,
-                        compraDeOrdenId: desdeOrden?.Id);          // La precarga de la orden: con su número en la compra
+                        ordenCompraId: desdeOrden?.Id);          // La precarga de la orden: con su número en la compra
                     guardado = true;
                     MessageBox.Show(v, "Compra registrada. El inventario y los costos ya están actualizados.",
                         v.Title, MessageBoxButton.OK, MessageBoxImage.Information);

@@ -4,6 +4,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using PuntoVenta.Data.Servicios;
 
 namespace PuntoVenta.App.Modulos;
 
@@ -324,6 +325,13 @@ internal static class Piezas
             MinWidth = 190,
             Child = panel
         };
+    }
+
+    /// <summary>Llena la grilla con las ventas del día indicado (filas <see cref="VentaDelDia"/>).</summary>
+    public static async Task CargarAsync(DataGrid grid, DateTime dia)
+    {
+        await using var db = Sesion.NuevoContexto();
+        grid.ItemsSource = await new ServicioVentas(db).VentasDelDiaAsync(DateOnly.FromDateTime(dia));
     }
 
     /// <summary>Crea una ventana modal de alto fijo, limitada al área de trabajo y redimensionable.</summary>

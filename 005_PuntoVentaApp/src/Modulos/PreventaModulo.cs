@@ -9,7 +9,6 @@ using PuntoVenta.Core.Reportes;
 using PuntoVenta.Core.Ventas;
 using PuntoVenta.Data;
 using PuntoVenta.Data.Servicios;
-using Numeros = PuntoVenta.Core.Numeros;
 
 namespace PuntoVenta.App.Modulos;
 
@@ -150,8 +149,8 @@ public sealed class PreventaModulo : ModuloPeriodo
 
         Tabla_ = new TablaReporte("Oportunidades de venta", Periodo, new[]
         {
-            new ColumnaReporte("N.º"), new ColumnaReporte("Fecha"), new ColumnaReporte("Cliente", Flex: 1.5),
-            new ColumnaReporte("Oportunidad", Flex: 2), new ColumnaReporte("Etapa"),
+            new ColumnaReporte("N.º"), new ColumnaReporte("Fecha"), new ColumnaReporte("Cliente", Ancho: 1.5),
+            new ColumnaReporte("Oportunidad", Ancho: 2), new ColumnaReporte("Etapa"),
             new ColumnaReporte("Monto", TipoDato.Numero), new ColumnaReporte("Prob."),
             new ColumnaReporte("Ponderado", TipoDato.Numero), new ColumnaReporte("Próx. acción"), new ColumnaReporte("Responsable"),
         });
@@ -377,7 +376,7 @@ public sealed class PreventaModulo : ModuloPeriodo
         // This list has no period filter, so the report is labelled with today's date.
         Tabla_ = new TablaReporte("Contratos", DateTime.Now.ToString("dd/MM/yyyy"), new[]
         {
-            new ColumnaReporte("N.º"), new ColumnaReporte("Cliente", Flex: 1.5), new ColumnaReporte("Objeto", Flex: 2),
+            new ColumnaReporte("N.º"), new ColumnaReporte("Cliente", Ancho: 1.5), new ColumnaReporte("Objeto", Ancho: 2),
             new ColumnaReporte("Inicio"), new ColumnaReporte("Fin"), new ColumnaReporte("Monto", TipoDato.Numero),
             new ColumnaReporte("Pago"), new ColumnaReporte("Estado"),
         });

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using PuntoVenta.App.Componentes;
-using PuntoVenta.App.Principal;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Reportes;
@@ -70,7 +68,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         Tabla_ = new TablaReporte("Órdenes de producción", Periodo,
         [
             new ColumnaReporte("Orden"), new ColumnaReporte("Fecha", Tipo: TipoDato.Fecha),
-            new ColumnaReporte("Producto", Alinear: 2), new ColumnaReporte("Planificada", Tipo: TipoDato.Cantidad),
+            new ColumnaReporte("Producto", Ancho: 2), new ColumnaReporte("Planificada", Tipo: TipoDato.Cantidad),
             new ColumnaReporte("Producida", Tipo: TipoDato.Cantidad), new ColumnaReporte("Estado"), new ColumnaReporte("Costo", Tipo: TipoDato.Moneda),
         ]);
         foreach (var f in lista)
@@ -180,12 +178,26 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
             await using var d = Sesion.NuevoContexto();
             // If no date is picked, the order falls back to the machine's current date.
             await new ServicioProduccion(d).PlanificarAsync(r.Id, cant, DateOnly.FromDateTime(fecha.SelectedDate ?? DateTime.Today),
-                usuarioId: Sesion.Usuario.Id,
+                nota: null, usuarioId: Sesion.Usuario.Id,
                 maquinaId: maquina.SelectedItem is Maquina m && m.Id > 0 ? m.Id : null,
                 operarioId: operario.SelectedItem is Operario o && o.Id > 0 ? o.Id : null,
                 loteProduccion: lote.Text);
             return true;
         }, cantidad)) await Vista();
+    }
+
+    /// <summary>Termina la orden elegida con la cantidad realmente producida: descuenta insumos y suma el producto.</summary>
+    private async Task TerminarAsync()
+    {
+        if (_ordenes?.SelectedItem is not FilaOrden f) return;
+        var producida = EntradaNumeroDialog.Pedir(Dueño, "Terminar orden", $"{f.Numero} · {f.Producto}\nCantidad producida:",
+            f.Planificada, decimales: 3, minimo: 0.001m, maximo: 9_999_999m);
+        if (producida is null) return;
+        await Intentar(async () =>
+        {
+            await using var d = Sesion.NuevoContexto();
+            await new ServicioProduccion(d).TerminarAsync(f.O.Id, producida.Value, permitirStockNegativo: false, Sesion.Usuario!.Id);
+        });
     }
 
     // ---- maquinaria ----
@@ -261,7 +273,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         // of a period.
         Tabla_ = new TablaReporte("Maquinaria", DateTime.Now.ToString("dd/MM/yyyy"),
         [
-            new ColumnaReporte("Tipo"), new ColumnaReporte("Máquina", Alinear: 2), new ColumnaReporte("Marca"),
+            new ColumnaReporte("Tipo"), new ColumnaReporte("Máquina", Ancho: 2), new ColumnaReporte("Marca"),
             new ColumnaReporte("Serie"), new ColumnaReporte("Capacidad"), new ColumnaReporte("Estado"),
         ]);
         foreach (var m in lista) Tabla_.Agregar(m.Tipo, m.Nombre, m.Marca, m.Serie, m.Capacidad, EstadoMaquina.Nombre(m.Estado));
@@ -319,7 +331,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
 
         Tabla_ = new TablaReporte("Operarios", DateTime.Now.ToString("dd/MM/yyyy"),
         [
-            new ColumnaReporte("Nombre", Alinear: 2), new ColumnaReporte("Documento"),
+            new ColumnaReporte("Nombre", Ancho: 2), new ColumnaReporte("Documento"),
             new ColumnaReporte("Cargo"), new ColumnaReporte("Celular"),
         ]);
         foreach (var o in lista) Tabla_.Agregar(o.Nombre, o.NumDoc, o.Cargo, o.Telefono);
@@ -352,7 +364,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         Tabla_ = new TablaReporte("Embalaje de producción", Periodo,
         [
             new ColumnaReporte("Fecha", Tipo: TipoDato.FechaHora), new ColumnaReporte("Orden"),
-            new ColumnaReporte("Producto", Alinear: 2), new ColumnaReporte("Empaque"),
+            new ColumnaReporte("Producto", Ancho: 2), new ColumnaReporte("Empaque"),
             new ColumnaReporte("Bultos", Tipo: TipoDato.Entero),
             new ColumnaReporte("Unidades", Tipo: TipoDato.Cantidad), new ColumnaReporte("Operario"),
         ]);
@@ -432,7 +444,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
         // Recipes are not dated, so the report has no period text.
         Tabla_ = new TablaReporte("Recetas", "", [
             new ColumnaReporte("Receta"), new ColumnaReporte("Produce"), new ColumnaReporte("Rinde", Tipo: TipoDato.Cantidad),
-            new ColumnaReporte("Insumos", Alinear: 3), new ColumnaReporte("Costo unitario", Tipo: TipoDato.Moneda)]);
+            new ColumnaReporte("Insumos", Ancho: 3), new ColumnaReporte("Costo unitario", Tipo: TipoDato.Moneda)]);
         foreach (var f in lista) Tabla_.Agregar(f.Nombre, f.Producto, f.Rendimiento, f.Insumos, f.CostoUnitario);
     }
 
@@ -503,7 +515,7 @@ public sealed partial class ProduccionModulo : ModuloPeriodo
                 lista.Add(new InsumoIngresado(i.ProductoId, cant));
             }
             await using var d = Sesion.NuevoContexto();
-            await new ServicioProduccion(d).GuardarRecetaAsync(existente?.Id, p.Id, nombre.Text, rend, lista, usuarioId: Sesion.Usuario.Id);
+            await new ServicioProduccion(d).GuardarRecetaAsync(existente?.Id, p.Id, nombre.Text, rend, lista, instrucciones: existente?.Instrucciones, usuarioId: Sesion.Usuario.Id);
             return true;
         })) await Vista();
     }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using PuntoVenta.Core;
 using PuntoVenta.Core.Entidades;
-using PuntoVenta.Core.Utilidades;
 using PuntoVenta.Data;
 using PuntoVenta.Data.Servicios;
 using Microsoft.Win32;

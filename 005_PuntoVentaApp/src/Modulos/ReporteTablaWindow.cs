@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using Microsoft.EntityFrameworkCore;
-using PuntoVenta.App.Controles;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Reportes;
 using PuntoVenta.Data;

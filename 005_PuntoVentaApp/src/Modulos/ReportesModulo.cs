@@ -261,17 +261,17 @@ public sealed class ReportesModulo : UserControl, IModulo
     {
         var tabla = new TablaReporte("Tablero del negocio", Periodo,
             new[] { new ColumnaReporte("Indicador", TipoDato.Texto, 2), new ColumnaReporte("Valor", TipoDato.Dinero, 1) });
-        tabla.Agregar("Ventas brutas", t.VentasBrutas)
-             .Agregar("Notas de crédito", -t.NotasCredito)
-             .Agregar("Ventas netas", t.VentasNetas)
-             .Agregar("Tickets", (decimal)t.Tickets)
-             .Agregar("Ticket promedio", t.TicketPromedio)
-             .Agregar("Ganancia bruta (costo promedio)", t.GananciaBruta)
-             .Agregar("Gastos", t.Gastos)
-             .Agregar("Utilidad estimada", t.UtilidadEstimada)
-             .Agregar("Compras", t.Compras)
-             .Agregar("Por cobrar a clientes", t.PorCobrar)
-             .Agregar("Por pagar a proveedores", t.PorPagar);
+        tabla.Agregar("Ventas brutas", t.VentasBrutas);
+        tabla.Agregar("Notas de crédito", -t.NotasCredito);
+        tabla.Agregar("Ventas netas", t.VentasNetas);
+        tabla.Agregar("Tickets", (decimal)t.Tickets);
+        tabla.Agregar("Ticket promedio", t.TicketPromedio);
+        tabla.Agregar("Ganancia bruta (costo promedio)", t.GananciaBruta);
+        tabla.Agregar("Gastos", t.Gastos);
+        tabla.Agregar("Utilidad estimada", t.UtilidadEstimada);
+        tabla.Agregar("Compras", t.Compras);
+        tabla.Agregar("Por cobrar a clientes", t.PorCobrar);
+        tabla.Agregar("Por pagar a proveedores", t.PorPagar);
         // One row per day follows the indicators in the export.
         foreach (var d in t.PorDia)
             tabla.Agregar($"Venta del {d.Dia:dd/MM/yyyy} ({d.Tickets} tickets)", d.Total);
@@ -282,7 +282,7 @@ public sealed class ReportesModulo : UserControl, IModulo
     {
         _subtitulo.Text = "REGISTRO DE VENTAS";
         await using var db = Sesion.NuevoContexto();
-        var filas = await new ServicioReportes(db).RegistroVentasAsync(Desde, Hasta, incluirNotasDeVenta: true);
+        var filas = await new ServicioReportes(db).RegistroVentasAsync(Desde, Hasta, incluirNotasVenta: true);
         MostrarTabla(ServicioReportes.TablaRegistroVentas(filas, Periodo), "Incluye notas de venta (no tributarias). Las notas de crédito restan; las ventas anuladas figuran en cero.");
     }
 

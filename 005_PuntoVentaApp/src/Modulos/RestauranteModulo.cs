@@ -650,7 +650,7 @@ public sealed class RestauranteModulo : UserControl, IModulo
         if (_comandaId is not long id)
             return Task.CompletedTask;
 
-        return Ejecutar(s => s.AgregarAsync(id, productoId, cantidad, usuarioId: Sesion.Usuario!.Id));
+        return Ejecutar(s => s.AgregarAsync(id, productoId, cantidad, nota: null, usuarioId: Sesion.Usuario!.Id));
     }
 
     private async Task SumarAsync(int delta)

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using PuntoVenta.App;
-using PuntoVenta.App.Impresion;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Data;
@@ -113,7 +112,7 @@ internal static class RetencionesWindow
                     ids.Add(id.Value);
                 }
                 ComprobanteRetencion r = await new ServicioRetenciones(c, Sesion.Configuracion)
-                    .EmitirPercepcionAsync(ids, DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima()), usuarioId: Sesion.Usuario.Id);
+                    .EmitirPercepcionAsync(ids, DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima()), observacion: null, usuarioId: Sesion.Usuario.Id);
                 // The send is started without waiting, so the confirmation shows at once and the
                 // send result is not reported here.
                 _ = ServicioSunatSegundoPlano.ProcesarAhoraAsync();

@@ -65,9 +65,9 @@ public sealed class ServicioTecnicoModulo : ModuloPeriodo
 
         // Built from the same rows as the grid, so the report matches what is displayed.
         Tabla_ = new("Órdenes de servicio técnico", ConfiguracionRegional.AhoraLima().ToString("dd/MM/yyyy"),
-            new ColumnaReporte("Orden"), new ColumnaReporte("Recibido", TipoDato.FechaHora), new ColumnaReporte("Cliente", Ancho: 1.5),
+            [new ColumnaReporte("Orden"), new ColumnaReporte("Recibido", TipoDato.FechaHora), new ColumnaReporte("Cliente", Ancho: 1.5),
             new ColumnaReporte("Equipo", Ancho: 1.5), new ColumnaReporte("Falla", Ancho: 2), new ColumnaReporte("Estado"),
-            new ColumnaReporte("Importe", TipoDato.Moneda));
+            new ColumnaReporte("Importe", TipoDato.Moneda)]);
         foreach (var f in filas) Tabla_.Agregar(f.Numero, f.Recibido, f.Cliente, f.Equipo, f.Falla, f.Estado, f.Total);
     }
 

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using PuntoVenta.App;
-using PuntoVenta.App.Piezas;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Reportes;
@@ -184,11 +183,11 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 		if (!f.Mostrar(async () =>
 		{
 			await using var db = Sesion.NuevoContexto();
-			var error = await new ServicioSuscripciones(db).SuscribirAsync(cliente.Id, ((PlanSuscripcion)plan.SelectedItem).Id,
-				Numeros.Leer(precio.Text), DateOnly.FromDateTime(inicio.SelectedDate ?? ConfiguracionRegional.AhoraLima()), referencia.Text, grado.Text, seccion.Text);
-			// A non-null result from the service is an error message, and it is raised as an
-			// exception so the save step does not return true.
-			if (error is not null) throw new InvalidOperationException(error);
+			// The service raises its validation messages as InvalidOperationException, which the
+			// form shows without closing.
+			await new ServicioSuscripciones(db).SuscribirAsync(cliente.Id, ((PlanSuscripcion)plan.SelectedItem).Id,
+				DateOnly.FromDateTime(inicio.SelectedDate ?? ConfiguracionRegional.AhoraLima()), Numeros.Leer(precio.Text), referencia.Text,
+				nota: null, Sesion.Usuario!.Id, grado.Text, seccion.Text);
 			return true;
 		}, referencia))
 			return;

@@ -1,6 +1,5 @@
 namespace PuntoVenta.App.Modulos;
 
-using PuntoVenta.App.Infraestructura;
 using PuntoVenta.App.Servicios;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
@@ -69,7 +68,7 @@ public sealed class TransporteModulo : ModuloPeriodo
         var db = Sesion.NuevoContexto();
         try
         {
-            var datos = await new ServicioTransporte(db).TransportistasAsync(soloActivos: true);
+            var datos = await new ServicioTransporte(db).TransportistasAsync(incluirInactivos: false);
             // A new grid is built on every load, so the double-click handler below is attached
             // only to the grid now shown.
             _grid = Piezas.Tabla();
@@ -95,7 +94,7 @@ public sealed class TransporteModulo : ModuloPeriodo
         var db = Sesion.NuevoContexto();
         try
         {
-            var datos = (await new ServicioTransporte(db).ConductoresAsync(soloActivos: true))
+            var datos = (await new ServicioTransporte(db).ConductoresAsync(incluirInactivos: false))
                 .Select(c => new FilaConductor(c)).ToList();
             _grid = Piezas.Tabla();
             Piezas.Columna(_grid, "Documento", nameof(FilaConductor.Documento), 150);
@@ -125,7 +124,7 @@ public sealed class TransporteModulo : ModuloPeriodo
         var db = Sesion.NuevoContexto();
         try
         {
-            var datos = await new ServicioTransporte(db).VehiculosAsync(soloActivos: true);
+            var datos = await new ServicioTransporte(db).VehiculosAsync(incluirInactivos: false);
             _grid = Piezas.Tabla();
             Piezas.Columna(_grid, "Placa", nameof(Vehiculo.Placa), 110);
             Piezas.Columna(_grid, "Marca", nameof(Vehiculo.Marca), 150);

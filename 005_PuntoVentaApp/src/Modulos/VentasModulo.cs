@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using PuntoVenta.App;
-using PuntoVenta.App.Dialogos;
 using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Tributos;
@@ -544,7 +543,7 @@ public sealed partial class VentasModulo : UserControl, IModulo
         {
             // Two results are enough to tell "exactly one" from "several". With several, the
             // search dialog opens on the same text.
-            var porNombre = await servicio.BuscarPorNombreAsync(texto, limite: 2);
+            var porNombre = await servicio.BuscarPorNombreAsync(texto, maximo: 2);
             if (porNombre.Count == 1) { await AgregarAsync(porNombre[0], cantidad); return; }
             if (porNombre.Count > 1)
             {
@@ -584,6 +583,13 @@ public sealed partial class VentasModulo : UserControl, IModulo
     /// </summary>
     private static ProductoVenta ConSerie(ProductoVenta producto, ProductoSerie serie) =>
         producto with { Nombre = producto.Nombre + " S/N " + serie.Numero, SerieId = serie.Id };
+
+    /// <summary>Agrega el producto encontrado al ticket (ver <see cref="AgregarProducto"/>).</summary>
+    private Task AgregarAsync(ProductoVenta producto, decimal? cantidad)
+    {
+        AgregarProducto(producto, cantidad);
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// Suma una línea y decide qué mostrar en el mensaje: el aviso de
@@ -684,7 +690,7 @@ public sealed partial class VentasModulo : UserControl, IModulo
         }
         var datos = ArticuloComunDialog.Pedir(Dueño);
         if (datos is null) return;
-        Refrescar(Carrito.AgregarVarios(_varios, datos.Value.nombre, datos.Value.precio, datos.Value.cantidad));
+        Refrescar(Carrito.AgregarVarios(_varios, datos.Value.Descripcion, datos.Value.Precio, datos.Value.Cantidad));
         await Task.CompletedTask;
     }
 
@@ -1025,12 +1031,12 @@ public sealed partial class VentasModulo : UserControl, IModulo
         await using (var db = Sesion.NuevoContexto())
         {
             await new ServicioCaja(db).RegistrarMovimientoAsync(Sesion.CajaSesionId, Sesion.Usuario!.Id,
-                tipo, datos.Value.monto, datos.Value.motivo);
+                tipo, datos.Value.Monto, datos.Value.Concepto);
         }
 
         // El cajón se abre para meter o sacar el efectivo ya registrado.
         Comprobantes.AbrirCajon();
-        Mensaje($"{(entrada ? "Entrada" : "Salida")} de {ConfiguracionRegional.FormatearMonto(datos.Value.monto)} registrada: {datos.Value.motivo}.", esError: false);
+        Mensaje($"{(entrada ? "Entrada" : "Salida")} de {ConfiguracionRegional.FormatearMonto(datos.Value.Monto)} registrada: {datos.Value.Concepto}.", esError: false);
     }
 
     // --- Cobro ----------------------------------------------------------------

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
+using PuntoVenta.App;
 using PuntoVenta.Data;
 using PuntoVenta.Data.Servicios;
 

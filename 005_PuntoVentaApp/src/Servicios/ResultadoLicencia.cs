@@ -5,4 +5,4 @@ public sealed record ResultadoLicencia(
     EstadoLicencia Estado,
     int DiasRestantes,
     string CodigoEquipo,
-    string Motivo);
+    string? Motivo = null);

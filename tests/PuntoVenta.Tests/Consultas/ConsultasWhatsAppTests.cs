@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using PuntoVenta.Data.Servicios;
 using PuntoVenta.Stubs.ConsultasWhatsApp;
+using Xunit;
 
 namespace PuntoVenta.Tests.Consultas;
 

@@ -1,5 +1,8 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using PuntoVenta.Core.Entidades;
 using PuntoVenta.Data;
 using PuntoVenta.Data.Servicios;
 using Xunit;
@@ -34,6 +37,29 @@ public sealed class MigracionesTests : IDisposable
         Assert.Equal(
             ["trg_auditoria_sin_delete", "trg_auditoria_sin_update", "trg_kardex_sin_delete", "trg_kardex_sin_update"],
             await Lista(migrada, "SELECT name FROM sqlite_master WHERE type = 'trigger' ORDER BY name"));
+    }
+
+    [Fact]
+    public async Task Migrar_BaseConDatos_DaValoresValidosALasColumnasNuevas()
+    {
+        await using var db = Contexto("vieja.db");
+        await db.GetService<IMigrator>().MigrateAsync("20260913062349_Restaurante");
+        await db.Database.OpenConnectionAsync();
+        await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = OFF"); // rows with no parents
+        foreach (var t in new[] { "producto", "cliente", "venta_detalle", "comprobante_detalle", "guia_remision" })
+        {
+            var cols = await Lista(db, $"SELECT name FROM pragma_table_info('{t}') WHERE \"notnull\" = 1 AND pk = 0");
+            await db.Database.ExecuteSqlRawAsync(
+                $"INSERT INTO {t} ({string.Join(", ", cols)}) VALUES ({string.Join(", ", cols.Select(_ => "0"))})");
+        }
+
+        await db.Database.MigrateAsync();
+
+        Assert.Equal(1m, await db.VentaDetalles.Select(d => d.Factor).SingleAsync());
+        Assert.Equal(1m, await db.ComprobanteDetalles.Select(d => d.Factor).SingleAsync());
+        Assert.Equal(TipoGuiaRemision.Remitente, await db.GuiasRemision.Select(g => g.Tipo).SingleAsync());
+        Assert.Equal("cantidad", await db.Productos.Select(p => p.Seguimiento).SingleAsync());
+        Assert.Null(await db.Clientes.Select(c => c.TipoClienteId).SingleAsync());
     }
 
     [Fact]
