@@ -262,7 +262,7 @@ public sealed class ServidorSunat : IDisposable
             return ("2335", "El documento electrónico ha sido alterado: la firma digital no corresponde al contenido.");
 
         var numeroCompleto = d.Tipo is "RC" or "RA" ? id : $"{d.Serie}-{d.Numero}";
-        return ("0", $"{NombreTipo(d.Tipo)} numero {numeroCompleto}, ha sido aceptad{(d.Tipo == "RC" ? "o" : "a")}");
+        return ("0", $"{NombreTipo(d.Tipo)} numero {numeroCompleto}, ha sido aceptad{(NombreTipo(d.Tipo).StartsWith("El ") ? "o" : "a")}");
     }
 
     private static string NombreTipo(string tipo) => tipo switch

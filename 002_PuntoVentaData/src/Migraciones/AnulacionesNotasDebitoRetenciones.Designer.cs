@@ -20,6 +20,7 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        // ── 2. productoId y ventaDetalleId nullables en comprobante_detalle ──
         migrationBuilder.AlterColumn<long>(
             name: "venta_detalle_id",
             table: "comprobante_detalle",
@@ -36,6 +37,7 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
             oldClrType: typeof(long),
             oldType: "INTEGER");
 
+        // ── 1. Columnas de anulación en comprobante ──
         migrationBuilder.AddColumn<DateTime>(
             name: "anulacion_solicitada_en",
             table: "comprobante",
@@ -54,6 +56,7 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
             type: "TEXT",
             nullable: true);
 
+        // ── 3. Tabla comprobante_retencion ──
         migrationBuilder.CreateTable(
             name: "comprobante_retencion",
             columns: table => new
@@ -94,6 +97,7 @@ public partial class AnulacionesNotasDebitoRetenciones : Migration
                 table.PrimaryKey("PK_comprobante_retencion", x => x.id);
             });
 
+        // ── 4. Tabla comprobante_retencion_detalle ──
         migrationBuilder.CreateTable(
             name: "comprobante_retencion_detalle",
             columns: table => new

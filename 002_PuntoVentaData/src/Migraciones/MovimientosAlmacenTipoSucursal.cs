@@ -58,12 +58,16 @@ namespace PuntoVenta.Data.Migraciones
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_movimiento_almacen", x => x.id);
+                    // almacen_id is nullable, so a movement may exist with no warehouse; Restrict
+                    // blocks deleting any warehouse that still has movements.
                     table.ForeignKey(
                         name: "FK_movimiento_almacen_almacen_almacen_id",
                         column: x => x.almacen_id,
                         principalTable: "almacen",
                         principalColumn: "id",
                         onDelete: ReferentialAction.Restrict);
+                    // Restrict means a product with logged movements cannot be deleted until those
+                    // rows are removed.
                     table.ForeignKey(
                         name: "FK_movimiento_almacen_producto_producto_id",
                         column: x => x.producto_id,
@@ -82,6 +86,8 @@ namespace PuntoVenta.Data.Migraciones
                 table: "movimiento_almacen",
                 column: "fecha");
 
+            // numero is unique across the whole table, not per warehouse, so two warehouses can
+            // never share a movement number; inserting a repeated value fails.
             migrationBuilder.CreateIndex(
                 name: "ix_movimiento_almacen_numero",
                 table: "movimiento_almacen",

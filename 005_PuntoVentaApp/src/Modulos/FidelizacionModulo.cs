@@ -258,8 +258,7 @@ public sealed class FidelizacionModulo : ModuloPeriodo
         var clave = productoId is { } pid ? "p" + pid
             : categoriaId is { } cid ? "c" + cid
             : incluirTodo ? "" : opciones.FirstOrDefault()?.Item1;
-        // incluirVacio allows an empty choice, which LeerAplicacion reads as neither product nor
-        // department.
+        // The "" option (incluirTodo) is read by LeerAplicacion as neither product nor department.
         return f.Lista("Aplica a", opciones, "Item2", opciones.FirstOrDefault(o => o.Item1 == clave));
     }
 

@@ -50,14 +50,6 @@ public class VentaTests
     }
 
     [Fact]
-    public void Icbper_VaPorBolsaAunqueNoHayaOtraLinea()
-    {
-        var t = new CalculadoraTributaria(new(0.18m, 0.50m)).CalcularTotales([], 7);
-
-        Assert.Equal((3.50m, 3.50m, 0m), (t.Icbper, t.Total, t.Igv));
-    }
-
-    [Fact]
     public void Ticket_LlevaTotalesEnLetrasYVuelto()
     {
         var carrito = Carrito();

@@ -48,7 +48,7 @@ public sealed class MigracionesTests : IDisposable
         await db.Database.ExecuteSqlRawAsync("PRAGMA foreign_keys = OFF"); // rows with no parents
         foreach (var t in new[] { "producto", "cliente", "venta_detalle", "comprobante_detalle", "guia_remision" })
         {
-            var cols = await Lista(db, $"SELECT name FROM pragma_table_info('{t}') WHERE \"notnull\" = 1 AND pk = 0");
+            var cols = await Lista(db, "SELECT name FROM pragma_table_info($t) WHERE \"notnull\" = 1 AND pk = 0", t);
             await db.Database.ExecuteSqlRawAsync(
                 $"INSERT INTO {t} ({string.Join(", ", cols)}) VALUES ({string.Join(", ", cols.Select(_ => "0"))})");
         }
@@ -104,10 +104,10 @@ public sealed class MigracionesTests : IDisposable
         var filas = new List<string>();
         foreach (var t in await Lista(db, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%' AND name <> '__EFMigrationsHistory'"))
         {
-            filas.AddRange(await Lista(db, $"SELECT '{t} col ' || name || ' ' || type || ' ' || \"notnull\" || ' ' || pk FROM pragma_table_info('{t}')"));
-            filas.AddRange(await Lista(db, $"SELECT '{t} fk ' || \"from\" || ' ' || \"table\" || '.' || \"to\" || ' ' || on_delete FROM pragma_foreign_key_list('{t}')"));
-            filas.AddRange(await Lista(db, $"SELECT '{t} ix ' || l.name || ' ' || l.\"unique\" || ' ' || (SELECT group_concat(name) FROM pragma_index_info(l.name)) FROM pragma_index_list('{t}') l WHERE l.origin = 'c'"));
-            filas.AddRange(await Lista(db, $"SELECT '{t} autoincrement' FROM sqlite_master WHERE name = '{t}' AND sql LIKE '%AUTOINCREMENT%'"));
+            filas.AddRange(await Lista(db, "SELECT $t || ' col ' || name || ' ' || type || ' ' || \"notnull\" || ' ' || pk FROM pragma_table_info($t)", t));
+            filas.AddRange(await Lista(db, "SELECT $t || ' fk ' || \"from\" || ' ' || \"table\" || '.' || \"to\" || ' ' || on_delete FROM pragma_foreign_key_list($t)", t));
+            filas.AddRange(await Lista(db, "SELECT $t || ' ix ' || l.name || ' ' || l.\"unique\" || ' ' || (SELECT group_concat(name) FROM pragma_index_info(l.name)) FROM pragma_index_list($t) l WHERE l.origin = 'c'", t));
+            filas.AddRange(await Lista(db, "SELECT $t || ' autoincrement' FROM sqlite_master WHERE name = $t AND sql LIKE '%AUTOINCREMENT%'", t));
         }
         filas.Sort(StringComparer.Ordinal);
         return filas;
@@ -121,12 +121,13 @@ public sealed class MigracionesTests : IDisposable
         return r;
     }
 
-    private static async Task<List<string>> Lista(PuntoVentaDbContext db, string sql)
+    private static async Task<List<string>> Lista(PuntoVentaDbContext db, string sql, string? t = null)
     {
         var con = db.Database.GetDbConnection();
         if (con.State != System.Data.ConnectionState.Open) await db.Database.OpenConnectionAsync();
         await using var cmd = con.CreateCommand();
         cmd.CommandText = sql;
+        if (t != null) cmd.Parameters.Add(new SqliteParameter("$t", t));
         var r = new List<string>();
         await using var lector = await cmd.ExecuteReaderAsync();
         while (await lector.ReadAsync()) r.Add(Convert.ToString(lector.GetValue(0))!);
