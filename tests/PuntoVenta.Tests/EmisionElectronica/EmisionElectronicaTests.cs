@@ -26,36 +26,45 @@ public sealed class EmisionElectronicaTests : IAsyncLifetime
     private PuntoVentaDbContext _db = null!;
     private ConfiguracionSistema _cfg = null!;
 
-    public async Task InitializeAsync()
+    public async Task InitializeAsync() => (_sunat, _db, _cfg) = await PrepararAsync(_carpeta);
+
+    public Task DisposeAsync() => LiberarAsync(_sunat, _db, _carpeta);
+
+    /// <summary>
+    /// The stand-in on a free 127.0.0.1 port, a database in carpeta prepared by InicializadorBaseDatos,
+    /// and its settings with a self-signed test certificate and the send URL pointing at the stand-in.
+    /// </summary>
+    internal static async Task<(ServidorSunat, PuntoVentaDbContext, ConfiguracionSistema)> PrepararAsync(string carpeta)
     {
-        Directory.CreateDirectory(_carpeta);
+        Directory.CreateDirectory(carpeta);
         var url = $"http://127.0.0.1:{PuertoLibre()}";
-        _sunat = ServidorSunat.Iniciar(url);
-        _db = new PuntoVentaDbContext(PuntoVentaDbContext.CrearOpciones(Path.Combine(_carpeta, "pv.db")));
-        await InicializadorBaseDatos.PrepararAsync(_db, "admin");
+        var sunat = ServidorSunat.Iniciar(url);
+        var db = new PuntoVentaDbContext(PuntoVentaDbContext.CrearOpciones(Path.Combine(carpeta, "pv.db")));
+        await InicializadorBaseDatos.PrepararAsync(db, "admin");
 
         using var rsa = RSA.Create(2048);
         using var certificado = new CertificateRequest("CN=EMPRESA DE PRUEBA", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-        var pfx = Path.Combine(_carpeta, "certificado.pfx");
+        var pfx = Path.Combine(carpeta, "certificado.pfx");
         await File.WriteAllBytesAsync(pfx, certificado.Export(X509ContentType.Pfx, "clave"));
 
-        _cfg = await ConfiguracionSistema.CargarAsync(_db);
-        _cfg.Direccion = "AV. LOS INCAS 123";
-        _cfg.RutaCertificado = pfx;
-        _cfg.ClaveCertificado = "clave";
-        _cfg.UrlEnvioPersonalizada = url + "/ol-ti-itcpfegem-beta/billService";
+        var cfg = await ConfiguracionSistema.CargarAsync(db);
+        cfg.Direccion = "AV. LOS INCAS 123";
+        cfg.RutaCertificado = pfx;
+        cfg.ClaveCertificado = "clave";
+        cfg.UrlEnvioPersonalizada = url + "/ol-ti-itcpfegem-beta/billService";
+        return (sunat, db, cfg);
     }
 
-    public async Task DisposeAsync()
+    internal static async Task LiberarAsync(ServidorSunat sunat, PuntoVentaDbContext db, string carpeta)
     {
-        await _db.DisposeAsync();
-        _sunat.Dispose();
+        await db.DisposeAsync();
+        sunat.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_carpeta, true);
+        Directory.Delete(carpeta, true);
     }
 
-    private static int PuertoLibre()
+    internal static int PuertoLibre()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
