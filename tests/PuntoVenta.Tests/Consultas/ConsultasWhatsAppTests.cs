@@ -1,8 +1,7 @@
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using PuntoVenta.Data.Servicios;
 using PuntoVenta.Stubs.ConsultasWhatsApp;
+using static PuntoVenta.Tests.EmisionElectronica.EmisionElectronicaTests;
 using Xunit;
 
 namespace PuntoVenta.Tests.Consultas;
@@ -23,15 +22,6 @@ public sealed class ConsultasWhatsAppTests : IAsyncLifetime
     }
 
     public async Task DisposeAsync() => await _servidor!.DisposeAsync();
-
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
-    }
 
     private ServicioConsultaDocumento Consulta(ConfiguracionSistema cfg) => new(new HttpClient(), cfg);
 
