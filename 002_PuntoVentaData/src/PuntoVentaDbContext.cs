@@ -596,8 +596,9 @@ public class PuntoVentaDbContext : DbContext
             else if (e.State == EntityState.Modified)
             {
                 // This runs on every modification, and any ActualizadoEn set by the caller is
-                // overwritten.
+                // overwritten. CreadoEn keeps its stored value, even when Update marked it modified.
                 e.Entity.ActualizadoEn = ahora;
+                e.Property(x => x.CreadoEn).IsModified = false;
             }
         }
     }

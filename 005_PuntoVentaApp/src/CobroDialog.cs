@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using PuntoVenta.Core;
+using PuntoVenta.Core.Entidades;
 using PuntoVenta.Core.Peru;
 using PuntoVenta.Core.Ventas;
 using Key = System.Windows.Input.Key;
@@ -45,7 +46,7 @@ internal static class CobroDialog
             ("yape", "Yape / Plin", Key.F8),
             ("transferencia", "Transferencia", Key.F9),
             ("monedero", "Monedero", Key.F10),
-            ("fiado", "Fiado", Key.F11),
+            (MedioPago.Credito, "Fiado", Key.F11),
         };
 
         // The cash box is kept apart from the method boxes. Its code "efectivo" is only added when
@@ -294,7 +295,7 @@ internal static class CobroDialog
         {
             // The credit row is hidden without credit permission. Its box still exists and is
             // still read.
-            if (codigo is "fiado" && !puedeFiar)
+            if (codigo is MedioPago.Credito && !puedeFiar)
             {
                 continue;
             }

@@ -217,9 +217,11 @@ public sealed partial class UsuariosWindow : Window
         if (error is not null) { Ui.MostrarError(_error, _errorTexto, error); return; }
 
         // A new user has no id yet here, so the reloaded list is searched by the saved user name.
+        // Reloading selects a row and so changes _idActual: whether the user was new is kept first.
         var nombreUsuario = _usuario.Text.Trim().ToLowerInvariant();
+        bool eraNuevo = _idActual == 0;
         await CargarAsync(_idActual);
-        if (_idActual == 0) _lista.SelectedIndex = Math.Max(0, _usuarios.FindIndex(u => u.Usuario.NombreUsuario == nombreUsuario));
+        if (eraNuevo) _lista.SelectedIndex = Math.Max(0, _usuarios.FindIndex(u => u.Usuario.NombreUsuario == nombreUsuario));
     }
 
     private void MostrarUsuario(UsuarioConPermisos u)

@@ -204,9 +204,11 @@ public sealed class ServicioPreventa
         if (c.FechaFin is not { } finAnterior)
             throw new InvalidOperationException("El contrato no tiene fecha de fin: es de plazo indeterminado.");
 
-        // Si no se indica el plazo, se repiten los meses del plazo anterior (mínimo uno).
-        var duracion = meses ?? Math.Max(1, (finAnterior.Year - c.FechaInicio.Year) * 12
-                           + finAnterior.Month - c.FechaInicio.Month);
+        // Si no se indica el plazo, se repiten los meses del plazo anterior (mínimo uno), contados
+        // hasta el día siguiente al fin: 01/01–31/12 son 12 meses.
+        var siguiente = finAnterior.AddDays(1);
+        var duracion = meses ?? Math.Max(1, (siguiente.Year - c.FechaInicio.Year) * 12
+                           + siguiente.Month - c.FechaInicio.Month);
         // A term given explicitly is held to the same 1 to 120 month range as a derived one.
         if (duracion is < 1 or > 120)
             throw new InvalidOperationException("La renovación va de 1 a 120 meses.");

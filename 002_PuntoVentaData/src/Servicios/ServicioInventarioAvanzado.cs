@@ -75,6 +75,12 @@ public sealed class ServicioInventarioAvanzado(PuntoVentaDbContext db)
                        .OrderBy(s => s.Id).FirstOrDefaultAsync(ct);
     }
 
+    /// <summary>Las unidades disponibles de un producto, para elegir la serie al venderlo.</summary>
+    public Task<List<ProductoSerie>> DisponiblesAsync(long productoId, CancellationToken ct = default) =>
+        db.ProductoSeries.AsNoTracking()
+          .Where(s => s.ProductoId == productoId && s.Estado == EstadoSerie.Disponible)
+          .OrderBy(s => s.Numero).ToListAsync(ct);
+
     /// <summary>
     /// Marca como vendidas las series de las líneas de la venta (índice <c>i</c> = <c>venta.Detalles[i]</c>).
     /// Lo guarda quien llama, dentro de la transacción de la venta.

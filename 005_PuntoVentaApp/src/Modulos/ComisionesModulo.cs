@@ -156,10 +156,10 @@ public sealed class ComisionesModulo : ModuloPeriodo
             try
             {
                 // The liquidation covers the selected seller and the period on screen; the service
-                // works out the base and the commission.
+                // works out the base and the commission. Id 0 ("no registrar salida") is sent as null.
                 await using var db = Sesion.NuevoContexto();
                 await new ServicioComisiones(db).LiquidarAsync(fila.UsuarioId, Desde, Hasta,
-                    (cuenta.SelectedItem as CuentaFinanciera)?.Id, Sesion.Usuario.Id);
+                    cuenta.SelectedItem is CuentaFinanciera { Id: not 0 } elegida ? elegida.Id : null, Sesion.Usuario.Id);
                 ventana.DialogResult = true;
             }
             catch (InvalidOperationException ex) { Ui.MostrarError(error, errorTexto, ex.Message); }

@@ -236,7 +236,7 @@ public sealed class HotelModulo : UserControl, IModulo
             acciones.Add(("Cargar consumo a la habitación", () => ConsumoAsync(e)));
             acciones.Add(("Cobrar lo pendiente (noches hasta hoy y consumos)", () => CobrarAsync(e.Id, false)));
             acciones.Add(("Cobrar por adelantado todas las noches previstas", () => CobrarAsync(e.Id, true)));
-            acciones.Add(("Check-out (salida)", () => CheckOutAsync(e)));
+            acciones.Add(("Check-out (salida)", () => CheckOutAsync(e, h)));
         }
         else
         {
@@ -423,7 +423,7 @@ public sealed class HotelModulo : UserControl, IModulo
         }
     }
 
-    private async Task CheckOutAsync(Estadia e)
+    private async Task CheckOutAsync(Estadia e, Habitacion h)
     {
         PendienteEstadia? pendiente = null;
         // pendiente stays null when check-out raised a warning. Intentar has already redrawn the
@@ -436,8 +436,8 @@ public sealed class HotelModulo : UserControl, IModulo
         // Nothing is left to charge, so the stay needs no sale.
         if (pendiente.Total == 0)
         {
-            // If Habitacion is not loaded, the message shows an empty room number.
-            MessageBox.Show(Dueño, "Salida registrada. La habitación " + e.Habitacion?.Numero + " pasa a limpieza.", Titulo);
+            // The room comes from the rack row: the stay read by RackAsync doesn't load Habitacion.
+            MessageBox.Show(Dueño, "Salida registrada. La habitación " + h.Numero + " pasa a limpieza.", Titulo);
             return;
         }
         if (MessageBox.Show(Dueño,

@@ -50,8 +50,14 @@ internal static class VentasDelDiaWindow
 
         // If the picker is cleared (SelectedDate null), this falls back to today in Lima instead
         // of leaving the grid stale.
-        async Task RecargarAsync() =>
+        // The day's total leaves out the voided rows ("ANULADA", "ANULADA ANTE SUNAT").
+        async Task RecargarAsync()
+        {
             await Piezas.CargarAsync(grid, fecha.SelectedDate?.Date ?? ConfiguracionRegional.AhoraLima().Date);
+            var filas = (IEnumerable<VentaDelDia>)grid.ItemsSource;
+            totalTexto.Text = "Total: " + ConfiguracionRegional.FormatearMonto(
+                filas.Where(f => !f.Estado.StartsWith("ANULADA")).Sum(f => f.Total));
+        }
 
         // Null when no row is selected. Every action then returns without doing anything.
         VentaDelDia? Sel() => grid.SelectedItem as VentaDelDia;

@@ -47,6 +47,8 @@ public sealed partial class VentasModulo : UserControl, IModulo
     /// </summary>
     private ProductoVenta? _bolsa;
     private ProductoVenta? _varios;
+    /// <summary>Promociones vigentes, leídas en AlMostrarAsync junto con la bolsa y VARIOS.</summary>
+    private List<PromocionDescuento> _promociones = new();
     private bool _ocupado;
 
     public string Titulo => "Ventas";
@@ -350,6 +352,8 @@ public sealed partial class VentasModulo : UserControl, IModulo
             var servicio = new ServicioProductos(db);
             _bolsa = await servicio.BolsaAsync();
             _varios = await servicio.VariosAsync();
+            _promociones = await new ServicioFidelizacion(db, Sesion.Configuracion)
+                .VigentesAsync(DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima()));
         }
 
         // Un comprobante que ya no corresponde (usuario sin permiso o nota de venta
@@ -584,11 +588,50 @@ public sealed partial class VentasModulo : UserControl, IModulo
     private static ProductoVenta ConSerie(ProductoVenta producto, ProductoSerie serie) =>
         producto with { Nombre = producto.Nombre + " S/N " + serie.Numero, SerieId = serie.Id };
 
-    /// <summary>Agrega el producto encontrado al ticket (ver <see cref="AgregarProducto"/>).</summary>
-    private Task AgregarAsync(ProductoVenta producto, decimal? cantidad)
+    /// <summary>
+    /// Agrega el producto encontrado al ticket (ver <see cref="AgregarProducto"/>): antes pide la
+    /// presentación y la serie cuando el código no las trajo, y aplica la lista de precios del
+    /// cliente y la promoción vigente. Cancelar un diálogo no agrega nada.
+    /// </summary>
+    private async Task AgregarAsync(ProductoVenta producto, decimal? cantidad)
     {
+        await using (var db = Sesion.NuevoContexto())
+        {
+            if (producto.PresentacionId is null)
+            {
+                var presentaciones = await new ServicioProductos(db).PresentacionesAsync(producto.Id);
+                if (presentaciones.Count > 0)
+                {
+                    var elegido = ElegirPresentacionDialog.Mostrar(Dueño, producto, presentaciones);
+                    if (elegido is null) return;
+                    producto = elegido;
+                }
+            }
+
+            if (producto.SerieId is null)
+            {
+                var series = await new ServicioInventarioAvanzado(db).DisponiblesAsync(producto.Id);
+                if (series.Count > 0)
+                {
+                    var yaEnVenta = Carrito.Lineas.Where(l => l.Producto.SerieId is not null)
+                        .Select(l => l.Producto.SerieId!.Value).ToHashSet();
+                    var serie = ElegirSerieDialog.Mostrar(Dueño, producto.Nombre, series, yaEnVenta);
+                    if (serie is null) return;
+                    producto = ConSerie(producto, serie);
+                    cantidad = 1m;
+                }
+            }
+
+            if (Carrito.Cliente?.ListaPrecioId is { } listaId &&
+                await new ServicioCatalogoAvanzado(db).PrecioListaAsync(listaId, producto) is { } lista)
+                producto = producto with { PrecioVenta = lista.Precio, PrecioMayoreo = null, CantidadMayoreo = null };
+        }
+
+        var (conPromocion, promocion) = ServicioFidelizacion.Aplicar(producto, producto.CategoriaId, _promociones,
+            conCliente: Carrito.Cliente is not null);
+        if (promocion is not null) producto = conPromocion with { Promocion = promocion.Nombre };
+
         AgregarProducto(producto, cantidad);
-        return Task.CompletedTask;
     }
 
     /// <summary>

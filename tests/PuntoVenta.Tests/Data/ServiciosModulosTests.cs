@@ -77,11 +77,14 @@ public sealed class ServiciosModulosTests : IAsyncLifetime
         var p = await ProductoAsync("CEL", stock: 1);
         var avanzado = new ServicioInventarioAvanzado(db);
         Assert.Equal(1, await avanzado.RegistrarSeriesAsync(p.Id, ["imei-001", "", "IMEI-001 "], null, "", usuario));
+        await avanzado.RegistrarSeriesAsync((await ProductoAsync("CEL2")).Id, ["IMEI-002"], null, "", usuario);
         var serie = await avanzado.BuscarDisponibleAsync(" imei-001");
         Assert.NotNull(serie);
+        Assert.Equal(serie.Id, Assert.Single(await avanzado.DisponiblesAsync(p.Id)).Id);
 
         var venta = await VenderAsync(ServicioProductos.AVenta(p) with { SerieId = serie.Id }, TipoComprobante.NotaVenta, cfg.SerieNotaVenta);
         Assert.Null(await avanzado.BuscarDisponibleAsync("IMEI-001"));
+        Assert.Empty(await avanzado.DisponiblesAsync(p.Id));
         var vendida = Assert.Single(await avanzado.SeriesAsync("", EstadoSerie.Vendida));
         Assert.Equal($"{venta.Serie}-{venta.Correlativo}", vendida.Venta);
 
@@ -134,6 +137,31 @@ public sealed class ServiciosModulosTests : IAsyncLifetime
         var balance = ServicioContabilidad.Balance(asientos);
         Assert.Equal(balance.Sum(f => f.Debe), balance.Sum(f => f.Haber));
         Assert.Equal(ServicioContabilidad.Diario(asientos).Count, asientos.Sum(a => a.Lineas.Count));
+    }
+
+    [Fact]
+    public async Task Preventa_EditarConservaLaCreacion_YRenovarRepiteElPlazo()
+    {
+        var preventa = new ServicioPreventa(db);
+        var o = await preventa.GuardarOportunidadAsync(new OportunidadVenta { Titulo = "Equipos", ClienteNombre = "acme" }, usuario);
+        var creada = (await Contexto().Oportunidades.SingleAsync(x => x.Id == o.Id)).CreadoEn;
+        // The screen saves an edited copy, which carries no CreadoEn.
+        await new ServicioPreventa(Contexto()).GuardarOportunidadAsync(new OportunidadVenta
+        {
+            Id = o.Id, Numero = o.Numero, Fecha = o.Fecha, ClienteNombre = o.ClienteNombre, Titulo = "Equipos y soporte",
+            Etapa = o.Etapa, Probabilidad = o.Probabilidad, ResponsableId = o.ResponsableId, CreadoPor = o.CreadoPor,
+        }, usuario);
+        var editada = await Contexto().Oportunidades.SingleAsync(x => x.Id == o.Id);
+        Assert.Equal(("Equipos y soporte", creada), (editada.Titulo, editada.CreadoEn));
+
+        var c = await preventa.GuardarContratoAsync(new Contrato
+        {
+            ClienteNombre = "acme", Objeto = "Soporte", FechaFirma = new(2026, 1, 1),
+            FechaInicio = new(2026, 1, 1), FechaFin = new(2026, 12, 31), Monto = 100m,
+        }, usuario);
+        await new ServicioPreventa(Contexto()).RenovarAsync(c.Id, null, null);
+        var renovado = await Contexto().Contratos.SingleAsync(x => x.Id == c.Id);
+        Assert.Equal((new DateOnly(2027, 1, 1), new DateOnly(2027, 12, 31)), (renovado.FechaInicio, renovado.FechaFin));
     }
 
     [Fact]
