@@ -285,7 +285,7 @@ public sealed class CarritoVenta
         decimal repartido = 0;
         foreach (var i in descontables.Where(i => i != mayor))
         {
-            var monto = Redondeo.Monto(montoConIgv * ImporteBruto(i) / totalBruto);
+            var monto = Math.Min(Redondeo.Monto(montoConIgv * ImporteBruto(i) / totalBruto), montoConIgv - repartido);
             DescontarLineaMonto(i, monto);
             repartido += monto;
         }
