@@ -40,6 +40,8 @@ public sealed class ServicioCatalogoAvanzado
         // Nesting is refused so that exploding a kit is a single level deep.
         if (cols.FirstOrDefault(p => p.EsKit) is { } otroKit)
             return $"\"{otroKit.Nombre}\" ya es un kit: no se admiten kits dentro de kits.";
+        if (componentes.Count > 0 && await _db.KitComponentes.AnyAsync(k => k.ComponenteId == kitId, ct))
+            return $"\"{kit.Nombre}\" es componente de otro kit: no se admiten kits dentro de kits.";
         if (cols.FirstOrDefault(p => p.EsVarios || p.EsBolsaIcbper) is { } raro)
             return $"\"{raro.Nombre}\" no puede ser componente.";
         if (componentes.Count > 0 && kit.UsaLote)
