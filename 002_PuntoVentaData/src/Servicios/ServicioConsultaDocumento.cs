@@ -151,7 +151,19 @@ public sealed class ServicioConsultaDocumento(HttpClient http, ConfiguracionSist
             // The body is read even on error statuses, because some providers put data or a
             // "success" flag there.
             var json = await resp.Content.ReadAsStringAsync(ct);
-            var datos = Interpretar(tipo, numero, json);
+            DatosDocumento? datos;
+            try
+            {
+                datos = Interpretar(tipo, numero, json);
+            }
+            catch (JsonException) when (resp.IsSuccessStatusCode)
+            {
+                return new ResultadoConsulta(null, "No se pudo consultar. Registre el nombre a mano.");
+            }
+            catch (JsonException)
+            {
+                datos = null;
+            }
             if (datos is not null)
                 return new ResultadoConsulta(datos, null);
 
@@ -170,8 +182,8 @@ public sealed class ServicioConsultaDocumento(HttpClient http, ConfiguracionSist
     /// encontrado", por ejemplo, o campos vacíos).</summary>
     public static DatosDocumento? Interpretar(string tipo, string numero, string json)
     {
-        // JsonDocument.Parse throws on an empty or non-JSON body. That exception is not caught in
-        // ConsultarEnAsync.
+        // JsonDocument.Parse throws on an empty or non-JSON body. ConsultarEnAsync catches that
+        // exception.
         using var doc = JsonDocument.Parse(json);
         if (doc.RootElement.ValueKind != JsonValueKind.Object)
             return null;
