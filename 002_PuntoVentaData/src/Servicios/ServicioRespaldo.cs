@@ -64,6 +64,11 @@ public static class ServicioRespaldo
         if (RevisarIntegridad(rutaRespaldo) != "ok")
             throw new InvalidOperationException("El archivo elegido está dañado; no se restauró nada.");
 
+        // The chosen file is copied aside first, because the pruning in step 2 may delete it.
+        var rutaTemporal = Path.GetTempFileName();
+        File.Copy(rutaRespaldo, rutaTemporal, true);
+        try
+        {
         // 2) Copia de seguridad de lo que hay ahora, por si se escogió el archivo equivocado.
         var copiaAnteriorRuta = Respaldar(rutaBaseDatos, Path.Combine(carpetaRespaldos, "antes-de-restaurar"));
 
@@ -71,7 +76,7 @@ public static class ServicioRespaldo
         SqliteConnection.ClearAllPools();
         // Opened read-only and without pooling so the chosen file is never modified and no handle
         // to it stays open.
-        using (var origen = new SqliteConnection($"Data Source={rutaRespaldo};Mode=ReadOnly;Pooling=False"))
+        using (var origen = new SqliteConnection($"Data Source={rutaTemporal};Mode=ReadOnly;Pooling=False"))
         using (var destino = new SqliteConnection(ConexionSqlite.CadenaConexion(rutaBaseDatos)))
         {
             origen.Open();
@@ -85,6 +90,11 @@ public static class ServicioRespaldo
         SqliteConnection.ClearAllPools();
 
         return copiaAnteriorRuta;
+        }
+        finally
+        {
+            File.Delete(rutaTemporal);
+        }
     }
 
     /// <summary>Abre el archivo como base SQLite y devuelve el resultado de la verificación de integridad.</summary>
