@@ -118,7 +118,8 @@ public sealed partial class ServicioRetenciones
             // Saldo sujeto a retención = total − lo retenido en pagos anteriores no rechazados.
             // Ejemplo: factura de 1000 con 600 ya retenidos, así que este pago puede ser como
             // máximo 400.
-            var yaR = yaRetenido.Where(r => r.CompraId == compra.Id).Sum(r => r.ImportePago);
+            var yaR = yaRetenido.Where(r => r.CompraId == compra.Id).Sum(r => r.ImportePago)
+                + detalles.Where(d => d.CompraId == compra.Id).Sum(d => d.ImportePago);
             if (pago.ImportePago <= 0 || pago.ImportePago + yaR > compra.Total)
                 throw new InvalidOperationException(
                     $"{compra.Serie}-{compra.Numero}: el pago debe ser mayor a cero y no superar el saldo sujeto a retención " +
@@ -133,7 +134,8 @@ public sealed partial class ServicioRetenciones
                 // La fecha y el monto por los que se hace este pago, no "el
                 // total y el día en que se hace la retención" por cada línea.
                 FechaPago = fechaPago,
-                NumeroPago = yaRetenido.Count(r => r.CompraId == compra.Id) + 1,
+                NumeroPago = yaRetenido.Count(r => r.CompraId == compra.Id)
+                    + detalles.Count(d => d.CompraId == compra.Id) + 1,
                 ImportePago = pago.ImportePago,
                 Importe = importe, Neto = neto, CompraId = compra.Id,
                 CreadoPor = usuarioId
