@@ -236,7 +236,7 @@ public sealed class ServicioSuscripciones
             SuscripcionId = s.Id,
             PeriodoDesde = desde,
             PeriodoHasta = n.AddDays(-1),
-            Monto = venta.Total,
+            Monto = s.Precio,
             VentaId = venta.Id,
             Fecha = venta.FechaHora,
             CreadoPor = venta.UsuarioId,
