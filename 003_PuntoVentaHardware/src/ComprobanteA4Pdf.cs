@@ -119,9 +119,6 @@ public static class ComprobanteA4Pdf
         y += 10;
 
         // ----- totales (cuadro a la derecha) y, a la izquierda, el QR -----
-        if (y + 170 > alto - 36) Nueva(false);
-        XGraphics gt = g!;
-
         var t = d.Totales;
         var filas = new List<(string Etq, string Val, bool Destacada)>();
         if (t.DescuentoConIgv > 0) filas.Add(("Descuento", "-" + Num(t.DescuentoConIgv), false));
@@ -138,6 +135,9 @@ public static class ComprobanteA4Pdf
         // With a detraction, the amount payable is the total minus the detraction, shown as a
         // second highlighted row.
         if (dt is not null) filas.Add(("MONTO A PAGAR S/", Num(t.Total - dt.Monto), true));
+
+        if (y + AltoTotales() > alto - 36) Nueva(false);
+        XGraphics gt = g!;
 
         // The totals box is 210 pt wide and aligned to the right margin; the left column takes the
         // rest minus a 16 pt gap.
@@ -243,6 +243,40 @@ public static class ComprobanteA4Pdf
         string Num(decimal v) => v.ToString("#,##0.00", c);
 
         string Etiqueta(PagoIngresado p) => GeneradorTicket.NombreMedio(p.Medio) + " " + Num(p.Monto);
+
+        // Alto que ocupan los totales, el texto de la izquierda, el QR y las leyendas.
+        double AltoTotales()
+        {
+            XGraphics gm = g!;
+            double w = util - 210 - 16;
+            double Alto(string s, XFont fa, double anchoT) => Partir(gm, s, fa, anchoT).Count * fa.Size * 1.25;
+            double der = filas.Sum(r => r.Destacada ? 18 : 14);
+            double izqAlto = Alto(Core.Texto.ImporteEnLetras.Convertir(t.Total, "SOLES"), fNegrita, w) + 4;
+            if (d.Pagos.Count > 0)
+                izqAlto += Alto("Forma de pago: " + string.Join(" · ", d.Pagos.Select(Etiqueta))
+                    + (d.Vuelto > 0 ? " · VUELTO " + Num(d.Vuelto) : ""), fNormal, w) + 2;
+            if (!string.IsNullOrWhiteSpace(d.Cajero)) izqAlto += Alto("Atendido por: " + d.Cajero, fChico, w) + 4;
+            if (dt is not null)
+                izqAlto += 2 + 3 + Alto("OPERACIÓN SUJETA AL SPOT (DETRACCIÓN)", fNegrita, w - 10)
+                    + Alto("Bien/servicio (Cat. 54): " + dt.Codigo + " · " + dt.Nombre, fChico, w - 10)
+                    + Alto($"Porcentaje: {dt.Porcentaje:0.##} %    Monto de la detracción: {Num(dt.Monto)}", fChico, w - 10)
+                    + Alto("Medio de pago (Cat. 59): " + dt.MedioPago, fChico, w - 10)
+                    + Alto("Cta. Banco de la Nación: " + dt.Cuenta, fChico, w - 10) + 8;
+            bool conQr = !nota && d.TextoQr is not null;
+            double pw = util - (conQr ? 100 : 0);
+            double pie = 4;
+            if (nota)
+                pie += Alto("NOTA DE VENTA — NO ES COMPROBANTE DE PAGO. Solicite su boleta o factura.", fNegrita, pw) + 2;
+            else
+            {
+                pie += Alto("Representación impresa de la " + TipoComprobante.Nombre(d.TipoComprobante).ToLower(c)
+                    + ". Consulte su validez en www.sunat.gob.pe", fNormal, pw) + 2;
+                if (!string.IsNullOrWhiteSpace(d.Hash)) pie += Alto("Valor resumen: " + d.Hash, fChico, pw) + 2;
+            }
+            if (d.EsReimpresion) pie += Alto("REIMPRESIÓN", fChico, pw) + 2;
+            if (!string.IsNullOrWhiteSpace(d.Empresa.Mensaje)) pie += Alto(d.Empresa.Mensaje, fNormal, pw);
+            return Math.Max(izqAlto, der) + 10 + Math.Max(conQr ? 90 : 0, pie);
+        }
 
         // Cabecera: emisor + bloque del comprobante en el borde derecho.
         void EscribirCabecera(XGraphics g, DatosTicket d, bool completa)
