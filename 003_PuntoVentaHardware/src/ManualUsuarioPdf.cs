@@ -83,11 +83,13 @@ public static class ManualUsuarioPdf
         // This loads the image a second time. That instance also goes into the list so it is
         // disposed after saving.
         XImage? img = Cargar(carpeta, s.Imagen, vivas);
-        const double topeBloque = 56;
+        const double topeBloque = 44;   // where DibujarSeccion resumes on a new page
         var fuenteCuerpo = new XFont("Arial", 10.5);
-        // This estimates the height before the steps: the title block, one line of intro if
-        // present, the image, and a gap.
-        double y = 68 + (string.IsNullOrWhiteSpace(s.Intro) ? 0 : 18) + AltoImagen(img, util) + 18;
+        // This computes the height before the steps: the title block, the wrapped intro if
+        // present, and the image with its gap if present.
+        double y = Margen + 32
+            + (string.IsNullOrWhiteSpace(s.Intro) ? 0 : Envolver(g, s.Intro, fuenteCuerpo, util).Count * 14 + 4)
+            + (img is null ? 0 : AltoImagen(img, util) + 14);
         int paginas = 1;
         foreach (var paso in s.Pasos)
         {
