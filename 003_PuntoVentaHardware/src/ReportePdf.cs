@@ -36,7 +36,8 @@ public static class ReportePdf
         if (tabla.Totales is not null) filas.Add((tabla.Totales, true));
 
         // Widths are measured over the rows including totals, so total values are not truncated.
-        var anchos = Anchos(tabla, filas.Select(f => f.Item1), util, encFuente, totalFuente);
+        var anchos = Anchos(tabla, filas.Where(x => x.esTotal).Concat(filas.Where(x => !x.esTotal))
+            .Select(x => x.Item1), util, encFuente, totalFuente);
         // The timestamp is taken once, so every page footer shows the same time.
         string generado = ConfiguracionRegional.AhoraLima().ToString("dd/MM/yyyy HH:mm",
             ConfiguracionRegional.Cultura);
