@@ -137,7 +137,7 @@ public static class GeneradorXmlUbl
                 esc.Cbc(term, "PaymentMeansID", det.CodigoBienServicio);
                 // The percentage is written with two decimals, for example 12 gives "12.00".
                 esc.Cbc(term, "PaymentPercent", det.Porcentaje.ToString("0.00", Inv));
-                esc.Monto(term, "Amount", det.Monto, d.Moneda);
+                esc.Monto(term, "Amount", det.Monto, "PEN");
             }
             // Forma de pago: al contado.
             var forma = esc.Cac(esc.Raiz, "PaymentTerms");
