@@ -76,6 +76,8 @@ internal static class ClienteDialog
         // This is the last number searched. It starts at the current customer's number so that
         // Enter on an unchanged number saves instead of searching again.
         string? buscado = actual?.NumDoc;
+        // Set while a search or save triggered by Enter is still running.
+        var ocupado = false;
 
         numero.TextChanged += (_, _) =>
         {
@@ -184,20 +186,29 @@ internal static class ClienteDialog
                     break;
                 case Key.Enter:
                     e.Handled = true;
-                    if (numero.IsKeyboardFocusWithin || tipo.IsKeyboardFocusWithin ||
-                        buscado != numero.Text.Trim())
+                    if (ocupado) break;
+                    ocupado = true;
+                    try
                     {
-                        await BuscarAsync();
+                        if (numero.IsKeyboardFocusWithin || tipo.IsKeyboardFocusWithin ||
+                            buscado != numero.Text.Trim())
+                        {
+                            await BuscarAsync();
+                        }
+                        else if (nombre.IsKeyboardFocusWithin &&
+                                 string.IsNullOrWhiteSpace(direccion.Text) &&
+                                 (string)tipo.SelectedValue == "6")
+                        {
+                            direccion.Focus(); // la dirección es obligatoria en RUC
+                        }
+                        else
+                        {
+                            await GuardarAsync();
+                        }
                     }
-                    else if (nombre.IsKeyboardFocusWithin &&
-                             string.IsNullOrWhiteSpace(direccion.Text) &&
-                             (string)tipo.SelectedValue == "6")
+                    finally
                     {
-                        direccion.Focus(); // la dirección es obligatoria en RUC
-                    }
-                    else
-                    {
-                        await GuardarAsync();
+                        ocupado = false;
                     }
                     break;
             }
