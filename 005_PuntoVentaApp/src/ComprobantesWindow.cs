@@ -24,6 +24,7 @@ public sealed class ComprobantesWindow : Window
     private readonly ComboBox _filtro;
     private readonly TextBox _busqueda;
     private readonly DataGrid _grid;
+    private int _carga;
 
     public ComprobantesWindow()
     {
@@ -165,8 +166,10 @@ public sealed class ComprobantesWindow : Window
     private async Task CargarAsync()
     {
         // A fresh context per load; it is disposed when the method ends.
+        var carga = ++_carga;
         await using var db = Sesion.NuevoContexto();
         var resumen = await new ServicioEmisionElectronica(db, Sesion.Configuracion).EstadoAsync();
+        if (carga != _carga) { return; }
         _enviados.Text = resumen.EnviadosHoy.ToString();
         _pendientes.Text = resumen.Pendientes.ToString();
         _rechazados.Text = resumen.Rechazados.ToString();
@@ -208,6 +211,7 @@ public sealed class ComprobantesWindow : Window
         // Newest first, capped at 300 rows, so a search can only match comprobantes within the
         // loaded result set of the query.
         var filas = await q.OrderByDescending(c => c.Id).Take(300).ToListAsync();
+        if (carga != _carga) { return; }
         _grid.ItemsSource = filas.Select(c => new Fila(c.Id,
             c.FechaEmision.ToString("dd/MM/yyyy HH:mm", ConfiguracionRegional.Cultura),
             c.Tipo switch { "01" => "Factura",
