@@ -31,6 +31,7 @@ internal static class DescuentoDialog
         var aTotal = new RadioButton
         {
             Content = "A toda la venta",
+            GroupName = "Alcance",
             IsChecked = !hayLineaSeleccionada,
             Margin = new Thickness(0, 2, 0, 2),
         };
@@ -38,6 +39,7 @@ internal static class DescuentoDialog
         {
             Content = hayLineaSeleccionada ? "Solo a la línea: " + descripcionLinea
                                            : "Solo a la línea seleccionada",
+            GroupName = "Alcance",
             IsChecked = hayLineaSeleccionada,
             IsEnabled = hayLineaSeleccionada,
             Margin = new Thickness(0, 2, 0, 8),
