@@ -20,6 +20,9 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
 {
     private const string ColorModulo = "#155C7A";
 
+    // Tarea de la última acción asíncrona lanzada desde un enlace, para esperarla antes de refrescar.
+    private Task? _pendiente;
+
     public string Titulo => "Configuración";
     /// <summary>
     /// This assumes the control is already hosted in a window. Before that, GetWindow returns null
@@ -97,7 +100,7 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
                 MessageBox.Show(Dueño, "El lector funciona como un teclado: no requiere configuración.\nEscanee en el campo de código de la pantalla de Ventas.", "Lector de códigos")));
 
         Tarjeta("Avanzado",
-            ("Recalcular stock desde el kardex", productos, () => RecalcularAsync()),
+            ("Recalcular stock desde el kardex", productos, () => _pendiente = RecalcularAsync()),
             ("Tareas programadas (cola SUNAT)", Sesion.Puede("sunat_ver"), TareasProgramadas),
             ("Cómo funciona el modo sin internet", true, () =>
                 MessageBox.Show(Dueño, "El sistema trabaja sin internet: las ventas se guardan en esta PC y los comprobantes electrónicos quedan en cola.\n"
@@ -107,9 +110,9 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
 
         // Datos de prueba: rellenar / limpiar catálogo y movimientos para demostrar.
         Tarjeta("Datos de prueba (demostración)",
-            ("Crear 30 productos de prueba por rubro", productos, () => CrearProductosPruebaAsync()),
-            ("Limpiar productos (dejar el catálogo en 0)", productos, () => LimpiarProductosAsync()),
-            ("Limpiar movimientos (stock a 0)", productos, () => LimpiarMovimientosAsync()));
+            ("Crear 30 productos de prueba por rubro", productos, () => _pendiente = CrearProductosPruebaAsync()),
+            ("Limpiar productos (dejar el catálogo en 0)", productos, () => _pendiente = LimpiarProductosAsync()),
+            ("Limpiar movimientos (stock a 0)", productos, () => _pendiente = LimpiarMovimientosAsync()));
 
         Tarjeta("Mantenimiento de datos",
             ("Respaldar ahora", sistema, Respaldar),
@@ -118,7 +121,7 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
             ("Abrir carpeta de datos", sistema, () =>
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{Sesion.CarpetaDatos}\"") { UseShellExecute = true }))
             ,
-            ("Borrar datos de prueba (empezar de cero)", sistema, () => EmpezarDeCeroAsync()));
+            ("Borrar datos de prueba (empezar de cero)", sistema, () => _pendiente = EmpezarDeCeroAsync()));
 
         return Task.CompletedTask;
     }
@@ -187,6 +190,7 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
                     // The action runs first, and only then is the configuration reloaded and the
                     // header refreshed.
                     accion();
+                    if (_pendiente is { } tarea) { _pendiente = null; await tarea; }
                     // Las acciones pueden haber cambiado el catálogo, la razón social o el modo
                     // del sistema: se recarga la configuración y se refresca el encabezado.
                     await Sesion.RecargarConfiguracionAsync();
@@ -273,7 +277,12 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
         {
             // Respaldo de seguridad antes de borrar.
             try { ServicioRespaldo.Respaldar(Sesion.RutaBaseDatos, Path.Combine(Sesion.CarpetaDatos, "respaldos")); }
-            catch (Exception) { /* si no hay nada que respaldar, seguimos */ }
+            catch (Exception exRespaldo)
+            {
+                MessageBox.Show(Dueño, "No se pudo guardar el respaldo; no se borró ningún dato: " + exRespaldo.Message,
+                    "Empezar de cero", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             // The context is disposed before the marker is written and before shutdown.
             await using (PuntoVentaDbContext db = Sesion.NuevoContexto())
