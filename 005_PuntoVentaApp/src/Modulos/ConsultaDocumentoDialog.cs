@@ -25,6 +25,8 @@ internal static class ConsultaDocumentoDialog
         panel.Children.Add(Ui.Pista("Enter consultar · Esc cerrar"));
         v.Content = panel;
 
+        string consultado = "";
+
         async Task ConsultarAsync()
         {
             resultado.Text = "Consultando…";
@@ -32,6 +34,7 @@ internal static class ConsultaDocumentoDialog
             // Copy is disabled while querying so a previous result cannot be copied as if it were
             // the new one.
             copiar.IsEnabled = false;
+            consultado = numero.Text.Trim();
             // The text goes to the service untrimmed and unchecked here.
             ResultadoConsulta r = await new ServicioConsultaDocumento(Comprobantes.Http, Sesion.Configuracion).ConsultarAsync(numero.Text);
             DatosDocumento? d = r.Datos;
@@ -60,7 +63,7 @@ internal static class ConsultaDocumentoDialog
         copiar.Click += (_, _) =>
         {
             // The clipboard can be held by another process. The copy is then silently skipped.
-            try { Clipboard.SetText(numero.Text.Trim() + "\n" + resultado.Text); }
+            try { Clipboard.SetText(consultado + "\n" + resultado.Text); }
             catch (COMException) { }
         };
         v.PreviewKeyDown += async (_, e) =>
