@@ -27,6 +27,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
     /// </summary>
     private readonly CheckBox _notasVenta;
     private readonly ComboBox _cuenta;
+    private bool _llenando;
 
     public override string Titulo => "Contabilidad";
 
@@ -69,7 +70,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
             // Selection changes while the drop-down is open are skipped so that browsing the list
             // does not rebuild the ledger on every highlighted item; the DropDownClosed handler
             // below rebuilds once the list closes.
-            if (EsVista(MayorAsync) && !_cuenta.IsDropDownOpen) await Vista();
+            if (EsVista(MayorAsync) && !_cuenta.IsDropDownOpen && !_llenando) await Vista();
         };
         _cuenta.DropDownClosed += async (_, _) =>
         {
@@ -169,6 +170,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
         // SelectedItem. Text is the fallback because the combo is editable and the user may have
         // typed the entry.
         var elegida = (_cuenta.SelectedItem as string) ?? _cuenta.Text;
+        _llenando = true;
         _cuenta.ItemsSource = codigos;
         // A choice that no longer appears in this period falls back to the first account starting
         // with "1011", then to the first account listed, then to "" when the period has no
@@ -177,6 +179,7 @@ public sealed class ContabilidadModulo : ModuloPeriodo
             elegida = codigos.FirstOrDefault(u => u.StartsWith("1011"))
                 ?? codigos.FirstOrDefault() ?? "";
         _cuenta.SelectedItem = elegida;
+        _llenando = false;
         // Items have the form "<code> <name>", so the code is the text before the first space;
         // "6599 Otros" gives "6599", and "" gives "".
         var codigo = elegida.Split(' ')[0];
@@ -294,6 +297,11 @@ public sealed class ContabilidadModulo : ModuloPeriodo
             Piezas.Accion("\uE74D", "Anular", async (_, _) =>
             {
                 if (grid.SelectedItem is null) return;
+                if (!Sesion.Puede("config_empresa"))
+                {
+                    MessageBox.Show(Dueño, "Solo un administrador anula asientos.", Titulo);
+                    return;
+                }
                 // The rows are anonymous objects, so Id is read by reflection. It must stay a
                 // long, because the unboxing cast fails for any other type.
                 var id = (long)grid.SelectedItem.GetType().GetProperty("Id")!.GetValue(grid.SelectedItem)!;
