@@ -452,8 +452,13 @@ public sealed class FarmaciaModulo : UserControl, IModulo
 
         async Task Recargar()
         {
+            var texto = buscar.Text;
             await using var db = Sesion.NuevoContexto();
-            grid.ItemsSource = await new ServicioFarmacia(db).AlternativasAsync(buscar.Text);
+            var resultado = await new ServicioFarmacia(db).AlternativasAsync(texto);
+            if (texto == buscar.Text)
+            {
+                grid.ItemsSource = resultado;
+            }
         }
     }
 
