@@ -74,7 +74,7 @@ internal sealed class Ficha
             // Handled stops the key reaching the focused control; setting DialogResult closes the
             // dialog.
             if (e.Key == Key.Escape) { e.Handled = true; Ventana.DialogResult = false; }
-            else if (e.Key == Key.F12) { e.Handled = true; await Guardar(); }
+            else if (e.Key == Key.F12) { e.Handled = true; if (Aceptar.IsEnabled) await Guardar(); }
         };
         // foco must be a Control, or the cast throws.
         if (foco is not null) Ui.EnfocarAlCargar(Ventana, (Control)foco);
