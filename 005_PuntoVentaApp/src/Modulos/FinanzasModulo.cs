@@ -90,8 +90,8 @@ public sealed class FinanzasModulo : UserControl, IModulo
         Content = raiz;
 
         // A date change reloads whichever view is current. The balances view reads only Hasta.
-        _desde.SelectedDateChanged += async (_, _) => { if (!_cargando) await _vista(); };
-        _hasta.SelectedDateChanged += async (_, _) => { if (!_cargando) await _vista(); };
+        _desde.SelectedDateChanged += async (_, _) => { if (!_cargando) await MostrarAsync(_vista); };
+        _hasta.SelectedDateChanged += async (_, _) => { if (!_cargando) await MostrarAsync(_vista); };
         // Only the movements view depends on the chosen account, so other views ignore a change of
         // selection.
         _cuenta.SelectionChanged += async (_, _) => { if (!_cargando && _vista == MovimientosAsync) await _vista(); };
@@ -607,6 +607,8 @@ public sealed class FinanzasModulo : UserControl, IModulo
                 Ui.MostrarError(error, errorTexto, "Monto no válido.");
                 return;
             }
+            if (!guardar.IsEnabled) return;
+            guardar.IsEnabled = false;
             try
             {
                 await using var db = Sesion.NuevoContexto();
@@ -619,6 +621,10 @@ public sealed class FinanzasModulo : UserControl, IModulo
             catch (InvalidOperationException ex)
             {
                 Ui.MostrarError(error, errorTexto, ex.Message);
+            }
+            finally
+            {
+                guardar.IsEnabled = true;
             }
         }
 
@@ -691,6 +697,8 @@ public sealed class FinanzasModulo : UserControl, IModulo
                 Ui.MostrarError(error, errorTexto, "Monto no válido.");
                 return;
             }
+            if (!guardar.IsEnabled) return;
+            guardar.IsEnabled = false;
             try
             {
                 await using var db = Sesion.NuevoContexto();
@@ -703,6 +711,10 @@ public sealed class FinanzasModulo : UserControl, IModulo
             catch (InvalidOperationException ex)
             {
                 Ui.MostrarError(error, errorTexto, ex.Message);
+            }
+            finally
+            {
+                guardar.IsEnabled = true;
             }
         }
 
