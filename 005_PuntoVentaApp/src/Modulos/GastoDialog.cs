@@ -98,6 +98,7 @@ internal static class GastoDialog
         // The box is enabled only while cash is the selected method. This runs only on later
         // changes, so the initial cash selection leaves it enabled by default.
         medio.SelectionChanged += (_, _) => desdeCaja.IsEnabled = (string?)medio.SelectedValue == "efectivo";
+        var guardando = false;
         v.PreviewKeyDown += async (_, e) =>
         {
             if (e.Key == Key.Escape)
@@ -108,7 +109,10 @@ internal static class GastoDialog
             else if (e.Key == Key.F12)
             {
                 e.Handled = true;
-                await Guardar();
+                if (guardando) return;
+                guardando = true;
+                try { await Guardar(); }
+                finally { guardando = false; }
             }
         };
         v.Loaded += (_, _) => categoria.Focus();
