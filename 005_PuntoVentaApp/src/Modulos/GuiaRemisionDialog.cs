@@ -541,7 +541,7 @@ internal static class GuiaRemisionDialog
                     break;
                 case Key.F12:
                     e.Handled = true;
-                    await EmitirAsync();
+                    if (emitir.IsEnabled) await EmitirAsync();
                     break;
                 case Key.F10:
                     e.Handled = true;
@@ -566,9 +566,10 @@ internal static class GuiaRemisionDialog
                     await ElegirConductorAsync();
                     break;
                 case Key.Delete:
-                    // Delete removes a line only while focus is inside the grid, so Delete still
-                    // edits text in the boxes.
-                    if (bienes.IsKeyboardFocusWithin && bienes.SelectedItem is LineaBorradorGuia sel)
+                    // Delete removes a line only while focus is inside the grid and not in a cell
+                    // being edited, so Delete still edits text; a correction keeps its lines.
+                    if (guiaCorregir == null && bienes.IsKeyboardFocusWithin && e.OriginalSource is not TextBox
+                        && bienes.SelectedItem is LineaBorradorGuia sel)
                     {
                         e.Handled = true;
                         lineas.Remove(sel);
