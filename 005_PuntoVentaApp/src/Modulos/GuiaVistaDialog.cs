@@ -121,7 +121,15 @@ internal static class GuiaVistaDialog
             // same file.
             var ruta = System.IO.Path.Combine(Sesion.CarpetaTickets,
                 $"{Sesion.Configuracion.Ruc}-09-{g.Serie}-{g.Correlativo}.pdf");
-            System.IO.File.WriteAllBytes(ruta, PuntoVenta.Hardware.TicketPdf.Generar(ticket, Sesion.Configuracion.ColumnasTicket));
+            try
+            {
+                System.IO.File.WriteAllBytes(ruta, PuntoVenta.Hardware.TicketPdf.Generar(ticket, Sesion.Configuracion.ColumnasTicket));
+            }
+            catch (System.IO.IOException ex)
+            {
+                MessageBox.Show(v, ex.Message, v.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // Shell execute opens the PDF in its associated viewer; without it, starting a .pdf
             // path fails.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ruta) { UseShellExecute = true });
