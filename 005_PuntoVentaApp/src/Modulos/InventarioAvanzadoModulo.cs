@@ -202,7 +202,7 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
         { MessageBox.Show(Dueño, "Primero registre el proveedor en Compras → Proveedores.", Titulo); return; }
 
         var f = new Ficha(Dueño, "Devolución a proveedor", 760, "Registrar devolución (F12)");
-        var proveedor = f.Lista<Proveedor>("Proveedor", proveedores, nameof(Proveedor.RazonSocial), proveedores.FirstOrDefault());
+        var proveedor = f.Lista<Proveedor>("Proveedor", proveedores, nameof(Proveedor.RazonSocial));
         f.Panel.Children.Add(Ui.Etiqueta("Compra de origen (opcional)"));
         var compra = new ComboBox { FontSize = 15, DisplayMemberPath = "Item2", SelectedValuePath = "Item1" };
         f.Panel.Children.Add(compra);
@@ -214,6 +214,8 @@ public sealed class InventarioAvanzadoModulo : ModuloPeriodo
             foreach (var c in await new ServicioCompras(db, Sesion.Configuracion).ListarAsync(DateOnly.FromDateTime(DateTime.Today).AddYears(-1), DateOnly.FromDateTime(DateTime.Today), p.Id))
                 compra.Items.Add(Tuple.Create<long, string>(c.Id, $"{c.Serie}-{c.Numero} · {c.Fecha:dd/MM/yyyy} · S/ {c.Total:#,##0.00}"));
         };
+        // The first supplier is chosen once the handler is attached, so its purchases are listed.
+        proveedor.SelectedIndex = 0;
         var motivo = f.Texto("Motivo * (vencido, dañado, error de despacho…)");
 
         f.Panel.Children.Add(Ui.Etiqueta("Productos (costo vacío = costo promedio)"));
