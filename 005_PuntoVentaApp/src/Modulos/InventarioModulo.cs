@@ -255,24 +255,27 @@ public sealed class InventarioModulo : System.Windows.Controls.UserControl, IMod
                 }
                 costoUnitario = c;
             }
+            // The product is cleared before the save, so the next save requires a new lookup.
+            // This stops a repeated Enter or F12 from applying the same movement twice; a failed
+            // save gives it back.
+            var seleccionado = producto;
+            producto = null;
             try
             {
                 await using var db = Sesion.NuevoContexto();
                 var servicio = new ServicioInventario(db);
                 var existencia = ajuste
-                    ? await servicio.AjustarAsync(producto.Id, valor, nota.Text, Sesion.Usuario!.Id)
-                    : await servicio.AgregarAsync(producto.Id, valor, costoUnitario, nota.Text, Sesion.Usuario!.Id);
+                    ? await servicio.AjustarAsync(seleccionado.Id, valor, nota.Text, Sesion.Usuario!.Id)
+                    : await servicio.AgregarAsync(seleccionado.Id, valor, costoUnitario, nota.Text, Sesion.Usuario!.Id);
                 mensaje.Foreground = Ui.Recurso("Acento");
-                mensaje.Text = $"{producto.Nombre}: existencia ahora {Numeros.Cantidad(existencia)}.";
-                // Clearing the product after a save means the next save requires a new lookup.
-                // This stops a repeated Enter or F12 from applying the same movement twice.
-                producto = null;
+                mensaje.Text = $"{seleccionado.Nombre}: existencia ahora {Numeros.Cantidad(existencia)}.";
                 codigo.Clear(); cantidad.Clear(); costo.Clear(); nota.Clear();
                 descripcion.Text = "—"; actual.Text = "0";
                 codigo.Focus();
             }
             catch (System.InvalidOperationException ex)
             {
+                producto ??= seleccionado;
                 mensaje.Text = ex.Message;
             }
         }
