@@ -120,6 +120,7 @@ internal static class NuevaCompraDialog
 
             ProductoVenta? actual = null;
             bool guardado = false;
+            bool guardando = false;
             // Costo y cantidad pueden venir por una presentación: se ajusta al unitario de venta
             // y se muestra de qué presentación venía, para que sea evidente en pantalla.
             ProductoPresentacion? presentacion = null;
@@ -376,6 +377,7 @@ internal static class NuevaCompraDialog
 
             async Task GuardarAsync()
             {
+                if (guardando) return;
                 error.Visibility = Visibility.Collapsed;
                 if (proveedor.SelectedItem is not Proveedor prov) { Ui.MostrarError(error, errorTexto, "Elija el proveedor (o créelo con + Proveedor)."); proveedor.Focus(); return; }
                 if (filas.Count == 0) { Ui.MostrarError(error, errorTexto, "Agregue productos a la compra."); codigo.Focus(); return; }
@@ -383,6 +385,7 @@ internal static class NuevaCompraDialog
                 // On credit the amount box is never read, so pagado stays 0.
                 if (alContado.IsChecked == true && !Numeros.TryLeer(montoPago.Text, out pagado))
                 { Ui.MostrarError(error, errorTexto, "Monto de pago no válido."); return; }
+                guardando = true;
                 try
                 {
                     using var db = Sesion.NuevoContexto();
@@ -399,6 +402,7 @@ internal static class NuevaCompraDialog
                     v.Close();
                 }
                 catch (InvalidOperationException ex) { Ui.MostrarError(error, errorTexto, ex.Message); }
+                finally { guardando = false; }
             }
             v.ShowDialog();
             // ShowDialog blocks until the window closes, so the returned task is already complete.
