@@ -211,9 +211,12 @@ internal static class OrdenCompraDialog
         // This is set only after the service call succeeds. Closing with Esc or the window button
         // returns false.
         bool guardado = false;
+        bool guardando = false;
 
         async Task GuardarAsync()
         {
+            if (guardando) return;
+            guardando = true;
             await using var ctx = Sesion.NuevoContexto();
             // Any failure is shown inside the dialog, which stays open with its lines intact so
             // the user can correct and retry.
@@ -236,6 +239,10 @@ internal static class OrdenCompraDialog
             {
                 Ui.MostrarError(error, errorTexto, ex.Message);
             }
+            finally
+            {
+                guardando = false;
+            }
         }
 
         guardar.Click += async (_, _) => await GuardarAsync();
@@ -246,9 +253,10 @@ internal static class OrdenCompraDialog
         {
             if (e.Key == Key.F12) { e.Handled = true; await GuardarAsync(); return; }
             if (e.Key == Key.Escape) { e.Handled = true; f.Close(); return; }
-            // Delete only removes the selected line while the code box is empty. Otherwise Delete
-            // is left to edit the text being typed there.
-            if (e.Key == Key.Delete && grid.SelectedItem is Fila fila && codigo.Text.Length == 0)
+            // Delete only removes the selected line while the code box is empty and the note and
+            // payment-condition boxes lack focus. Otherwise Delete is left to edit the text.
+            if (e.Key == Key.Delete && grid.SelectedItem is Fila fila && codigo.Text.Length == 0
+                && !nota.IsKeyboardFocusWithin && !condicion.IsKeyboardFocusWithin)
             {
                 e.Handled = true;
                 filas.Remove(fila);
