@@ -140,16 +140,19 @@ internal static class RetencionDialog
                        + " · Neto a pagar: " + ConfiguracionRegional.FormatearMonto(plan.Sum(p => p.ImportePago) - retenido);
         }
 
+        int cargaActual = 0;
         proveedor.SelectionChanged += async (_, _) =>
         {
             // Rows are cleared first so a previous supplier's invoices never remain. With no
             // selection the grid stays empty.
             filas.Clear();
+            int carga = ++cargaActual;
             if (proveedor.SelectedItem is not Proveedor p) return;
             PuntoVentaDbContext contexto = Sesion.NuevoContexto();
             try
             {
                 var retenibles = await new ServicioRetenciones(contexto, Sesion.Configuracion).FacturasRetenibles(p.Id);
+                if (carga != cargaActual) return;
                 foreach (var (doc, pendiente) in retenibles)
                 {
                     FilaPago fila = new()
@@ -220,7 +223,7 @@ internal static class RetencionDialog
             // Escape is left to the grid while it has focus, so it can cancel a cell edit instead
             // of closing the window.
             if (e.Key == Key.Escape && !grid.IsKeyboardFocusWithin) { e.Handled = true; v.DialogResult = false; }
-            else if (e.Key == Key.F12) { e.Handled = true; await EmitirAsync(); }
+            else if (e.Key == Key.F12) { e.Handled = true; if (emitir.IsEnabled) await EmitirAsync(); }
         };
         Ui.EnfocarAlCargar(v, proveedor);
         v.ShowDialog();
