@@ -157,6 +157,7 @@ public sealed class ServicioTecnicoModulo : ModuloPeriodo
         var dni = f.Texto("DNI / RUC del cliente (Enter consulta)", null, 220);
         var nombre = f.Texto("Cliente *", null);
         long? clienteId = null;
+        dni.TextChanged += (_, _) => clienteId = null;
         dni.KeyDown += async (_, e) =>
         {
             // Lookup runs only for 8- or 11-character documents. Any other length leaves the Enter
