@@ -108,7 +108,7 @@ public sealed class SuscripcionesModulo : ModuloPeriodo
 
 	private async Task CobrarAsync()
 	{
-		if (_grid?.SelectedItem is not Fila f) { MessageBox.Show(Dueño, "Elija una suscripción.", Titulo); return; }
+		if (_grid is not { IsVisible: true, SelectedItem: Fila f }) { MessageBox.Show(Dueño, "Elija una suscripción.", Titulo); return; }
 		// The charge is loaded into the main window's sales cart. The loader receives the context
 		// the window passes in, not one opened here.
 		if (Dueño is PrincipalWindow w)
