@@ -476,6 +476,7 @@ public sealed partial class VentasModulo : UserControl, IModulo
         // While an action runs, TeclaAsync swallows every key, so the same action cannot start
         // again from the keyboard. The finally clears the flag and returns focus to the code field
         // even after an error.
+        if (_ocupado) return;
         _ocupado = true;
         // .NET appends " (Parameter '…')" to ArgumentOutOfRangeException messages. The split keeps
         // only the part the cashier should read.
@@ -1121,6 +1122,7 @@ public sealed partial class VentasModulo : UserControl, IModulo
         if (pagos is null) return;
 
         VentaRegistrada registrada;
+        var cobrado = Carrito;
         // The context is disposed before the post-sale steps, so those steps open their own.
         await using (var db = Sesion.NuevoContexto())
         {
@@ -1138,6 +1140,7 @@ public sealed partial class VentasModulo : UserControl, IModulo
         // The paid ticket is closed and _ultimoComprobanteId is set before signing and printing. A
         // failure after this point still leaves the sale recorded, Ctrl+R usable, and no paid
         // ticket open to be charged twice.
+        _actual = _tickets.IndexOf(cobrado);
         CerrarTicketCobrado();
         Refrescar();
 
