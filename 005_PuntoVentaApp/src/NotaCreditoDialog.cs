@@ -217,13 +217,14 @@ internal static class NotaCreditoDialog
 
         void Recalcular()
         {
+            bool eraParcial = grid.IsEnabled;
             grid.IsEnabled = parcial.IsChecked == true;
             // La anulación total es catálogo 01; una parcial, 07. Si se cambia la forma, se propone el código que corresponde.
             if (total.IsChecked == true && (string?)motivo.SelectedValue == "07")
                 motivo.SelectedValue = "01";
-            // While partial is selected, every recalculation sets code 07. That includes each
-            // keystroke in the grid.
-            if (parcial.IsChecked == true) motivo.SelectedValue = "07";
+            // Switching to partial proposes code 07. Later recalculations, such as each
+            // keystroke in the grid, keep the code the cashier chose.
+            if (parcial.IsChecked == true && !eraParcial) motivo.SelectedValue = "07";
 
             Dictionary<long, decimal>? cant = CantidadesADevolver(out string? p);
             // Matches the service's totals only as an estimate. A line that is still fully
@@ -238,7 +239,7 @@ internal static class NotaCreditoDialog
         }
         total.Checked += (_, _) => Recalcular();
         parcial.Checked += (_, _) => Recalcular();
-        // The column binds on every keystroke, so each edit recalculates the summary and the code.
+        // The column binds on every keystroke, so each edit recalculates the summary.
         foreach (FilaDevolucion f in filas) f.PropertyChanged += (_, _) => Recalcular();
 
         NotaCreditoEmitida? emitida = null;
@@ -289,15 +290,15 @@ internal static class NotaCreditoDialog
         v.PreviewKeyDown += async (_, e) =>
         {
             // Esc is left to the grid while it has focus, so cancelling a cell edit does not close
-            // the dialog.
-            if (e.Key == Key.Escape && !grid.IsKeyboardFocusWithin)
+            // the dialog, and it does nothing while the note is being issued.
+            if (e.Key == Key.Escape && !grid.IsKeyboardFocusWithin && emitir.IsEnabled)
             {
                 e.Handled = true; v.DialogResult = false;
             }
             else if (e.Key == Key.F12)
             {
                 e.Handled = true;
-                await Emitir();
+                if (emitir.IsEnabled) await Emitir();
             }
         };
         // The first Recalcular runs here because the radio button starts checked before any
