@@ -142,8 +142,8 @@ internal static class NotaDebitoDialog
         emitir.Click += async (_, _) => await EmitirAsync();
         v.PreviewKeyDown += async (_, e) =>
         {
-            if (e.Key == Key.Escape) { e.Handled = true; v.DialogResult = false; }
-            else if (e.Key == Key.F12) { e.Handled = true; await EmitirAsync(); }
+            if (e.Key == Key.Escape) { e.Handled = true; if (emitir.IsEnabled) v.DialogResult = false; }
+            else if (e.Key == Key.F12) { e.Handled = true; if (emitir.IsEnabled) await EmitirAsync(); }
         };
 
         Ui.EnfocarAlCargar(v, sustento);
