@@ -55,6 +55,10 @@ public sealed class ConsultasWhatsAppTests : IAsyncLifetime
         };
         var r = await Consulta(cfg).ConsultarAsync("20131312955");
         Assert.Equal("150101", r.Datos!.Ubigeo);
+
+        // A provider that answers with an empty body (here a 404) is a failure too.
+        cfg.ConsultaUrlBase = _url + "/caido";
+        Assert.Equal("150101", (await Consulta(cfg).ConsultarAsync("20131312955")).Datos!.Ubigeo);
     }
 
     [Fact]

@@ -36,6 +36,19 @@ public class VentaTests
     }
 
     [Fact]
+    public void DescuentoGeneralEnMonto_CuadraAunqueCadaParteRedondeeHaciaArriba()
+    {
+        // 0.02 over four lines of 1.00: each share of 0.005 rounds to 0.01.
+        var carrito = new CarritoVenta(new CalculadoraTributaria(Parametros));
+        for (var i = 1; i <= 4; i++)
+            carrito.Agregar(new ProductoVenta(i, "P" + i, "PRODUCTO " + i, "NIU", "10", 1.00m, false, 10), 1);
+
+        carrito.DescontarTotalMonto(0.02m);
+
+        Assert.Equal(0.02m, carrito.Lineas.Sum(l => l.DescuentoConIgv));
+    }
+
+    [Fact]
     public void LineaGravada_SeparaElIgvDelPrecio()
     {
         var l = new CalculadoraTributaria(Parametros).CalcularLinea(10.00m, 3, "10");

@@ -165,6 +165,54 @@ public sealed class ServiciosModulosTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task UnComponenteDeKit_NoSeVuelveKit()
+    {
+        var catalogo = new ServicioCatalogoAvanzado(db);
+        var pieza = await ProductoAsync("PZA");
+        Assert.Null(await catalogo.GuardarKitAsync((await ProductoAsync("CMB")).Id, [new ComponenteIngresado(pieza.Id, 2)]));
+
+        Assert.Contains("componente de otro kit",
+            await catalogo.GuardarKitAsync(pieza.Id, [new ComponenteIngresado((await ProductoAsync("OTR")).Id, 1)]));
+    }
+
+    [Fact]
+    public async Task CobroDeSuscripcion_GuardaSuPrecioAunqueLaVentaLleveMas()
+    {
+        var cliente = new Cliente { NumDoc = "45678912", NombreRazonSocial = "ANA TORRES" };
+        var plan = new PlanSuscripcion { Nombre = "MENSUALIDAD", Precio = 50m };
+        db.Clientes.Add(cliente);
+        db.PlanesSuscripcion.Add(plan);
+        await db.SaveChangesAsync();
+        var suscripciones = new ServicioSuscripciones(db);
+        var s = await suscripciones.SuscribirAsync(cliente.Id, plan.Id, new DateOnly(2026, 7, 1), null, null, null, usuario);
+        var carrito = new CarritoVenta(new CalculadoraTributaria(cfg.Parametros)) { TipoComprobante = TipoComprobante.NotaVenta };
+        await suscripciones.CargarEnCarritoAsync(s.Id, carrito);
+        carrito.Agregar(ServicioProductos.AVenta(await ProductoAsync("LIB", stock: 1)), 1);
+
+        var ventas = new ServicioVentas(db);
+        await ventas.RegistrarAsync(carrito, [new PagoIngresado(MedioPago.Efectivo, carrito.Totales.Total)],
+            (await ventas.SesionAbiertaAsync(usuario)).Id, usuario, cfg.SerieNotaVenta);
+
+        Assert.Equal(50m, Assert.Single(await suscripciones.CobrosAsync(s.Id)).Monto);
+    }
+
+    [Fact]
+    public async Task RestaurarElRespaldoMasViejo_DeUnaCarpetaLlena()
+    {
+        var ruta = Path.Combine(carpeta, "pv.db");
+        var antes = Path.Combine(carpeta, "respaldos", "antes-de-restaurar");
+        var elegido = Path.Combine(antes, "puntoventa_20000101_000000.db");
+        File.Move(ServicioRespaldo.Respaldar(ruta, antes), elegido);
+        for (var i = 1; i < ServicioRespaldo.Conservar; i++)
+            File.Copy(elegido, Path.Combine(antes, $"puntoventa_20000101_0000{i:00}.db"));
+        await ProductoAsync("NUEVO");
+
+        ServicioRespaldo.Restaurar(elegido, ruta, Path.Combine(carpeta, "respaldos"));
+
+        Assert.False(await Contexto().Productos.AnyAsync(x => x.CodigoInterno == "NUEVO"));
+    }
+
+    [Fact]
     public async Task AsientoQueNoCuadra_SeRechaza()
     {
         var contabilidad = new ServicioContabilidad(db, cfg);

@@ -191,8 +191,12 @@ public sealed class EmisionElectronicaTests : IAsyncLifetime
         await _db.SaveChangesAsync();
         _cfg.AgenteRetencion = true;
         var servicio = new ServicioRetenciones(_db, _cfg);
+        var admin = await AdminAsync();
+        // Two payments of one invoice in the same request count together against its total.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => servicio.EmitirRetencionAsync(proveedor.Id,
+            [new PagoRetenido(compra.Id, 700m), new PagoRetenido(compra.Id, 700m)], compra.Fecha, null, admin.Id));
         var retencion = await servicio.EmitirRetencionAsync(proveedor.Id, [new PagoRetenido(compra.Id, 1180m)],
-            compra.Fecha, null, (await AdminAsync()).Id);
+            compra.Fecha, null, admin.Id);
 
         using var certificado = new ServicioEmisionElectronica(_db, _cfg).CargarCertificado();
         var texto = await servicio.ProcesarAsync(servicio.CrearCliente(_http), certificado);
