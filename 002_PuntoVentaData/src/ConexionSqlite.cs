@@ -8,7 +8,7 @@ namespace PuntoVenta.Data;
 /// <summary>
 /// Cadena de conexión y ajustes de la base SQLite del punto de venta.
 ///
-/// <para><b>Concurrencia (B-2/B-3).</b> SQLite admite un solo escritor a la vez.
+/// <para><b>Concurrencia.</b> SQLite admite un solo escritor a la vez.
 /// Usamos WAL con <c>busy_timeout</c> como red de contención: asi dos instancias
 /// apuntando al mismo archivo no se cuelgan, esperan.</para>
 /// </summary>
@@ -32,7 +32,7 @@ public static class ConexionSqlite
     public sealed class PragmasAlAbrir : DbConnectionInterceptor
     {
         private const string Pragmas =
-            // synchronous=FULL; busy_timeout espera en vez de devolver SQLITE_BUSY cuando dos procesos tocan el archivo.
+            // synchronous=FULL; busy_timeout espera en vez de devolver SQLITE_BUSY cuando dos procesos tocan el archivo.
             "PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout=30000;";
 
         // Sync (no solo Async): EF llama a esto en la ruta sync y no hay paridad automatica.

@@ -6,7 +6,7 @@ namespace PuntoVenta.Data;
 
 /// <summary>
 /// Convierte <c>decimal</c> ⇄ <c>long</c> multiplicando/dividiendo por
-/// <c>10^decimales</c> al leer y escribir (C-1).
+/// <c>10^decimales</c> al leer y escribir.
 ///
 /// El argumento: SQLite no guarda <c>decimal</c> de forma nativa; el proveedor
 /// lo convierte a <c>REAL</c> (double). Eso vuelve inconsistentes los totales al

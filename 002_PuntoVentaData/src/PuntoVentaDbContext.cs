@@ -240,7 +240,7 @@ public class PuntoVentaDbContext : DbContext
             .HasIndex(i => new { i.ListaPrecioId, i.ProductoId }).IsUnique();
         // Autocompletado de marca/laboratorio en altas y edición de productos.
         modelBuilder.Entity<Producto>().HasIndex(p => p.Marca);
-        // Almacenes físicos (#2 multi-almacén) y stock paralelo por almacén.
+        // Almacenes físicos y stock paralelo por almacén.
         modelBuilder.Entity<Almacen>().HasIndex(a => a.Nombre).IsUnique();
         modelBuilder.Entity<StockAlmacen>()
             .HasIndex(s => new { s.AlmacenId, s.ProductoId }).IsUnique();

@@ -11,7 +11,7 @@ namespace PuntoVenta.Data.Servicios;
 /// Datos de la empresa y parámetros de operación. Se guardan en la tabla
 /// <c>configuracion</c> como pares clave‑valor.
 ///
-/// <para><b>Seguridad (F-C8).</b> Las claves SOL y el certificado PFX se
+/// <para><b>Seguridad.</b> Las claves SOL y el certificado PFX se
 /// cifran con DPAPI (ámbito de equipo) antes de persistir; el resto de la
 /// configuración se guarda en claro porque no es sensible.</para>
 /// </summary>
@@ -133,11 +133,11 @@ public sealed class ConfiguracionSistema
     public string AmbienteSunat { get; set; } = "beta";
     /// <summary>Usuario secundario SOL (MODDATOS = la beta SUNAT).</summary>
     public string UsuarioSol { get; set; } = "MODDATOS";
-    /// <summary>SECRETO (F-C8): cifrado con DPAPI al guardar.</summary>
+    /// <summary>SECRETO: cifrado con DPAPI al guardar.</summary>
     public string ClaveSol { get; set; } = "MODDATOS";
     /// <summary>Ruta del certificado digital (.pfx).</summary>
     public string RutaCertificado { get; set; } = "";
-    /// <summary>SECRETO (F-C8): cifrado con DPAPI al guardar.</summary>
+    /// <summary>SECRETO: cifrado con DPAPI al guardar.</summary>
     public string ClaveCertificado { get; set; } = "";
     /// <summary>URL de envío personalizada para QPSE, Nubefact u OSE (vacía = SUNAT).</summary>
     public string UrlEnvioPersonalizada { get; set; } = "";
@@ -150,7 +150,7 @@ public sealed class ConfiguracionSistema
 
     /// <summary>Client ID de la API de guías.</summary>
     public string GreClientId { get; set; } = "TEST-CLIENT-ID-001";
-    /// <summary>SECRETO (F-C8): cifrado con DPAPI al guardar.</summary>
+    /// <summary>SECRETO: cifrado con DPAPI al guardar.</summary>
     public string GreClientSecret { get; set; } = "TEST-CLIENT-SECRET-001";
     public string GreUrlSeguridad { get; set; } = "https://api-seguridad.sunat.gob.pe/v1/clientessol/TEST-CLIENT-ID-001/oauth2/token/";
     public string GreUrlApi { get; set; } = "https://api-cpe.sunat.gob.pe";
@@ -177,7 +177,7 @@ public sealed class ConfiguracionSistema
     public string WhatsAppProveedor { get; set; } = "walink";
     /// <summary>Código de país del celular cuando el número no trae prefijo (51 = Perú).</summary>
     public string WhatsAppCodigoPais { get; set; } = "51";
-    /// <summary>SECRETO (F-C8): cifrado con DPAPI. Token para CloudAPI (Meta).</summary>
+    /// <summary>SECRETO: cifrado con DPAPI. Token para CloudAPI (Meta).</summary>
     public string WhatsAppToken { get; set; } = "";
     /// <summary>ID del número de WhatsApp Business (CloudAPI de Meta).</summary>
     public string WhatsAppPhoneNumberId { get; set; } = "";
@@ -193,14 +193,14 @@ public sealed class ConfiguracionSistema
     // ----- Consulta de RUC y DNI (apiperu.dev) -----
     /// <summary>Base URL del proveedor.</summary>
     public string ConsultaUrlBase { get; set; } = "https://apiperu.dev/api";
-    /// <summary>SECRETO (F-C8): cifrado con DPAPI.</summary>
+    /// <summary>SECRETO: cifrado con DPAPI.</summary>
     public string ConsultaToken { get; set; } = "YOUR_CONSULTA_TOKEN";
     /// <summary>Proveedor de la consulta (por defecto <c>apiperu</c>).</summary>
     public string ConsultaProveedor { get; set; } = "apiperu";
     /// <summary>Proveedor de respaldo de la consulta.</summary>
     public string ConsultaRespaldoProveedor { get; set; } = "";
     public string ConsultaRespaldoUrlBase { get; set; } = "https://api.decolecta.com/v1";
-    /// <summary>SECRETO (F-C8): cifrado con DPAPI.</summary>
+    /// <summary>SECRETO: cifrado con DPAPI.</summary>
     public string ConsultaRespaldoToken { get; set; } = "";
 
     /// <summary>Datos fiscales que faltan para poder facturar. Lista vacía
@@ -222,7 +222,7 @@ public sealed class ConfiguracionSistema
 
     public bool EsProduccion => AmbienteSunat == "produccion";
 
-    /// <summary>A-7: los parámetros tributarios (tasa del IGV e ICBPER por bolsa),
+    /// <summary>Los parámetros tributarios (tasa del IGV e ICBPER por bolsa),
     /// construidos de una sola vez.</summary>
     public ParametrosTributarios Parametros => new(TasaIgv, IcbperPorBolsa);
 

@@ -59,7 +59,7 @@ public static class InicializadorBaseDatos
             await db.SaveChangesAsync(ct);
         }
 
-        // F-N5: producto de varios, sin control de stock.
+        // Producto de varios, sin control de stock.
         if (!await db.Productos.AnyAsync(p => p.EsVarios, ct))
         {
             db.Productos.Add(new Producto
@@ -76,7 +76,7 @@ public static class InicializadorBaseDatos
             await db.SaveChangesAsync(ct);
         }
 
-        // F-C8: guarda la configuración por defecto, ya cifrada, para que las
+        // Guarda la configuración por defecto, ya cifrada, para que las
         // bases nuevas no queden con la clave SOL genérica en claro en la tabla
         // `configuracion` hasta que el dueño abra la pantalla de Configuración.
         var defecto = await ConfiguracionSistema.CargarAsync(db, ct);

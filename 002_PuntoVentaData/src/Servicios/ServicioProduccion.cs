@@ -45,7 +45,7 @@ public sealed class ServicioProduccion
         if (insumos.GroupBy(i => i.ProductoId).Any(g => g.Count() > 1))
             throw new InvalidOperationException("Hay insumos repetidos.");
 
-        // Productos de la fórmula: deben existir y estar habilitados para producción (CF-3, CF-5).
+        // Productos de la fórmula: deben existir y estar habilitados para producción.
         var ids = insumos.Select(i => i.ProductoId).Append(productoId).ToList();
         var productos = await cxp.Productos.AsNoTracking().Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);

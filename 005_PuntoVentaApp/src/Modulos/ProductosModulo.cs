@@ -12,7 +12,7 @@ using Microsoft.Win32;
 
 namespace PuntoVenta.App.Modulos;
 
-/// <summary>Productos (RF-6): lista filtrable, alta/edición/eliminación, departamentos e importación CSV.</summary>
+/// <summary>Productos: lista filtrable, alta/edición/eliminación, departamentos e importación CSV.</summary>
 public sealed class ProductosModulo : UserControl, IModulo
 {
     private const string ColorModulo = "#155C7A";
