@@ -19,12 +19,12 @@ public sealed partial class ServicioCatalogoDigemid
         "Es Psicotrópico/Estupefaciente?", "Requiere Cadena de Frío", "Descripcion",
     ];
 
-    private readonly PuntoVentaDbContext cko;
+    private readonly PuntoVentaDbContext _db;
 
-    public ServicioCatalogoDigemid(PuntoVentaDbContext db) => cko = db;
+    public ServicioCatalogoDigemid(PuntoVentaDbContext db) => _db = db;
 
     public Task<int> TotalAsync(CancellationToken ct = default)
-        => cko.CatalogoDigemid.CountAsync(ct);
+        => _db.CatalogoDigemid.CountAsync(ct);
 
     /// <summary>Importa el Excel oficial. Con <paramref name="reemplazar"/> vacía la tabla;
     /// sin él actualiza por código y agrega los nuevos.</summary>
@@ -121,27 +121,27 @@ public sealed partial class ServicioCatalogoDigemid
         if (nuevos.Count == 0) throw new InvalidOperationException("El archivo no tiene medicamentos válidos.");
 
         // Volcado masivo en una transacción: sin detección de cambios y guardando por lotes.
-        var detectar = cko.ChangeTracker.AutoDetectChangesEnabled;
+        var detectar = _db.ChangeTracker.AutoDetectChangesEnabled;
         // The previous setting is restored in finally, so this context keeps its usual tracking
         // after a failure.
-        cko.ChangeTracker.AutoDetectChangesEnabled = false;
+        _db.ChangeTracker.AutoDetectChangesEnabled = false;
         try
         {
-            await using var tx = await cko.Database.BeginTransactionAsync(ct);
+            await using var tx = await _db.Database.BeginTransactionAsync(ct);
             List<string> avisos = [];
             // In replace mode the whole table is emptied inside the transaction. If any later
             // batch fails, the commit is never reached and the old catalogue stays as it was.
-            if (reemplazar) await cko.CatalogoDigemid.ExecuteDeleteAsync(ct);
+            if (reemplazar) await _db.CatalogoDigemid.ExecuteDeleteAsync(ct);
             else
             {
                 // Actualizar: se borran de una vez los que llegan con el mismo código.
                 var codigos = nuevos.Select(n => n.Codigo).ToHashSet();
                 // Matching rows are deleted and inserted again rather than updated in place, so
                 // they come back with new Ids. Codes repeated inside the file are all inserted.
-                var existentes = await cko.CatalogoDigemid.Where(c => codigos.Contains(c.Codigo))
+                var existentes = await _db.CatalogoDigemid.Where(c => codigos.Contains(c.Codigo))
                     .Select(c => c.Id).ToListAsync(ct);
                 if (existentes.Count > 0)
-                    await cko.CatalogoDigemid.Where(c => existentes.Contains(c.Id)).ExecuteDeleteAsync(ct);
+                    await _db.CatalogoDigemid.Where(c => existentes.Contains(c.Id)).ExecuteDeleteAsync(ct);
                 // This notice is added even when the count is zero. It is never added in replace
                 // mode.
                 avisos.Add($"{existentes.Count} medicamento(s) actualizados.");
@@ -152,9 +152,9 @@ public sealed partial class ServicioCatalogoDigemid
                 // Each batch is saved and then the tracker is cleared, so memory stays bounded by
                 // the batch size. Because automatic change detection is off, the entities must be
                 // complete before AddRange.
-                cko.CatalogoDigemid.AddRange(nuevos.Skip(i).Take(lote));
-                await cko.SaveChangesAsync(ct);
-                cko.ChangeTracker.Clear();
+                _db.CatalogoDigemid.AddRange(nuevos.Skip(i).Take(lote));
+                await _db.SaveChangesAsync(ct);
+                _db.ChangeTracker.Clear();
                 // The progress value is the number of rows written so far, capped at the total.
                 // For example, with 4500 rows it reports 2000, 4000 and then 4500.
                 progreso?.Report(Math.Min(nuevos.Count, i + lote));
@@ -162,7 +162,7 @@ public sealed partial class ServicioCatalogoDigemid
             await tx.CommitAsync(ct);
             return new ResultadoImportacionDigemid(nuevos.Count, omitidos, avisos);
         }
-        finally { cko.ChangeTracker.AutoDetectChangesEnabled = detectar; }
+        finally { _db.ChangeTracker.AutoDetectChangesEnabled = detectar; }
     }
 
     private static string? Recortar(string? s, int maximo)
@@ -172,7 +172,7 @@ public sealed partial class ServicioCatalogoDigemid
     public async Task<List<CatalogoDigemid>> BuscarAsync(string? texto, bool soloVigentes,
         int maximo = 300, CancellationToken ct = default)
     {
-        var q = cko.CatalogoDigemid.AsNoTracking().AsQueryable();
+        var q = _db.CatalogoDigemid.AsNoTracking().AsQueryable();
         // Every word must appear, because the filters are combined with AND. Empty or null text
         // applies no word filter and returns the first rows by name.
         foreach (var palabra in TextoBusqueda.Normalizar(texto).Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -184,7 +184,7 @@ public sealed partial class ServicioCatalogoDigemid
 
     /// <summary>Formas farmacéuticas distintas, para el filtro.</summary>
     public Task<List<string>> FormasFarmaceuticasAsync(CancellationToken ct = default)
-        => cko.CatalogoDigemid.AsNoTracking().Where(c => c.FormaFarmaceutica != null)
+        => _db.CatalogoDigemid.AsNoTracking().Where(c => c.FormaFarmaceutica != null)
             .Select(c => c.FormaFarmaceutica!).Distinct().OrderBy(f => f).ToListAsync(ct);
 
     /// <summary>"Caja Tab. (30 und/caja)" → 30; null si no se reconoce.</summary>
@@ -247,7 +247,7 @@ public sealed partial class ServicioCatalogoDigemid
 
     /// <summary>Productos activos con control de stock que están en cero o en negativo.</summary>
     public Task<List<Producto>> StockCeroAsync(CancellationToken ct = default)
-        => cko.Productos.AsNoTracking()
+        => _db.Productos.AsNoTracking()
             .Where(p => p.Activo && p.ControlaStock && !p.EsVarios && p.Stock <= 0)
             .OrderBy(p => p.Stock).ThenBy(p => p.Nombre).ToListAsync(ct);
 
@@ -261,7 +261,7 @@ public sealed partial class ServicioCatalogoDigemid
         // every sale on the last day is included. For example, 1 to 31 March covers from 1 March
         // 00:00 up to but not including 1 April 00:00.
         var h = hasta.AddDays(1).ToDateTime(TimeOnly.MinValue);
-        var lineas = await cko.VentaDetalles.AsNoTracking()
+        var lineas = await _db.VentaDetalles.AsNoTracking()
             .Where(x => x.Venta!.Estado == "completada"
                 && x.Venta.FechaHora >= d && x.Venta.FechaHora < h
                 && (x.Producto!.SustanciaControlada || x.Producto.EsPsicotropico))
@@ -273,7 +273,7 @@ public sealed partial class ServicioCatalogoDigemid
         var ids = lineas.Select(l => l.VentaId).Distinct().ToList();
         // Document types "07" and "08" are excluded. If a sale still has several documents, the
         // first one returned is used.
-        var comprobantes = (await cko.Comprobantes.AsNoTracking()
+        var comprobantes = (await _db.Comprobantes.AsNoTracking()
             .Where(c => ids.Contains(c.VentaId) && c.Tipo != "07" && c.Tipo != "08")
             .Select(c => new { c.VentaId, c.Serie, c.Correlativo, c.ClienteNombre, c.ClienteNumDoc })
             .ToListAsync(ct)).GroupBy(c => c.VentaId).ToDictionary(g => g.Key, g => g.First());
@@ -298,7 +298,7 @@ public sealed partial class ServicioCatalogoDigemid
     /// <summary>Archivo OPPF/SISMED: una línea por presentación con precio, bajo el código DIGEMID.</summary>
     public async Task<List<FilaOppf>> PreciosOppfAsync(CancellationToken ct = default)
     {
-        var productos = await cko.Productos.AsNoTracking().Include(p => p.Presentaciones)
+        var productos = await _db.Productos.AsNoTracking().Include(p => p.Presentaciones)
             .Where(p => p.Activo && (p.CodigoOppf != null || p.CodigoDigemid != null)
                 && (p.ReportarDigemid || p.EsMedicamento))
             .OrderBy(p => p.Nombre).ToListAsync(ct);

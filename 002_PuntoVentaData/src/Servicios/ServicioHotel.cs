@@ -14,7 +14,7 @@ namespace PuntoVenta.Data.Servicios;
 
 public sealed class ServicioHotel(PuntoVentaDbContext db)
 {
-    private PuntoVentaDbContext ctb = db;
+    private PuntoVentaDbContext _db = db;
 
     public const string Vinculo = "estadia";
 
@@ -30,7 +30,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
 
     public Task<List<Habitacion>> HabitacionesAsync(bool incluirInactivas = false,
         CancellationToken ct = default) =>
-        ctb.Habitaciones.AsNoTracking()
+        _db.Habitaciones.AsNoTracking()
             .Where(h => incluirInactivas || h.Activa)
             .OrderBy(h => h.Piso).ThenBy(h => h.Numero)
             .ToListAsync(ct);
@@ -45,13 +45,13 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
 
         // Room numbers are compared after trimming. Excluding its own Id lets a room be saved
         // again without flagging it as a duplicate of itself.
-        bool repetida = await ctb.Habitaciones
+        bool repetida = await _db.Habitaciones
             .AnyAsync(x => x.Id != h.Id && x.Numero == h.Numero, ct);
         if (repetida) return "Ya existe esa habitación.";
 
-        if (h.Id == 0) ctb.Habitaciones.Add(h);
-        else ctb.Habitaciones.Update(h);
-        await ctb.SaveChangesAsync(ct);
+        if (h.Id == 0) _db.Habitaciones.Add(h);
+        else _db.Habitaciones.Update(h);
+        await _db.SaveChangesAsync(ct);
         return null;
     }
 
@@ -62,7 +62,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
     public async Task<List<EstadoRack>> RackAsync(CancellationToken ct = default)
     {
         var habitaciones = await HabitacionesAsync(ct: ct);
-        var estadias = await ctb.Estadias.AsNoTracking()
+        var estadias = await _db.Estadias.AsNoTracking()
             .Include(e => e.Consumos)
             .Where(e => Vigentes.Contains(e.Estado))
             .ToListAsync(ct);
@@ -80,13 +80,13 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
     }
 
     public Task<Estadia> ObtenerAsync(long id, CancellationToken ct = default) =>
-        ctb.Estadias.AsNoTracking()
+        _db.Estadias.AsNoTracking()
             .Include(e => e.Habitacion)
             .Include(e => e.Consumos)
             .FirstAsync(e => e.Id == id, ct);
 
     public Task<List<Estadia>> ReservasAsync(CancellationToken ct = default) =>
-        ctb.Estadias.AsNoTracking()
+        _db.Estadias.AsNoTracking()
             .Include(e => e.Habitacion)
             .Where(e => e.Estado == "reservada")
             .OrderBy(e => e.FechaIngresoPrevista)
@@ -120,7 +120,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
         if (datos.FechaIngresoPrevista < hoy)
             throw new InvalidOperationException("La fecha de ingreso ya pasó.");
 
-        Habitacion hab = await ctb.Habitaciones.AsNoTracking()
+        Habitacion hab = await _db.Habitaciones.AsNoTracking()
             .FirstAsync(x => x.Id == habitacionId, ct);
         if (!hab.Activa)
             throw new InvalidOperationException($"La habitación {hab.Numero} está desactivada.");
@@ -133,7 +133,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
 
         var estadia = new Estadia
         {
-            Numero = await ctb.Estadias.MaxAsync(x => (long?)x.Numero, ct) + 1 ?? 1,
+            Numero = await _db.Estadias.MaxAsync(x => (long?)x.Numero, ct) + 1 ?? 1,
             HabitacionId = habitacionId,
             Estado = "reservada",
             HuespedTipoDoc = datos.HuespedTipoDoc,
@@ -149,15 +149,15 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
             UsuarioId = usuarioId,
             CreadoPor = usuarioId,
         };
-        ctb.Estadias.Add(estadia);
-        await ctb.SaveChangesAsync(ct);
+        _db.Estadias.Add(estadia);
+        await _db.SaveChangesAsync(ct);
         return estadia;
     }
 
     private async Task ValidarCruceAsync(long habitacionId, DateOnly ingreso,
         DateOnly salida, long? excepto, CancellationToken ct)
     {
-        Estadia? cruce = await ctb.Estadias.AsNoTracking()
+        Estadia? cruce = await _db.Estadias.AsNoTracking()
             .Where(x => x.HabitacionId == habitacionId
                         && x.Id != excepto
                         && Vigentes.Contains(x.Estado)
@@ -174,8 +174,8 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
     {
         // The room state and the stay state change together, so either both are committed or
         // neither is.
-        await using var tx = await ctb.Database.BeginTransactionAsync(ct);
-        Estadia estadia = await ctb.Estadias.Include(x => x.Habitacion)
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
+        Estadia estadia = await _db.Estadias.Include(x => x.Habitacion)
             .FirstAsync(x => x.Id == estadiaId, ct);
         if (estadia.Estado != "reservada")
             throw new InvalidOperationException("La reserva no está pendiente.");
@@ -193,17 +193,17 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
         estadia.Estado = "activa";
         estadia.IngresoEn = ConfiguracionRegional.AhoraLima();
         estadia.Habitacion.Estado = "ocupada";
-        await ctb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
 
     public async Task CancelarAsync(long estadiaId, CancellationToken ct = default)
     {
-        Estadia estadia = await ctb.Estadias.FirstAsync(x => x.Id == estadiaId, ct);
+        Estadia estadia = await _db.Estadias.FirstAsync(x => x.Id == estadiaId, ct);
         if (estadia.Estado != "reservada")
             throw new InvalidOperationException("Solo se cancelan reservas que aún no ingresaron.");
         estadia.Estado = "cancelada";
-        await ctb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     // ---------------------------------------------------------------
@@ -220,16 +220,16 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
     {
         if (cantidad <= 0m) throw new InvalidOperationException("Cantidad mayor a cero.");
 
-        Estadia estadia = await ctb.Estadias.FirstAsync(x => x.Id == estadiaId, ct);
+        Estadia estadia = await _db.Estadias.FirstAsync(x => x.Id == estadiaId, ct);
         if (estadia.Estado != "activa")
             throw new InvalidOperationException("El huésped no está hospedado.");
 
-        Producto p = await ctb.Productos.AsNoTracking().FirstAsync(x => x.Id == productoId, ct);
+        Producto p = await _db.Productos.AsNoTracking().FirstAsync(x => x.Id == productoId, ct);
         // Generic "Varios" items, ICBPER bags and inactive products cannot be charged to a room.
         if (p.EsVarios || p.EsBolsaIcbper || !p.Activo)
             throw new InvalidOperationException("Ese producto no puede cargarse a la habitación.");
 
-        ctb.EstadiaConsumos.Add(new EstadiaConsumo
+        _db.EstadiaConsumos.Add(new EstadiaConsumo
         {
             EstadiaId = estadia.Id,
             ProductoId = p.Id,
@@ -240,7 +240,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
             Fecha = ConfiguracionRegional.AhoraLima(),
             CreadoPor = usuarioId,
         });
-        await ctb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     // ---------------------------------------------------------------
@@ -286,7 +286,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
     public async Task<PendienteEstadia> CheckOutAsync(long estadiaId,
         CancellationToken ct = default)
     {
-        Estadia estadia = await ctb.Estadias
+        Estadia estadia = await _db.Estadias
             .Include(x => x.Consumos).Include(x => x.Habitacion)
             .FirstAsync(x => x.Id == estadiaId, ct);
         if (estadia.Estado != "activa")
@@ -297,7 +297,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
         // AlCobrarAsync closes it once payment clears the balance.
         if (pendiente.Total == 0m) Cerrar(estadia);
         else estadia.SalidaAlCobrar = true;
-        await ctb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return pendiente;
     }
 
@@ -313,13 +313,13 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
     {
         if (estado is not ("disponible" or "limpieza" or "mantenimiento"))
             throw new InvalidOperationException("Estado no válido.");
-        Habitacion h = await ctb.Habitaciones.FirstAsync(x => x.Id == habitacionId, ct);
+        Habitacion h = await _db.Habitaciones.FirstAsync(x => x.Id == habitacionId, ct);
         // An occupied room cannot be changed by hand; only the stay's closing path releases it,
         // moving it to limpieza.
         if (h.Estado == "ocupada")
             throw new InvalidOperationException("La habitación está ocupada: haga el check-out.");
         h.Estado = estado;
-        await ctb.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     // ---------------------------------------------------------------
@@ -349,7 +349,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
         if (pendiente.Total == 0m)
             throw new InvalidOperationException("No hay nada pendiente de cobro.");
 
-        var servicio = new ServicioProductos(ctb);
+        var servicio = new ServicioProductos(_db);
         if (pendiente.Noches > 0)
         {
             ProductoVenta varios = await servicio.VariosAsync(ct)
@@ -360,7 +360,7 @@ public sealed class ServicioHotel(PuntoVentaDbContext db)
 
         // El consumo viaja con el precio pactado al cargar, no con el vigente.
         var ids = pendiente.Consumos.Select(c => c.ProductoId).Distinct().ToList();
-        Dictionary<long, Producto> productos = await ctb.Productos.AsNoTracking()
+        Dictionary<long, Producto> productos = await _db.Productos.AsNoTracking()
             .Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);
         // Every ProductoId comes from the same query, so the dictionary lookup depends on those

@@ -15,14 +15,14 @@ namespace PuntoVenta.Data.Servicios;
 /// </summary>
 public sealed class ServicioProduccion
 {
-    private readonly PuntoVentaDbContext cxp;
+    private readonly PuntoVentaDbContext _db;
 
-    public ServicioProduccion(PuntoVentaDbContext db) => cxp = db;
+    public ServicioProduccion(PuntoVentaDbContext db) => _db = db;
 
     // ───────────────────────── Recetas ─────────────────────────
 
     public Task<List<Receta>> RecetasAsync(CancellationToken ct = default)
-        => cxp.Recetas.AsNoTracking().Include(r => r.Producto)
+        => _db.Recetas.AsNoTracking().Include(r => r.Producto)
             .Include(r => r.Insumos).ThenInclude(i => i.Producto)
             .OrderBy(r => r.Nombre).ToListAsync(ct);
 
@@ -47,7 +47,7 @@ public sealed class ServicioProduccion
 
         // Productos de la fórmula: deben existir y estar habilitados para producción.
         var ids = insumos.Select(i => i.ProductoId).Append(productoId).ToList();
-        var productos = await cxp.Productos.AsNoTracking().Where(p => ids.Contains(p.Id))
+        var productos = await _db.Productos.AsNoTracking().Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);
         // Only products that were found are checked. An id that matches no product produces no
         // error here.
@@ -64,16 +64,16 @@ public sealed class ServicioProduccion
         Receta r;
         if (recetaId.HasValue)
         {
-            r = await cxp.Recetas.Include(x => x.Insumos).FirstAsync(x => x.Id == recetaId.Value, ct);
+            r = await _db.Recetas.Include(x => x.Insumos).FirstAsync(x => x.Id == recetaId.Value, ct);
             // When editing, the old ingredient rows are deleted and rebuilt from the input, so the
             // saved formula always matches exactly what was submitted.
-            cxp.RecetaInsumos.RemoveRange(r.Insumos);
+            _db.RecetaInsumos.RemoveRange(r.Insumos);
             r.Insumos.Clear();
         }
         else
         {
             r = new Receta { CreadoPor = usuarioId };
-            cxp.Recetas.Add(r);
+            _db.Recetas.Add(r);
         }
 
         r.ProductoId = productoId;
@@ -85,14 +85,14 @@ public sealed class ServicioProduccion
         foreach (var i in insumos)
             r.Insumos.Add(new RecetaInsumo { ProductoId = i.ProductoId, Cantidad = i.Cantidad, CreadoPor = usuarioId });
 
-        await cxp.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return r;
     }
 
     /// <summary>Cálculo de insumos para una cantidad a producir (preview antes de planificar).</summary>
     public async Task<List<NecesidadInsumo>> NecesidadesAsync(long recetaId, decimal cantidad, CancellationToken ct = default)
     {
-        var receta = await cxp.Recetas.AsNoTracking().Include(x => x.Insumos).ThenInclude(i => i.Producto)
+        var receta = await _db.Recetas.AsNoTracking().Include(x => x.Insumos).ThenInclude(i => i.Producto)
             .FirstAsync(x => x.Id == recetaId, ct);
         // This is the same scaling TerminarAsync applies, with the same 3-decimal rounding, so the
         // preview matches the actual consumption for the same quantity.
@@ -112,7 +112,7 @@ public sealed class ServicioProduccion
         // servicio no recibe órdenes (la BD no garantiza la regla: se valida acá, en un lugar solo).
         if (maquinaId is long mid)
         {
-            var maquina = await cxp.Maquinas.AsNoTracking().FirstOrDefaultAsync(m => m.Id == mid, ct);
+            var maquina = await _db.Maquinas.AsNoTracking().FirstOrDefaultAsync(m => m.Id == mid, ct);
             // A machine id that matches no row is not rejected here. Only a machine that exists
             // and is not "operativa" stops the order.
             if (maquina is not null && maquina.Estado != "operativa")
@@ -124,7 +124,7 @@ public sealed class ServicioProduccion
         if (cantidad <= 0m || decimal.Round(cantidad, 3) != cantidad)
             throw new InvalidOperationException("La cantidad a producir debe ser mayor a cero (hasta 3 decimales).");
 
-        var receta = await cxp.Recetas.AsNoTracking().Include(x => x.Producto)
+        var receta = await _db.Recetas.AsNoTracking().Include(x => x.Producto)
             .FirstAsync(x => x.Id == recetaId, ct);
         if (!receta.Activa) throw new InvalidOperationException("La receta está desactivada.");
         if (!receta.Producto.EsPesable && cantidad != decimal.Truncate(cantidad))
@@ -132,7 +132,7 @@ public sealed class ServicioProduccion
 
         var o = new OrdenProduccion
         {
-            Numero = (await cxp.OrdenesProduccion.MaxAsync(x => (long?)x.Numero, ct)) is long n ? n + 1 : 1,
+            Numero = (await _db.OrdenesProduccion.MaxAsync(x => (long?)x.Numero, ct)) is long n ? n + 1 : 1,
             RecetaId = recetaId,
             ProductoId = receta.ProductoId,
             CantidadPlanificada = cantidad,
@@ -144,8 +144,8 @@ public sealed class ServicioProduccion
             UsuarioId = usuarioId,
             CreadoPor = usuarioId,
         };
-        cxp.OrdenesProduccion.Add(o);
-        await cxp.SaveChangesAsync(ct);
+        _db.OrdenesProduccion.Add(o);
+        await _db.SaveChangesAsync(ct);
         return o;
     }
 
@@ -163,9 +163,9 @@ public sealed class ServicioProduccion
         // Every read and write below happens inside this transaction, so the consumption, the
         // finished-goods entry and the state change are either all committed or all dropped
         // together.
-        await using var tx = await cxp.Database.BeginTransactionAsync(ct);
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
 
-        var o = await cxp.OrdenesProduccion
+        var o = await _db.OrdenesProduccion
             .Include(x => x.Receta).ThenInclude(r => r.Insumos)
             .FirstAsync(x => x.Id == ordenId, ct);
         // Only planned orders can be finished. A finished or cancelled order would otherwise
@@ -179,7 +179,7 @@ public sealed class ServicioProduccion
         var ids = o.Receta.Insumos.Select(i => i.ProductoId).Append(o.ProductoId).ToList();
         // Products are loaded tracked, unlike in the recipe methods, because their Stock and
         // CostoPromedio are changed and saved below.
-        var productos = await cxp.Productos.Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
+        var productos = await _db.Productos.Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
         var terminado = productos[o.ProductoId];
         // Un producto terminado que no es pesable se produce por unidades enteras.
         if (!terminado.EsPesable && cantidadProducida != decimal.Truncate(cantidadProducida))
@@ -217,7 +217,7 @@ public sealed class ServicioProduccion
                 Cantidad = cantidad, CostoUnitario = insumo.CostoPromedio, Importe = importe,
                 CreadoPor = usuarioId,
             });
-            cxp.Kardex.Add(new Kardex
+            _db.Kardex.Add(new Kardex
             {
                 ProductoId = insumo.Id, Fecha = ahora, Tipo = "produccion",
                 Cantidad = -cantidad, CostoUnitario = insumo.CostoPromedio,
@@ -241,7 +241,7 @@ public sealed class ServicioProduccion
             (existente * terminado.CostoPromedio + cantidadProducida * costoUnitario)
             / (existente + cantidadProducida), 6);
         terminado.Stock += cantidadProducida;
-        cxp.Kardex.Add(new Kardex
+        _db.Kardex.Add(new Kardex
         {
             ProductoId = terminado.Id, Fecha = ahora, Tipo = "produccion",
             Cantidad = cantidadProducida, CostoUnitario = costoUnitario,
@@ -258,14 +258,14 @@ public sealed class ServicioProduccion
         // The audit entry is only written when stock was allowed to go negative. It records which
         // ingredients were short and by how much.
         if (sinStock.Count > 0)
-            cxp.Auditorias.Add(new Auditoria
+            _db.Auditorias.Add(new Auditoria
             {
                 UsuarioId = usuarioId, Accion = "produccion_stock_negativo",
                 Tabla = "orden_produccion", RegistroId = o.Id, Fecha = ahora,
                 ValorNuevo = string.Join("; ", sinStock),
             });
 
-        await cxp.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return o;
     }
@@ -273,17 +273,17 @@ public sealed class ServicioProduccion
     /// <summary>Anula una orden planificada (las terminadas no se anulan: ya movieron stock).</summary>
     public async Task AnularAsync(long ordenId, CancellationToken ct = default)
     {
-        var o = await cxp.OrdenesProduccion.FirstAsync(x => x.Id == ordenId, ct);
+        var o = await _db.OrdenesProduccion.FirstAsync(x => x.Id == ordenId, ct);
         // Finished orders cannot be cancelled because they have already moved stock and ledger
         // entries. Only the state changes here, and no stock is touched.
         if (o.Estado != "planificada")
             throw new InvalidOperationException("Solo se anulan órdenes planificadas (las terminadas ya movieron el inventario: corrija con un ajuste).");
         o.Estado = "anulada";
-        await cxp.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     public Task<List<OrdenProduccion>> OrdenesAsync(DateOnly desde, DateOnly hasta, CancellationToken ct = default)
-        => cxp.OrdenesProduccion.AsNoTracking().Include(o => o.Producto).Include(o => o.Insumos)
+        => _db.OrdenesProduccion.AsNoTracking().Include(o => o.Producto).Include(o => o.Insumos)
             .Include(o => o.Maquina).Include(o => o.Operario)
             .Where(o => (o.Fecha >= desde && o.Fecha <= hasta) || o.Estado == "planificada")
             .OrderByDescending(o => o.Numero).ToListAsync(ct);
@@ -293,7 +293,7 @@ public sealed class ServicioProduccion
     // ───────────────────── Máquinas y operarios (maestros V1) ─────────────────────
 
     public Task<List<Maquina>> MaquinasAsync(CancellationToken ct = default)
-        => cxp.Maquinas.AsNoTracking().OrderBy(m => m.Tipo).ThenBy(m => m.Nombre).ToListAsync(ct);
+        => _db.Maquinas.AsNoTracking().OrderBy(m => m.Tipo).ThenBy(m => m.Nombre).ToListAsync(ct);
 
     public async Task<string?> GuardarMaquinaAsync(Maquina m, CancellationToken ct = default)
     {
@@ -304,20 +304,20 @@ public sealed class ServicioProduccion
         if (EstadoMaquina.Todos.All(e => e.Item1 != m.Estado)) return "Estado no válido.";
         // Names must be unique among machines. The current record is excluded by Id so it does not
         // clash with itself when updated.
-        if (await cxp.Maquinas.AnyAsync(x => x.Id != m.Id && x.Nombre == m.Nombre, ct))
+        if (await _db.Maquinas.AnyAsync(x => x.Id != m.Id && x.Nombre == m.Nombre, ct))
             return "Ya existe una máquina con ese nombre.";
         m.Marca = Limpio(m.Marca);
         m.Serie = Limpio(m.Serie);
         m.Capacidad = Limpio(m.Capacidad);
         m.Nota = Limpio(m.Nota);
-        if (m.Id == 0) cxp.Maquinas.Add(m);
-        else cxp.Maquinas.Update(m);
-        await cxp.SaveChangesAsync(ct);
+        if (m.Id == 0) _db.Maquinas.Add(m);
+        else _db.Maquinas.Update(m);
+        await _db.SaveChangesAsync(ct);
         return null;
     }
 
     public Task<List<Operario>> OperariosAsync(bool incluirInactivos = false, CancellationToken ct = default)
-        => cxp.Operarios.AsNoTracking().Where(o => incluirInactivos || o.Activo)
+        => _db.Operarios.AsNoTracking().Where(o => incluirInactivos || o.Activo)
             .OrderBy(o => o.Nombre).ToListAsync(ct);
 
     public async Task<string?> GuardarOperarioAsync(Operario o, CancellationToken ct = default)
@@ -330,11 +330,11 @@ public sealed class ServicioProduccion
         o.Telefono = Limpio(o.Telefono);
         // Uniqueness is only enforced when a document number is present. Several operators may
         // have no document.
-        if (o.NumDoc is not null && await cxp.Operarios.AnyAsync(x => x.Id != o.Id && x.NumDoc == o.NumDoc, ct))
+        if (o.NumDoc is not null && await _db.Operarios.AnyAsync(x => x.Id != o.Id && x.NumDoc == o.NumDoc, ct))
             return "Ya existe un operario con ese documento.";
-        if (o.Id == 0) cxp.Operarios.Add(o);
-        else cxp.Operarios.Update(o);
-        await cxp.SaveChangesAsync(ct);
+        if (o.Id == 0) _db.Operarios.Add(o);
+        else _db.Operarios.Update(o);
+        await _db.SaveChangesAsync(ct);
         return null;
     }
 
@@ -345,7 +345,7 @@ public sealed class ServicioProduccion
     public async Task<EmbalajeProduccion> RegistrarEmbalajeAsync(long ordenId, string empaque, int bultos,
         decimal unidadesPorBulto, long? operarioId, string? nota, long usuarioId, CancellationToken ct = default)
     {
-        var o = await cxp.OrdenesProduccion.AsNoTracking().Include(x => x.Producto)
+        var o = await _db.OrdenesProduccion.AsNoTracking().Include(x => x.Producto)
             .FirstAsync(x => x.Id == ordenId, ct);
         if (o.Estado != "terminada")
             throw new InvalidOperationException("Solo se embala lo de órdenes terminadas.");
@@ -357,7 +357,7 @@ public sealed class ServicioProduccion
         // For example, 20 bags of 25 gives 500 units. The total packed across all entries can
         // never exceed CantidadProducida.
         var unidades = bultos * unidadesPorBulto;
-        var ya = await cxp.Embalajes.Where(e => e.OrdenProduccionId == ordenId).Select(e => e.Unidades).ToListAsync(ct);
+        var ya = await _db.Embalajes.Where(e => e.OrdenProduccionId == ordenId).Select(e => e.Unidades).ToListAsync(ct);
         var yaEmpacado = ya.Sum();
         if (yaEmpacado + unidades > o.CantidadProducida)
             throw new InvalidOperationException(
@@ -376,8 +376,8 @@ public sealed class ServicioProduccion
             UsuarioId = usuarioId,
             CreadoPor = usuarioId,
         };
-        cxp.Embalajes.Add(e);
-        await cxp.SaveChangesAsync(ct);
+        _db.Embalajes.Add(e);
+        await _db.SaveChangesAsync(ct);
         return e;
     }
 
@@ -387,7 +387,7 @@ public sealed class ServicioProduccion
         // The end date is inclusive. The filter runs up to, but not including, midnight of the
         // following day.
         var h = hasta.AddDays(1).ToDateTime(TimeOnly.MinValue);
-        return cxp.Embalajes.AsNoTracking()
+        return _db.Embalajes.AsNoTracking()
             .Include(e => e.OrdenProduccion).ThenInclude(o => o.Producto)
             .Include(e => e.Operario)
             .Where(e => e.Fecha >= d && e.Fecha < h).OrderByDescending(e => e.Id).ToListAsync(ct);

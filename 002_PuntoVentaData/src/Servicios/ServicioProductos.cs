@@ -20,9 +20,9 @@ public sealed class ServicioProductos
         public decimal Ganancia => Importe - Costo;
     }
 
-    private readonly PuntoVentaDbContext cxt;
+    private readonly PuntoVentaDbContext _db;
 
-    public ServicioProductos(PuntoVentaDbContext db) => cxt = db;
+    public ServicioProductos(PuntoVentaDbContext db) => _db = db;
 
     /// <summary>Busca por código de barras exacto; si no encuentra, prueba la presentación y
     /// luego el código alterno. Es lo que dispara el escaneo.</summary>
@@ -31,18 +31,18 @@ public sealed class ServicioProductos
         codigo = codigo.Trim();
         if (codigo.Length == 0) return null;
 
-        var p = await cxt.Productos.AsNoTracking()
+        var p = await _db.Productos.AsNoTracking()
             .FirstOrDefaultAsync(x => x.Activo && (x.CodigoBarras == codigo || x.CodigoInterno == codigo), ct);
         // A direct barcode or internal code hit always counts as one unit.
         if (p is not null) return new(AVenta(p), 1m);
 
         // El código pertenece a una presentación concreta (blíster, caja).
-        var pres = await cxt.ProductoPresentaciones.AsNoTracking()
+        var pres = await _db.ProductoPresentaciones.AsNoTracking()
             .Include(c => c.Producto)
             .FirstOrDefaultAsync(c => c.CodigoBarras == codigo && c.Producto.Activo, ct);
         if (pres is not null) return new(EnPresentacion(AVenta(pres.Producto), pres), 1m);
 
-        var alt = await cxt.ProductoCodigos.AsNoTracking()
+        var alt = await _db.ProductoCodigos.AsNoTracking()
             .Include(c => c.Producto)
             .FirstOrDefaultAsync(c => c.Codigo == codigo && c.Producto.Activo, ct);
         // An alternate code stands for a multiple of the product, so its factor comes back as the
@@ -52,7 +52,7 @@ public sealed class ServicioProductos
 
     public async Task<List<ProductoVenta>> BuscarPorNombreAsync(string texto, int maximo = 50, CancellationToken ct = default)
     {
-        var q = cxt.Productos.AsNoTracking().Where(p => p.Activo);
+        var q = _db.Productos.AsNoTracking().Where(p => p.Activo);
         // Each word narrows the query further, so every word must match the name or equal a code
         // exactly. Empty text applies no filter.
         foreach (var palabra in Core.Texto.TextoBusqueda.Normalizar(texto)
@@ -69,7 +69,7 @@ public sealed class ServicioProductos
     public async Task<List<Producto>> ListarAsync(string texto, bool incluirInactivos,
         int maximo = 500, CancellationToken ct = default)
     {
-        var q = cxt.Productos.AsNoTracking().Include(p => p.Categoria).AsQueryable();
+        var q = _db.Productos.AsNoTracking().Include(p => p.Categoria).AsQueryable();
         if (!incluirInactivos) q = q.Where(p => p.Activo);
         foreach (var palabra in Core.Texto.TextoBusqueda.Normalizar(texto)
                      .Split(' ', StringSplitOptions.RemoveEmptyEntries))
@@ -82,7 +82,7 @@ public sealed class ServicioProductos
     /// <summary>La primera bolsa plástica activa; su precio puede editarse.</summary>
     public async Task<ProductoVenta?> BolsaAsync(CancellationToken ct = default)
     {
-        var p = await cxt.Productos.AsNoTracking()
+        var p = await _db.Productos.AsNoTracking()
             .Where(x => x.Activo && x.EsBolsaIcbper)
             .OrderBy(x => x.Id)
             .FirstOrDefaultAsync(ct);
@@ -91,10 +91,10 @@ public sealed class ServicioProductos
     }
 
     public Task<List<Categoria>> CategoriasAsync(CancellationToken ct = default)
-        => cxt.Categorias.AsNoTracking().OrderBy(c => c.Orden).ThenBy(c => c.Nombre).ToListAsync(ct);
+        => _db.Categorias.AsNoTracking().OrderBy(c => c.Orden).ThenBy(c => c.Nombre).ToListAsync(ct);
 
     public Task<Producto?> ObtenerAsync(long id, CancellationToken ct = default)
-        => cxt.Productos.AsNoTracking().FirstOrDefaultAsync(p => p.Id == id, ct);
+        => _db.Productos.AsNoTracking().FirstOrDefaultAsync(p => p.Id == id, ct);
 
     /// <summary>
     /// Crea o modifica un producto. El stock NO se escribe a mano en el dato cuando se crea:
@@ -197,7 +197,7 @@ public sealed class ServicioProductos
 
         // Códigos ajenos a si mismo: editar uno sin tocar el código no puede "encontrarse" choques.
         if (datos.CodigoBarras is not null &&
-            await cxt.Productos.AnyAsync(p => p.Id != datos.Id
+            await _db.Productos.AnyAsync(p => p.Id != datos.Id
                 && (p.CodigoBarras == datos.CodigoBarras || p.CodigoInterno == datos.CodigoBarras), ct))
             return (null, $"El código {datos.CodigoBarras} ya pertenece a otro producto.");
 
@@ -205,13 +205,13 @@ public sealed class ServicioProductos
         // other product's barcode or internal code. Excluding its own Id lets an edit keep its
         // codes.
         if (datos.CodigoInterno is not null &&
-            await cxt.Productos.AnyAsync(p => p.Id != datos.Id
+            await _db.Productos.AnyAsync(p => p.Id != datos.Id
                 && (p.CodigoInterno == datos.CodigoInterno || p.CodigoBarras == datos.CodigoInterno), ct))
             return (null, $"El código interno {datos.CodigoInterno} ya pertenece a otro producto.");
 
         var ahora = ConfiguracionRegional.AhoraLima();
 
-        var tx = await cxt.Database.BeginTransactionAsync(ct);
+        var tx = await _db.Database.BeginTransactionAsync(ct);
         Producto resultado;
         try
         {
@@ -227,15 +227,15 @@ public sealed class ServicioProductos
 
                 // Se guarda el producto para obtener su Id; el movimiento de stock inicial
                 // se escribe dentro de la misma transacción.
-                cxt.Productos.Add(nuevo);
+                _db.Productos.Add(nuevo);
                 // This first save assigns the Id that the kardex row and the audit need. It runs
                 // inside the open transaction, so a failure before commit leaves no product
                 // behind.
-                await cxt.SaveChangesAsync(ct);   // necesitamos el Id para el kardex
+                await _db.SaveChangesAsync(ct);   // necesitamos el Id para el kardex
 
                 // Opening stock with value: 10 units at cost 2.5 give SaldoCosto 25.000000.
                 if (stockInicial > 0 && nuevo.ControlaStock)
-                    cxt.Kardex.Add(new Kardex
+                    _db.Kardex.Add(new Kardex
                     {
                         ProductoId = nuevo.Id, Fecha = ahora, Tipo = "ajuste",
                         Cantidad = stockInicial, CostoUnitario = nuevo.CostoPromedio,
@@ -250,7 +250,7 @@ public sealed class ServicioProductos
             else
             {
                 // Edición: solo los campos editables. El stock no se toca aquí (movimientos).
-                var ex = await cxt.Productos.FirstAsync(p => p.Id == datos.Id, ct);
+                var ex = await _db.Productos.FirstAsync(p => p.Id == datos.Id, ct);
                 resultado = ex;
 
                 // The audit reads the old price before it is overwritten below. Moving this after
@@ -298,7 +298,7 @@ public sealed class ServicioProductos
                 CopiarFarmacia(datos, ex);
             }
 
-            await cxt.SaveChangesAsync(ct);
+            await _db.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
             return (resultado, null);
         }
@@ -335,14 +335,14 @@ public sealed class ServicioProductos
     }
 
     public Task<List<ProductoPresentacion>> PresentacionesAsync(long productoId, CancellationToken ct = default)
-        => cxt.ProductoPresentaciones.AsNoTracking().Where(p => p.ProductoId == productoId)
+        => _db.ProductoPresentaciones.AsNoTracking().Where(p => p.ProductoId == productoId)
             .OrderBy(p => p.Orden).ThenBy(p => p.Factor).ToListAsync(ct);
 
     /// <summary>Reemplaza la lista completa de presentaciones del producto.</summary>
     public async Task<string?> GuardarPresentacionesAsync(long productoId,
         IReadOnlyList<ProductoPresentacion> presentaciones, CancellationToken ct = default)
     {
-        var p = await cxt.Productos.AsNoTracking().FirstAsync(x => x.Id == productoId, ct);
+        var p = await _db.Productos.AsNoTracking().FirstAsync(x => x.Id == productoId, ct);
 
         foreach (var c in presentaciones)
         {
@@ -372,28 +372,28 @@ public sealed class ServicioProductos
             // A presentation code may not match any product's barcode or internal code, including
             // this product's own. It may not match any alternate code either. Among presentations,
             // only those of other products count, since this product's are replaced below.
-            if (await cxt.Productos.AnyAsync(
+            if (await _db.Productos.AnyAsync(
                     x => codigos.Contains(x.CodigoBarras) || codigos.Contains(x.CodigoInterno), ct)
-                || await cxt.ProductoCodigos.AnyAsync(x => codigos.Contains(x.Codigo), ct)
-                || await cxt.ProductoPresentaciones.AnyAsync(
+                || await _db.ProductoCodigos.AnyAsync(x => codigos.Contains(x.Codigo), ct)
+                || await _db.ProductoPresentaciones.AnyAsync(
                         x => x.ProductoId != productoId && codigos.Contains(x.CodigoBarras!), ct))
                 return "Un código de barras de presentación ya pertenece a otro producto.";
         }
 
-        var tx = await cxt.Database.BeginTransactionAsync(ct);
+        var tx = await _db.Database.BeginTransactionAsync(ct);
         try
         {
             // The old rows are deleted and the new ones inserted in one transaction. Readers never
             // see the product with half a list.
-            var viejas = await cxt.ProductoPresentaciones
+            var viejas = await _db.ProductoPresentaciones
                 .Where(x => x.ProductoId == productoId).ToListAsync(ct);
-            cxt.ProductoPresentaciones.RemoveRange(viejas);
+            _db.ProductoPresentaciones.RemoveRange(viejas);
 
             var orden = 0;
             // Orden follows the factor, so Orden 0 is the smallest pack, for example Unidad 1,
             // Blíster 10, Caja 100.
             foreach (var c in presentaciones.OrderBy(x => x.Factor))
-                cxt.ProductoPresentaciones.Add(new ProductoPresentacion
+                _db.ProductoPresentaciones.Add(new ProductoPresentacion
                 {
                     ProductoId = productoId, Nombre = c.Nombre, Factor = c.Factor,
                     Precio = c.Precio, CodigoBarras = c.CodigoBarras,
@@ -401,7 +401,7 @@ public sealed class ServicioProductos
                     Orden = orden++,
                 });
 
-            await cxt.SaveChangesAsync(ct);
+            await _db.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
             return null;
         }
@@ -418,7 +418,7 @@ public sealed class ServicioProductos
 
     /// <summary>Deja trazabilidad de un cambio al catálogo.</summary>
     private void Auditar(long usuarioId, string accion, long registroId, string? anterior, string? nuevo, DateTime fecha)
-        => cxt.Auditorias.Add(new Auditoria
+        => _db.Auditorias.Add(new Auditoria
         {
             UsuarioId = usuarioId, Accion = accion, Tabla = "producto",
             RegistroId = registroId, ValorAnterior = anterior, ValorNuevo = nuevo, Fecha = fecha,
@@ -456,7 +456,7 @@ public sealed class ServicioProductos
     /// <summary>El producto "Varios" activo, o null si alguien lo desactivó.</summary>
     public async Task<ProductoVenta?> VariosAsync(CancellationToken ct = default)
     {
-        var p = await cxt.Productos.AsNoTracking().FirstOrDefaultAsync(x => x.EsVarios && x.Activo, ct);
+        var p = await _db.Productos.AsNoTracking().FirstOrDefaultAsync(x => x.EsVarios && x.Activo, ct);
         return p is null ? null : AVenta(p);
     }
 
@@ -464,7 +464,7 @@ public sealed class ServicioProductos
     /// ya hechas siguen apuntando a él).</summary>
     public async Task DesactivarAsync(long id, long usuarioId, CancellationToken ct = default)
     {
-        var p = await cxt.Productos.FirstAsync(x => x.Id == id, ct);
+        var p = await _db.Productos.FirstAsync(x => x.Id == id, ct);
         // The Varios and plastic bag products are looked up by flag elsewhere, so they cannot be
         // deactivated.
         if (p.EsVarios || p.EsBolsaIcbper)
@@ -472,7 +472,7 @@ public sealed class ServicioProductos
                 "Este producto lo usa el sistema; puede cambiar su precio pero no eliminarlo.");
         p.Activo = false;
         Auditar(usuarioId, "producto_desactivado", id, null, p.Nombre, ConfiguracionRegional.AhoraLima());
-        await cxt.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>Alta o cambio de nombre de un departamento. El orden se asigna al final
@@ -483,30 +483,30 @@ public sealed class ServicioProductos
         if (nombre.Length == 0) return "Escriba el nombre del departamento.";
         // The name comparison excludes the department itself, so saving an unchanged name is
         // allowed.
-        if (await cxt.Categorias.AnyAsync(c => c.Id != id && c.Nombre == nombre, ct))
+        if (await _db.Categorias.AnyAsync(c => c.Id != id && c.Nombre == nombre, ct))
             return "Ya existe un departamento con ese nombre.";
 
         // A new department gets Orden equal to the current count, which places it after the
         // existing ones.
         var cat = id == 0
-            ? new Categoria { Orden = await cxt.Categorias.CountAsync(ct) }
-            : await cxt.Categorias.FirstAsync(c => c.Id == id, ct);
+            ? new Categoria { Orden = await _db.Categorias.CountAsync(ct) }
+            : await _db.Categorias.FirstAsync(c => c.Id == id, ct);
         cat.Nombre = nombre;
-        if (id == 0) cxt.Categorias.Add(cat);
+        if (id == 0) _db.Categorias.Add(cat);
 
-        await cxt.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         return null;
     }
 
     /// <summary>Solo si no tiene productos.</summary>
     public async Task<string?> EliminarCategoriaAsync(long id, CancellationToken ct = default)
     {
-        if (await cxt.Productos.AnyAsync(p => p.CategoriaId == id, ct))
+        if (await _db.Productos.AnyAsync(p => p.CategoriaId == id, ct))
             return "El departamento tiene productos. Muévalos a otro antes de eliminarlo.";
 
         // This deletes directly in the database without loading the row. An Id that is not found
         // deletes nothing and still returns success.
-        await cxt.Categorias.Where(c => c.Id == id).ExecuteDeleteAsync(ct);
+        await _db.Categorias.Where(c => c.Id == id).ExecuteDeleteAsync(ct);
         return null;
     }
 
@@ -517,7 +517,7 @@ public sealed class ServicioProductos
     {
         // Costo unitario real: Factor × CostoPromedio (un blíster de 10 tiene costo de 10
         // unidades, no del producto suelto). Costo = cantidad vendida × factor × costo/u.
-        var filas = await cxt.VentaDetalles.AsNoTracking()
+        var filas = await _db.VentaDetalles.AsNoTracking()
             .Where(d => d.Venta.Estado == "completada" && d.Venta.FechaHora >= desde && d.Venta.FechaHora < hasta)
             .Select(d => new
             {
@@ -584,12 +584,12 @@ public sealed class ServicioProductos
                 var nombreCat = c[6];
                 // A department name in the file that is not found is created and saved at once.
                 // Later lines with the same name then find it.
-                var cat = await cxt.Categorias.FirstOrDefaultAsync(x => x.Nombre == nombreCat, ct);
+                var cat = await _db.Categorias.FirstOrDefaultAsync(x => x.Nombre == nombreCat, ct);
                 if (cat is null)
                 {
                     cat = new Categoria { Nombre = nombreCat };
-                    cxt.Categorias.Add(cat);
-                    await cxt.SaveChangesAsync(ct);
+                    _db.Categorias.Add(cat);
+                    await _db.SaveChangesAsync(ct);
                 }
                 catId = cat.Id;
             }
@@ -607,7 +607,7 @@ public sealed class ServicioProductos
             // own tracked copy, then copies the fields across. So only editable fields change and
             // Stock is left alone.
             var existente = codigo is null ? null
-                : await cxt.Productos.AsNoTracking().FirstOrDefaultAsync(p => p.CodigoBarras == codigo, ct);
+                : await _db.Productos.AsNoTracking().FirstOrDefaultAsync(p => p.CodigoBarras == codigo, ct);
 
             var p = existente ?? new Producto { CodigoBarras = codigo };
             p.Nombre = c[1];
@@ -631,7 +631,7 @@ public sealed class ServicioProductos
             else actualizados++;
 
             // Se vacía el rastreador entre ítems.
-            cxt.ChangeTracker.Clear();
+            _db.ChangeTracker.Clear();
         }
 
         return $"{creados} producto(s) creados, {actualizados} actualizados" +

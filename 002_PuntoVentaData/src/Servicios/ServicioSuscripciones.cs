@@ -15,16 +15,16 @@ namespace PuntoVenta.Data.Servicios;
 /// </summary>
 public sealed class ServicioSuscripciones
 {
-    private PuntoVentaDbContext daw;
+    private PuntoVentaDbContext _db;
 
     public const string Vinculo = "suscripcion";
 
-    public ServicioSuscripciones(PuntoVentaDbContext db) => daw = db;
+    public ServicioSuscripciones(PuntoVentaDbContext db) => _db = db;
 
     // ---------------- Planes ----------------
 
     public Task<List<PlanSuscripcion>> PlanesAsync(bool incluirInactivos = false, CancellationToken ct = default)
-        => daw.PlanesSuscripcion.AsNoTracking()
+        => _db.PlanesSuscripcion.AsNoTracking()
             .Where(p => incluirInactivos || p.Activo)
             .OrderBy(p => p.Nombre)
             .ToListAsync(ct);
@@ -39,13 +39,13 @@ public sealed class ServicioSuscripciones
             return "Elija la periodicidad.";
         // The comparison excludes the plan's own Id, so renaming to the same name on update is not
         // a duplicate. With Id 0, every existing plan is checked.
-        if (await daw.PlanesSuscripcion.AnyAsync(x => x.Id != p.Id && x.Nombre == p.Nombre, ct))
+        if (await _db.PlanesSuscripcion.AnyAsync(x => x.Id != p.Id && x.Nombre == p.Nombre, ct))
             return "Ya existe un plan con ese nombre.";
 
         // Id 0 means a new plan; any other Id is written over the existing row.
-        if (p.Id == 0) daw.PlanesSuscripcion.Add(p);
-        else daw.PlanesSuscripcion.Update(p);
-        await daw.SaveChangesAsync(ct);
+        if (p.Id == 0) _db.PlanesSuscripcion.Add(p);
+        else _db.PlanesSuscripcion.Update(p);
+        await _db.SaveChangesAsync(ct);
         return null;
     }
 
@@ -63,16 +63,16 @@ public sealed class ServicioSuscripciones
     {
         // FirstAsync throws when the plan does not exist; the same happens on the next line for a
         // missing client, whose value is discarded.
-        var plan = await daw.PlanesSuscripcion.AsNoTracking().FirstAsync(x => x.Id == planId, ct);
+        var plan = await _db.PlanesSuscripcion.AsNoTracking().FirstAsync(x => x.Id == planId, ct);
         if (!plan.Activo) throw new InvalidOperationException("El plan está desactivado.");
-        _ = await daw.Clientes.AsNoTracking().FirstAsync(x => x.Id == clienteId, ct);
+        _ = await _db.Clientes.AsNoTracking().FirstAsync(x => x.Id == clienteId, ct);
         // A null price is allowed and falls back to the plan's price; only an explicit zero or
         // negative price is rejected.
         if (precio is <= 0) throw new InvalidOperationException("El precio debe ser mayor a cero.");
 
         referencia = string.IsNullOrWhiteSpace(referencia) ? null : referencia.Trim();
         // Se impide el duplicado al operar.
-        bool duplicado = await daw.Suscripciones.AnyAsync(s => s.ClienteId == clienteId
+        bool duplicado = await _db.Suscripciones.AnyAsync(s => s.ClienteId == clienteId
             && s.PlanId == planId && s.Referencia == referencia && s.Estado != EstadoSuscripcion.Cancelada, ct);
         if (duplicado) throw new InvalidOperationException(
             "El cliente ya tiene ese plan vigente (use otra referencia si es para otra persona o servicio).");
@@ -93,8 +93,8 @@ public sealed class ServicioSuscripciones
             Grado = string.IsNullOrWhiteSpace(grado) ? null : grado.Trim().ToUpperInvariant(),
             Seccion = string.IsNullOrWhiteSpace(seccion) ? null : seccion.Trim().ToUpperInvariant(),
         };
-        daw.Suscripciones.Add(s);
-        await daw.SaveChangesAsync(ct);
+        _db.Suscripciones.Add(s);
+        await _db.SaveChangesAsync(ct);
         return s;
     }
 
@@ -107,7 +107,7 @@ public sealed class ServicioSuscripciones
         // Lima's clock fixes "today", so due dates are compared against the local date and not the
         // server's.
         var hoy = DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima());
-        var activas = await daw.Suscripciones.AsNoTracking().Include(s => s.Plan)
+        var activas = await _db.Suscripciones.AsNoTracking().Include(s => s.Plan)
             .Where(s => s.Estado == EstadoSuscripcion.Activa && s.Grado != null).ToListAsync(ct);
 
         // Cuántos periodos debe cada uno: arrancando en la fecha de vencimiento y avanzando con los
@@ -140,7 +140,7 @@ public sealed class ServicioSuscripciones
     public sealed record FilaGrado(string Grado, string Seccion, int Alumnos, int AlDia, int Vencidos, decimal MontoVencido);
 
     public Task<List<Suscripcion>> ListarAsync(bool incluirCanceladas = false, CancellationToken ct = default)
-        => daw.Suscripciones.AsNoTracking().Include(s => s.Cliente).Include(s => s.Plan)
+        => _db.Suscripciones.AsNoTracking().Include(s => s.Cliente).Include(s => s.Plan)
             .Where(s => incluirCanceladas || s.Estado != EstadoSuscripcion.Cancelada)
             .OrderBy(s => s.ProximoCobro)
             .ToListAsync(ct);
@@ -154,7 +154,7 @@ public sealed class ServicioSuscripciones
         // A negative diasAnticipacion moves the limit into the past and shows only charges overdue
         // by at least that many days.
         var limite = DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima()).AddDays(diasAnticipacion);
-        return await daw.Suscripciones.AsNoTracking().Include(s => s.Cliente).Include(s => s.Plan)
+        return await _db.Suscripciones.AsNoTracking().Include(s => s.Cliente).Include(s => s.Plan)
             .Where(s => s.Estado == EstadoSuscripcion.Activa && s.ProximoCobro <= limite)
             .OrderBy(s => s.ProximoCobro)
             .ToListAsync(ct);
@@ -165,11 +165,11 @@ public sealed class ServicioSuscripciones
     {
         if (estado is not (EstadoSuscripcion.Activa or EstadoSuscripcion.Pausada or EstadoSuscripcion.Cancelada))
             throw new InvalidOperationException("Estado no válido.");
-        var s = await daw.Suscripciones.FirstAsync(x => x.Id == suscripcionId, ct);
+        var s = await _db.Suscripciones.FirstAsync(x => x.Id == suscripcionId, ct);
         // Cancellation is final: once cancelled, the state cannot be changed again.
         if (s.Estado == EstadoSuscripcion.Cancelada) throw new InvalidOperationException("La suscripción está cancelada.");
         s.Estado = estado;
-        await daw.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     // ---------------- Cobro (vía la venta) ----------------
@@ -191,12 +191,12 @@ public sealed class ServicioSuscripciones
     {
         // The subscription is read without tracking; only its values are copied into the cart, and
         // the calendar advances later through AlCobrarAsync.
-        var s = await daw.Suscripciones.AsNoTracking().Include(x => x.Cliente).Include(x => x.Plan)
+        var s = await _db.Suscripciones.AsNoTracking().Include(x => x.Cliente).Include(x => x.Plan)
             .FirstAsync(x => x.Id == suscripcionId, ct);
         if (s.Estado != EstadoSuscripcion.Activa)
             throw new InvalidOperationException("La suscripción está " + EstadoSuscripcion.Nombre(s.Estado).ToLowerInvariant() + ".");
 
-        var productos = await new ServicioProductos(daw).VariosAsync(ct)
+        var productos = await new ServicioProductos(_db).VariosAsync(ct)
             ?? throw new InvalidOperationException("Falta el producto de sistema \"Varios\".");
 
         // El periodo cubre desde el vencimiento hasta el día anterior al próximo cobro.
@@ -249,7 +249,7 @@ public sealed class ServicioSuscripciones
 
     /// <summary>Cobros registrados de una suscripción (historial del calendario).</summary>
     public Task<List<SuscripcionCobro>> CobrosAsync(long suscripcionId, CancellationToken ct = default)
-        => daw.SuscripcionCobros.AsNoTracking()
+        => _db.SuscripcionCobros.AsNoTracking()
             .Where(c => c.SuscripcionId == suscripcionId)
             .OrderByDescending(c => c.PeriodoDesde)
             .ToListAsync(ct);

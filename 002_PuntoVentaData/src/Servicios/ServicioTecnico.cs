@@ -22,11 +22,11 @@ public sealed class ServicioTecnico
     /// </summary>
     private static readonly string[] Cerrados = ["entregado", "anulado"];
 
-    private PuntoVentaDbContext dbc;
+    private PuntoVentaDbContext _db;
 
     public ServicioTecnico(PuntoVentaDbContext db)
     {
-        dbc = db;
+        _db = db;
     }
 
     /// <summary>Registra el ingreso de un equipo. Los detalles nacen desde el diagnóstico en adelante.</summary>
@@ -43,11 +43,11 @@ public sealed class ServicioTecnico
 
         var ahora = ConfiguracionRegional.AhoraLima();
 
-        await using var tx = await dbc.Database.BeginTransactionAsync(ct);
+        await using var tx = await _db.Database.BeginTransactionAsync(ct);
 
         var o = new OrdenServicio
         {
-            Numero = await dbc.OrdenesServicio.MaxAsync(x => (long?)x.Numero, ct) + 1 ?? 1,
+            Numero = await _db.OrdenesServicio.MaxAsync(x => (long?)x.Numero, ct) + 1 ?? 1,
             ClienteId = datos.ClienteId,
             ClienteTipoDoc = datos.ClienteTipoDoc,
             ClienteNumDoc = Limpio(datos.ClienteNumDoc),
@@ -76,15 +76,15 @@ public sealed class ServicioTecnico
             UsuarioId = usuarioId,
             CreadoPor = usuarioId,
         });
-        dbc.OrdenesServicio.Add(o);
-        await dbc.SaveChangesAsync(ct);
+        _db.OrdenesServicio.Add(o);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return o;
     }
 
     /// <summary>Orden con el detalle de repuestos/mano de obra, el técnico y la bitácora.</summary>
     public Task<OrdenServicio> ObtenerAsync(long id, CancellationToken ct = default)
-        => dbc.OrdenesServicio.AsNoTracking()
+        => _db.OrdenesServicio.AsNoTracking()
             .Include(o => o.Detalles)
             .Include(o => o.Tecnico)
             .Include(o => o.Eventos).ThenInclude(e => e.Usuario)
@@ -97,7 +97,7 @@ public sealed class ServicioTecnico
     public async Task<List<OrdenServicio>> ListarAsync(string? texto, bool incluirCerradas,
         CancellationToken ct = default)
     {
-        var q = dbc.OrdenesServicio.AsNoTracking().Include(o => o.Tecnico).AsQueryable();
+        var q = _db.OrdenesServicio.AsNoTracking().Include(o => o.Tecnico).AsQueryable();
         if (!incluirCerradas)
             q = q.Where(o => !Cerrados.Contains(o.Estado));
 
@@ -141,7 +141,7 @@ public sealed class ServicioTecnico
 
         // Lines are replaced, never merged: all old rows are deleted and rebuilt from the lines
         // given, so leaving a line out removes it.
-        dbc.OrdenServicioDetalles.RemoveRange(o.Detalles);
+        _db.OrdenServicioDetalles.RemoveRange(o.Detalles);
         o.Detalles.Clear();
         foreach (var l in lineas)
         {
@@ -158,7 +158,7 @@ public sealed class ServicioTecnico
         // Total is always the sum of the rounded line amounts; CostoEstimado is a separate figure
         // and is not used here.
         o.Total = o.Detalles.Sum(d => d.Importe);
-        await dbc.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>
@@ -192,12 +192,12 @@ public sealed class ServicioTecnico
             UsuarioId = usuarioId,
             CreadoPor = usuarioId,
         });
-        await dbc.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     private async Task<OrdenServicio> EditableAsync(long id, CancellationToken ct)
     {
-        var o = await dbc.OrdenesServicio
+        var o = await _db.OrdenesServicio
             .Include(x => x.Detalles).Include(x => x.Eventos)
             .FirstAsync(x => x.Id == id, ct);
         // Delivered and cancelled orders are read-only; every edit and status change loads through
@@ -224,9 +224,9 @@ public sealed class ServicioTecnico
         // Los repuestos con producto vuelven del inventario con el precio de la orden; el
         // resto entra como varios con la descripción y el precio de la orden.
         var ids = o.Detalles.Where(d => d.ProductoId.HasValue).Select(d => d.ProductoId!.Value).Distinct().ToList();
-        var productos = await dbc.Productos.AsNoTracking()
+        var productos = await _db.Productos.AsNoTracking()
             .Where(p => ids.Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
-        var varios = await new ServicioProductos(dbc).VariosAsync(ct)
+        var varios = await new ServicioProductos(_db).VariosAsync(ct)
             ?? throw new InvalidOperationException("Falta el producto de sistema \"Varios\".");
 
         // Ordered by Id so the cart lists lines in the order they were entered.
@@ -247,7 +247,7 @@ public sealed class ServicioTecnico
         // A customer whose record was deleted falls back to the document stored on the order. With
         // no document, the cart's customer is left as it was.
         if (o.ClienteId is { } cid &&
-            await dbc.Clientes.AsNoTracking().FirstOrDefaultAsync(c => c.Id == cid, ct) is { } cliente)
+            await _db.Clientes.AsNoTracking().FirstOrDefaultAsync(c => c.Id == cid, ct) is { } cliente)
             carrito.Cliente = ServicioClientes.AVenta(cliente);
         else if (!string.IsNullOrWhiteSpace(o.ClienteNumDoc))
             carrito.Cliente = new ClienteVenta(0, o.ClienteTipoDoc, o.ClienteNumDoc, o.ClienteNombre, null)

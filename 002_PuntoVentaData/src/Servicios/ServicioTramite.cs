@@ -10,17 +10,17 @@ namespace PuntoVenta.Data.Servicios;
 /// </summary>
 public sealed class ServicioTramite
 {
-    private readonly PuntoVentaDbContext dbh;
-    private readonly ConfiguracionSistema dbi;
+    private readonly PuntoVentaDbContext _db;
+    private readonly ConfiguracionSistema _cfg;
 
     public ServicioTramite(PuntoVentaDbContext db, ConfiguracionSistema cfg)
     {
-        dbh = db;
-        dbi = cfg;
+        _db = db;
+        _cfg = cfg;
     }
 
     /// <summary>Áreas por las que puede circular un documento.</summary>
-    public IReadOnlyList<string> Areas => dbi.AreasTramite.Split(',', StringSplitOptions.RemoveEmptyEntries
+    public IReadOnlyList<string> Areas => _cfg.AreasTramite.Split(',', StringSplitOptions.RemoveEmptyEntries
         | StringSplitOptions.TrimEntries);
 
     /// <summary>Tipos de documento que se ofrecen al registrar.</summary>
@@ -53,14 +53,14 @@ public sealed class ServicioTramite
         DateTime ahora = ConfiguracionRegional.AhoraLima();
         // The transaction covers reading the highest number and saving the new expediente together
         // with its first movimiento.
-        using var tx = await dbh.Database.BeginTransactionAsync(ct);
+        using var tx = await _db.Database.BeginTransactionAsync(ct);
         // The yearly number is the highest Numero already stored for the current year plus one, so
         // it starts again at 1 each year. With numbers 1 to 41 used this year, the next one is 42.
         // The read and the insert share the transaction opened just above.
         Expediente e = new()
         {
             Anio = ahora.Year,
-            Numero = (await dbh.Expedientes.Where(x => x.Anio == ahora.Year)
+            Numero = (await _db.Expedientes.Where(x => x.Anio == ahora.Year)
                                            .MaxAsync(x => (long?)x.Numero, ct)).GetValueOrDefault() + 1,
             Fecha = ahora,
             TipoDocumento = datos.TipoDocumento,
@@ -92,8 +92,8 @@ public sealed class ServicioTramite
             CreadoPor = usuarioId,
         });
 
-        dbh.Expedientes.Add(e);
-        await dbh.SaveChangesAsync(ct);
+        _db.Expedientes.Add(e);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
         return e;
     }
@@ -112,7 +112,7 @@ public sealed class ServicioTramite
 
         // FirstAsync throws if the id does not exist. The entity is tracked because AreaActual and
         // Estado are changed below.
-        Expediente e = await dbh.Expedientes.FirstAsync(x => x.Id == expedienteId, ct);
+        Expediente e = await _db.Expedientes.FirstAsync(x => x.Id == expedienteId, ct);
         // Un expediente archivado cierra su trámite.
         if (e.Estado == "archivado")
             throw new InvalidOperationException("El expediente está archivado.");
@@ -121,7 +121,7 @@ public sealed class ServicioTramite
         if (estado == "observado" && string.IsNullOrWhiteSpace(comentario))
             throw new InvalidOperationException("Indique la observación.");
 
-        dbh.ExpedienteMovimientos.Add(new ExpedienteMovimiento
+        _db.ExpedienteMovimientos.Add(new ExpedienteMovimiento
         {
             ExpedienteId = e.Id,
             Fecha = ConfiguracionRegional.AhoraLima(),
@@ -140,7 +140,7 @@ public sealed class ServicioTramite
         // AreaOrigen was already copied from the old AreaActual above, so that assignment must
         // come before this update.
         e.Estado = estado;
-        await dbh.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
     }
 
     /// <summary>Lista de expedientes con los filtros habituales de la mesa de partes.
@@ -153,7 +153,7 @@ public sealed class ServicioTramite
         // included. With desde and hasta on the same date, the range is exactly that one day.
         var h = hasta.AddDays(1).ToDateTime(TimeOnly.MinValue);
 
-        var consulta = dbh.Expedientes.AsNoTracking().Where(e => e.Fecha >= d && e.Fecha < h);
+        var consulta = _db.Expedientes.AsNoTracking().Where(e => e.Fecha >= d && e.Fecha < h);
         if (!string.IsNullOrWhiteSpace(area)) consulta = consulta.Where(e => e.AreaActual == area);
         if (!string.IsNullOrWhiteSpace(estado)) consulta = consulta.Where(e => e.Estado == estado);
 
@@ -175,7 +175,7 @@ public sealed class ServicioTramite
     }
 
     public Task<Expediente> ObtenerAsync(long id, CancellationToken ct = default) =>
-        dbh.Expedientes.AsNoTracking()
+        _db.Expedientes.AsNoTracking()
             .Include(e => e.Movimientos)
                 .ThenInclude(m => m.Usuario)
             .FirstAsync(e => e.Id == id, ct);
@@ -186,7 +186,7 @@ public sealed class ServicioTramite
         var hoy = DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima());
         // Only open expedientes with a deadline strictly before today in Lima count. A deadline of
         // today is not yet overdue.
-        return dbh.Expedientes.CountAsync(e => e.FechaLimite != null
+        return _db.Expedientes.CountAsync(e => e.FechaLimite != null
             && e.FechaLimite < hoy
             && e.Estado != "atendido"
             && e.Estado != "archivado", ct);
@@ -202,7 +202,7 @@ public sealed class ServicioTramite
     /// <summary>Catálogo de tipos de trámite; los inactivos solo si se piden.</summary>
     public Task<List<TipoTramite>> TiposAsync(bool incluirInactivos = false,
         CancellationToken ct = default) =>
-        dbh.TiposTramite.AsNoTracking()
+        _db.TiposTramite.AsNoTracking()
             .Where(t => incluirInactivos || t.Activo)
             .OrderBy(t => t.Nombre)
             .ToListAsync(ct);
@@ -219,7 +219,7 @@ public sealed class ServicioTramite
 
         // The nombre must be unique among all tipos, active or not. The comparison excludes the
         // tipo being edited by its own Id.
-        if (await dbh.TiposTramite.AnyAsync(x => x.Id != t.Id && x.Nombre == t.Nombre, ct))
+        if (await _db.TiposTramite.AnyAsync(x => x.Id != t.Id && x.Nombre == t.Nombre, ct))
             return "Ya existe un trámite con ese nombre.";
 
         t.AreaInicial = Limpio(t.AreaInicial);
@@ -231,9 +231,9 @@ public sealed class ServicioTramite
                 .Where(r => r.Length > 0));
 
         // Id 0 means a new tipo. Any other Id updates every column of the existing row.
-        if (t.Id == 0) dbh.TiposTramite.Add(t);
-        else dbh.TiposTramite.Update(t);
-        await dbh.SaveChangesAsync(ct);
+        if (t.Id == 0) _db.TiposTramite.Add(t);
+        else _db.TiposTramite.Update(t);
+        await _db.SaveChangesAsync(ct);
         return null;
     }
 
@@ -281,7 +281,7 @@ public sealed class ServicioTramite
         // Today is taken in Lima time so the overdue count agrees with VencidosAsync.
         var hoy = DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima());
 
-        var lista = await dbh.Expedientes.AsNoTracking()
+        var lista = await _db.Expedientes.AsNoTracking()
             .Include(e => e.Movimientos)
             .Where(e => e.Fecha >= d && e.Fecha < h)
             .ToListAsync(ct);

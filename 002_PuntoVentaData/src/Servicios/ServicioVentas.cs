@@ -19,7 +19,7 @@ namespace PuntoVenta.Data.Servicios;
 /// </remarks>
 public sealed class ServicioVentas
 {
-    private readonly PuntoVentaDbContext dcn;
+    private readonly PuntoVentaDbContext _db;
 
     /// <summary>
     /// Recibe el contexto de base de datos que comparten los servicios de una misma operación;
@@ -27,18 +27,18 @@ public sealed class ServicioVentas
     /// </summary>
     public ServicioVentas(PuntoVentaDbContext db)
     {
-    dcn = db;
+    _db = db;
     }
 
     /// <summary>La sesión de caja abierta del usuario; si no tiene una, la abre con fondo cero.</summary>
     public async Task<CajaSesion> SesionAbiertaAsync(long usuarioId, CancellationToken ct = default)
     {
-        CajaSesion? abierta = await dcn.CajaSesiones
+        CajaSesion? abierta = await _db.CajaSesiones
         .FirstOrDefaultAsync(s => s.UsuarioId == usuarioId && s.Estado == "abierta", ct);
         // A user with no open session gets one opened with a starting float of 0, so a sale always
         // has a session to hang on.
         return abierta
-        ?? await new ServicioCaja(dcn).AbrirAsync(usuarioId, 0, ct);
+        ?? await new ServicioCaja(_db).AbrirAsync(usuarioId, 0, ct);
     }
 
     /// <summary>Cobra una venta completa, atómicamente.</summary>
@@ -75,7 +75,7 @@ public sealed class ServicioVentas
         ClienteVenta? cliente = carrito.Cliente;
         if (cliente is null || cliente.Id <= 0)
         throw new InvalidOperationException("Para pagar con monedero asigne el cliente (F4).");
-        decimal saldo = await dcn.Clientes.AsNoTracking()
+        decimal saldo = await _db.Clientes.AsNoTracking()
             .Where(c => c.Id == carrito.Cliente!.Id)
             .Select(c => c.SaldoMonedero)
             .FirstAsync(ct);
@@ -90,13 +90,13 @@ public sealed class ServicioVentas
     // CommitAsync therefore rolls back the sale, the number reserved for the series, the stock and
     // the cash together.
     await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx =
-            await dcn.Database.BeginTransactionAsync(ct);
+            await _db.Database.BeginTransactionAsync(ct);
 
-        long correlativo = await new RepositorioCorrelativo(dcn)
+        long correlativo = await new RepositorioCorrelativo(_db)
             .ReservarSiguienteAsync(carrito.TipoComprobante, serie, ct);
     // The internal number comes after the highest existing one. It is 1 when there are no sales
     // yet, because the nullable cast makes MaxAsync return null on an empty table.
-    long numeroInterno = (await dcn.Ventas.MaxAsync(v => (long?)v.NumeroInterno, ct) ?? 0) + 1;
+    long numeroInterno = (await _db.Ventas.MaxAsync(v => (long?)v.NumeroInterno, ct) ?? 0) + 1;
 
     Cliente? clienteCredito = null;
     if (enCredito > 0)
@@ -105,7 +105,7 @@ public sealed class ServicioVentas
         if (c is null || c.Id <= 0)
         throw new InvalidOperationException(
             "Para vender al fiado asigne un cliente registrado (F2 Clientes o el botón Cliente).");
-        clienteCredito = await dcn.Clientes.FirstAsync(x => x.Id == c.Id, ct);
+        clienteCredito = await _db.Clientes.FirstAsync(x => x.Id == c.Id, ct);
         if (clienteCredito.LimiteCredito <= 0)
         throw new InvalidOperationException(
             $"{clienteCredito.NombreRazonSocial} no tiene crédito autorizado. Asigne un límite en Clientes.");
@@ -174,11 +174,11 @@ public sealed class ServicioVentas
         }).ToList()
     };
 
-    dcn.Ventas.Add(venta);
+    _db.Ventas.Add(venta);
     // Saving here gives the sale and each of its details their database ids. The receipt, the lot
     // consumption (venta.Detalles[i].Id), the kardex, the cash movement and the credit charge
     // below all reference those ids. The outer transaction still keeps everything all-or-nothing.
-    await dcn.SaveChangesAsync(ct);
+    await _db.SaveChangesAsync(ct);
 
         Comprobante comprobante = new()
         {
@@ -199,11 +199,11 @@ public sealed class ServicioVentas
         CreadoPor = usuarioId
     };
 
-        dcn.Comprobantes.Add(comprobante);
+        _db.Comprobantes.Add(comprobante);
 
         // Un solo viaje a la base por todos los productos, no uno por línea.
         var ids = carrito.Lineas.Select(l => l.Producto.Id).Distinct().ToList();
-        Dictionary<long, Producto> productos = await dcn.Productos
+        Dictionary<long, Producto> productos = await _db.Productos
             .Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);
 
@@ -222,9 +222,9 @@ public sealed class ServicioVentas
                 producto.Stock -= unidades;
 
                 if (producto.UsaLote)
-                    await Lotes.ConsumirAsync(dcn, producto.Id, venta.Detalles[i].Id, unidades, usuarioId, ct);
+                    await Lotes.ConsumirAsync(_db, producto.Id, venta.Detalles[i].Id, unidades, usuarioId, ct);
 
-                dcn.Kardex.Add(new Core.Entidades.Kardex
+                _db.Kardex.Add(new Core.Entidades.Kardex
                 {
                 ProductoId = producto.Id,
                 Fecha = ahoraVenta,
@@ -242,7 +242,7 @@ public sealed class ServicioVentas
 
         // El rastro de los productos con número de serie: cuál se vendió y en qué venta.
         if (carrito.Lineas.Any(l => l.Producto.SerieId is not null))
-            await ServicioInventarioAvanzado.AlVenderAsync(dcn, venta, carrito.Lineas.Select((l, i) =>
+            await ServicioInventarioAvanzado.AlVenderAsync(_db, venta, carrito.Lineas.Select((l, i) =>
                 (l.Producto.SerieId, l.Producto.Id, i)).ToList(), ct);
 
         // Los componentes de los KITS: el kit no se descuenta a sí mismo, sale lo que trae por
@@ -252,7 +252,7 @@ public sealed class ServicioVentas
             .Select(l => (l.Producto.Id, l.Calculo.Cantidad * l.Producto.Factor))
             .ToList();
         if (enKits.Count > 0)
-            await ServicioCatalogoAvanzado.MoverComponentesAsync(dcn, enKits, -1,
+            await ServicioCatalogoAvanzado.MoverComponentesAsync(_db, enKits, -1,
                 "venta", "venta (kit)", venta.Id, usuarioId, ct);
 
     // Only cash goes into the cash session. Card, credit and wallet payments are recorded as Pago
@@ -261,7 +261,7 @@ public sealed class ServicioVentas
         .Where(p => p.Medio == "efectivo").Sum(p => p.Monto);
     if (efectivoQueQueda > 0)
     {
-        dcn.MovimientosCaja.Add(new MovimientoCaja
+        _db.MovimientosCaja.Add(new MovimientoCaja
         {
         CajaSesionId = cajaSesionId,
         Tipo = "venta",
@@ -278,7 +278,7 @@ public sealed class ServicioVentas
     if (clienteCredito is not null)
     {
         clienteCredito.SaldoActual += enCredito;
-        dcn.CreditoMovimientos.Add(new CreditoMovimiento
+        _db.CreditoMovimientos.Add(new CreditoMovimiento
         {
         ClienteId = clienteCredito.Id,
         Tipo = "cargo",
@@ -294,7 +294,7 @@ public sealed class ServicioVentas
     // Cerrar el ciclo: la venta que salió de una cotización la deja como vendida.
     if (carrito.CotizacionId is { } cotizacionId)
     {
-        Cotizacion? cotizacion = await dcn.Cotizaciones.FirstOrDefaultAsync(c => c.Id == cotizacionId, ct);
+        Cotizacion? cotizacion = await _db.Cotizaciones.FirstOrDefaultAsync(c => c.Id == cotizacionId, ct);
         // Only an open quotation is closed. A missing quotation, or one already sold, does not
         // stop the sale.
         if (cotizacion is not null && cotizacion.Estado == "abierta")
@@ -307,7 +307,7 @@ public sealed class ServicioVentas
     // Lo mismo con la comanda: se cobró y queda cerrada.
     if (carrito.ComandaId is { } comandaId)
     {
-        Comanda? comanda = await dcn.Comandas.FirstOrDefaultAsync(c => c.Id == comandaId, ct);
+        Comanda? comanda = await _db.Comandas.FirstOrDefaultAsync(c => c.Id == comandaId, ct);
         // The order is closed only while it is open or has a pre-bill. A different state is left
         // as it was.
         if (comanda is not null &&
@@ -325,7 +325,7 @@ public sealed class ServicioVentas
     // Points are only recorded when there is a registered client. Wallet use is passed as well so
     // that the balance drops in the same transaction.
     if (venta.ClienteId is not null || enMonedero > 0)
-        await ServicioFidelizacion.AlVenderAsync(dcn, venta, enMonedero, usuarioId, ct);
+        await ServicioFidelizacion.AlVenderAsync(_db, venta, enMonedero, usuarioId, ct);
 
     // Si la venta cobra una estadía, una suscripción o un servicio técnico, el módulo que
     // corresponde lo da por cobrado.
@@ -334,22 +334,22 @@ public sealed class ServicioVentas
         // Pending changes are saved first, so the linked module (hotel, subscription or technical
         // service) sees the sale and its related rows already written inside the same transaction.
         // An unknown VinculoTipo matches no case and is ignored.
-        await dcn.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         switch (carrito.VinculoTipo)
         {
         case "estadia":
-            await ServicioHotel.AlCobrarAsync(dcn, servicioId, venta, ct);
+            await ServicioHotel.AlCobrarAsync(_db, servicioId, venta, ct);
             break;
         case "suscripcion":
-            await ServicioSuscripciones.AlCobrarAsync(dcn, servicioId, venta, ct);
+            await ServicioSuscripciones.AlCobrarAsync(_db, servicioId, venta, ct);
             break;
         case "servicio_tecnico":
-            await ServicioTecnico.AlCobrarAsync(dcn, servicioId, venta, ct);
+            await ServicioTecnico.AlCobrarAsync(_db, servicioId, venta, ct);
             break;
         }
     }
 
-    await dcn.SaveChangesAsync(ct);
+    await _db.SaveChangesAsync(ct);
     await tx.CommitAsync(ct);
 
     return new VentaRegistrada(venta.Id, comprobante.Id, carrito.TipoComprobante, serie,
@@ -365,7 +365,7 @@ public sealed class ServicioVentas
         // new day only.
         DateTime hasta = desde.AddDays(1);
 
-        List<Comprobante> comprobantes = await dcn.Comprobantes.AsNoTracking()
+        List<Comprobante> comprobantes = await _db.Comprobantes.AsNoTracking()
         .Where(c => c.FechaEmision >= desde && c.FechaEmision < hasta)
         .Include(c => c.Venta).ThenInclude(v => v.Pagos)
         .Include(c => c.Venta).ThenInclude(v => v.Usuario)
@@ -416,12 +416,12 @@ public sealed class ServicioVentas
     {
     if (string.IsNullOrWhiteSpace(motivo)) throw new InvalidOperationException("Escriba el motivo de la devolución.");
 
-    Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = await dcn.Database.BeginTransactionAsync(ct);
+    Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction tx = await _db.Database.BeginTransactionAsync(ct);
     try
     {
         // FirstAsync throws when the sale has no original receipt. The notes are excluded so that
         // the receipt checked is the one from the sale itself.
-        Comprobante comprobanteOriginal = await dcn.Comprobantes
+        Comprobante comprobanteOriginal = await _db.Comprobantes
         .FirstAsync(c => c.VentaId == ventaId
                       && c.Tipo != "07" && c.Tipo != "08", ct);
         // Solo la nota de venta, que no es un comprobante fiscal, se anula acá; la boleta y la
@@ -432,7 +432,7 @@ public sealed class ServicioVentas
 
         await RevertirVentaAsync(ventaId, motivo, $"Devolución {comprobanteOriginal.Serie}-{comprobanteOriginal.Correlativo}",
                                  reponerStock: true, devolverDinero: true, cajaSesionId, usuarioId, ct);
-        await dcn.SaveChangesAsync(ct);
+        await _db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
     finally
@@ -452,7 +452,7 @@ public sealed class ServicioVentas
     internal async Task RevertirVentaAsync(long ventaId, string motivo, string concepto,
         bool reponerStock, bool devolverDinero, long cajaSesionId, long usuarioId, CancellationToken ct)
     {
-    Venta venta = await dcn.Ventas.Include(v => v.Detalles).Include(v => v.Pagos)
+    Venta venta = await _db.Ventas.Include(v => v.Detalles).Include(v => v.Pagos)
         .FirstAsync(v => v.Id == ventaId, ct);
     // A sale that is already cancelled cannot be reversed again. A second reversal would put stock
     // and money back twice.
@@ -464,14 +464,14 @@ public sealed class ServicioVentas
 
     // Loyalty points and serial numbers are reversed even when stock is not returned, because they
     // belong to the sale and not to the merchandise.
-    await ServicioFidelizacion.RevertirVentaAsync(dcn, venta, usuarioId, ct);
-    await ServicioInventarioAvanzado.RevertirVentaAsync(dcn, venta.Id, ct);
+    await ServicioFidelizacion.RevertirVentaAsync(_db, venta, usuarioId, ct);
+    await ServicioInventarioAvanzado.RevertirVentaAsync(_db, venta.Id, ct);
 
     if (reponerStock)
     {
         // Un solo viaje a la base por todos los productos, no uno por línea.
         var ids = venta.Detalles.Select(d => d.ProductoId).Distinct().ToList();
-        Dictionary<long, Producto> productos = await dcn.Productos
+        Dictionary<long, Producto> productos = await _db.Productos
             .Where(p => ids.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, ct);
 
@@ -481,7 +481,7 @@ public sealed class ServicioVentas
             .Select(d => (d.ProductoId, d.Cantidad * d.Factor))
             .ToList();
         if (kitsDevueltos.Count > 0)
-            await ServicioCatalogoAvanzado.MoverComponentesAsync(dcn, kitsDevueltos, 1,
+            await ServicioCatalogoAvanzado.MoverComponentesAsync(_db, kitsDevueltos, 1,
                 "devolucion", "devolucion (kit)", venta.Id, usuarioId, ct);
 
         foreach (VentaDetalle detalle in venta.Detalles)
@@ -496,9 +496,9 @@ public sealed class ServicioVentas
         producto.Stock += unidades;
 
         if (producto.UsaLote)
-            await Lotes.DevolverAsync(dcn, detalle.Id, unidades, ct);
+            await Lotes.DevolverAsync(_db, detalle.Id, unidades, ct);
 
-        dcn.Kardex.Add(new Core.Entidades.Kardex
+        _db.Kardex.Add(new Core.Entidades.Kardex
         {
             ProductoId = producto.Id,
             Fecha = ahora,
@@ -522,7 +522,7 @@ public sealed class ServicioVentas
     // sale was made.
     if (efectivo > 0)
     {
-        dcn.MovimientosCaja.Add(new MovimientoCaja
+        _db.MovimientosCaja.Add(new MovimientoCaja
         {
         CajaSesionId = cajaSesionId,
         Tipo = "devolucion",
@@ -539,12 +539,12 @@ public sealed class ServicioVentas
     decimal credito = venta.Pagos.Where(p => p.Medio == "credito").Sum(p => p.Monto);
     if (credito > 0 && venta.ClienteId is { } clienteId)
     {
-        List<decimal> yaAbonado = await dcn.CreditoMovimientos
+        List<decimal> yaAbonado = await _db.CreditoMovimientos
             .Where(m => m.VentaId == venta.Id && m.Tipo == "abono")
             .Select(m => m.Monto)
             .ToListAsync(ct);
         decimal devuelto = yaAbonado.Sum();
-        Cliente cliente = await dcn.Clientes.FirstAsync(c => c.Id == clienteId, ct);
+        Cliente cliente = await _db.Clientes.FirstAsync(c => c.Id == clienteId, ct);
         // The credit is returned only as far as the sale still owes and never below zero on the
         // client. For example, 100 on credit, 30 already paid off and a balance of 50 gives
         // min(70, 50) = 50 back.
@@ -552,7 +552,7 @@ public sealed class ServicioVentas
         if (abono > 0)
         {
             cliente.SaldoActual -= abono;
-            dcn.CreditoMovimientos.Add(new CreditoMovimiento
+            _db.CreditoMovimientos.Add(new CreditoMovimiento
             {
             ClienteId = clienteId,
             Tipo = "abono",
@@ -568,7 +568,7 @@ public sealed class ServicioVentas
 
     // The reason is recorded together with the concept, for example "Devolución B001-15: reason".
     // The caller saves this along with the rest of the reversal.
-    dcn.Auditorias.Add(new Auditoria
+    _db.Auditorias.Add(new Auditoria
     {
         UsuarioId = usuarioId,
         Accion = "anulacion_venta",
@@ -584,7 +584,7 @@ public sealed class ServicioVentas
     /// </summary>
     public async Task AuditarAperturaCajonAsync(long usuarioId, string motivo, CancellationToken ct = default)
     {
-    dcn.Auditorias.Add(new Auditoria
+    _db.Auditorias.Add(new Auditoria
     {
         UsuarioId = usuarioId,
         Accion = "apertura_cajon_sin_venta",
@@ -593,6 +593,6 @@ public sealed class ServicioVentas
     });
     // This saves immediately and on its own, apart from any sale, because the only thing recorded
     // is the opening of the drawer.
-    await dcn.SaveChangesAsync(ct);
+    await _db.SaveChangesAsync(ct);
     }
 }
