@@ -236,10 +236,10 @@ public sealed class ServicioCotizaciones(PuntoVentaDbContext db)
         var hoy = DateOnly.FromDateTime(ConfiguracionRegional.AhoraLima());
         // Pedidos never expire here; a cotización with no ValidaHasta stays valid, and one whose
         // ValidaHasta is today is still valid.
-        var venceto = doc.Tipo != "pedido"
+        var vigente = doc.Tipo != "pedido"
                         ? doc.ValidaHasta is null || doc.ValidaHasta >= hoy
                         : true;
-        if (!venceto)
+        if (!vigente)
         {
             avisos.Add($"La cotización venció el {doc.ValidaHasta:dd/MM/yyyy}: se aplican los precios actuales.");
         }
@@ -276,7 +276,7 @@ public sealed class ServicioCotizaciones(PuntoVentaDbContext db)
             }
             else
             {
-                if (venceto)
+                if (vigente)
                 {
                     // Documento vigente: se aplica el precio cotizado tal cual.
                     venta = venta with { PrecioVenta = d.PrecioUnitario, PrecioMayoreo = null, CantidadMayoreo = null };
