@@ -16,7 +16,7 @@ internal static class ProductoEditorDialog
         // Shows money with two decimals in invariant culture. Null, zero and negative values
         // become empty, so a product with no wholesale price shows a blank field. Example: 5 gives
         // "5.00".
-        static string M(decimal? valor)
+        static string TextoMonto(decimal? valor)
             => valor is { } x && x > 0 ? x.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "";
 
         var nuevo = datos.Id == 0;
@@ -33,9 +33,9 @@ internal static class ProductoEditorDialog
         var usada = 2;
         // Lays out a two-column form row by row. A column-0 call always starts a new row. A
         // column-1 call joins the current row only when the previous call was a narrow column-0
-        // one (usada 0). usada starts at 2, so the first call opens row 0. Example: Caf(0,a);
-        // Caf(1,b); Caf(1,c) puts a and b on row 0, and c alone on the right of row 1.
-        void Caf(int columna, string etiqueta, UIElement control, bool ancho = false)
+        // one (usada 0). usada starts at 2, so the first call opens row 0. Example: Campo(0,a);
+        // Campo(1,b); Campo(1,c) puts a and b on row 0, and c alone on the right of row 1.
+        void Campo(int columna, string etiqueta, UIElement control, bool ancho = false)
         {
             if (columna == 0 || usada >= columna)
             {
@@ -55,7 +55,7 @@ internal static class ProductoEditorDialog
             if (control is TextBox or ComboBox) Ui.EnterAvanza(control);
         }
 
-        void Seccion(string titulo) => Caf(0, "", new TextBlock
+        void Seccion(string titulo) => Campo(0, "", new TextBlock
         {
             Text = titulo,
             FontWeight = FontWeights.Bold,
@@ -85,10 +85,10 @@ internal static class ProductoEditorDialog
         vendeLinea.Children.Add(granel);
 
         // ── PRECIOS ──
-        var costo = Ti(M(Math.Round(datos.CostoPromedio, 2)), 17);
-        var precio = Ti(M(datos.PrecioVenta), 22);
-        var mayoreo = Ti(M(datos.PrecioMayoreo), 17);
-        var cantidadMayoreo = Ti(F(datos.CantidadMayoreo), 17);
+        var costo = CajaNumero(TextoMonto(Math.Round(datos.CostoPromedio, 2)), 17);
+        var precio = CajaNumero(TextoMonto(datos.PrecioVenta), 22);
+        var mayoreo = CajaNumero(TextoMonto(datos.PrecioMayoreo), 17);
+        var cantidadMayoreo = CajaNumero(TextoCantidad(datos.CantidadMayoreo), 17);
 
         // ── CLASIFICACIÓN ──
         var categoria = new ComboBox { DisplayMemberPath = "Nombre", SelectedValuePath = "Id", FontSize = 15 };
@@ -108,34 +108,34 @@ internal static class ProductoEditorDialog
             Margin = new Thickness(0, 12, 0, 0),
             FontWeight = FontWeights.SemiBold   // el interruptor mayor manda visualmente
         };
-        var stock = Ti(F(datos.Stock), 17);
+        var stock = CajaNumero(TextoCantidad(datos.Stock), 17);
         // An existing product's quantity is changed in F4 Inventario, not here.
         stock.IsEnabled = nuevo;
-        var stockMinimo = Ti(F(datos.StockMinimo), 17);
+        var stockMinimo = CajaNumero(TextoCantidad(datos.StockMinimo), 17);
         var activo = new CheckBox { Content = "Activo (aparece en la venta)", IsChecked = datos.Activo, Margin = new Thickness(0, 10, 0, 0) };
         var bolsa = new CheckBox { Content = "Es bolsa plástica (cobra ICBPER, F6 en la venta)", IsChecked = datos.EsBolsaIcbper, Margin = new Thickness(0, 10, 0, 0) };
 
-        Caf(0, "Código de barras (escanee aquí)", codigoBarras);
-        Caf(1, "Código interno (opcional)", codigoInterno);
-        Caf(0, "Descripción *", nombre, ancho: true);
-        Caf(0, "Se vende", vendeLinea, ancho: true);
+        Campo(0, "Código de barras (escanee aquí)", codigoBarras);
+        Campo(1, "Código interno (opcional)", codigoInterno);
+        Campo(0, "Descripción *", nombre, ancho: true);
+        Campo(0, "Se vende", vendeLinea, ancho: true);
 
-        Caf(0, "Precio costo (S/)", costo);
-        Caf(1, "Precio venta con IGV (S/) *", precio);
-        Caf(0, "Precio mayoreo (S/)", mayoreo);
-        Caf(1, "Mayoreo desde (cantidad, vacío = solo con F11)", cantidadMayoreo);
+        Campo(0, "Precio costo (S/)", costo);
+        Campo(1, "Precio venta con IGV (S/) *", precio);
+        Campo(0, "Precio mayoreo (S/)", mayoreo);
+        Campo(1, "Mayoreo desde (cantidad, vacío = solo con F11)", cantidadMayoreo);
 
-        Caf(0, "Departamento", categoria);
-        Caf(1, "Unidad de medida (SUNAT)", unidad);
-        Caf(0, "Tipo de IGV", afectacion);
+        Campo(0, "Departamento", categoria);
+        Campo(1, "Unidad de medida (SUNAT)", unidad);
+        Campo(0, "Tipo de IGV", afectacion);
         var marca = new ComboBox { IsEditable = true, FontSize = 15, Text = datos.Marca ?? "" };
-        Caf(1, "Marca", marca);
+        Campo(1, "Marca", marca);
 
-        Caf(0, "", usaInventario, ancho: true);
-        Caf(0, nuevo ? "Cantidad actual" : "Cantidad actual (se cambia en F4 Inventario)", stock);
-        Caf(1, "Mínimo", stockMinimo);
-        Caf(0, "", activo);
-        Caf(1, "", bolsa);
+        Campo(0, "", usaInventario, ancho: true);
+        Campo(0, nuevo ? "Cantidad actual" : "Cantidad actual (se cambia en F4 Inventario)", stock);
+        Campo(1, "Mínimo", stockMinimo);
+        Campo(0, "", activo);
+        Campo(1, "", bolsa);
 
         // ── DETRACCIÓN (SPOT) ──
         var sujetoDetraccion = new CheckBox
@@ -148,28 +148,28 @@ internal static class ProductoEditorDialog
         foreach (var d in Core.Tributos.Detraccion.Tipos) detraccionCodigo.Items.Add(Tuple.Create(d.Codigo, d.Codigo + " · " + d.Nombre));
         // A product without a code preselects the first SPOT type.
         detraccionCodigo.SelectedValue = datos.DetraccionCodigo ?? Core.Tributos.Detraccion.Tipos[0].Codigo;
-        var detraccionTasa = Ti(datos.DetraccionTasa == 0 ? "" : F(datos.DetraccionTasa), 15);
+        var detraccionTasa = CajaNumero(datos.DetraccionTasa == 0 ? "" : TextoCantidad(datos.DetraccionTasa), 15);
         // Subscribed only after the stored code is selected, so opening the dialog keeps the saved
         // rate. Only a later change of type overwrites it with that type's percentage.
         detraccionCodigo.SelectionChanged += (_, _) =>
         {
             var tipo = Core.Tributos.Detraccion.Buscar(detraccionCodigo.SelectedValue as string);
-            if (tipo is not null) detraccionTasa.Text = F(tipo.Porcentaje);   // la tasa sugerida; el cajero puede cambiarla
+            if (tipo is not null) detraccionTasa.Text = TextoCantidad(tipo.Porcentaje);   // la tasa sugerida; el cajero puede cambiarla
         };
 
-        Caf(0, "", sujetoDetraccion, ancho: true);
-        Caf(0, "Código SPOT (detracción, cat. 54)", detraccionCodigo);
-        Caf(1, "Tasa de detracción (%)", detraccionTasa);
+        Campo(0, "", sujetoDetraccion, ancho: true);
+        Campo(0, "Código SPOT (detracción, cat. 54)", detraccionCodigo);
+        Campo(1, "Tasa de detracción (%)", detraccionTasa);
 
         // Read once when the dialog opens; the whole form follows this value.
         var farmacia = Sesion.Configuracion.ModoFarmacia;
-        var principio = Tt(datos.PrincipioActivo ?? "");
-        var concentracion = Tt(datos.Concentracion ?? "");
+        var principio = CajaTexto(datos.PrincipioActivo ?? "");
+        var concentracion = CajaTexto(datos.Concentracion ?? "");
         var forma = new ComboBox { IsEditable = true, FontSize = 15, Text = datos.FormaFarmaceutica ?? "", ItemsSource = new[] { "Tableta", "Cápsula", "Jarabe", "Suspensión", "Solución inyectable", "Crema", "Gel", "Ungüento", "Gotas", "Óvulo", "Supositorio", "Inhalador", "Polvo", "Sobre" } };
-        var laboratorio = Tt(datos.Laboratorio ?? "");
-        var registro = Tt(datos.RegistroSanitario ?? "");
+        var laboratorio = CajaTexto(datos.Laboratorio ?? "");
+        var registro = CajaTexto(datos.RegistroSanitario ?? "");
         registro.CharacterCasing = CharacterCasing.Upper;
-        var digemid = Tt(datos.CodigoDigemid ?? "");
+        var digemid = CajaTexto(datos.CodigoDigemid ?? "");
         var condicion = new ComboBox { DisplayMemberPath = "Item2", SelectedValuePath = "Item1", FontSize = 15 };
         foreach (var c in CondicionVenta.Todas) condicion.Items.Add(Tuple.Create(c.Item1, c.Item2));
         condicion.SelectedValue = datos.CondicionVenta;
@@ -177,25 +177,25 @@ internal static class ProductoEditorDialog
 
         // Campos farmacéuticos: se muestran solo en modo farmacia.
         var esMedicamento = Check("Es un medicamento", datos.EsMedicamento || (datos.Id == 0 && farmacia));
-        var medicamentoDigemid = Tt(datos.MedicamentoDigemid);
+        var medicamentoDigemid = CajaTexto(datos.MedicamentoDigemid);
         var vencimientoRs = new DatePicker
         {
             SelectedDate = datos.VencimientoRegistroSanitario?.ToDateTime(TimeOnly.MinValue),
             FontSize = 15
         };
         var reportar = Check("Reportar a DIGEMID (observatorio de precios)", datos.ReportarDigemid);
-        var presentacionTexto = Tt(datos.Presentacion);
+        var presentacionTexto = CajaTexto(datos.Presentacion);
         var generico = Check("Medicamento esencial genérico", datos.EsGenerico);
         var controlada = Check("Sustancia controlada", datos.SustanciaControlada);
         var psicotropico = Check("Es psicotrópico / estupefaciente", datos.EsPsicotropico);
-        var fiscalizadaMg = Ti(datos.SustanciaFiscalizadaMg == 0 ? "" : F(datos.SustanciaFiscalizadaMg), 15);
+        var fiscalizadaMg = CajaNumero(datos.SustanciaFiscalizadaMg == 0 ? "" : TextoCantidad(datos.SustanciaFiscalizadaMg), 15);
         var cadenaFrio = Check("Requiere cadena de frío", datos.RequiereCadenaFrio);
-        var tempMin = Ti(datos.TemperaturaMinima is { } tmin ? tmin.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "", 15);
-        var tempMax = Ti(datos.TemperaturaMaxima is { } tmax ? tmax.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "", 15);
-        var titular = Tt(datos.TitularRegistro);
-        var pais = Tt(datos.PaisFabricacion);
-        var partida = Tt(datos.PartidaArancelaria);
-        var oppf = Tt(datos.CodigoOppf);
+        var tempMin = CajaNumero(datos.TemperaturaMinima is { } tmin ? tmin.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "", 15);
+        var tempMax = CajaNumero(datos.TemperaturaMaxima is { } tmax ? tmax.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "", 15);
+        var titular = CajaTexto(datos.TitularRegistro);
+        var pais = CajaTexto(datos.PaisFabricacion);
+        var partida = CajaTexto(datos.PartidaArancelaria);
+        var oppf = CajaTexto(datos.CodigoOppf);
         var vinculada = Check("Fabricado / distribuido por empresa vinculada", !string.IsNullOrEmpty(datos.EmpresaVinculada));
         var buscarDigemid = new Button
         {
@@ -210,46 +210,46 @@ internal static class ProductoEditorDialog
         if (farmacia)
         {
             Seccion("FARMACIA · IDENTIFICACIÓN DIGEMID");
-            Caf(0, "", esMedicamento);
-            Caf(1, "", buscarDigemid);
-            Caf(0, "Medicamento DIGEMID", medicamentoDigemid);
-            Caf(1, "Código DIGEMID", digemid);
-            Caf(0, "Registro sanitario", registro);
-            Caf(1, "Vencimiento del registro sanitario", vencimientoRs);
-            Caf(0, "Presentación (ej. Caja Tab. 30 und/caja)", presentacionTexto);
-            Caf(1, "", reportar);
+            Campo(0, "", esMedicamento);
+            Campo(1, "", buscarDigemid);
+            Campo(0, "Medicamento DIGEMID", medicamentoDigemid);
+            Campo(1, "Código DIGEMID", digemid);
+            Campo(0, "Registro sanitario", registro);
+            Campo(1, "Vencimiento del registro sanitario", vencimientoRs);
+            Campo(0, "Presentación (ej. Caja Tab. 30 und/caja)", presentacionTexto);
+            Campo(1, "", reportar);
 
             Seccion("DATOS DEL MEDICAMENTO");
-            Caf(0, "Principio activo (DCI)", principio);
-            Caf(1, "Concentración (ej. 500 mg)", concentracion);
-            Caf(0, "Forma farmacéutica", forma);
-            Caf(1, "Laboratorio", laboratorio);
+            Campo(0, "Principio activo (DCI)", principio);
+            Campo(1, "Concentración (ej. 500 mg)", concentracion);
+            Campo(0, "Forma farmacéutica", forma);
+            Campo(1, "Laboratorio", laboratorio);
 
             Seccion("CONTROL DE VENTA");
-            Caf(0, "Condición de venta", condicion);
-            Caf(1, "Sustancia fiscalizada por unidad (mg)", fiscalizadaMg);
-            Caf(0, "", generico);
-            Caf(1, "", controlada);
-            Caf(0, "", psicotropico);
-            Caf(0, "", usaLote, ancho: true);
+            Campo(0, "Condición de venta", condicion);
+            Campo(1, "Sustancia fiscalizada por unidad (mg)", fiscalizadaMg);
+            Campo(0, "", generico);
+            Campo(1, "", controlada);
+            Campo(0, "", psicotropico);
+            Campo(0, "", usaLote, ancho: true);
 
             Seccion("CADENA DE FRÍO");
-            Caf(0, "", cadenaFrio, ancho: true);
-            Caf(0, "Temperatura mínima (°C)", tempMin);
-            Caf(1, "Temperatura máxima (°C)", tempMax);
+            Campo(0, "", cadenaFrio, ancho: true);
+            Campo(0, "Temperatura mínima (°C)", tempMin);
+            Campo(1, "Temperatura máxima (°C)", tempMax);
 
             Seccion("CUMPLIMIENTO NORMATIVO");
-            Caf(0, "Titular del registro sanitario", titular);
-            Caf(1, "País de fabricación", pais);
-            Caf(0, "Partida arancelaria", partida);
-            Caf(1, "Código OPPF", oppf);
-            Caf(0, "", vinculada, ancho: true);
+            Campo(0, "Titular del registro sanitario", titular);
+            Campo(1, "País de fabricación", pais);
+            Campo(0, "Partida arancelaria", partida);
+            Campo(1, "Código OPPF", oppf);
+            Campo(0, "", vinculada, ancho: true);
         }
 
         // ── PRESENTACIONES DE VENTA (una tableta / blíster / caja de un mismo producto) ──
         var presentaciones = new ObservableCollection<FilaPresentacion>();
         Seccion("PRESENTACIONES DE VENTA · UNIDAD, BLÍSTER, CAJA");
-        Caf(0, "", new TextBlock
+        Campo(0, "", new TextBlock
         {
             Text = "El stock se lleva en la unidad base (tableta, ampolla, sobre). El precio de venta de arriba es el de la unidad (venta por fracción). Agregue aquí cómo más se vende: por ejemplo Blíster = 10 unidades a S/ 18.00, Caja x100 = 100 unidades a S/ 150.00.",
             TextWrapping = TextWrapping.Wrap,
@@ -292,15 +292,15 @@ internal static class ProductoEditorDialog
             ItemsSource = Unidades.Select(u => Tuple.Create(u.Item1, u.Item2)).ToList()
         };
         gridPresentaciones.Columns.Add(colUnidad);
-        Caf(0, "", gridPresentaciones, ancho: true);
+        Campo(0, "", gridPresentaciones, ancho: true);
         var quitar = new Button { Content = "Quitar presentación seleccionada", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 0) };
         quitar.Click += (_, _) => { if (gridPresentaciones.SelectedItem is FilaPresentacion f) presentaciones.Remove(f); };
-        Caf(0, "", quitar);
+        Campo(0, "", quitar);
 
         // ── KIT / COMBO: componentes del plato o pack ──
         var componentes = new ObservableCollection<FilaComponente>();
         Seccion("KIT O COMBO (OPCIONAL)");
-        Caf(0, "", new TextBlock
+        Campo(0, "", new TextBlock
         {
             Text = "Si este producto es un pack (ej. combo desayuno = 2 panes + 1 café), agregue sus componentes: al venderlo se descuenta el stock de cada componente y el kit no lleva stock propio.",
             TextWrapping = TextWrapping.Wrap,
@@ -321,7 +321,7 @@ internal static class ProductoEditorDialog
         };
         gridComponentes.Columns.Add(new DataGridTextColumn { Header = "Componente", Binding = new System.Windows.Data.Binding(nameof(FilaComponente.Nombre)), IsReadOnly = true, Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         gridComponentes.Columns.Add(new DataGridTextColumn { Header = "Cantidad", Binding = new System.Windows.Data.Binding(nameof(FilaComponente.Cantidad)) { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = 110 });
-        Caf(0, "", gridComponentes, ancho: true);
+        Campo(0, "", gridComponentes, ancho: true);
         var agregarComp = new Button { Content = "+ Agregar componente", Margin = new Thickness(0, 0, 8, 0) };
         var quitarComp = new Button { Content = "Quitar componente" };
         agregarComp.Click += (_, _) =>
@@ -337,7 +337,7 @@ internal static class ProductoEditorDialog
         var filaComp = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
         filaComp.Children.Add(agregarComp);
         filaComp.Children.Add(quitarComp);
-        Caf(0, "", filaComp, ancho: true);
+        Campo(0, "", filaComp, ancho: true);
 
         panel.Children.Add(grid);
 
@@ -793,14 +793,14 @@ internal static class ProductoEditorDialog
 
     /// <summary>
     /// Shows up to three decimals in invariant culture and drops trailing zeros: 2.500 gives "2.5".
-    /// Unlike M, zero shows as "0", which is why the rate and mg fields blank a zero themselves.
+    /// Unlike TextoMonto, zero shows as "0", which is why the rate and mg fields blank a zero themselves.
     /// </summary>
-    internal static string F(decimal? x)
+    internal static string TextoCantidad(decimal? x)
         => x is null ? "" : x.Value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 
-    internal static TextBox Ti(string texto, double tamaño = 17)
+    internal static TextBox CajaNumero(string texto, double tamaño = 17)
         => new() { Text = texto, FontSize = tamaño, HorizontalContentAlignment = HorizontalAlignment.Right };
-    internal static TextBox Tt(string? valor) => new() { Text = valor ?? "", FontSize = 15 };
+    internal static TextBox CajaTexto(string? valor) => new() { Text = valor ?? "", FontSize = 15 };
     /// <summary>
     /// Blank or unreadable text counts as 0.
     /// </summary>

@@ -103,7 +103,7 @@ internal static class VistaTicketDialog
         v.Content = raiz;
 
         // ----- Acciones: mantienen la ventana abierta para encadenarlas.
-        async Task Ptk()
+        async Task ImprimirTicket()
         {
             // In "vista" mode, or with no printer name, nothing is sent. The user is pointed to
             // the setting instead.
@@ -137,7 +137,7 @@ internal static class VistaTicketDialog
         }
 
         pdfA4.Click += async (_, _) => await PdfA4();
-        imprimir.Click += async (_, _) => await Ptk();
+        imprimir.Click += async (_, _) => await ImprimirTicket();
         pdfTicket.Click += async (_, _) => await PdfTicket();
         whatsapp.Click += async (_, _) => await Comprobantes.EnviarWhatsAppAsync(v, comprobanteId);
         cerrar.Click += (_, _) => v.Close();
@@ -153,7 +153,7 @@ internal static class VistaTicketDialog
                     break;
                 case Key.F9:
                     e.Handled = true;
-                    await Ptk();
+                    await ImprimirTicket();
                     break;
                 case Key.F6:
                     e.Handled = true;
