@@ -95,13 +95,13 @@ public sealed class ServicioNotasCredito
         	{
         		throw new InvalidOperationException("No hay nada que devolver: la venta ya fue devuelta por completo o no eligió cantidades.");
         	}
-        	foreach (var (linea2, cantidad) in seleccion)
+        	foreach (var (linea, cantidad) in seleccion)
         	{
         		// The check runs against quantities read before the transaction, so the limit
         		// holds for the data as read at that moment.
-        		if (cantidad > linea2.Disponible)
+        		if (cantidad > linea.Disponible)
         		{
-        			throw new InvalidOperationException($"\"{linea2.Descripcion}\": solo quedan {linea2.Disponible:0.###} por devolver.");
+        			throw new InvalidOperationException($"\"{linea.Descripcion}\": solo quedan {linea.Disponible:0.###} por devolver.");
         		}
         	}
         	IDbContextTransaction tx = await _db.Database.BeginTransactionAsync(ct);
@@ -119,14 +119,14 @@ public sealed class ServicioNotasCredito
         		Dictionary<long, Producto> productos = await _db.Productos.Where(p => seleccion.Select(s => s.l.ProductoId).Contains(p.Id)).ToDictionaryAsync(p => p.Id, ct);
         		List<ComprobanteDetalle> detalles = new List<ComprobanteDetalle>();
         		List<LineaCalculada> lineas = new List<LineaCalculada>();
-        		foreach (var (linea, cantidad2) in seleccion)
+        		foreach (var (linea, cantidad) in seleccion)
         		{
         			VentaDetalle original = venta.Detalles.First(d => d.Id == linea.VentaDetalleId);
         			// A line returned whole and never touched by an earlier note copies the sale's
         			// stored amounts, so the note matches the original to the cent. Any partial
         			// quantity is recalculated from the unit price, which can round differently
         			// from a pro-rata share.
-        			LineaCalculada calculada = ((!(cantidad2 == original.Cantidad && linea.CantidadDevuelta == 0m)) ? calc.CalcularLinea(original.PrecioUnitario, cantidad2, original.AfectacionIgv, 0m) : new LineaCalculada(original.PrecioUnitario, original.Cantidad, original.AfectacionIgv, original.ValorUnitario, original.ValorVenta, original.Igv, original.Importe, 0m));
+        			LineaCalculada calculada = ((!(cantidad == original.Cantidad && linea.CantidadDevuelta == 0m)) ? calc.CalcularLinea(original.PrecioUnitario, cantidad, original.AfectacionIgv, 0m) : new LineaCalculada(original.PrecioUnitario, original.Cantidad, original.AfectacionIgv, original.ValorUnitario, original.ValorVenta, original.Igv, original.Importe, 0m));
         			lineas.Add(calculada);
         			detalles.Add(new ComprobanteDetalle
         			{
