@@ -527,8 +527,8 @@ public sealed class ServicioProductos
                 d.Importe,
                 d.Factor,
                 d.Producto.CostoPromedio,
-                Codi = d.Producto.CodigoBarras ?? d.Producto.CodigoInterno ?? "",
-                Depa = d.Producto.Categoria != null ? d.Producto.Categoria.Nombre : "",
+                Codigo = d.Producto.CodigoBarras ?? d.Producto.CodigoInterno ?? "",
+                Departamento = d.Producto.Categoria != null ? d.Producto.Categoria.Nombre : "",
             })
             .ToListAsync(ct);
 
@@ -537,9 +537,9 @@ public sealed class ServicioProductos
         return filas
             .GroupBy(d => new { d.ProductoId, d.Descripcion })
             .Select(g => new VentaProducto(
-                g.First().Codi ?? "",                 // Codigo
+                g.First().Codigo ?? "",               // Codigo
                 g.Key.Descripcion,                    // Producto
-                g.First().Depa,                       // Departamento
+                g.First().Departamento,               // Departamento
                 g.Sum(x => x.Cantidad),               // Cantidad
                 g.Sum(x => x.Importe),                // Importe
                 Math.Round(g.Sum(x => x.Cantidad * x.Factor * x.CostoPromedio), 2))) // Costo real
