@@ -72,7 +72,7 @@ public static class GeneradorComanda
         der(ConfiguracionRegional.AhoraLima().ToString("dd/MM/yyyy HH:mm", ConfiguracionRegional.Cultura)
             + " · Mozo: " + mozo);
         linea();
-        const int precio = 10;
+        const int anchoImporte = 10;
         // Grouping by product, description and unit price merges repeated rounds of the same item.
         // The same product at a different price stays on its own line. Voided details are left out
         // of the bill.
@@ -82,8 +82,8 @@ public static class GeneradorComanda
             var importe = g.Sum(d => d.Importe);
             // Descriptions wrap to columnas - 11, so at least one space remains before the 10-wide
             // amount. At 48 columns that gives 37 characters of text.
-            var partes = GeneradorTicket.Partir(Cantidad(cant) + " " + g.Key.Descripcion, columnas - precio - 1).ToList();
-            izq(partes[0].PadRight(columnas - precio) + importe.ToString("#,##0.00", ConfiguracionRegional.Cultura).PadLeft(precio));
+            var partes = GeneradorTicket.Partir(Cantidad(cant) + " " + g.Key.Descripcion, columnas - anchoImporte - 1).ToList();
+            izq(partes[0].PadRight(columnas - anchoImporte) + importe.ToString("#,##0.00", ConfiguracionRegional.Cultura).PadLeft(anchoImporte));
             foreach (var extra in partes.Skip(1)) izq("  " + extra);
         }
         linea();

@@ -112,12 +112,12 @@ public sealed class ServicioConsultaDocumento(HttpClient http, ConfiguracionSist
             && direccion.AbsolutePath.Trim('/').Length == 0)
             baseUrl += "/api";
 
-        var cosa = tipo == "1" ? "dni" : "ruc"; // 1 = DNI
+        var recurso = tipo == "1" ? "dni" : "ruc"; // 1 = DNI
         // Decolecta takes GET with the number in the query (reniec/dni or sunat/ruc). Every other
         // provider takes POST with a JSON body like {"ruc": "…"}.
         HttpRequestMessage req = proveedor == Decolecta
-            ? new HttpRequestMessage(HttpMethod.Get, $"{baseUrl}/{(cosa == "dni" ? "reniec" : "sunat")}/{cosa}?numero={numero}")
-            : new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/{cosa}") { Content = JsonContent.Create(new Dictionary<string, string> { [cosa] = numero }) };
+            ? new HttpRequestMessage(HttpMethod.Get, $"{baseUrl}/{(recurso == "dni" ? "reniec" : "sunat")}/{recurso}?numero={numero}")
+            : new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/{recurso}") { Content = JsonContent.Create(new Dictionary<string, string> { [recurso] = numero }) };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Trim());
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         return req;

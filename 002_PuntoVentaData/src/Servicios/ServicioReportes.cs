@@ -128,29 +128,29 @@ public sealed class ServicioReportes
 
         return comprobantes.Select(c =>
         {
-            var esNota = c.Tipo == "07";
-            var esNotaADebito = esNota || c.Tipo == "08";
+            var esNotaCredito = c.Tipo == "07";
+            var esNotaCreditoODebito = esNotaCredito || c.Tipo == "08";
             var v = c.Venta;
             // The `and` pattern binds before `&&`. The document counts as active when it has no
             // annulment, or its annulment was rejected, and, for sales documents only, the linked
             // sale is not annulled. Notes ignore the sale state.
-            var activo = c.EstadoAnulacion is null or "rechazada" && (esNotaADebito || v.Estado != "anulada");
+            var activo = c.EstadoAnulacion is null or "rechazada" && (esNotaCreditoODebito || v.Estado != "anulada");
             // An inactive row keeps its place in the register with zero amounts. Credit notes
             // subtract and every other type adds.
-            var signo = !activo ? 0 : esNota ? -1 : 1;
+            var signo = !activo ? 0 : esNotaCredito ? -1 : 1;
             // Notes carry their own amounts, which may be null and then count as zero. Invoices,
             // receipts and sales notes take their amounts from the sale.
-            var gravado = esNotaADebito ? c.SubtotalGravado ?? 0m : v.SubtotalGravado;
-            var noGravado = esNotaADebito ? (c.SubtotalExonerado ?? 0m) + (c.SubtotalInafecto ?? 0m) : v.SubtotalExonerado + v.SubtotalInafecto;
-            var igv = esNotaADebito ? c.Igv ?? 0m : v.Igv;
-            var icbper = esNotaADebito ? c.Icbper ?? 0m : v.Icbper;
-            var total = esNotaADebito ? c.Total ?? 0m : v.Total;
+            var gravado = esNotaCreditoODebito ? c.SubtotalGravado ?? 0m : v.SubtotalGravado;
+            var noGravado = esNotaCreditoODebito ? (c.SubtotalExonerado ?? 0m) + (c.SubtotalInafecto ?? 0m) : v.SubtotalExonerado + v.SubtotalInafecto;
+            var igv = esNotaCreditoODebito ? c.Igv ?? 0m : v.Igv;
+            var icbper = esNotaCreditoODebito ? c.Icbper ?? 0m : v.Icbper;
+            var total = esNotaCreditoODebito ? c.Total ?? 0m : v.Total;
             return new FilaRegistroVenta(
                 c.FechaEmision, c.Tipo, TipoComprobante.Nombre(c.Tipo).Replace(" electrónica", ""), GeneradorTicket.NumeroComprobante(c.Serie, c.Correlativo),
                 string.IsNullOrWhiteSpace(c.ClienteNumDoc) ? "" : c.ClienteNumDoc, c.ClienteNombre ?? "Público general",
                 signo * gravado, signo * noGravado, signo * igv, signo * icbper, signo * total,
                 c.EstadoSunat == "no_aplica" ? "No aplica" : EstadoSunat.Nombre(c.EstadoSunat),
-                !activo ? "Anulada" : esNota ? "Nota de crédito" : esNotaADebito ? "Nota de débito" : "",
+                !activo ? "Anulada" : esNotaCredito ? "Nota de crédito" : esNotaCreditoODebito ? "Nota de débito" : "",
                 c.ComprobanteReferenciaId is long rid && referencias.TryGetValue(rid, out var r) ? r : "");
         }).ToList();
     }

@@ -301,8 +301,8 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
                 // no key is written twice.
                 precios[f.DetalleId] = p;
             }
-            await using var dbg = Sesion.NuevoContexto();
-            await new ServicioComprasFinanzasAvanzado(dbg).RegistrarOfertaAsync(
+            await using var db = Sesion.NuevoContexto();
+            await new ServicioComprasFinanzasAvanzado(db).RegistrarOfertaAsync(
                 s.Id, prov.Id, precios, dEntrega, condicion.Text, nota.Text, Sesion.Usuario.Id);
             return true;
         }, proveedor))
@@ -393,8 +393,8 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
                 return true;
             if (elegida.SelectedItem is not Opcion opcion) throw new InvalidOperationException("Elija la oferta.");
             long ofertaId = opcion.Id;
-            await using var dbg = Sesion.NuevoContexto();
-            var oc = await new ServicioComprasFinanzasAvanzado(dbg)
+            await using var db = Sesion.NuevoContexto();
+            var oc = await new ServicioComprasFinanzasAvanzado(db)
                 .AdjudicarAsync(s.Id, ofertaId, Sesion.Usuario.Id);
             MessageBox.Show(ficha.Ventana,
                 $"Se creó la orden de compra {oc.NumeroTexto} por S/ {oc.Total:#,##0.00}. Revísela y envíela en Compras → Órdenes de compra.",
@@ -598,8 +598,8 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
             // receives 0.
             if (ctaId is not null && (pagado is null || !Numeros.TryLeer(pagado.Text, out pagadoConIgv)))
                 throw new InvalidOperationException("Monto pagado no válido.");
-            await using var dbg = Sesion.NuevoContexto();
-            var problema = await new ServicioComprasFinanzasAvanzado(dbg)
+            await using var db = Sesion.NuevoContexto();
+            var problema = await new ServicioComprasFinanzasAvanzado(db)
                 .GuardarActivoAsync(registro, ctaId, pagadoConIgv, Sesion.Usuario.Id);
             // The service reports problems as a message instead of throwing. Wrapping it in
             // InvalidOperationException treats it the same as the other checks here.
@@ -774,8 +774,8 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
             if (!Numeros.TryLeer(tea.Text, out var t)) throw new InvalidOperationException("TEA no válida.");
             if (!int.TryParse(cuotas.Text.Trim(), out var n)) throw new InvalidOperationException("Número de cuotas no válido.");
             if (!Numeros.TryLeer(cargo.Text, out var c)) throw new InvalidOperationException("Cargo no válido.");
-            await using var dbg = Sesion.NuevoContexto();
-            await new ServicioComprasFinanzasAvanzado(dbg).RegistrarPrestamoAsync(new PrestamoBancario
+            await using var db = Sesion.NuevoContexto();
+            await new ServicioComprasFinanzasAvanzado(db).RegistrarPrestamoAsync(new PrestamoBancario
             {
                 Entidad = entidad.Text, NumeroCredito = numero.Text, CuentaId = ((CuentaFinanciera)cuenta.SelectedItem!).Id,
                 Monto = m, Tea = t, NumeroCuotas = n,
@@ -854,8 +854,8 @@ public sealed class ComprasFinanzasModulo : ModuloPeriodo
             // With no selection, or with an installment already paid, the dialog closes without
             // paying and the view still reloads.
             if (grid.SelectedItem is not FilaCuota c || c.C.Pagada) return true;
-            await using var dbg = Sesion.NuevoContexto();
-            await new ServicioComprasFinanzasAvanzado(dbg).PagarCuotaAsync(
+            await using var db = Sesion.NuevoContexto();
+            await new ServicioComprasFinanzasAvanzado(db).PagarCuotaAsync(
                 c.C.Id, ((CuentaFinanciera)cuenta.SelectedItem!).Id,
                 DateOnly.FromDateTime(fecha.SelectedDate ?? DateTime.Today), referencia.Text, Sesion.Usuario.Id);
             return true;

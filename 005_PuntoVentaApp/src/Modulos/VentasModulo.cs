@@ -1514,10 +1514,10 @@ public sealed partial class VentasModulo : UserControl, IModulo
         bool esExito = !esError && texto.Contains("guardada", StringComparison.OrdinalIgnoreCase);
         string fondo = esError ? "AlertaSuave" : esAviso ? "AtencionSuave" : esExito ? "ExitoSuave" : "Superficie2";
         string borde = esError ? "#EFB6AC" : esAviso ? "#E8CE93" : esExito ? "#A6D9BC" : "#DCE3EA";
-        string texto2 = esError ? "#7E2019" : esAviso ? "#6B4706" : esExito ? "#11562F" : "#47586A";
+        string colorTexto = esError ? "#7E2019" : esAviso ? "#6B4706" : esExito ? "#11562F" : "#47586A";
         _cajaMensaje.Background = Ui.Recurso(fondo);
         _cajaMensaje.BorderBrush = Piezas.Color(borde);
-        _mensaje.Foreground = Piezas.Color(texto2);
+        _mensaje.Foreground = Piezas.Color(colorTexto);
         // An empty text hides the box instead of showing an empty one.
         _cajaMensaje.Visibility = texto.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
 
