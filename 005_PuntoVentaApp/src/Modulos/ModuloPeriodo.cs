@@ -71,7 +71,7 @@ public abstract class ModuloPeriodo : UserControl, IModulo
     protected DateOnly Hasta => DateOnly.FromDateTime(_hasta.SelectedDate ?? DateTime.Today);
     protected string Periodo => $"Del {Desde:dd/MM/yyyy} al {Hasta:dd/MM/yyyy}";
 
-    protected void Construir(string banda, params (string Texto, string Icono, Func<Task> Vista)[] vistas)
+    protected void Construir(string banda, params (string Icono, string Texto, Func<Task> Vista)[] vistas)
     {
         var cuerpo = new DockPanel();
 
@@ -82,9 +82,9 @@ public abstract class ModuloPeriodo : UserControl, IModulo
         var acciones = new List<UIElement>();
         for (var i = 0; i < vistas.Length; i++)
         {
-            var (texto, icono, vista) = vistas[i];
+            var (icono, texto, vista) = vistas[i];
             _vistas.Add(vista);
-            acciones.Add(Piezas.Accion(texto, icono,
+            acciones.Add(Piezas.Accion(icono, texto,
                 async (_, _) => await MostrarAsync(vista), tecla: i < 9 ? $"ALT+{i + 1}" : null,
                 primario: i == 0));
         }
