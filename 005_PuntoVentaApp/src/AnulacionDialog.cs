@@ -54,7 +54,7 @@ internal static class AnulacionDialog
                 ? "La nota de venta se devuelve directo (no va a SUNAT)."
                 : comprobante.Serie.StartsWith('B')
                     ? "Se informará como anulada (estado 3) en el resumen diario de mañana."
-                    : $"Se enviará una comunicación de baja. SUNAT la admite hasta {7} días después de emitida.",
+                    : $"Se enviará una comunicación de baja. SUNAT la admite hasta {ServicioAnulaciones.PlazoDias} días después de emitida.",
         });
         panel.Children.Add(Ui.Etiqueta("Motivo de la baja (hasta 100 caracteres) *"));
         var motivo = new TextBox { FontSize = 15, MaxLength = 100 };

@@ -410,7 +410,7 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
             string destino = ServicioRespaldo.Respaldar(Sesion.RutaBaseDatos, carpeta);
             MessageBox.Show(Dueño,
                 $"Respaldo verificado y guardado en:\n{destino}\n\n"
-                + $"Se conservan los últimos {30}. "
+                + $"Se conservan los últimos {ServicioRespaldo.Conservar}. "
                 + "Copie esta carpeta a una USB o a la nube regularmente.",
                 "Respaldo", MessageBoxButton.OK, MessageBoxImage.Information);
         }
