@@ -103,7 +103,7 @@ public partial class App : Application
                 "Bienvenido. Complete los datos de su empresa y revise la configuración de SUNAT.\n"
                 + "Vienen cargados datos de prueba de SUNAT BETA; cámbielos por los suyos cuando pase a producción.",
                 Sesion.NombreSistema, MessageBoxButton.OK, MessageBoxImage.Information);
-            new ConfiguracionWindow(0) { Owner = principal }.ShowDialog();
+            new ConfiguracionWindow(ConfiguracionWindow.PestañaEmpresaIndice) { Owner = principal }.ShowDialog();
             await Sesion.RecargarConfiguracionAsync();
             principal.ActualizarEncabezado();
         }

@@ -100,7 +100,7 @@ public sealed class ConfiguracionWindow : Window
         pestañas.Items.Add(Pestaña("Contabilidad", PestañaContabilidad(), puedeEmpresa));
         // Users without config_empresa start on Comprobantes, because Empresa is disabled for
         // them.
-        pestañas.SelectedIndex = puedeEmpresa ? 0 : 1;
+        pestañas.SelectedIndex = puedeEmpresa ? PestañaEmpresaIndice : PestañaComprobantesIndice;
         raiz.Children.Add(pestañas);
 
         Content = raiz;

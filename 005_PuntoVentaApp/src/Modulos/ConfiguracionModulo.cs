@@ -69,33 +69,33 @@ public sealed class ConfiguracionModulo : UserControl, IModulo
         bool productos = Sesion.Puede("productos_editar");
 
         Tarjeta("Empresa",
-            ("Datos de la empresa (RUC, razón social, dirección)", empresa, () => AbrirConfiguracion(0)),
-            ("Logo y mensaje del ticket", empresa, () => AbrirConfiguracion(0)),
-            ("Descargar manual de usuario (PDF)", true, () => AbrirConfiguracion(0)),
-            ("WhatsApp para envío de comprobantes", sistema, () => AbrirConfiguracion(4)));
+            ("Datos de la empresa (RUC, razón social, dirección)", empresa, () => AbrirConfiguracion(ConfiguracionWindow.PestañaEmpresaIndice)),
+            ("Logo y mensaje del ticket", empresa, () => AbrirConfiguracion(ConfiguracionWindow.PestañaEmpresaIndice)),
+            ("Descargar manual de usuario (PDF)", true, () => AbrirConfiguracion(ConfiguracionWindow.PestañaEmpresaIndice)),
+            ("WhatsApp para envío de comprobantes", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaWhatsAppIndice)));
 
         Tarjeta("SUNAT y comprobantes",
-            ("Facturación electrónica y certificado digital", sistema, () => AbrirConfiguracion(2)),
-            ("Guía de remisión electrónica (API GRE)", sistema, () => AbrirConfiguracion(2)),
-            ("Series de numeración e IGV / ICBPER", sistema, () => AbrirConfiguracion(1)),
+            ("Facturación electrónica y certificado digital", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaSunatIndice)),
+            ("Guía de remisión electrónica (API GRE)", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaSunatIndice)),
+            ("Series de numeración e IGV / ICBPER", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaComprobantesIndice)),
             ("Estado de comprobantes y cola de envío", Sesion.Puede("sunat_ver"),
                 () => new ComprobantesWindow { Owner = Dueño }.ShowDialog()));
 
         Tarjeta("Impresión",
-            ("Impresora y tamaño de ticket (80 / 58 mm)", sistema, () => AbrirConfiguracion(3)),
-            ("Cajón de dinero", sistema, () => AbrirConfiguracion(3)),
-            ("Formato de comprobante (A4 o ticket)", sistema, () => AbrirConfiguracion(3)));
+            ("Impresora y tamaño de ticket (80 / 58 mm)", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaImpresionIndice)),
+            ("Cajón de dinero", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaImpresionIndice)),
+            ("Formato de comprobante (A4 o ticket)", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaImpresionIndice)));
 
         Tarjeta("Giros de negocio",
-            ("Activar farmacia, restaurante, hotel, etc.", sistema, () => AbrirConfiguracion(1)),
-            ("Farmacia / botica (DIGEMID)", sistema, () => AbrirConfiguracion(1)),
-            ("Fidelización y bonos", sistema, () => AbrirConfiguracion(1)),
-            ("Contabilidad (cuentas de los asientos)", sistema, () => AbrirConfiguracion(6)));
+            ("Activar farmacia, restaurante, hotel, etc.", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaComprobantesIndice)),
+            ("Farmacia / botica (DIGEMID)", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaComprobantesIndice)),
+            ("Fidelización y bonos", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaComprobantesIndice)),
+            ("Contabilidad (cuentas de los asientos)", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaContabilidadIndice)));
 
         Tarjeta("Usuarios y consultas",
             ("Cajeros y privilegios", usuarios, () => new UsuariosWindow { Owner = Dueño }.ShowDialog()),
             ("Cambiar mi clave", true, () => CambiarClaveDialog.Mostrar(Dueño)),
-            ("Consultas DNI / RUC (RENIEC / SUNAT)", sistema, () => AbrirConfiguracion(5)),
+            ("Consultas DNI / RUC (RENIEC / SUNAT)", sistema, () => AbrirConfiguracion(ConfiguracionWindow.PestañaConsultasIndice)),
             ("Lector de códigos de barras", true, () =>
                 MessageBox.Show(Dueño, "El lector funciona como un teclado: no requiere configuración.\nEscanee en el campo de código de la pantalla de Ventas.", "Lector de códigos")));
 
