@@ -9,6 +9,7 @@ namespace PuntoVenta.Hardware;
 public static class ManualUsuarioPdf
 {
     private const double Margen = 40.0;
+    private const int EntradasPorPaginaIndice = 40;
     private static readonly XColor Azul = XColor.FromArgb(0x15, 0x5C, 0x7A);
     private static readonly XColor Gris = XColor.FromArgb(0x5F, 0x6E, 0x7C);
 
@@ -33,7 +34,7 @@ public static class ManualUsuarioPdf
             pdf.Info.Author = portada.Autor;
 
             // 1) Mapa de páginas primero; el índice se renderiza al final.
-            int indicePaginas = (int)Math.Ceiling(secciones.Count / (double)Margen);
+            int indicePaginas = (int)Math.Ceiling(secciones.Count / (double)EntradasPorPaginaIndice);
             var inicio = new int[secciones.Count];
             // The cover is page 1, followed by the index pages, so the counter starts after them.
             int pagina = 1 + indicePaginas;
@@ -174,7 +175,6 @@ public static class ManualUsuarioPdf
         var fuente = new XFont("Arial", 11);
         // There are 40 entries per index page. At 17.5 pt each that is 700 pt, which fits below
         // the title.
-        const int porPagina = 40;
         for (int p = 0; p < paginasIndice; p++)
         {
             var g = XGraphics.FromPdfPage(NuevaPagina(pdf, ancho, alto));
@@ -187,7 +187,7 @@ public static class ManualUsuarioPdf
                 y += 44;
             }
             // Index page p lists entries p×40 up to p×40+39, stopping at the last section.
-            for (int i = p * porPagina; i < Math.Min(secciones.Count, (p + 1) * porPagina); i++)
+            for (int i = p * EntradasPorPaginaIndice; i < Math.Min(secciones.Count, (p + 1) * EntradasPorPaginaIndice); i++)
             {
                 string n = $"{i + 1}.  {secciones[i].Titulo}";
                 g.DrawString(n, fuente, XBrushes.Black, 44, y + 11);
