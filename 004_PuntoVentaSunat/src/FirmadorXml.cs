@@ -72,7 +72,7 @@ public static class FirmadorXml
         var keyInfo = new KeyInfo();
         keyInfo.AddClause(new KeyInfoX509Data(certificado));
         signed.KeyInfo = keyInfo;
-        signed.Signature.Id = "SignPuntoVenta";
+        signed.Signature.Id = GeneradorXmlUbl.IdFirma;
 
         signed.ComputeSignature();
 

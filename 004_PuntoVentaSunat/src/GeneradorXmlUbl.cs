@@ -227,13 +227,13 @@ public static class GeneradorXmlUbl
         x.Monto(tax, "TaxAmount", d.TotalIgv + d.TotalIcbper, d.Moneda);
         // A group with a zero or negative amount writes no subtotal.
         if (d.TotalGravado > 0)
-            SubtotalGlobal(x, tax, d.TotalGravado, d.TotalIgv, "1000", "IGV", "VAT", d.Moneda);
+            SubtotalGlobal(x, tax, d.TotalGravado, d.TotalIgv, CodigoTributo.Igv, "IGV", "VAT", d.Moneda);
         if (d.TotalExonerado > 0)
-            SubtotalGlobal(x, tax, d.TotalExonerado, 0m, "9997", "EXO", "VAT", d.Moneda);
+            SubtotalGlobal(x, tax, d.TotalExonerado, 0m, CodigoTributo.Exonerado, "EXO", "VAT", d.Moneda);
         if (d.TotalInafecto > 0)
-            SubtotalGlobal(x, tax, d.TotalInafecto, 0m, "9998", "INA", "FRE", d.Moneda);
+            SubtotalGlobal(x, tax, d.TotalInafecto, 0m, CodigoTributo.Inafecto, "INA", "FRE", d.Moneda);
         if (d.TotalIcbper > 0)
-            SubtotalGlobal(x, tax, null, d.TotalIcbper, "7152", "ICBPER", "OTH", d.Moneda);
+            SubtotalGlobal(x, tax, null, d.TotalIcbper, CodigoTributo.Icbper, "ICBPER", "OTH", d.Moneda);
     }
 
     // Grupo global: sin base imponible (ICBPER) no se escribe TaxableAmount.
@@ -291,9 +291,9 @@ public static class GeneradorXmlUbl
         // (9998, FRE).
         var (codigo, nombre, internacional) = l.AfectacionIgv switch
         {
-            "10" => ("1000", "IGV", "VAT"),
-            "20" => ("9997", "EXO", "VAT"),
-            _ => ("9998", "INA", "FRE"),
+            "10" => (CodigoTributo.Igv, "IGV", "VAT"),
+            "20" => (CodigoTributo.Exonerado, "EXO", "VAT"),
+            _ => (CodigoTributo.Inafecto, "INA", "FRE"),
         };
         Esquema(x, categoria, codigo, nombre, internacional);
 
@@ -308,7 +308,7 @@ public static class GeneradorXmlUbl
             // The per-bag amount is formatted to two decimals here and passed as text, so it is
             // not reformatted.
             x.MontoLibre(tcat, "PerUnitAmount", d.IcbperPorBolsa.ToString("0.00", Inv), d.Moneda);
-            Esquema(x, tcat, "7152", "ICBPER", "OTH");
+            Esquema(x, tcat, CodigoTributo.Icbper, "ICBPER", "OTH");
         }
 
         var item = x.Cac(line, "Item");
@@ -329,9 +329,9 @@ public static class GeneradorXmlUbl
         var lineas = r.Lineas.Count;
         // Both an empty summary and one with more than 500 lines are rejected before anything is
         // built.
-        if (lineas > 500 || lineas == 0)
+        if (lineas > ResumenDiarioCpe.MaximoLineas || lineas == 0)
             throw new ArgumentException(
-                "El resumen debe tener entre 1 y 500 líneas.", nameof(r));
+                $"El resumen debe tener entre 1 y {ResumenDiarioCpe.MaximoLineas} líneas.", nameof(r));
 
         var esc = new Escritor(NsSummary, "SummaryDocuments");
         esc.Raiz.SetAttribute("xmlns:cac", NsCac);
@@ -398,7 +398,7 @@ public static class GeneradorXmlUbl
             var categoria = esc.Cac(subtotal, "TaxCategory");
             // The rate is a fraction, so 0.18 is written as "18.00".
             esc.Cbc(categoria, "Percent", (r.TasaIgv * 100m).ToString("0.00", Inv));
-            Esquema(esc, categoria, "1000", "IGV", "VAT");
+            Esquema(esc, categoria, CodigoTributo.Igv, "IGV", "VAT");
 
             // ICBPER de la misma boleta: un segundo TaxTotal con su subtotal.
             // Se escribe solo si hubo bolsas.
@@ -410,7 +410,7 @@ public static class GeneradorXmlUbl
                 esc.Monto(otro, "TaxAmount", l.TotalIcbper, "PEN");
                 var stotal = esc.Cac(otro, "TaxSubtotal");
                 esc.Monto(stotal, "TaxAmount", l.TotalIcbper, "PEN");
-                Esquema(esc, esc.Cac(stotal, "TaxCategory"), "7152", "ICBPER", "OTH");
+                Esquema(esc, esc.Cac(stotal, "TaxCategory"), CodigoTributo.Icbper, "ICBPER", "OTH");
             }
         }
 
