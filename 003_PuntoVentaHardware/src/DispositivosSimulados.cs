@@ -8,7 +8,7 @@ namespace PuntoVenta.Hardware;
 /// Sirven para montar y probar el punto de venta sin tenerlos conectados: sólo dejan
 /// constancia en el registro de lo que harían los dispositivos reales.
 /// </summary>
-public sealed class DispositivosSimulados(TextWriter log, int columnas = 48) : IImpresoraTicket, ICajonDinero, IBalanza
+public sealed class DispositivosSimulados(TextWriter log, int columnas = GeneradorTicket.Columnas80mm) : IImpresoraTicket, ICajonDinero, IBalanza
 {
     private readonly TextWriter _log = log;
 

@@ -31,7 +31,7 @@ public static class TicketPdf
 
         const double margen = 8d;
         // Any value other than 32 is treated as the 80 mm roll.
-        var ancho = XUnit.FromMillimeter(columnas == 32 ? 58 : 80);
+        var ancho = XUnit.FromMillimeter(columnas == GeneradorTicket.Columnas58mm ? 58 : 80);
 
         // Tipo monoespaciado: cada carácter ocupa 0,6 em
         var tamanio = (ancho.Point - margen * 2) / columnas / 0.6;

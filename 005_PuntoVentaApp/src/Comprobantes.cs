@@ -219,14 +219,14 @@ internal static class Comprobantes
 
         // 32 columns means 58 mm paper, otherwise 80 mm. Millimetres become WPF units at 96 per
         // inch: 58 / 25.4 * 96 ≈ 219.2 and 80 gives ≈ 302.4.
-        int ancho = Sesion.Configuracion.ColumnasTicket == 32 ? 58 : 80;
+        int ancho = Sesion.Configuracion.ColumnasTicket == GeneradorTicket.Columnas58mm ? 58 : 80;
         var documento = new System.Windows.Documents.FlowDocument
         {
             PageWidth = ancho / 25.4 * 96,
             PagePadding = new System.Windows.Thickness(6),
             ColumnWidth = double.PositiveInfinity,
             FontFamily = new System.Windows.Media.FontFamily("Consolas"),
-            FontSize = Sesion.Configuracion.ColumnasTicket == 32 ? 8.5 : 8
+            FontSize = Sesion.Configuracion.ColumnasTicket == GeneradorTicket.Columnas58mm ? 8.5 : 8
         };
         // Trailing whitespace is trimmed so blank lines do not lengthen the printed page.
         documento.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(ticket.Cuerpo.TrimEnd())) { Margin = new System.Windows.Thickness(0) });

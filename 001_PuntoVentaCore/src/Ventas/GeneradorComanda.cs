@@ -113,7 +113,7 @@ public static class GeneradorComanda
     {
         // Only 48 columns (80 mm) and 32 columns (58 mm) are accepted. Every layout below assumes
         // one of these two widths.
-        if (columnas is not (32 or 48)) throw new ArgumentOutOfRangeException(nameof(columnas), "Anchos soportados: 48 (80 mm) o 32 (58 mm).");
+        if (columnas is not (GeneradorTicket.Columnas58mm or GeneradorTicket.Columnas80mm)) throw new ArgumentOutOfRangeException(nameof(columnas), "Anchos soportados: 48 (80 mm) o 32 (58 mm).");
         var t = new StringBuilder();
         void linea(string s) => t.AppendLine(s);
         void cen(string s)

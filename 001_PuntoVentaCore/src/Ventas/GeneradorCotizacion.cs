@@ -37,7 +37,7 @@ public static class GeneradorCotizacion
 {
     public static TicketPartes Partes(DatosCotizacionTicket d, int columnas)
     {
-        if (columnas is not (32 or 48)) throw new ArgumentOutOfRangeException(nameof(columnas), "Anchos soportados: 48 (80 mm) o 32 (58 mm).");
+        if (columnas is not (GeneradorTicket.Columnas58mm or GeneradorTicket.Columnas80mm)) throw new ArgumentOutOfRangeException(nameof(columnas), "Anchos soportados: 48 (80 mm) o 32 (58 mm).");
         var c = ConfiguracionRegional.Cultura;
         var t = new StringBuilder();
 
@@ -90,13 +90,13 @@ public static class GeneradorCotizacion
         guiones();
         // The header widths 6+24+8+10 add up to exactly 48. Any amount wider than its 8 or 10
         // characters pushes the row past the paper width.
-        if (columnas == 48) linea($"{"CANT",-6}{"DESCRIPCIÓN",-24}{"P.UNIT",8}{"IMPORTE",10}");
+        if (columnas == GeneradorTicket.Columnas80mm) linea($"{"CANT",-6}{"DESCRIPCIÓN",-24}{"P.UNIT",8}{"IMPORTE",10}");
         foreach (var l in d.Lineas)
         {
             // Fractional quantities here always show three decimals (1.500), unlike the precuenta
             // format, which drops trailing zeros.
             var cant = l.Cantidad.ToString(l.Cantidad == decimal.Truncate(l.Cantidad) ? "0" : "0.000", c);
-            if (columnas == 48)
+            if (columnas == GeneradorTicket.Columnas80mm)
             {
                 var desc = GeneradorTicket.Partir(l.Descripcion, 24).ToList();
                 linea($"{cant,-6}{desc[0],-24}{moneda(l.PrecioUnitario),8}{moneda(l.Importe),10}");

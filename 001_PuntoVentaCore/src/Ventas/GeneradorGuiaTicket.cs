@@ -14,7 +14,7 @@ public static class GeneradorGuiaTicket
     {
         // Only these two widths are accepted because the layouts below, such as the item columns,
         // are sized for 48 or 32 characters.
-        if (columnas is not (48 or 32))
+        if (columnas is not (GeneradorTicket.Columnas80mm or GeneradorTicket.Columnas58mm))
             throw new ArgumentOutOfRangeException(nameof(columnas),
                 "Anchos soportados: 48 (80 mm) o 32 (58 mm).");
         var c = ConfiguracionRegional.Cultura;
@@ -122,7 +122,7 @@ public static class GeneradorGuiaTicket
         Guiones();
 
         // Descripción al final para que el renglón no se corte; se lee completa.
-        var cant = columnas == 48
+        var cant = columnas == GeneradorTicket.Columnas80mm
             ? $"{"CANT",-9}{"UND",-5}DESCRIPCIÓN"
             : $"{"CANT",-8}DESCRIPCIÓN";
         Línea(cant);
@@ -132,7 +132,7 @@ public static class GeneradorGuiaTicket
             // Whole quantities print with no decimals (3 rather than 3.000); fractional ones keep
             // up to three (2.5).
             var num = l.Cantidad.ToString(l.Cantidad == decimal.Truncate(l.Cantidad) ? "0" : "0.###", c);
-            var pref = columnas == 48
+            var pref = columnas == GeneradorTicket.Columnas80mm
                 ? $"{num,-9}{l.UnidadMedida,-5}"
                 : $"{num,-8}";
             // The description wraps within the width left after the prefix; with 48 columns and a

@@ -161,7 +161,7 @@ public sealed class ConfiguracionSistema
     /// <summary>Impresora de tickets; vacío = la predeterminada de Windows.</summary>
     public string Impresora { get; set; } = "";
     /// <summary>48 columnas para térmicas de 80 mm, 32 para 58 mm.</summary>
-    public int ColumnasTicket { get; set; } = 48;
+    public int ColumnasTicket { get; set; } = Core.Ventas.GeneradorTicket.Columnas80mm;
     /// <summary>Formato del PDF que se envía por WhatsApp o email: "ticket" o "a4".</summary>
     public string FormatoPdfEnvio { get; set; } = "ticket";
 
