@@ -153,25 +153,18 @@ public static class ComprobanteA4Pdf
 
         double izq = 36, anch = util - 210 - 16;
         double yq = y;
-        {
-            double alto_e = Parrafo(gt,
-                Core.Texto.ImporteEnLetras.Convertir(t.Total, "SOLES"),
-                fNegrita, izq, yq, anch);
-            yq += alto_e + 4;
-        }
+        yq += Parrafo(gt,
+            Core.Texto.ImporteEnLetras.Convertir(t.Total, "SOLES"),
+            fNegrita, izq, yq, anch) + 4;
 
         if (d.Pagos.Count > 0)
         {
             string pagos = string.Join(" · ", d.Pagos.Select(Etiqueta))
                 + (d.Vuelto > 0 ? " · VUELTO " + Num(d.Vuelto) : "");
-            double hp = Parrafo(gt, "Forma de pago: " + pagos, fNormal, izq, yq, anch);
-            yq += hp + 2;
+            yq += Parrafo(gt, "Forma de pago: " + pagos, fNormal, izq, yq, anch) + 2;
         }
         if (!string.IsNullOrWhiteSpace(d.Cajero))
-        {
-            double hc = Parrafo(gt, "Atendido por: " + d.Cajero, fChico, izq, yq, anch);
-            yq += hc + 4;
-        }
+            yq += Parrafo(gt, "Atendido por: " + d.Cajero, fChico, izq, yq, anch) + 4;
 
         if (dt is not null)
         {

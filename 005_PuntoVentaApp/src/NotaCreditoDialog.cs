@@ -268,12 +268,11 @@ internal static class NotaCreditoDialog
                 PuntoVentaDbContext db2 = Sesion.NuevoContexto();
                 try
                 {
-                    NotaCreditoEmitida r = await new ServicioNotasCredito(db2, Sesion.Configuracion).EmitirAsync(
+                    emitida = await new ServicioNotasCredito(db2, Sesion.Configuracion).EmitirAsync(
                         comprobanteId, cantidades, (string?)motivo.SelectedValue, descripcion.Text,
                         reponer.IsChecked == true, efectivo.IsChecked == true, Sesion.CajaSesionId, Sesion.Usuario.Id);
-                    // Set before DialogResult, which closes the window, so the check after
-                    // ShowDialog sees the note.
-                    emitida = r;
+                    // emitida is set before DialogResult, which closes the window, so the check
+                    // after ShowDialog sees the note.
                     v.DialogResult = true;
                 }
                 finally { await db2.DisposeAsync(); }

@@ -17,7 +17,7 @@ internal static class Ui
     public static Window Ventana(Window? owner, string titulo, double ancho)
     {
         // CenterOwner needs an owner, so a window without one is centred on the screen instead.
-        var ventana = new Window
+        return new Window
         {
             Title = titulo,
             Owner = owner,
@@ -28,7 +28,6 @@ internal static class Ui
             ShowInTaskbar = false,
             Style = (Style)Application.Current.FindResource("Ventana")
         };
-        return ventana;
     }
 
     /// <summary>Pincel del tema por su nombre de recurso (App.xaml).</summary>

@@ -173,7 +173,7 @@ internal static class Piezas
     /// <summary>Grilla con estilo corporativo.</summary>
     public static DataGrid Tabla(double altoFila = 34, double fuente = 13.5)
     {
-        var g = new DataGrid
+        return new DataGrid
         {
             AutoGenerateColumns = false,
             IsReadOnly = true,
@@ -194,7 +194,6 @@ internal static class Piezas
             RowHeaderWidth = 0,
             ColumnHeaderHeight = 34,
         };
-        return g;
     }
 
     public static void Columna(DataGrid grid, string titulo, string propiedad, double ancho = 0,
