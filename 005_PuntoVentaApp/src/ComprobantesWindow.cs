@@ -73,7 +73,7 @@ public sealed class ComprobantesWindow : Window
         var cabecera = new StackPanel();
         DockPanel.SetDock(cabecera, Dock.Top);
         cabecera.Children.Add(Ui.Titulo("Comprobantes y estado SUNAT"));
-        var fila = new UniformGrid3();
+        var fila = new FilaIndicadores();
         fila.Agregar("Enviados hoy", _enviados, "Acento");
         fila.Agregar("Pendientes", _pendientes, "Tinta");
         fila.Agregar("Rechazados / con error", _rechazados, "Alerta");
@@ -292,7 +292,7 @@ public sealed class ComprobantesWindow : Window
     }
 
     /// <summary>Indicadores horizontales de igual ancho.</summary>
-    private sealed class UniformGrid3
+    private sealed class FilaIndicadores
     {
         /// <summary>
         /// Three columns match the three Agregar calls; a fourth indicator would wrap to a new row.

@@ -343,32 +343,32 @@ internal static class ProductoEditorDialog
 
         buscarDigemid.Click += async (_, _) =>
         {
-            var eleg = await Modulos.CatalogoDigemidWindow.ElegirAsync(v, nombre.Text);
-            if (eleg is null) return;
+            var elegido = await Modulos.CatalogoDigemidWindow.ElegirAsync(v, nombre.Text);
+            if (elegido is null) return;
             // Completar fills a scratch product whose values only reach the controls. Nothing is
             // stored until Guardar, and the typed name may be replaced by the catalogue's.
-            var tmp = new Producto { Nombre = nombre.Text };
-            PuntoVenta.Data.Servicios.ServicioCatalogoDigemid.Completar(tmp, eleg);
-            nombre.Text = tmp.Nombre;
+            var borrador = new Producto { Nombre = nombre.Text };
+            PuntoVenta.Data.Servicios.ServicioCatalogoDigemid.Completar(borrador, elegido);
+            nombre.Text = borrador.Nombre;
             esMedicamento.IsChecked = true;
-            medicamentoDigemid.Text = tmp.MedicamentoDigemid ?? "";
-            digemid.Text = tmp.CodigoDigemid ?? "";
-            registro.Text = tmp.RegistroSanitario ?? "";
-            presentacionTexto.Text = tmp.Presentacion ?? "";
-            principio.Text = tmp.PrincipioActivo ?? "";
-            concentracion.Text = tmp.Concentracion ?? "";
-            forma.Text = tmp.FormaFarmaceutica ?? "";
-            laboratorio.Text = tmp.Laboratorio ?? "";
-            titular.Text = tmp.TitularRegistro ?? "";
-            oppf.Text = tmp.CodigoOppf ?? "";
-            generico.IsChecked = tmp.EsGenerico;
-            controlada.IsChecked = tmp.SustanciaControlada;
-            psicotropico.IsChecked = tmp.EsPsicotropico;
-            cadenaFrio.IsChecked = tmp.RequiereCadenaFrio;
-            condicion.SelectedValue = tmp.CondicionVenta;
+            medicamentoDigemid.Text = borrador.MedicamentoDigemid ?? "";
+            digemid.Text = borrador.CodigoDigemid ?? "";
+            registro.Text = borrador.RegistroSanitario ?? "";
+            presentacionTexto.Text = borrador.Presentacion ?? "";
+            principio.Text = borrador.PrincipioActivo ?? "";
+            concentracion.Text = borrador.Concentracion ?? "";
+            forma.Text = borrador.FormaFarmaceutica ?? "";
+            laboratorio.Text = borrador.Laboratorio ?? "";
+            titular.Text = borrador.TitularRegistro ?? "";
+            oppf.Text = borrador.CodigoOppf ?? "";
+            generico.IsChecked = borrador.EsGenerico;
+            controlada.IsChecked = borrador.SustanciaControlada;
+            psicotropico.IsChecked = borrador.EsPsicotropico;
+            cadenaFrio.IsChecked = borrador.RequiereCadenaFrio;
+            condicion.SelectedValue = borrador.CondicionVenta;
             // Si la presentación del catálogo declara unidades ("CJA x 100 COMP."),
             // arma la fila de caja con ese factor.
-            if (PuntoVenta.Data.Servicios.ServicioCatalogoDigemid.Unidades(eleg.Presentacion) is { } unidades
+            if (PuntoVenta.Data.Servicios.ServicioCatalogoDigemid.Unidades(elegido.Presentacion) is { } unidades
                 && presentaciones.All(p => p.Factor != unidades.ToString()))
                 presentaciones.Add(new FilaPresentacion { Nombre = "Caja", Factor = unidades.ToString(), Unidad = "BX" });
         };

@@ -188,7 +188,7 @@ public sealed class ServicioGuiasRemision
             e.Add("Registre el número de registro MTC de su empresa en Configuración → SUNAT.");
 
         // Los participantes van identificados de forma completa.
-        void V(string tipo, string? numero, string? nombre, string quien)
+        void ValidarParticipante(string tipo, string? numero, string? nombre, string quien)
         {
             if (string.IsNullOrWhiteSpace(numero) || string.IsNullOrWhiteSpace(nombre))
                 e.Add("Indique el documento y nombre del " + quien + ".");
@@ -198,8 +198,8 @@ public sealed class ServicioGuiasRemision
                 e.Add("El DNI del " + quien + " debe tener 8 dígitos.");
         }
 
-        V(b.RemitenteTipoDoc, b.RemitenteNumDoc, b.RemitenteNombre, "remitente");
-        V(b.DestinatarioTipoDoc, b.DestinatarioNumDoc, b.DestinatarioNombre, "destinatario");
+        ValidarParticipante(b.RemitenteTipoDoc, b.RemitenteNumDoc, b.RemitenteNombre, "remitente");
+        ValidarParticipante(b.DestinatarioTipoDoc, b.DestinatarioNumDoc, b.DestinatarioNombre, "destinatario");
         // The number is trimmed before it is compared with the company's RUC, so surrounding
         // spaces do not get past this check.
         if (b.RemitenteTipoDoc == "6" && b.RemitenteNumDoc?.Trim() == _cfg.Ruc)
@@ -210,7 +210,7 @@ public sealed class ServicioGuiasRemision
         if (PagadorFlete.Todos.All(p => p.Codigo != b.PagadorFlete))
             e.Add("Indique quién paga el flete.");
         else if (b.PagadorFlete != "Remitente")
-            V(b.PagadorTipoDoc, b.PagadorNumDoc, b.PagadorNombre, "pagador del flete");
+            ValidarParticipante(b.PagadorTipoDoc, b.PagadorNumDoc, b.PagadorNombre, "pagador del flete");
 
         if (b.PesoBrutoKg <= 0 || decimal.Round(b.PesoBrutoKg, 3) != b.PesoBrutoKg)
             e.Add("Indique el peso bruto total en kg (hasta 3 decimales).");

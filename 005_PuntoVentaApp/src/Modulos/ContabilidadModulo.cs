@@ -325,11 +325,11 @@ public sealed class ContabilidadModulo : ModuloPeriodo
             MessageBox.Show(Dueño, "Solo un administrador registra asientos.", Titulo);
             return;
         }
-        await using (var plan0 = Sesion.NuevoContexto())
+        await using (var contextoPlan = Sesion.NuevoContexto())
         {
             // Loading the plan seeds the default accounts, so the codes typed below can be found.
             // This uses its own context, which is disposed before the dialog opens.
-            await new ServicioContabilidad(plan0, Sesion.Configuracion).PlanAsync(); // siembra por defecto
+            await new ServicioContabilidad(contextoPlan, Sesion.Configuracion).PlanAsync(); // siembra por defecto
         }
 
         var v = Piezas.Ventana(Dueño, "Asiento de ajuste", 760, 560);

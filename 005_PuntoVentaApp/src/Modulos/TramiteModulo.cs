@@ -306,16 +306,16 @@ public sealed class TramiteModulo : ModuloPeriodo
         if (!f.Mostrar(async () =>
         {
             // Folios must be a whole number; the field starts at "1".
-            if (!int.TryParse(folios.Text, out var nf)) throw new InvalidOperationException("Folios no válido.");
-            var ndni = dni.Text.Trim();
+            if (!int.TryParse(folios.Text, out var numeroFolios)) throw new InvalidOperationException("Folios no válido.");
+            var documento = dni.Text.Trim();
             await using var db = Sesion.NuevoContexto();
             var e = new Expediente
             {
                 TipoTramite = tipoTramite.SelectedItem is TipoTramite ttSel && ttSel.Id > 0 ? ttSel.Nombre : null,
                 TipoDocumento = (string)tipo.SelectedItem!, NumeroDocumento = numeroDoc.Text,
-                RemitenteTipoDoc = ndni.Length == 11 ? "6" : "1",
-                RemitenteNumDoc = ndni, RemitenteNombre = nombre.Text, RemitenteTelefono = telefono.Text,
-                RemitenteCorreo = correo.Text, Asunto = asunto.Text, Folios = nf,
+                RemitenteTipoDoc = documento.Length == 11 ? "6" : "1",
+                RemitenteNumDoc = documento, RemitenteNombre = nombre.Text, RemitenteTelefono = telefono.Text,
+                RemitenteCorreo = correo.Text, Asunto = asunto.Text, Folios = numeroFolios,
                 AreaActual = (string?)area.SelectedItem ?? "", Prioridad = alta.IsChecked == true ? "alta" : "normal",
                 FechaLimite = limite.SelectedDate is DateTime dl ? DateOnly.FromDateTime(dl) : null
             };
