@@ -82,7 +82,7 @@ public sealed class ServicioNotasCredito
         	{
         		throw new InvalidOperationException("Escriba el motivo de la nota de crédito.");
         	}
-        	if (MotivoNotaCredito.Todos.All<(string Codigo, string Descripcion)>(((string Codigo, string Descripcion) m) => m.Codigo != motivoCodigo))
+        	if (MotivoNotaCredito.Todos.All(m => m.Codigo != motivoCodigo))
         	{
         		throw new InvalidOperationException("Elija el tipo de nota de crédito.");
         	}
@@ -110,7 +110,7 @@ public sealed class ServicioNotasCredito
         		// Notes against facturas use their own series, and everything else uses the boleta
         		// series. Each series has its own correlative, reserved inside the transaction so
         		// a rollback discards it together with the note.
-        		string serie = ((!(originalLectura.Tipo == "01")) ? _cfg.SerieNotaCreditoBoleta : _cfg.SerieNotaCreditoFactura);
+        		string serie = originalLectura.Tipo != "01" ? _cfg.SerieNotaCreditoBoleta : _cfg.SerieNotaCreditoFactura;
         		long correlativo = await new RepositorioCorrelativo(_db).ReservarSiguienteAsync("07", serie, ct);
         		DateTime ahora = ConfiguracionRegional.AhoraLima();
         		// The sale is reloaded tracked, with its payments, because its state and the
@@ -126,7 +126,7 @@ public sealed class ServicioNotasCredito
         			// stored amounts, so the note matches the original to the cent. Any partial
         			// quantity is recalculated from the unit price, which can round differently
         			// from a pro-rata share.
-        			LineaCalculada calculada = ((!(cantidad == original.Cantidad && linea.CantidadDevuelta == 0m)) ? calc.CalcularLinea(original.PrecioUnitario, cantidad, original.AfectacionIgv, 0m) : new LineaCalculada(original.PrecioUnitario, original.Cantidad, original.AfectacionIgv, original.ValorUnitario, original.ValorVenta, original.Igv, original.Importe, 0m));
+        			LineaCalculada calculada = cantidad == original.Cantidad && linea.CantidadDevuelta == 0m ? new LineaCalculada(original.PrecioUnitario, original.Cantidad, original.AfectacionIgv, original.ValorUnitario, original.ValorVenta, original.Igv, original.Importe, 0m) : calc.CalcularLinea(original.PrecioUnitario, cantidad, original.AfectacionIgv, 0m);
         			lineas.Add(calculada);
         			detalles.Add(new ComprobanteDetalle
         			{
