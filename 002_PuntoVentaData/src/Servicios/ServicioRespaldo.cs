@@ -69,27 +69,27 @@ public static class ServicioRespaldo
         File.Copy(rutaRespaldo, rutaTemporal, true);
         try
         {
-        // 2) Copia de seguridad de lo que hay ahora, por si se escogió el archivo equivocado.
-        var copiaAnteriorRuta = Respaldar(rutaBaseDatos, Path.Combine(carpetaRespaldos, "antes-de-restaurar"));
+            // 2) Copia de seguridad de lo que hay ahora, por si se escogió el archivo equivocado.
+            var copiaAnteriorRuta = Respaldar(rutaBaseDatos, Path.Combine(carpetaRespaldos, "antes-de-restaurar"));
 
-        // 3) Reemplazar el contenido de la base con la API de respaldo (igual que el respaldo).
-        SqliteConnection.ClearAllPools();
-        // Opened read-only and without pooling so the chosen file is never modified and no handle
-        // to it stays open.
-        using (var origen = new SqliteConnection($"Data Source={rutaTemporal};Mode=ReadOnly;Pooling=False"))
-        using (var destino = new SqliteConnection(ConexionSqlite.CadenaConexion(rutaBaseDatos)))
-        {
-            origen.Open();
-            destino.Open();
-            // This overwrites the live database page by page through SQLite rather than copying
-            // the file, so open connections see the restored data.
-            origen.BackupDatabase(destino);
-        }
-        // Pooled connections to the live database are dropped so later opens start from the
-        // restored content.
-        SqliteConnection.ClearAllPools();
+            // 3) Reemplazar el contenido de la base con la API de respaldo (igual que el respaldo).
+            SqliteConnection.ClearAllPools();
+            // Opened read-only and without pooling so the copy is never modified and no handle to it
+            // stays open when it is deleted.
+            using (var origen = new SqliteConnection($"Data Source={rutaTemporal};Mode=ReadOnly;Pooling=False"))
+            using (var destino = new SqliteConnection(ConexionSqlite.CadenaConexion(rutaBaseDatos)))
+            {
+                origen.Open();
+                destino.Open();
+                // This overwrites the live database page by page through SQLite rather than copying
+                // the file, so open connections see the restored data.
+                origen.BackupDatabase(destino);
+            }
+            // Pooled connections to the live database are dropped so later opens start from the
+            // restored content.
+            SqliteConnection.ClearAllPools();
 
-        return copiaAnteriorRuta;
+            return copiaAnteriorRuta;
         }
         finally
         {
