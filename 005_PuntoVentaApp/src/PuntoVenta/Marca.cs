@@ -45,7 +45,8 @@ internal static class Marca
             imagen.Freeze();
             return imagen;
         }
-        catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException
+                                   or FormatException)
         {
             return null; // ilegible: se sigue sin logo
         }
